@@ -1,0 +1,9 @@
+namespace TorroZo.Data.Finance
+{
+    public class FinanceBalanceCommand
+    {
+        public FinanceBalanceCommand()
+        {
+        }
+    }
+}

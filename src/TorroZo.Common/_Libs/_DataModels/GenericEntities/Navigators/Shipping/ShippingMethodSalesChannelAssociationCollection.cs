@@ -1,0 +1,4 @@
+namespace TorroZo.Common.Shipping;
+
+public class ShippingMethodSalesChannelAssociationCollection() :
+    TorroZo.BaseEntityCollection<ShippingMethodSalesChannelAssociation>();

@@ -1,0 +1,4 @@
+namespace TorroZo.Data;
+
+public class ProductPictureFileItemAssociationCollection():
+    BaseEntityCollection<ProductPictureFileItemAssociation>();

@@ -1,0 +1,5 @@
+namespace TorroZo.Data.Storage;
+
+public class StorageDbUtils
+{
+}

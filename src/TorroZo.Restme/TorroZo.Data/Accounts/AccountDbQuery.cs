@@ -1,0 +1,14 @@
+using TorroZo.Common.Accounts;
+using TorroZo.Restme.Dapper;
+
+namespace TorroZo.Data.Accounts
+{
+    public class AccountDbQuery : RestmeDbQuery<TorroZoAccount>
+    {
+        public AccountDbQuery(RestmeDb dbCentre) : base(dbCentre, null, null, null, null)
+        {
+        }
+
+        public override string CustomSelectTableSource => "vw_Accounts";
+    }
+}

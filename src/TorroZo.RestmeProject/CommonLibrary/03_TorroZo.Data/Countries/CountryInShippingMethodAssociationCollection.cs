@@ -1,0 +1,9 @@
+namespace TorroZo.Data.Countries
+{
+    public class CountryInShippingMethodAssociationCollection : BaseEntityCollection<CountryInShippingMethodAssociation>
+    {
+        public CountryInShippingMethodAssociationCollection()
+        {
+        }
+    }
+}

@@ -1,0 +1,20 @@
+using TorroZo.Common.Directory;
+using TorroZo.Restme.Dapper.Common;
+
+namespace TorroZo.Data.Countries
+{
+    [Restme.Dapper.Common.RestmeTable("Countries_Sites", ExcludedColumns = new[] {"Id", "Status"})]
+    public class CountryInSiteAssociation : BaseEntity
+    {
+        [RestmeDbColumn(RestmeDbColumnType.DataColumn,Name = "CountryId")]
+        public long CountryId { get; set; }
+        
+        [RestmeDbColumn(RestmeDbColumnType.DataColumn,Name = "SiteId")]
+        public long SiteId { get; set; }
+
+        public CountryInSiteAssociation() : base()
+        {
+            
+        }
+    }
+}

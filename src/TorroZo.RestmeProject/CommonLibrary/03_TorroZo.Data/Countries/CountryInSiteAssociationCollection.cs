@@ -1,0 +1,9 @@
+namespace TorroZo.Data.Countries
+{
+    public class CountryInSiteAssociationCollection  : BaseEntityCollection<CountryInSiteAssociation>
+    {
+        public CountryInSiteAssociationCollection()
+        {
+        }
+    }
+}
