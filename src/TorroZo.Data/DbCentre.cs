@@ -1,28 +1,34 @@
 using TorroZo.Common.Infrastructure;
+using TorroZo.Restme.Dapper;
 
 namespace TorroZo.Data;
 
-public abstract class DbCentre : TorroZo.Restme.MongoDb.MongoDbCentre, IDbCentre
+// The relational data store: one query property per table, in the DbCentre.*.cs files beside this one.
+public partial class DbCentre : RestmeDb
 {
-    protected DbCentre(IAppConfig platformAppConfig)
-        : base(ResolveMongoConnectionString(platformAppConfig))
+    public DbCentre() : this(OeCore.Instance.AppConfig)
     {
     }
 
-    // The MongoDB connection string is required; an empty or missing value fails fast.
-    public static string ResolveMongoConnectionString(IAppConfig platformAppConfig)
+    protected DbCentre(IAppConfig platformAppConfig)
+        : base(ResolveSqlConnectionString(platformAppConfig))
     {
-        var connectionString = platformAppConfig.DataConfig?.MongoDbConnectionString;
+    }
+
+    // The SQL connection string is required; an empty or missing value fails fast.
+    public static string ResolveSqlConnectionString(IAppConfig platformAppConfig)
+    {
+        var connectionString = platformAppConfig.DataConfig?.SqlConnectionString;
         if (!string.IsNullOrWhiteSpace(connectionString))
             return connectionString;
 
         throw new InvalidOperationException(
-            "Required configuration key 'torrozo:data:mongodb' resolved to an empty value for " +
+            "Required configuration key 'torrozo:data:sql' resolved to an empty value for " +
             $"{platformAppConfig.GetType().Name}. If this key is populated through an " +
-            "environment-variable hook such as ${MONGO_CONNECTION_STRING} or " +
-            "${MONGO_CONNECTION_STRING:-mongodb://localhost:27017/db}, the variable is " +
-            "absent or set-but-empty. Set the variable to a valid MongoDB connection " +
-            "string, or provide a literal value under 'torrozo:data:mongodb' in " +
+            "environment-variable hook such as ${TORROZO_SQL_CONNECTION_STRING} or " +
+            "${TORROZO_SQL_CONNECTION_STRING:-Host=127.0.0.1;Database=torrozo}, the variable is " +
+            "absent or set-but-empty. Set the variable to a valid database connection " +
+            "string, or provide a literal value under 'torrozo:data:sql' in " +
             "configs/appsettings.init.json.");
     }
 }

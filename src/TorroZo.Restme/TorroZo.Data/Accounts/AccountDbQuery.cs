@@ -5,7 +5,7 @@ namespace TorroZo.Data.Accounts
 {
     public class AccountDbQuery : RestmeDbQuery<TorroZoAccount>
     {
-        public AccountDbQuery(RestmeDb dbCentre) : base(dbCentre, null, null, null, null)
+        public AccountDbQuery(RestmeDb dbCentre) : base(dbCentre)
         {
         }
 

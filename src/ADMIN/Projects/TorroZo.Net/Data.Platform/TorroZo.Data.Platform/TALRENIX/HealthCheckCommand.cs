@@ -1,8 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using TorroZo.Common.Accounts;
-using TorroZo.Common.Customers;
-using TorroZo.Common.Customers.Internal;
 using TorroZo.Common.Sites;
 using TorroZo.Restme.Dapper;
 

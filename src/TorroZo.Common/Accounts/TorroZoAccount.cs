@@ -1,0 +1,5 @@
+namespace TorroZo.Common.Accounts;
+
+public class TorroZoAccount : BaseEntity
+{
+}

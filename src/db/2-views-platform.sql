@@ -1,0 +1,3 @@
+create view vw_Accounts as
+select *
+from Accounts;

@@ -1,0 +1,85 @@
+// Part of the Restme.Dapper stand-in: turns the commands' T-SQL into PostgreSQL's and their parameter
+// objects into Dapper parameters. The functions and operators that T-SQL lines need otherwise come from
+// stubs/sqlserver-on-postgres.sql.
+using System.Collections;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using Dapper;
+
+namespace TorroZo.Restme.Dapper;
+
+internal static class SqlDialect
+{
+    public static string ToPostgres(string sql)
+    {
+        sql = Regex.Replace(sql, @"\[(\w+)\]", "$1");
+        sql = Regex.Replace(sql, @"\bN'", "'");
+        sql = Regex.Replace(sql, @"\bin\s+@(\w+)", "= any(@$1)", RegexOptions.IgnoreCase);
+        var top = Regex.Match(sql, @"^\s*select\s+top\s*\(?\s*(\d+)\s*\)?\s+(.*)$",
+            RegexOptions.IgnoreCase | RegexOptions.Singleline);
+        return top.Success ? $"select {top.Groups[2].Value} limit {top.Groups[1].Value}" : sql;
+    }
+
+    // Every public property of the parameter objects (later ones win), keeping those that the SQL names.
+    public static DynamicParameters Parameters(string sql, object parameters)
+    {
+        var result = new DynamicParameters();
+        var all = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+        foreach (var source in parameters is ParameterList list ? list : [parameters])
+        {
+            foreach (var (name, value) in Values(source)) all[name] = value;
+        }
+
+        foreach (var (name, value) in all)
+        {
+            if (Regex.IsMatch(sql, $@"@{Regex.Escape(name)}\b", RegexOptions.IgnoreCase))
+                result.Add(name, value is Enum ? Convert.ChangeType(value, Enum.GetUnderlyingType(value.GetType())) : value);
+        }
+
+        return result;
+    }
+
+    private static IEnumerable<(string, object)> Values(object source)
+    {
+        switch (source)
+        {
+            case null:
+                yield break;
+            case IDictionary<string, object> dictionary:
+                foreach (var (key, value) in dictionary) yield return (key, value);
+                yield break;
+            case IDictionary<string, string> dictionary:
+                foreach (var (key, value) in dictionary) yield return (key, value);
+                yield break;
+            default:
+                foreach (var property in source.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
+                {
+                    if (property.GetIndexParameters().Length > 0 || !IsValue(property.PropertyType)) continue;
+                    yield return (property.Name, property.GetValue(source));
+                }
+
+                yield break;
+        }
+    }
+
+    public static bool IsValue(Type type)
+    {
+        type = Nullable.GetUnderlyingType(type) ?? type;
+        if (type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(decimal) ||
+            type == typeof(DateTime) || type == typeof(DateTimeOffset) || type == typeof(Guid) ||
+            type == typeof(TimeSpan) || type == typeof(byte[]))
+            return true;
+        // a list of values goes to PostgreSQL as one array (see "= any(@list)" above)
+        return type != typeof(string) && typeof(IEnumerable).IsAssignableFrom(type) &&
+               type.GetInterfaces().Concat([type]).Any(i => i.IsGenericType &&
+                                                             i.GetGenericTypeDefinition() == typeof(IEnumerable<>) &&
+                                                             IsScalar(i.GetGenericArguments()[0]));
+    }
+
+    private static bool IsScalar(Type type) =>
+        IsValue(type) && (type == typeof(string) || !typeof(IEnumerable).IsAssignableFrom(type));
+}
+
+internal class ParameterList : List<object>
+{
+}
