@@ -42,7 +42,7 @@ namespace TorroZo.Data.Taxes
             {
                 try
                 {
-                    var dbQuery = db.TaxCategories.Insert(taxCategory, returnInsertedRows: true);
+                    var dbQuery = db.TaxCategories.Insert(taxCategory, grabKey: true);
                     var taxCategoryId = await dbQuery.ExecuteInsertAsync();
                     if (taxCategoryId > 0)
                     {
@@ -71,7 +71,7 @@ namespace TorroZo.Data.Taxes
             if (taxCategory is not null) return taxCategory;
             using (var db = new DbCentre())
             {
-                var dbQuery = db.TaxCategories.Query(whereClause: "id = @TaxCategoryId")
+                var dbQuery = db.TaxCategories.Query(condition: "id = @TaxCategoryId")
                     .Params(new
                     {
                         TaxCategoryId = taxCategoryId

@@ -78,7 +78,7 @@ namespace TorroZo.Data.Taxes
             rate.Status = EntityStatus.Active;
             using var dbCentre = new DbCentre();
             using var transaction = await dbCentre.GetDbTransactionAsync();
-            var newId = await dbCentre.TaxRates.Insert(rate, returnInsertedRows: true)
+            var newId = await dbCentre.TaxRates.Insert(rate, grabKey: true)
                 .ExecuteInsertAsync();
             if (newId <= 0) return null;
             transaction.Commit();

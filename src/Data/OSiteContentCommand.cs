@@ -84,7 +84,7 @@ public class OSiteContentCommand
             {
                 using (var transaction = await db.GetDbTransactionAsync()) 
                 {
-                    var newContentId = await db.OSiteContents.Insert(content, getInsertedId: true).ExecuteInsertAsync();
+                    var newContentId = await db.OSiteContents.Insert(content, grabKey: true).ExecuteInsertAsync();
                     var success = newContentId > 0;
                     if (success && content.OriginalContentId > 0)
                     {
@@ -115,7 +115,7 @@ public class OSiteContentCommand
                                 LanguageId = content.LanguageId,
                                 VersionType = content.VersionType
                             };
-                            var assocId = await db.OSiteContentVersionAssociations.Insert(versionAssociation, getInsertedId: true)
+                            var assocId = await db.OSiteContentVersionAssociations.Insert(versionAssociation, grabKey: true)
                                 .ExecuteInsertAsync();
                             success = success && assocId > 0;
                         }

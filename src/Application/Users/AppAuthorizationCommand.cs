@@ -14,7 +14,7 @@ public class AppAuthorizationCommand
             using var trans = await db.GetDbTransactionAsync();
             var newId = await db.AppAuthorizations
                 .Insert(authorization,
-                    inferDbIdentity: true)
+                    grabKey: true)
                 .ExecuteInsertAsync();
             if (newId > 0)
             {

@@ -22,7 +22,7 @@ namespace TorroZo.Data.Forms
                     {
                         using (var transaction = await db.GetDbTransactionAsync())
                         {
-                            var formId = await db.DataForms.Insert(form, saveIdentity: true)
+                            var formId = await db.DataForms.Insert(form, grabKey: true)
                                 .ExecuteInsertAsync();
                             if (formId > 0)
                             {

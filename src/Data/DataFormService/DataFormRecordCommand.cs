@@ -21,7 +21,7 @@ namespace TorroZo.Data.Forms
                 {
                     using (var transaction = await db.GetDbTransactionAsync())
                     {
-                        var recordId = await db.DataFormRecords.Insert(dfRecord, saveIdentity: true)
+                        var recordId = await db.DataFormRecords.Insert(dfRecord, grabKey: true)
                             .ExecuteInsertAsync();
                         if (recordId > 0)
                         {

@@ -58,7 +58,7 @@ namespace TorroZo.Data.Entities
                 {
                     using (var transaction = existingDb == null ? await db.GetDbTransactionAsync() : null)
                     {
-                        var entityId = await (existingDb ?? db).CustomEntities.Insert(entity, saveIdentity: true)
+                        var entityId = await (existingDb ?? db).CustomEntities.Insert(entity, grabKey: true)
                             .ExecuteInsertAsync();
                         if (entityId > 0)
                         {

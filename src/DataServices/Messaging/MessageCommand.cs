@@ -180,7 +180,7 @@ public static class MessageCommand
                 using (var db = new DbCentre())
                 {
                     using var transaction = await db.GetDbTransactionAsync();
-                    var messageId = await db.Messages.Insert(message, insertIdentity: true)
+                    var messageId = await db.Messages.Insert(message, grabKey: true)
                                             .ExecuteInsertAsync();
                     if (messageId <= 0) return null;
                     transaction.Commit();

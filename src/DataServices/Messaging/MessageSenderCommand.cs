@@ -12,7 +12,7 @@ public static class MessageSenderCommand
             using (var db = new DbCentre())
             {
                 using var transaction = await db.GetDbTransactionAsync();
-                var senderId = await db.MessageSenders.Insert(sender, insertIdentity: true)
+                var senderId = await db.MessageSenders.Insert(sender, grabKey: true)
                                        .ExecuteInsertAsync();
                 if (senderId > 0)
                 {

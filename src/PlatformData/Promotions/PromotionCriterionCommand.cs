@@ -131,7 +131,7 @@ public class PromotionCriterionCommand
         if (recordsChanged == 1)
         {
             trans.Commit();
-            OeCore.Instance.QueueJob<PromotionCriterion>(PlatformJobQueueType.DeleteSearchableEntity, id);
+            OeCore.Instance.QueueJob<PromotionCriterion>(JobQueueType.DeleteSearchableEntity, id);
             return true;
         }
 

@@ -25,7 +25,7 @@ public class ShippingRateGroupCommand
             }
 
             var groupId = await db.ExecuteInsertAsync(
-                db.ShippingRateGroups.Insert(rateGroup, returnIdentity: true));
+                db.ShippingRateGroups.Insert(rateGroup, grabKey: true));
             if (groupId <= 0) return null;
             trans.Commit();
             return await GetShippingRateGroupAsync(groupId);

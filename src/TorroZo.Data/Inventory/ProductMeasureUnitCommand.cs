@@ -3,7 +3,7 @@ using TorroZo.Common.Inventory;
 using TorroZo.Common.Products;
 using TorroZo.Common.Workflows;
 using TorroZo.Restme.Dapper;
-using static OeCore.Presets;
+using static TorroZo.OeCore.Presets;
 
 namespace TorroZo.Data.Inventory;
 

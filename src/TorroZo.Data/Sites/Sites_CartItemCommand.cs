@@ -115,7 +115,7 @@ public class CartItemCommand
 				return currentCartItem;
 			}
 
-			var newId = await db.CartItems.Insert(item, useOutputClause: true).ExecuteInsertAsync();
+			var newId = await db.CartItems.Insert(item, grabKey: true).ExecuteInsertAsync();
 			if (newId > 0)
 			{
 				trans.Commit();

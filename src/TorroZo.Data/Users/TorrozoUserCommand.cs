@@ -569,7 +569,7 @@ public class TorroZoUserCommand
         var transaction = await db.GetDbTransactionAsync();
         try
         {
-            if (await db.Users.Update(user, "Id=@Id", ignores: new[]
+            if (await db.Users.Update(user, "Id=@Id", excludedColumns: new[]
                     {
                         nameof(TorroZoUser.CreatedOnUtc), "PasswordHash", "SecurityStamp",
                         "ConcurrencyStamp"

@@ -23,14 +23,14 @@ namespace TorroZo.Data.Workflows
                     if (resultId > 0)
                     {
                         transaction.Commit();
-                        SelsaBex.Instance.QueueJob<Workflow>(
+                        OeCore.Instance.QueueJob<Workflow>(
                             refId: resultId);
                         return await GetWorkflowAsync(resultId, true);
                     }
                 }
                 catch (Exception ex)
                 {
-                    SelsaBex.LogError(ex.Message);
+                    OeCore.LogError(ex.Message);
                 }
             }
 
@@ -61,7 +61,7 @@ namespace TorroZo.Data.Workflows
 
             if (result is not null && result.Id == workflowId && !skipCache)
             {
-                SelsaBex.Instance.QueueJob<Workflow>(refId: workflowId);
+                OeCore.Instance.QueueJob<Workflow>(refId: workflowId);
             }
 
             return result;
@@ -81,7 +81,7 @@ namespace TorroZo.Data.Workflows
             }
 
             transaction.Commit();
-            SelsaBex.Instance.QueueJob<Workflow>(
+            OeCore.Instance.QueueJob<Workflow>(
                 refId: workflow.Id);
             return await GetWorkflowAsync(workflow.Id, true);
         }

@@ -1,5 +1,5 @@
 using Microsoft.Extensions.Logging;
-using SelsaBex.Presets;
+using static TorroZo.OeCore.Presets;
 using TorroZo;
 using TorroZo.Common;
 using TorroZo.Common.Products;
@@ -195,7 +195,7 @@ public class TierPriceCommand
                                 }
 
                                 transaction.Commit();
-                                SelsaBex.Instance.QueueJob<Product>(refId: tierPrice.ProductId);
+                                OeCore.Instance.QueueJob<Product>(refId: tierPrice.ProductId);
                                 return await GetTierPriceAsync(resultId);
                             }
 
@@ -330,7 +330,7 @@ public class TierPriceCommand
                                     .FetchAsync<TierPrice>();
                                 if (original?.Id == tierPrice.Id)
                                 {
-                                    if ((await db.TierPrices.Update(tierPrice, "Id = @Id", excludedPropertyNames: new[] { "CreatedOnUtc" })
+                                    if ((await db.TierPrices.Update(tierPrice, "Id = @Id", excludedColumns: new[] { "CreatedOnUtc" })
                                             .AddParams(new { tierPrice.Id }).ExecuteAsync()) > 0)
                                     {
                                         if (createPriceHistory)
@@ -351,7 +351,7 @@ public class TierPriceCommand
                                         }
 
                                         transaction.Commit();
-                                        SelsaBex.Instance.QueueJob<Product>(refId: tierPrice.ProductId);
+                                        OeCore.Instance.QueueJob<Product>(refId: tierPrice.ProductId);
                                         return await GetTierPriceAsync(tierPrice.Id);
                                     }
                                 }
@@ -405,7 +405,7 @@ public class TierPriceCommand
                         if (result > 0)
                         {
                             transaction.Commit();
-                            SelsaBex.Instance.QueueJob<Product>(refId: tierPrice.ProductId);
+                            OeCore.Instance.QueueJob<Product>(refId: tierPrice.ProductId);
                             return true;
                         }
 

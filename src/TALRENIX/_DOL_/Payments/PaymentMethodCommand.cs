@@ -50,7 +50,7 @@ namespace TorroZo.Data.Payments
 
             using var db = new DbCentre();
             using var trans = await db.GetDbTransactionAsync();
-            var result = await db.PaymentMethods.Insert(paymentMethod, returnAutoId: true).ExecuteInsertAsync();
+            var result = await db.PaymentMethods.Insert(paymentMethod, grabKey: true).ExecuteInsertAsync();
             if (result > 0)
             {
                 trans.Commit();

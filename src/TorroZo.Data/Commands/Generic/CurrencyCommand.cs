@@ -1,7 +1,7 @@
 using Microsoft.Extensions.Logging;
 using TorroZo.Common.Directory;
 using TorroZo.Restme.Dapper;
-using SelsaBex.Presets;
+using static TorroZo.OeCore.Presets;
 
 namespace TorroZo.Data;
 

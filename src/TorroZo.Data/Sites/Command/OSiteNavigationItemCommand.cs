@@ -168,7 +168,7 @@ public class OSiteNavigationItemCommand
             result = await db.OSiteNavigationItems
                 .Query(query.Query)
                 .Params(query.ParamInput)
-                .Paginated(filters.PageIndex, filters.PageSize, orderByString: query.OrderBy)
+                .Paginated(filters.PageIndex, filters.PageSize, orderBy: query.OrderBy)
                 .FetchAsync<OSiteNavigationItem, OSiteNavigationItemCollection>();
             if (result?.Count > 0)
             {
@@ -188,7 +188,7 @@ public class OSiteNavigationItemCommand
                     if (OeCore.Instance.IsInProduction)
                     {
                         result.ForEach(item =>
-                            OeCore.InstanceDefault.QueueJob<OSiteNavigationItem>(JobQueueType.ReIndexEntity, item.Id));
+                            OeCore.Instance.QueueJob<OSiteNavigationItem>(JobQueueType.ReIndexEntity, item.Id));
                         OeCore.Instance.QueueJob<OSite>(JobQueueType.ReIndexEntity, filters.SiteId);
                     }
                     else

@@ -83,7 +83,7 @@ public static class ProductReviewCommand
                     ReviewedOnUtcFrom = reviewedOnUtcFrom,
                     ReviewedOnUtcTo = reviewedOnUtcTo
                 })
-                .Paginated(pageIndex: pageIndex, pageSize: pageSize, sortClause: "ReviewedOnUtc desc")
+                .Paginated(pageIndex: pageIndex, pageSize: pageSize, orderBy: "ReviewedOnUtc desc")
                 .FetchAsync<ProductReviewCollection>();
         }
     }

@@ -28,7 +28,7 @@ public class CustomerGroupCommand
                 
                 categories =
                     await dbCentre.EntityCategories
-                        .Query<EntityCategory>(where: where)
+                        .Query<EntityCategory>(condition: where)
                         .Params(new
                         {
                             customerId,

@@ -7,7 +7,7 @@ namespace TorroZo.Data.Customers.Entities;
 public class EntityCategoryCustomerInGroupAssociation :
     EntityCategoryAssociation
 {
-    [RestmeDbColumn(columnName: "CreatedOnUtc", columnType: RestmeDbColumnType.ReadOnly)]
+    [RestmeDbColumn(columnName: "CreatedOnUtc", type: RestmeDbColumnType.ReadOnly)]
     public DateTime CreatedOnUtc { get; set; }
 }
 

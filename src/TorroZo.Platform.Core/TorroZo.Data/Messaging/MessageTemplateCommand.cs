@@ -22,7 +22,7 @@ public static class MessageTemplateCommand
         template.CreatedOnUtc = DateTime.UtcNow;
         template.Id = await (dbCentre.MessageTemplates
             .Insert(template,
-                insertIdentity: true))
+                grabKey: true))
             .ExecuteInsertAsync();
 
         if (template.Id <= 0)

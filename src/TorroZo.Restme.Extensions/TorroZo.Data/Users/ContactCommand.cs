@@ -150,7 +150,7 @@ public class ContactCommand
 		using var db = new DbCentre();
 		using var transaction = await db.GetDbTransactionAsync();
 		var howMany =
-			await db.Contacts.Update(contact, "Id = @Id", skipUpdateColumns: new[] { "CreatedOnUtc" }).ExecuteAsync();
+			await db.Contacts.Update(contact, "Id = @Id", excludedColumns: new[] { "CreatedOnUtc" }).ExecuteAsync();
 		if (howMany <= 0) return null;
 		transaction.Commit();
 		if (contact.Status == EntityStatus.Deleted)

@@ -28,7 +28,7 @@ public class AccountCommand
             using (var db = new DbCentre())
             {
                 var re = await db.Accounts
-                    .Update(account, "id=@Id", excludeColumns: new[] { nameof(TorroZoAccount.CreatedOnUtc) })
+                    .Update(account, "id=@Id", excludedColumns: new[] { nameof(TorroZoAccount.CreatedOnUtc) })
                     .AddParams(new { account.Id })
                     .ExecuteAsync();
                 if (re > 0)
@@ -56,7 +56,7 @@ public class AccountCommand
                 using (var trans = await db.GetDbTransactionAsync())
                 {
                     var re = await db.Accounts
-                        .Insert(account, insertIdentity: true)
+                        .Insert(account, grabKey: true)
                         .ExecuteInsertAsync();
                     if (re > 0)
                     {

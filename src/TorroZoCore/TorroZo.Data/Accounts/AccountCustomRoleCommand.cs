@@ -29,7 +29,7 @@ public class AccountCustomRoleCommand
                 model.Status = EntityStatus.Active;
                 long id = await db
                     .AccountCustomRoles
-                    .Insert(model, insertIdentity: true)
+                    .Insert(model, grabKey: true)
                     .ExecuteInsertAsync();
                 if (id > 0)
                 {

@@ -167,7 +167,7 @@ public class AddressLocationCommand
 
                                 var newLocId = await
                                     db.AddressLocations
-                                        .Insert(newLoc, insertIdentity: true)
+                                        .Insert(newLoc, grabKey: true)
                                         .ExecuteInsertAsync();
                                 if (newLocId > 0)
                                 {

@@ -57,7 +57,7 @@ public static class TagCommand
                                 {
                                     ProductId = productTag.ProductId,
                                     TagId = systemEntityTag.Id
-                                }, pushIdentityField: false)
+                                }, grabKey: false)
                                 .ExecuteAsync();
                             if (await inserted > 0)
                                 existingProductTag = await db.ProductTags
@@ -92,7 +92,7 @@ public static class TagCommand
                                 {
                                     LeadId = leadTag.LeadId,
                                     TagId = systemEntityTag.Id
-                                }, pushIdentityField: false)
+                                }, grabKey: false)
                                 .ExecuteAsync();
                             if (await inserted > 0)
                                 existingLeadTag = await db.LeadTags
@@ -126,7 +126,7 @@ public static class TagCommand
                                 {
                                     TargetId = targetTag.TargetId,
                                     TagId = systemEntityTag.Id
-                                }, pushIdentityField: false)
+                                }, grabKey: false)
                                 .ExecuteAsync();
                             if (await inserted > 0)
                                 existingTargetTag = await db.TargetTags
@@ -162,7 +162,7 @@ public static class TagCommand
                                 {
                                     CustomerId = customerTag.CustomerId,
                                     TagId = systemEntityTag.Id
-                                }, pushIdentityField: false)
+                                }, grabKey: false)
                                 .ExecuteAsync();
                             if (await inserted > 0)
                                 existingCustomerTag = await db.CustomerTags
@@ -200,7 +200,7 @@ public static class TagCommand
                                 {
                                     ProjectId = projectTag.ProjectId,
                                     TagId = systemEntityTag.Id
-                                }, pushIdentityField: false)
+                                }, grabKey: false)
                                 .ExecuteAsync();
                             if (await inserted > 0)
                                 existingProjectTag = await db.ProjectTags
@@ -236,7 +236,7 @@ public static class TagCommand
                                 {
                                     TaskId = taskTag.TaskId,
                                     TagId = systemEntityTag.Id
-                                }, pushIdentityField: false)
+                                }, grabKey: false)
                                 .ExecuteAsync();
                             if (await inserted > 0)
                                 existingTaskTag = await db.TaskTags
@@ -273,7 +273,7 @@ public static class TagCommand
                                 {
                                     SiteContentId = siteContentTag.SiteContentId,
                                     TagId = systemEntityTag.Id
-                                }, pushIdentityField: false)
+                                }, grabKey: false)
                                 .ExecuteAsync();
                             if (await inserted > 0)
                                 existingSiteContentTag = await db.SiteContentTags
@@ -315,7 +315,7 @@ public static class TagCommand
                                 {
                                     SiteProductId = siteProductTag.SiteProductId,
                                     TagId = systemEntityTag.Id
-                                }, pushIdentityField: false)
+                                }, grabKey: false)
                                 .ExecuteAsync();
                             if (await inserted > 0)
                                 existingSiteContentTag = await db.SiteProductTags

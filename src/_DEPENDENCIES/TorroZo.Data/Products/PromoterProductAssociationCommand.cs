@@ -37,7 +37,7 @@ public class PromoterProductAssociationCommand
         using var transaction = await db.GetDbTransactionAsync();
         try
         {
-            var pp = await db.PromoterProductAssociations.Query(filter: "Id = @Id")
+            var pp = await db.PromoterProductAssociations.Query(condition: "Id = @Id")
                 .Params(new { Id = productPromotingId })
                 .FetchAsync();
             if (pp is null)

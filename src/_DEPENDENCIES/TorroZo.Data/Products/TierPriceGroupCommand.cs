@@ -12,7 +12,7 @@ public class TierPriceGroupCommand
         }
 
         using var db = new DbCentre();
-        return await db.TierPriceGroups.Query(filter: "id=@GroupId")
+        return await db.TierPriceGroups.Query(condition: "id=@GroupId")
             .Params(new { GroupId = groupId })
             .FetchAsync();
     }
@@ -32,7 +32,7 @@ public class TierPriceGroupCommand
             filter += " and status = @EntityStatus";
         }
 
-        return await db.TierPriceGroups.Query(filter: filter)
+        return await db.TierPriceGroups.Query(condition: filter)
             .Params(new { AccountId = accountId, EntityStatus = status ?? default })
             .FetchAsync<TierPriceGroupCollection>();
     }

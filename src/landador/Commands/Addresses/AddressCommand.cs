@@ -250,7 +250,7 @@ public class AddressCommand
         await using var db = new DbCentre();
         using var transaction = await db.GetDbTransactionAsync();
         var newId = await db.Addresses
-            .Insert<Address, Address>(address, retrieveGeneratedId: true)
+            .Insert<Address, Address>(address, grabKey: true)
             .ExecuteInsertAsync();
         var result = newId > 0;
         if (result == false)

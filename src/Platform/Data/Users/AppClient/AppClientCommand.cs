@@ -89,7 +89,7 @@ public class AppClientCommand
 		if (application?.Id == 0 && application.ClientId.IsNotNullOrEmpty())
 		{
 			var result = await db.AppClients
-				.Insert(application, isInsertIdentity: true)
+				.Insert(application, grabKey: true)
 				.ExecuteInsertAsync();
 			if (result > 0)
 			{
@@ -111,7 +111,7 @@ public class AppClientCommand
 			using var db = new DbCentre();
 			using var trans = await db.GetDbTransactionAsync();
 			if (await db.AppClients
-				    .Update(application, "Id = @Id", ignoreColumns: new[] { "ClientSecret", "Type" })
+				    .Update(application, "Id = @Id", excludedColumns: new[] { "ClientSecret", "Type" })
 				    .ExecuteAsync() > 0)
 			{
 				trans.Commit();

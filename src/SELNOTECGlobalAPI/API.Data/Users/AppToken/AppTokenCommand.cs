@@ -103,7 +103,7 @@ public class AppTokenCommand
         {
             using var db = new DbCentre();
             using var trans = await db.GetDbTransactionAsync();
-            var newId = await db.AppTokens.Insert(token, ignoreInsertColumn: true).ExecuteInsertAsync();
+            var newId = await db.AppTokens.Insert(token, grabKey: true).ExecuteInsertAsync();
             if (newId > 0)
             {
                 token.Id = newId;

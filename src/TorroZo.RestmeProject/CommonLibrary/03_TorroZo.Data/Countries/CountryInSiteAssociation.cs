@@ -6,10 +6,10 @@ namespace TorroZo.Data.Countries
     [Restme.Dapper.Common.RestmeTable("Countries_Sites", ExcludedColumns = new[] {"Id", "Status"})]
     public class CountryInSiteAssociation : BaseEntity
     {
-        [RestmeDbColumn(RestmeDbColumnType.DataColumn,Name = "CountryId")]
+        [RestmeDbColumn(RestmeDbColumnType.DataColumn,ColumnName = "CountryId")]
         public long CountryId { get; set; }
         
-        [RestmeDbColumn(RestmeDbColumnType.DataColumn,Name = "SiteId")]
+        [RestmeDbColumn(RestmeDbColumnType.DataColumn,ColumnName = "SiteId")]
         public long SiteId { get; set; }
 
         public CountryInSiteAssociation() : base()

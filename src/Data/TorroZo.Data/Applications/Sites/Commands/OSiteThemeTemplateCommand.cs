@@ -145,7 +145,7 @@ namespace TorroZo.Data.Sites
                 using var db = new DbCentre();
                 using var transaction = await db.GetDbTransactionAsync();
                 if (await db.OSiteThemeTemplates
-                        .Update(template, "Id=@Id", ignoreColumns: new[] {"CreatedOnUtc"})
+                        .Update(template, "Id=@Id", excludedColumns: new[] {"CreatedOnUtc"})
                         .ExecuteAsync() > 0)
                 {
                     transaction.Commit();

@@ -37,7 +37,7 @@ namespace TorroZo.Data.Payments
                 return solution;
             }
 
-            var inserted = await db.PaymentSolutions.Insert(solution, returnAutoId: true).ExecuteInsertAsync();
+            var inserted = await db.PaymentSolutions.Insert(solution, grabKey: true).ExecuteInsertAsync();
             if (inserted <= 0)
             {
                 return null;
