@@ -11,7 +11,7 @@ public class RestmeDb : IDisposable, IAsyncDisposable
 {
     private readonly string _connectionString;
     private NpgsqlConnection _connection;
-    private NpgsqlTransaction _transaction;
+    private RestmeDbTransaction _transaction;
 
     static RestmeDb()
     {
@@ -26,7 +26,7 @@ public class RestmeDb : IDisposable, IAsyncDisposable
 
     public static ILogger Logger { get; set; }
 
-    internal IDbTransaction Transaction => _transaction?.Connection != null ? _transaction : null;
+    internal IDbTransaction Transaction => _transaction is { IsCompleted: false } ? _transaction.Inner : null;
 
     internal async Task<NpgsqlConnection> GetConnectionAsync()
     {
@@ -42,7 +42,7 @@ public class RestmeDb : IDisposable, IAsyncDisposable
     public async Task<IDbTransaction> GetDbTransactionAsync()
     {
         var connection = await GetConnectionAsync();
-        _transaction = await connection.BeginTransactionAsync();
+        _transaction = new RestmeDbTransaction(await connection.BeginTransactionAsync());
         return _transaction;
     }
 
@@ -78,8 +78,35 @@ public class RestmeDb : IDisposable, IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        if (_transaction != null) await _transaction.DisposeAsync();
+        _transaction?.Dispose();
         if (_connection != null) await _connection.DisposeAsync();
         GC.SuppressFinalize(this);
+    }
+}
+
+// The transaction that the queries of a RestmeDb share until it is committed or rolled back.
+internal class RestmeDbTransaction(NpgsqlTransaction inner) : IDbTransaction
+{
+    public NpgsqlTransaction Inner { get; } = inner;
+    public bool IsCompleted { get; private set; }
+    public IDbConnection Connection => Inner.Connection;
+    public IsolationLevel IsolationLevel => Inner.IsolationLevel;
+
+    public void Commit()
+    {
+        Inner.Commit();
+        IsCompleted = true;
+    }
+
+    public void Rollback()
+    {
+        Inner.Rollback();
+        IsCompleted = true;
+    }
+
+    public void Dispose()
+    {
+        Inner.Dispose();
+        IsCompleted = true;
     }
 }

@@ -15,6 +15,8 @@ internal static class SqlDialect
         sql = Regex.Replace(sql, @"\[(\w+)\]", "$1");
         sql = Regex.Replace(sql, @"\bN'", "'");
         sql = Regex.Replace(sql, @"\bin\s+@(\w+)", "= any(@$1)", RegexOptions.IgnoreCase);
+        // SQL Server's default collation compares text case-insensitively
+        sql = Regex.Replace(sql, @"\blike\b", "ilike", RegexOptions.IgnoreCase);
         var top = Regex.Match(sql, @"^\s*select\s+top\s*\(?\s*(\d+)\s*\)?\s+(.*)$",
             RegexOptions.IgnoreCase | RegexOptions.Singleline);
         return top.Success ? $"select {top.Groups[2].Value} limit {top.Groups[1].Value}" : sql;
@@ -30,10 +32,15 @@ internal static class SqlDialect
             foreach (var (name, value) in Values(source)) all[name] = value;
         }
 
-        foreach (var (name, value) in all)
+        // as SQL Server does, a parameter that the statement names and nobody gives is an error (PostgreSQL
+        // would read a bare @name as abs(name))
+        var code = Regex.Replace(sql, "'[^']*'", "''");
+        foreach (var name in Regex.Matches(code, @"(?<![\w@])@(\w+)").Select(m => m.Groups[1].Value)
+                     .Distinct(StringComparer.OrdinalIgnoreCase))
         {
-            if (Regex.IsMatch(sql, $@"@{Regex.Escape(name)}\b", RegexOptions.IgnoreCase))
-                result.Add(name, value is Enum ? Convert.ChangeType(value, Enum.GetUnderlyingType(value.GetType())) : value);
+            if (!all.TryGetValue(name, out var value))
+                throw new ArgumentException($"Must declare the scalar variable \"@{name}\".", name);
+            result.Add(name, value is Enum ? Convert.ChangeType(value, Enum.GetUnderlyingType(value.GetType())) : value);
         }
 
         return result;

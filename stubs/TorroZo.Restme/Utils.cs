@@ -49,8 +49,10 @@ public static class GuidUtils
 public static class DateTimeUtils
 {
     // SQL Server's datetime holds 1753-01-01 to 9999-12-31.
-    public static bool IsValidSqlDateTime(DateTime? value) =>
+    public static bool IsValidSqlDateTime(this DateTime? value) =>
         value >= new DateTime(1753, 1, 1) && value <= new DateTime(9999, 12, 31, 23, 59, 59);
+
+    public static bool IsValidSqlDateTime(this DateTime value) => IsValidSqlDateTime((DateTime?)value);
 }
 
 public static class ThreadUtils
