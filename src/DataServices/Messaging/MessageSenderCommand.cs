@@ -108,7 +108,7 @@ public static class MessageSenderCommand
             using var transaction = await db.GetDbTransactionAsync();
             var queryPromise =
                 db.MessageSenders.Update(new Dictionary<string, string> { { "Status", "Status" } }, "Id = @Id",
-                    new { Id = senderId });
+                    new { Id = senderId, Status = EntityStatus.Deleted });
             var count = await queryPromise.ExecuteAsync();
             if (count <= 0)
             {

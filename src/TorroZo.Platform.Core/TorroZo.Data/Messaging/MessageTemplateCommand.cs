@@ -1,5 +1,4 @@
 using TorroZo.Common.Messaging;
-using TorroZo.Data.SqlServer;
 using TorroZo.Restme.Dapper;
 using System.Collections.Generic;
 

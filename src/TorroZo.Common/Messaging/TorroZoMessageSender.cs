@@ -1,0 +1,14 @@
+namespace TorroZo.Common.Messaging;
+
+public class TorroZoMessageSender : BaseEntity
+{
+    public long AccountId { get; set; }
+    public long? SiteId { get; set; }
+    public long? SalesChannelId { get; set; }
+    public TorroZoMessageSenderType SenderType { get; set; }
+    public TorroZoMessageType MessageType { get; set; }
+}
+
+public class TorroZoMessageSenderCollection : BaseEntityCollection<TorroZoMessageSender>
+{
+}
