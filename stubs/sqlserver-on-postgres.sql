@@ -36,3 +36,11 @@ create operator = (leftarg = integer, rightarg = boolean, function = int_eq_bool
 create operator <> (leftarg = boolean, rightarg = integer, function = bool_ne_int, negator = =);
 update pg_cast set castcontext = 'a'
 where castsource = 'integer'::regtype and casttarget = 'boolean'::regtype;
+
+-- a number compared with text converts the text, failing when it is not a number
+create function bigint_eq_text(bigint, text) returns boolean
+    language sql immutable as 'select $1 = $2::bigint';
+create operator = (leftarg = bigint, rightarg = text, function = bigint_eq_text, commutator = =);
+create function text_eq_bigint(text, bigint) returns boolean
+    language sql immutable as 'select $1::bigint = $2';
+create operator = (leftarg = text, rightarg = bigint, function = text_eq_bigint, commutator = =);

@@ -10,7 +10,7 @@ public static class QueryExtensions
     public static RestmeDbQuery<T> Query<T>(this RestmeDbQuery<T> query, string condition = null,
         string orderBy = null, string[] columns = null, string[] excludedColumns = null)
     {
-        query.Kind = RestmeDbQuery.Statement.Select;
+        query.Kind = TorroZoDbQueryString.Statement.Select;
         query.Condition = condition;
         query.OrderBy = orderBy;
         query.Columns = columns;
@@ -24,10 +24,14 @@ public static class QueryExtensions
     public static RestmeDbQuery<T> Query<T>(this RestmeDbQuery<T> query, string condition, object parameters) =>
         query.Query(condition).Params(parameters);
 
+    public static RestmeDbQuery<T> Query<T>(this IRestmeDbQuery<T> query, string condition = null,
+        string orderBy = null) =>
+        ((RestmeDbQuery<T>)query).Query(condition, orderBy);
+
     // Reads TResult rows from the table (or view) of another entity's query.
     public static RestmeDbQuery<TResult> Query<TResult, TSource>(this RestmeDbQuery<TSource> query,
         string condition = null, string orderBy = null) =>
-        new RestmeDbQuery<TResult>(query.Db, query.TableName) { SelectSource = query.Source }
+        new RestmeDbQuery<TResult>(query.Db, query.TableName) { CustomSelectTableSource = query.Source }
             .Query(condition, orderBy);
 
     public static RestmeDbQuery<T> Where<T>(this RestmeDbQuery<T> query, string condition)
@@ -38,7 +42,7 @@ public static class QueryExtensions
 
     public static RestmeDbQuery<T> FullQuery<T>(this RestmeDbQuery<T> query, string sql)
     {
-        query.Kind = RestmeDbQuery.Statement.Full;
+        query.Kind = TorroZoDbQueryString.Statement.Full;
         query.Sql = sql;
         return query;
     }
@@ -54,6 +58,10 @@ public static class QueryExtensions
 
     // Page pageIndex (from 0) of pageSize rows; a pageSize of 0 reads all of them.
     public static RestmeDbQuery<T> Paginated<T>(this RestmeDbQuery<T> query, int pageIndex, int pageSize,
+        string orderBy = null) =>
+        (RestmeDbQuery<T>)((TorroZoDbQueryString)query).Paginated(pageIndex, pageSize, orderBy);
+
+    public static TorroZoDbQueryString Paginated(this TorroZoDbQueryString query, int pageIndex, int pageSize,
         string orderBy = null)
     {
         query.PageIndex = Math.Max(0, pageIndex);
@@ -73,7 +81,7 @@ public static class QueryExtensions
     public static RestmeDbQuery<T> Insert<T, TE>(this RestmeDbQuery<T> query, TE entity, string[] columns,
         string[] excludedColumns, bool grabKey = true) where TE : T
     {
-        query.Kind = RestmeDbQuery.Statement.Write;
+        query.Kind = TorroZoDbQueryString.Statement.Write;
         query.ReturnsKey = grabKey;
         query.Parameters.Insert(0, entity);
         query.BuildWrite = async () =>
@@ -90,13 +98,13 @@ public static class QueryExtensions
     public static RestmeDbQuery<T> Update<T, TE>(this RestmeDbQuery<T> query, TE entity, string condition = null,
         string[] columns = null, params string[] excludedColumns) where TE : T
     {
-        query.Kind = RestmeDbQuery.Statement.Write;
+        query.Kind = TorroZoDbQueryString.Statement.Write;
         query.Parameters.Insert(0, entity);
         query.BuildWrite = async () =>
         {
             var written = await query.WritableColumnsAsync(entity, columns, excludedColumns);
             return $"update {query.TableName} set {string.Join(", ", written.Select(c => $"{c} = @{c}"))}" +
-                   (string.IsNullOrWhiteSpace(condition) ? "" : $" where {condition}");
+                   WhereClause(condition ?? query.Condition);
         };
         return query;
     }
@@ -105,20 +113,19 @@ public static class QueryExtensions
     public static RestmeDbQuery<T> Update<T>(this RestmeDbQuery<T> query, Dictionary<string, string> columns,
         string condition, object parameters = null)
     {
-        query.Kind = RestmeDbQuery.Statement.Write;
+        query.Kind = TorroZoDbQueryString.Statement.Write;
         query.Params(parameters);
-        var sql = $"update {query.TableName} set {string.Join(", ", columns.Select(c => $"{c.Key} = @{c.Value}"))}" +
-                  (string.IsNullOrWhiteSpace(condition) ? "" : $" where {condition}");
-        query.BuildWrite = () => Task.FromResult(sql);
+        query.BuildWrite = () => Task.FromResult(
+            $"update {query.TableName} set {string.Join(", ", columns.Select(c => $"{c.Key} = @{c.Value}"))}" +
+            WhereClause(condition ?? query.Condition));
         return query;
     }
 
     public static RestmeDbQuery<T> Delete<T>(this RestmeDbQuery<T> query, string condition, object parameters = null)
     {
-        query.Kind = RestmeDbQuery.Statement.Write;
+        query.Kind = TorroZoDbQueryString.Statement.Write;
         query.Params(parameters);
-        var sql = $"delete from {query.TableName}" + (string.IsNullOrWhiteSpace(condition) ? "" : $" where {condition}");
-        query.BuildWrite = () => Task.FromResult(sql);
+        query.BuildWrite = () => Task.FromResult($"delete from {query.TableName}" + WhereClause(condition ?? query.Condition));
         return query;
     }
 
@@ -129,38 +136,55 @@ public static class QueryExtensions
     public static RestmeDbQuery<T> Delete<T>(this RestmeDbQuery<T> query, object keys) =>
         query.Delete(string.Join(" and ", keys.GetType().GetProperties().Select(p => $"{p.Name} = @{p.Name}")), keys);
 
+    private static string WhereClause(string condition) =>
+        string.IsNullOrWhiteSpace(condition) ? "" : $" where {condition}";
+
     public static async Task<T> FetchAsync<T>(this RestmeDbQuery<T> query) =>
         (await query.QueryAsync<T>()).FirstOrDefault();
 
-    public static async Task<TR> FetchAsync<TR>(this RestmeDbQuery query) =>
-        (await query.QueryAsync<TR>()).FirstOrDefault();
+    // The first row; or, for a collection type, all of them.
+    public static async Task<TR> FetchAsync<TR>(this TorroZoDbQueryString query)
+    {
+        var itemType = CollectionItemType(typeof(TR));
+        if (itemType == null) return (await query.QueryAsync<TR>()).FirstOrDefault();
+        var result = Activator.CreateInstance<TR>();
+        foreach (var row in await query.QueryAsync(itemType)) ((System.Collections.IList)result).Add(row);
+        typeof(TR).GetProperty("TotalRecordsCount")!.SetValue(result, await query.TotalAsync(((System.Collections.IList)result).Count));
+        return result;
+    }
+
+    private static Type CollectionItemType(Type type)
+    {
+        for (var t = type; t != null; t = t.BaseType)
+            if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(BaseEntityCollection<>))
+                return t.GetGenericArguments()[0];
+        return null;
+    }
 
     // The rows of the page, and the number of rows in all pages.
-    public static async Task<TC> FetchAsync<TR, TC>(this RestmeDbQuery query)
+    public static async Task<TC> FetchAsync<TR, TC>(this TorroZoDbQueryString query)
         where TR : BaseEntity where TC : BaseEntityCollection<TR>, new()
     {
         var result = new TC();
         result.AddRange(await query.QueryAsync<TR>());
-        result.TotalRecordsCount = query.PageIndex == null || query.Kind == RestmeDbQuery.Statement.Write
-            ? result.Count
-            : await query.CountAsync();
+        result.TotalRecordsCount = await query.TotalAsync(result.Count);
         return result;
     }
 
-    public static Task<IEnumerable<T>> FetchEnumerableAsync<T>(this RestmeDbQuery<T> query) =>
+    public static Task<List<T>> FetchEnumerableAsync<T>(this RestmeDbQuery<T> query) =>
         query.QueryAsync<T>();
 
-    public static Task<IEnumerable<TR>> FetchEnumerableAsync<TR>(this RestmeDbQuery query) =>
+    public static Task<List<TR>> FetchEnumerableAsync<TR>(this TorroZoDbQueryString query) =>
         query.QueryAsync<TR>();
 
-    public static async Task<int> ExecuteAsync(this RestmeDbQuery query) =>
+    public static async Task<int> ExecuteAsync(this TorroZoDbQueryString query) =>
         await query.Db.ExecuteAsync(await query.StatementSqlAsync(), query.Parameters);
 
-    public static async Task<TV> ExecuteScalarAsync<TV>(this RestmeDbQuery query) =>
+    public static async Task<TV> ExecuteScalarAsync<TV>(this TorroZoDbQueryString query) =>
         await query.Db.ExecuteScalarAsync<TV>(await query.StatementSqlAsync(), query.Parameters);
 
     // The key of the inserted row where the table has one, else the number of rows written.
-    public static async Task<long> ExecuteInsertAsync(this RestmeDbQuery query)
+    public static async Task<long> ExecuteInsertAsync(this TorroZoDbQueryString query)
     {
         var sql = await query.StatementSqlAsync();
         return query.ReturnsKey && sql.Contains(" returning ", StringComparison.OrdinalIgnoreCase)
@@ -168,6 +192,6 @@ public static class QueryExtensions
             : await query.Db.ExecuteAsync(sql, query.Parameters);
     }
 
-    public static async Task<TK> ExecuteInsertAsync<TK>(this RestmeDbQuery query) =>
+    public static async Task<TK> ExecuteInsertAsync<TK>(this TorroZoDbQueryString query) =>
         (TK)Convert.ChangeType(await query.ExecuteInsertAsync(), typeof(TK));
 }

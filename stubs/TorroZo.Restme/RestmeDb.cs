@@ -64,10 +64,12 @@ public class RestmeDb : IDisposable, IAsyncDisposable
     public async Task<TV> FetchAsync<TV>(string sql, object parameters = null) =>
         await (await GetConnectionAsync()).QueryFirstOrDefaultAsync<TV>(await CommandAsync(sql, parameters));
 
-    public async Task<IEnumerable<TV>> FetchEnumerableAsync<TV>(string sql, object parameters = null) =>
-        await (await GetConnectionAsync()).QueryAsync<TV>(await CommandAsync(sql, parameters));
+    public async Task<List<TV>> FetchEnumerableAsync<TV>(string sql, object parameters = null) =>
+        (await (await GetConnectionAsync()).QueryAsync<TV>(await CommandAsync(sql, parameters))).ToList();
 
-    public Task<long> ExecuteInsertAsync(RestmeDbQuery query) => query.ExecuteInsertAsync();
+    public Task<long> ExecuteInsertAsync(TorroZoDbQueryString query) => query.ExecuteInsertAsync();
+
+    public Task<int> ExecuteAsync(TorroZoDbQueryString query) => query.ExecuteAsync();
 
     public void Dispose()
     {

@@ -4,6 +4,7 @@
 // entity's properties that the table has as columns.
 using System.Collections.Concurrent;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using Dapper;
 using TorroZo.Restme.Dapper.Common;
 
@@ -15,9 +16,11 @@ public interface IRestmeDbEntity
 
 public interface IRestmeDbQuery<out T>
 {
+    string CustomSelectTableSource { get; set; }
 }
 
-public abstract class RestmeDbQuery
+// The statement being built on one table.
+public abstract class TorroZoDbQueryString
 {
     private static readonly ConcurrentDictionary<string, TableColumn[]> TableColumns = new();
 
@@ -30,7 +33,7 @@ public abstract class RestmeDbQuery
 
     internal record TableColumn(string Name, bool IsIdentity);
 
-    protected RestmeDbQuery(RestmeDb db, string tableName, Type entityType)
+    protected TorroZoDbQueryString(RestmeDb db, string tableName, Type entityType)
     {
         Db = db;
         EntityType = entityType;
@@ -43,11 +46,11 @@ public abstract class RestmeDbQuery
 
     public string TableName { get; }
 
-    public virtual string CustomSelectTableSource => null;
+    // Where SELECTs read from (a view), when not from the table.
+    public virtual string CustomSelectTableSource { get; set; }
 
     internal Type EntityType { get; }
     internal string[] TableExcludedColumns { get; }
-    internal string SelectSource { get; set; }
     internal Statement Kind { get; set; }
     internal string Sql { get; set; }
     internal string Condition { get; set; }
@@ -60,7 +63,7 @@ public abstract class RestmeDbQuery
     internal bool ReturnsKey { get; set; }
     internal Func<Task<string>> BuildWrite { get; set; }
 
-    internal string Source => SelectSource ?? CustomSelectTableSource ?? TableName;
+    internal string Source => CustomSelectTableSource ?? TableName;
 
     internal async Task<TableColumn[]> GetTableColumnsAsync(string table)
     {
@@ -128,17 +131,25 @@ public abstract class RestmeDbQuery
             _ => await PagedSqlAsync()
         };
 
-    internal async Task<long> CountAsync() =>
-        await Db.ExecuteScalarAsync<long>($"select count(*) from ({await SelectSqlAsync()}) as counted", Parameters);
+    // The number of rows in all pages: counted where the statement reads a page.
+    internal async Task<long> TotalAsync(int rowsRead) =>
+        PageIndex == null || Kind == Statement.Write
+            ? rowsRead
+            : await Db.ExecuteScalarAsync<long>($"select count(*) from ({await SelectSqlAsync()}) as counted", Parameters);
 
-    internal async Task<IEnumerable<TR>> QueryAsync<TR>()
+    // The rows that the statement reads, or that a write statement wrote.
+    internal async Task<List<object>> QueryAsync(Type rowType)
     {
+        var sql = await StatementSqlAsync();
+        if (Kind == Statement.Write) sql = Regex.Replace(sql, @"\s+returning\s+\w+$", "") + " returning *";
         var connection = await Db.GetConnectionAsync();
-        return await connection.QueryAsync<TR>(await Db.CommandAsync(await StatementSqlAsync(), Parameters));
+        return (await connection.QueryAsync(rowType, await Db.CommandAsync(sql, Parameters))).ToList();
     }
+
+    internal async Task<List<TR>> QueryAsync<TR>() => (await QueryAsync(typeof(TR))).Cast<TR>().ToList();
 }
 
-public class RestmeDbQuery<T> : RestmeDbQuery, IRestmeDbQuery<T>
+public class RestmeDbQuery<T> : TorroZoDbQueryString, IRestmeDbQuery<T>
 {
     public RestmeDbQuery(RestmeDb db, string tableName = null) : base(db, tableName, typeof(T))
     {

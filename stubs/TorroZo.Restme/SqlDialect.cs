@@ -58,6 +58,10 @@ internal static class SqlDialect
             case IDictionary<string, string> dictionary:
                 foreach (var (key, value) in dictionary) yield return (key, value);
                 yield break;
+            case DynamicParameters dynamicParameters:
+                foreach (var name in dynamicParameters.ParameterNames)
+                    yield return (name, ((SqlMapper.IParameterLookup)dynamicParameters)[name]);
+                yield break;
             default:
                 foreach (var property in source.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
                 {

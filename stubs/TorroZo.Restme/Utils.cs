@@ -43,7 +43,9 @@ public static class BooleanUtils
 
 public static class GuidUtils
 {
-    public static bool IsNotNullOrEmpty(Guid? value) => value.HasValue && value.Value != Guid.Empty;
+    public static bool IsNotNullOrEmpty(this Guid? value) => value.HasValue && value.Value != Guid.Empty;
+
+    public static bool IsNotNullOrEmpty(this Guid value) => value != Guid.Empty;
 }
 
 public static class DateTimeUtils
