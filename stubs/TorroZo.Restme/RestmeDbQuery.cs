@@ -117,9 +117,9 @@ public abstract class TorroZoDbQueryString
     internal async Task<string> PagedSqlAsync()
     {
         var sql = await SelectSqlAsync();
-        if (PageIndex == null)
-            return string.IsNullOrWhiteSpace(OrderBy) ? sql : $"{sql} order by {OrderBy}";
-        sql = $"select * from ({sql}) as paged" + (string.IsNullOrWhiteSpace(OrderBy) ? "" : $" order by {OrderBy}");
+        var orderBy = string.IsNullOrWhiteSpace(OrderBy) ? "" : $" order by {SqlDialect.OrderBy(OrderBy)}";
+        if (PageIndex == null) return sql + orderBy;
+        sql = $"select * from ({sql}) as paged{orderBy}";
         return PageSize > 0 ? $"{sql} offset {PageIndex * PageSize} limit {PageSize}" : sql;
     }
 

@@ -22,6 +22,28 @@ internal static class SqlDialect
         return top.Success ? $"select {top.Groups[2].Value} limit {top.Groups[1].Value}" : sql;
     }
 
+    // SQL Server sorts NULL lowest: first going up, last going down.
+    public static string OrderBy(string orderBy)
+    {
+        var terms = new List<string>();
+        var depth = 0;
+        var start = 0;
+        for (var i = 0; i <= orderBy.Length; i++)
+        {
+            if (i < orderBy.Length && orderBy[i] == '(') depth++;
+            if (i < orderBy.Length && orderBy[i] == ')') depth--;
+            if (i < orderBy.Length && (orderBy[i] != ',' || depth > 0)) continue;
+            var term = orderBy[start..i].Trim();
+            start = i + 1;
+            if (term.Length == 0) continue;
+            terms.Add(Regex.IsMatch(term, @"\bnulls\s+(first|last)$", RegexOptions.IgnoreCase) ? term
+                : Regex.IsMatch(term, @"\bdesc$", RegexOptions.IgnoreCase) ? term + " nulls last"
+                : term + " nulls first");
+        }
+
+        return string.Join(", ", terms);
+    }
+
     // Every public property of the parameter objects (later ones win), keeping those that the SQL names.
     public static DynamicParameters Parameters(string sql, object parameters)
     {

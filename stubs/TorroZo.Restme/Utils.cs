@@ -59,7 +59,7 @@ public static class DateTimeUtils
 
 public static class ThreadUtils
 {
-    public static void RunInBackgroundAndForget(Task task) =>
+    public static void RunInBackgroundAndForget(this Task task) =>
         task?.ContinueWith(t => RestmeDb.Logger?.LogError(t.Exception, "Background task failed"),
             TaskContinuationOptions.OnlyOnFaulted);
 }
