@@ -58,8 +58,17 @@ public class RestmeDb : IDisposable, IAsyncDisposable
     public async Task<TV> ExecuteScalarAsync<TV>(string sql, object parameters = null) =>
         await (await GetConnectionAsync()).ExecuteScalarAsync<TV>(await CommandAsync(sql, parameters));
 
-    public async Task<int> ExecuteAsync(string sql, object parameters = null) =>
-        await (await GetConnectionAsync()).ExecuteAsync(await CommandAsync(sql, parameters));
+    // A stored procedure is called with its parameters by name.
+    public async Task<int> ExecuteAsync(string sql, object parameters = null,
+        CommandType commandType = CommandType.Text)
+    {
+        if (commandType == CommandType.StoredProcedure)
+        {
+            sql = $"call {sql}({string.Join(", ", parameters?.GetType().GetProperties().Select(p => $"{p.Name} => @{p.Name}") ?? [])})";
+        }
+
+        return await (await GetConnectionAsync()).ExecuteAsync(await CommandAsync(sql, parameters));
+    }
 
     public async Task<TV> FetchAsync<TV>(string sql, object parameters = null) =>
         await (await GetConnectionAsync()).QueryFirstOrDefaultAsync<TV>(await CommandAsync(sql, parameters));

@@ -17,8 +17,13 @@ public static class ObjectUtils
 {
     public static string JsonSerialize(this object value) => JsonConvert.SerializeObject(value);
 
-    public static T JsonDeserialize<T>(this string json) =>
-        string.IsNullOrEmpty(json) ? default : JsonConvert.DeserializeObject<T>(json);
+    public static T JsonDeserialize<T>(this string json, bool ignoreErrors = false) =>
+        string.IsNullOrEmpty(json)
+            ? default
+            : JsonConvert.DeserializeObject<T>(json, new JsonSerializerSettings
+            {
+                Error = (_, args) => args.ErrorContext.Handled = ignoreErrors
+            });
 
     public static object GetPropertyValue(this object value, string propertyName) =>
         value?.GetType().GetProperty(propertyName)?.GetValue(value);
@@ -28,6 +33,11 @@ public static class ObjectUtils
         var text = value?.ToString() ?? string.Empty;
         return trim ? text.Trim() : text;
     }
+}
+
+public static class X
+{
+    public static bool EnumeratorIsNullOrEmpty<T>(IEnumerable<T> items) => items == null || !items.Any();
 }
 
 public static class BooleanUtils
