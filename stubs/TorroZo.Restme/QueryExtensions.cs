@@ -103,8 +103,9 @@ public static class QueryExtensions
         query.BuildWrite = async () =>
         {
             var written = await query.WritableColumnsAsync(entity, columns, excludedColumns);
+            // with no condition, the entity's own row
             return $"update {query.TableName} set {string.Join(", ", written.Select(c => $"{c} = @{c}"))}" +
-                   WhereClause(condition ?? query.Condition);
+                   WhereClause(condition ?? query.Condition ?? "Id = @Id");
         };
         return query;
     }

@@ -76,6 +76,8 @@ public class RestmeDb : IDisposable, IAsyncDisposable
     public async Task<List<TV>> FetchEnumerableAsync<TV>(string sql, object parameters = null) =>
         (await (await GetConnectionAsync()).QueryAsync<TV>(await CommandAsync(sql, parameters))).ToList();
 
+    public RestmeDbQuery<T> DbQuery<T>() => new(this);
+
     public Task<long> ExecuteInsertAsync(TorroZoDbQueryString query) => query.ExecuteInsertAsync();
 
     public Task<int> ExecuteAsync(TorroZoDbQueryString query) => query.ExecuteAsync();

@@ -2,6 +2,7 @@
 // objects into Dapper parameters. The functions and operators that T-SQL lines need otherwise come from
 // stubs/sqlserver-on-postgres.sql.
 using System.Collections;
+using System.Data;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using Dapper;
@@ -48,10 +49,10 @@ internal static class SqlDialect
     public static DynamicParameters Parameters(string sql, object parameters)
     {
         var result = new DynamicParameters();
-        var all = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+        var all = new Dictionary<string, (object Value, Type Type)>(StringComparer.OrdinalIgnoreCase);
         foreach (var source in parameters is ParameterList list ? list : [parameters])
         {
-            foreach (var (name, value) in Values(source)) all[name] = value;
+            foreach (var (name, value, type) in Values(source)) all[name] = (value, type);
         }
 
         // as SQL Server does, a parameter that the statement names and nobody gives is an error (PostgreSQL
@@ -60,35 +61,58 @@ internal static class SqlDialect
         foreach (var name in Regex.Matches(code, @"(?<![\w@])@(\w+)").Select(m => m.Groups[1].Value)
                      .Distinct(StringComparer.OrdinalIgnoreCase))
         {
-            if (!all.TryGetValue(name, out var value))
+            if (!all.TryGetValue(name, out var parameter))
                 throw new ArgumentException($"Must declare the scalar variable \"@{name}\".", name);
-            result.Add(name, value is Enum ? Convert.ChangeType(value, Enum.GetUnderlyingType(value.GetType())) : value);
+            var (value, type) = parameter;
+            // a null keeps the type of its property, so that PostgreSQL can resolve isnull(@x, ..)
+            result.Add(name, value is Enum ? Convert.ChangeType(value, Enum.GetUnderlyingType(value.GetType())) : value,
+                value == null ? NullType(type) : null);
         }
 
         return result;
     }
 
-    private static IEnumerable<(string, object)> Values(object source)
+    private static DbType? NullType(Type type)
+    {
+        type = Nullable.GetUnderlyingType(type) ?? type;
+        if (type.IsEnum) type = Enum.GetUnderlyingType(type);
+        return type == typeof(string) ? DbType.String
+            : type == typeof(long) ? DbType.Int64
+            : type == typeof(int) ? DbType.Int32
+            : type == typeof(short) ? DbType.Int16
+            : type == typeof(bool) ? DbType.Boolean
+            : type == typeof(decimal) ? DbType.Decimal
+            : type == typeof(double) ? DbType.Double
+            : type == typeof(DateTime) ? DbType.DateTime
+            : type == typeof(Guid) ? DbType.Guid
+            : null;
+    }
+
+    private static IEnumerable<(string, object, Type)> Values(object source)
     {
         switch (source)
         {
             case null:
                 yield break;
             case IDictionary<string, object> dictionary:
-                foreach (var (key, value) in dictionary) yield return (key, value);
+                foreach (var (key, value) in dictionary) yield return (key, value, value?.GetType());
                 yield break;
             case IDictionary<string, string> dictionary:
-                foreach (var (key, value) in dictionary) yield return (key, value);
+                foreach (var (key, value) in dictionary) yield return (key, value, typeof(string));
                 yield break;
             case DynamicParameters dynamicParameters:
                 foreach (var name in dynamicParameters.ParameterNames)
-                    yield return (name, ((SqlMapper.IParameterLookup)dynamicParameters)[name]);
+                {
+                    var value = ((SqlMapper.IParameterLookup)dynamicParameters)[name];
+                    yield return (name, value, value?.GetType());
+                }
+
                 yield break;
             default:
                 foreach (var property in source.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
                 {
                     if (property.GetIndexParameters().Length > 0 || !IsValue(property.PropertyType)) continue;
-                    yield return (property.Name, property.GetValue(source));
+                    yield return (property.Name, property.GetValue(source), property.PropertyType);
                 }
 
                 yield break;
