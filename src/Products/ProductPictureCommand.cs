@@ -290,7 +290,7 @@ public class ProductPictureCommand
             var query = BuildSearchQuery(filters);
             if (filters.SkipCache == false)
             {
-                var esResults = await OeCore.Instance.Elastic.SearchAsync(query.EsSearchDescriptor);
+                var esResults = await OeCore.Instance.Elastic.SearchAsync<ProductPicture>(query.EsSearchDescriptor);
                 if (esResults.IsValid)
                 {
                     result.TotalRecordsCount = (int)esResults.Total;
@@ -949,10 +949,9 @@ public class ProductPictureCommand
                                       }, "Id=@FileItemId",
                                       new
                                       {
-                                          status = EntityStatus.Deleted,
+                                          EntityStatus = EntityStatus.Deleted,
                                           FileItemId = fileItemId
-                                      },
-                                      null)
+                                      })
                                   .ExecuteAsync()
                               > 0;
             }

@@ -1,17 +1,13 @@
 using Microsoft.Extensions.Logging;
 using Nest;
 using Newtonsoft.Json;
-using TorroZo.Common.Account;
 using TorroZo.Common.Customers;
 using TorroZo.Common.Entities;
-using TorroZo.Common.Humanizer;
 using TorroZo.Common.Messaging;
 using TorroZo.Common.Products;
 using TorroZo.Common.Promotions;
-using TorroZo.Common.Purchases;
 using TorroZo.Common.Sales;
 using TorroZo.Common.Sites;
-using TorroZo.Common.Taxation;
 using TorroZo.Common.Users;
 using TorroZo.Data.Accounts;
 using TorroZo.Data.Customers;
@@ -19,9 +15,7 @@ using TorroZo.Data.Entities;
 using TorroZo.Data.Messaging;
 using TorroZo.Data.Products;
 using TorroZo.Data.Promotions;
-using TorroZo.Data.Purchases;
 using TorroZo.Data.Sales;
-using TorroZo.Data.Search;
 using TorroZo.Data.Shippings;
 using TorroZo.Data.Sites;
 using TorroZo.Data.Taxes;
@@ -56,15 +50,15 @@ namespace TorroZo
     {
       public static async Task ReindexAsync(long productId)
       {
-        var product = await ProductCommand.GetProductAsync(productId, forceLoadFromDataSource: true);
+        var product = await ProductCommand.GetProductAsync(productId, skipCache: true);
 
 
-        await ProductPictureCommand.GetProductPicturesAsync(0, productId, forceLoadFromDataSource: true);
-        await ProductAttributeCommand.GetAttributeValuesAsync(0,productId,0,0, forceLoadFromDataSource: true);
+        await ProductPictureCommand.GetProductPicturesAsync(new ProductPictureSearchQuery { ProductId = productId, SkipCache = true });
+        await ProductAttributeCommand.GetAttributeValuesAsync(0,productId,0,0, skipCache: true);
 
 
-        var variants = await ProductVariantCommand.GetProductVariantsAsync(default, productId,
-          forceLoadFromDataSource: true);
+        var variants = await ProductVariantCommand.GetVariantsAsync(new ProductVariantQuery { ProductId = productId,
+          SkipCache = true });
         foreach (var variant in variants)
         {
           await OeCore.Instance.ProductPriceEngine.RefreshCacheForProductVariantAsync(variant.Id);
@@ -74,7 +68,7 @@ namespace TorroZo
         }
 
 
-        List<OSiteProduct> sitesInCache = await OSiteProductCommand.GetInCacheBySiteAsync(0,productId,default,forceLoadFromDataSource: true);
+        List<OSiteProduct> sitesInCache = await OSiteProductCommand.GetSiteProductsAsync(new SiteProductSearchQuery { ProductIds = [productId], SkipCache = true });
         foreach (var oSiteProduct in sitesInCache)
         {
           await oSiteProduct.IndexItAsync(indexName: oSiteProduct.SearchIndexName);
@@ -84,7 +78,7 @@ namespace TorroZo
           }
 
 
-          var siteRoutes = await OSiteRouteCommand.GetRoutesAsync(oSiteProduct.SiteId, oSiteProduct.Id);
+          var siteRoutes = await OSiteRouteCommand.GetPermalinkRoutesAsync(0, 0, oSiteProduct.SiteId, productId: oSiteProduct.Id);
           foreach (var route in siteRoutes)
           {
             await route.IndexItAsync(indexName: route.SearchIndexName);
@@ -102,10 +96,10 @@ namespace TorroZo
       public static async Task ReindexAsync(long accountId)
       {
         await AccountCommand.GetAccountAsync(accountId, true);
-        await PromotionCriterionCommand.GetPromotionCriteriaByAccountAsync(accountId, forceLoadFromDataSource: true);
-        await ShippingMethodCommand.GetShippingMethodsAsync(accountId, forceLoadFromDataSource: true);
+        await PromotionCriterionCommand.GetPromotionCriteriaByAccountAsync(accountId, skipCache: true);
+        await ShippingMethodCommand.GetShippingMethodsAsync(accountId, skipCache: true);
         await ShippingRateCommand.GetShippingRatesAsync(0, 0, accountId, 0,
-          forceLoadFromDataSource: true);
+          skipCache: true);
       }
     }
 
@@ -113,12 +107,12 @@ namespace TorroZo
     {
       public static async Task ReindexAsync(long customerId)
       {
-        var customer = await CustomerCommand.GetCustomerAsync(customerId, forceLoadFromDataSource: true);
+        var customer = await CustomerCommand.GetCustomerAsync(customerId, skipCache: true);
         if (customer!=null && customer.Id > 0)
         {
           await customer.IndexItAsync();
-          var contacts = await ContactCommand.GetContactsAsync(customerId: customerId,
-            forceLoadFromDataSource: true);
+          var contacts = await ContactCommand.GetContactsAsync(0, 0, associatedCustomerId: customerId,
+            skipCache: true);
           foreach (var contact in contacts)
           {
             await contact.IndexItAsync();
@@ -133,7 +127,7 @@ namespace TorroZo
       public static async Task ReindexSiteNavigationItemAsync(long siteCategoryId)
       {
         var siteNavItem = await OSiteNavigationItemCommand.GetNavigationItemAsync(siteCategoryId,
-          forceLoadFromDataSource: true);
+          skipCache: true);
         if (siteNavItem != null && siteNavItem.Id > 0)
         {
           await siteNavItem.IndexItAsync();
@@ -145,7 +139,7 @@ namespace TorroZo
 
 
         var siteCache =
-          await OSiteCommand.RebuildSiteCacheAsync(siteId, forceLoadFromDataSource: true, checkCacheFieldData: true);
+          await OSiteCommand.RebuildSiteCacheAsync(siteId, skipCache: true);
 
         if (siteCache?.Site?.Id > 0 && siteCache.Site.SalesChannelId > 0)
         {
@@ -157,7 +151,7 @@ namespace TorroZo
       public static async Task ReindexSiteContentAsync(long siteContentId)
       {
         var siteContent =
-          await OSiteContentCommand.GetContentAsync(siteContentId, forceLoadFromDataSource: true);
+          await OSiteContentCommand.GetContentAsync(siteContentId, skipCache: true);
         if (siteContent?.Id > 0)
         {
           await siteContent.IndexItAsync();
@@ -181,7 +175,7 @@ namespace TorroZo
     {
       public static async Task ReindexTaxRatesAsync(long accountId)
       {
-        await TaxCommand.GetTaxRatesAsync(accountId: accountId, forceLoadFromDataSource: true);
+        await TaxCommand.GetTaxRatesAsync(0, 0, accountId: accountId, skipCache: true);
       }
     }
 
@@ -198,8 +192,8 @@ namespace TorroZo
       {
         if (siteId > 0)
         {
-          await EntityFieldValueCommand.GetValuesAsync(entityType: EntityType.Site, siteId: siteId,
-            forceLoadFromDataSource: true);
+          await EntityFieldValueCommand.GetValuesAsync(0, 0, entityType: EntityType.Site, entityId: siteId,
+            skipCache: true);
         }
       }
 
@@ -207,7 +201,7 @@ namespace TorroZo
       {
         if (siteContentId > 0)
         {
-          await OSiteContentCommand.GetContentAsync(siteContentId, forceLoadFromDataSource: true);
+          await OSiteContentCommand.GetContentAsync(siteContentId, skipCache: true);
         }
       }
 
@@ -215,8 +209,8 @@ namespace TorroZo
       {
         if (themeTemplateId > 0 && themeId > 0)
         {
-          await EntityFieldValueCommand.GetValuesAsync(entityType: EntityType.Theme, siteId: themeId,
-            forceLoadFromDataSource: true, customEntityId: themeTemplateId);
+          await EntityFieldValueCommand.GetValuesAsync(0, 0, entityType: EntityType.Theme, entityId: themeId,
+            skipCache: true, customEntityId: themeTemplateId);
         }
       }
     }
@@ -235,7 +229,7 @@ namespace TorroZo
         var promotion = await PromotionCommand.GetPromotionAsync(promotionId);
         if (promotion != null && promotion.Id > 0)
         {
-          await PromotionCriterionCommand.GetPromotionCriteriaByAccountAsync(promotion.AccountId, forceLoadFromDataSource: true);
+          await PromotionCriterionCommand.GetPromotionCriteriaByAccountAsync(promotion.AccountId, skipCache: true);
         }
       }
     }
@@ -378,6 +372,13 @@ namespace TorroZo
         OeCore.LogDebug($"Error when indexing {entity.GetType().Name} ({indexId}))\n " +
           $"{e.Message} \nStack Trance: {e.StackTrace}", e);
       }
+    }
+
+    public static Task IndexItAsync<T>(this BaseEntityCollection<T> entity, string indexId,
+      string indexName = null, bool indexRedis = true, bool indexEs = true) where
+      T : BaseEntity
+    {
+      return IndexItAsync<T, BaseEntityCollection<T>>(entity, indexId, indexName, indexRedis, indexEs);
     }
 
     public static async Task<PlatformIndexResult<bool>> IndexDeleteAsync<T>(this T entity, string indexName = null,

@@ -1,21 +1,17 @@
 using System.Data;
 using Nest;
 using TorroZo.Common;
-using TorroZo.Common.Contracts;
 using TorroZo.Common.Directory;
 using TorroZo.Common.Entities;
 using TorroZo.Common.Inventory;
 using TorroZo.Common.Products;
-using TorroZo.Common.Products.Pricing;
 using TorroZo.Common.Products.Reports;
 using TorroZo.Common.Sales;
 using TorroZo.Common.Workflows;
-using TorroZo.Data.Directory;
 using TorroZo.Data.Entities;
 using TorroZo.Data.Sales;
 using TorroZo.Restme.Dapper;
 using TorroZo.Restme.Dapper.Common;
-using Utilities = TorroZo.Common.Utilities;
 
 
 namespace TorroZo.Data.Products;
@@ -283,7 +279,7 @@ public static partial class ProductCommand
 				{
 					foreach (var productVariant in product.Variants)
 					{
-						await productVariant.FetchProductVariantDataAsync(db, priceGroupId);
+						await ProductVariantCommand.FetchProductVariantDataAsync(productVariant, db, priceGroupId);
 					}
 				}
 			}

@@ -143,7 +143,7 @@ namespace TorroZo.Data.Entities
                                     { "status", "EntityStatus" },
                                     { "UpdatedOnUtc", "UpdatedOnUtc" }
                                 },
-                                whereClause: "Id=@EntityId",
+                                condition: "Id=@EntityId",
                                 new
                                 {
                                     EntityStatus = EntityStatus.Deactivated,

@@ -346,4 +346,23 @@ public class OSiteCommand
 
         return null;
     }
+
+    // Reloads into the cache the site product categories that hold the product of a variant: on one site (or
+    // all of them), one category (or all of them).
+    public static async Task ReloadProductCategoryCacheAsync(long siteId, long siteProductCategoryId,
+        long productVariantId)
+    {
+        using var db = new DbCentre();
+        var categoryIds = await db.FetchEnumerableAsync<long>(
+            "select distinct a.EntityCategoryId from EntityCategories_SiteProduct a " +
+            "join ProductVariants v on v.ProductId = a.EntityId " +
+            "join vw_OSiteNavigationItems n on n.Id = a.EntityCategoryId " +
+            "where v.Id = @productVariantId and (@siteId = 0 or n.SiteId = @siteId) " +
+            "and (@siteProductCategoryId = 0 or a.EntityCategoryId = @siteProductCategoryId)",
+            new { siteId, siteProductCategoryId, productVariantId });
+        foreach (var categoryId in categoryIds)
+        {
+            await PlatformIndex.Sites.ReindexSiteNavigationItemAsync(categoryId);
+        }
+    }
 }

@@ -151,7 +151,7 @@ public static class MessageCommand
             queryString += "  and associatedJobId = @associatedJobId";
         }
 
-        var result =
+        var messages =
             await db.Messages.Query(queryString)
                     .Params(new
                     {
@@ -162,10 +162,10 @@ public static class MessageCommand
                     .FetchAsync<TorroZoMessage, TorroZoMessageCollection>();
 
 
-        if (typeof(T) != typeof(WebhookPayload)) return (object)result as TC;
+        if (typeof(T) != typeof(WebhookPayload)) return (object)messages as TC;
         var payloadResult = new WebhookPayloadCollection();
-        if (!(result?.Count > 0)) return (object)payloadResult as TC;
-        payloadResult.AddRange(result.Select(item => item as WebhookPayload));
+        if (!(messages?.Count > 0)) return (object)payloadResult as TC;
+        payloadResult.AddRange(messages.Select(item => item as WebhookPayload));
 
         return (object)payloadResult as TC;
     }
@@ -292,9 +292,9 @@ public static class MessageCommand
             try
             {
                 await PlatformIndex.IndexDeleteAsync(msg,
-                    messageFolder: fromDroppedMessage ? "oemails_drop" : "oemails_quarantine");
+                    indexName: fromDroppedMessage ? "oemails_drop" : "oemails_quarantine");
                 var queryPromise = await PlatformIndex.IndexItAsync(msg, msg.SearchIndexId,
-                    messageFolder: "oemails_out");
+                    indexName: "oemails_out");
                 if (queryPromise.ElasticIndexResponse?.IsValid ?? false)
                 {
                     // re-index is successful - now, mark original email dropped on quarentime
@@ -323,7 +323,7 @@ public static class MessageCommand
             try
             {
                 await PlatformIndex.IndexDeleteAsync(msg,
-                    messageFolder: fromDroppedMessage ? "oemails_drop" : "oemails_quarantine");
+                    indexName: fromDroppedMessage ? "oemails_drop" : "oemails_quarantine");
 
                 return true;
             }

@@ -1,5 +1,4 @@
 using TorroZo.Restme;
-using TorroZo.Restme.Attributes;
 
 namespace TorroZo.Data.Products;
 

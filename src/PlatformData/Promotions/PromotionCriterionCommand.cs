@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using TorroZo;
 using TorroZo.Common.Promotions;
+using TorroZo.Common.Workflows;
 using TorroZo.Restme.Dapper;
 
 namespace TorroZo.Data.Promotions;

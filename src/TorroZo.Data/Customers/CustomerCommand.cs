@@ -261,8 +261,8 @@ public class CustomerCommand
         {
             foreach (var customerGroupId in customerGroupIds)
             {
-                var insert = (existingDb ?? db).EntityCategoryCustomerGroupAssociations
-                    .Insert(new EntityCategoryCustomerGroupAssociation()
+                var insert = (existingDb ?? db).EntityCategoryCustomerInGroupAssociations
+                    .Insert(new EntityCategoryCustomerInGroupAssociation()
                     {
                         EntityCategoryId = customerGroupId,
                         EntityId = customer.Id

@@ -1,11 +1,9 @@
 using System.Threading.Tasks;
 using TorroZo.Common.Entities;
-using TorroZo.Common.Extensions;
 using TorroZo.Common.Sites;
 using TorroZo.Common.Workflows;
 using TorroZo.Data.Sites;
 using TorroZo.Restme.Dapper;
-using TorroZo.Restme.Exceptions;
 using TorroZo.Restme.Utils;
 // ReSharper disable PossibleMultipleEnumeration
 

@@ -535,7 +535,7 @@ public static class ProductVariantCommand
                 foreach (var valueId in attributeValueIds)
                 {
                     success = success &&
-                                  await (existingDb ?? db).ProductVariantValueAssociations.Insert(new ProductVariantValueAssociation
+                                  await (existingDb ?? db).EntityFieldValuesInProductVariants.Insert(new ProductVariantValueAssociation
                                   {
                                       EntityId = newId,
                                       EntityFieldValueId = valueId
@@ -734,7 +734,7 @@ public static class ProductVariantCommand
                 var success = true;
                 if (attributeValueIds?.Length > 0)
                 {
-                    success = await db.ProductVariantValueAssociations.FullQuery(
+                    success = await db.EntityFieldValuesInProductVariants.FullQuery(
                                 "delete from EntityFieldValues_ProductVariant where EntityId=@variantId")
                             .Params(new
                             {
@@ -742,7 +742,7 @@ public static class ProductVariantCommand
                             }).ExecuteAsync() > 0;
                     foreach (var valueId in attributeValueIds)
                     {
-                        success = success && await db.ProductVariantValueAssociations
+                        success = success && await db.EntityFieldValuesInProductVariants
                                                      .Insert(new ProductVariantValueAssociation
                                                      {
                                                          EntityId = variant.Id,
@@ -948,7 +948,7 @@ public static class ProductVariantCommand
                                          .Params(new { productVariantId }).FetchAsync<ProductVariant>();
             if (productVariant?.Id == productVariantId)
             {
-                var exeResult = await db.ProductVariantValueAssociations.Insert(
+                var exeResult = await db.EntityFieldValuesInProductVariants.Insert(
                                             new ProductVariantValueAssociation
                                             {
                                                 EntityFieldValueId = entityFieldValueId,

@@ -35,7 +35,7 @@ public class SalesChannelCommand
         if (channelId <= 0) return null;
         if (!skipCache)
         {
-            channel = await channelId.GetFromIndexAsync<SalesChannel>();
+            channel = await PlatformIndex.GetFromIndexAsync<SalesChannel>(channelId);
         }
 
         if (channel?.Id == channelId)

@@ -1,6 +1,5 @@
 using TorroZo.Common.Shipping;
 using TorroZo.Restme.Dapper;
-using TorroZo.Restme.KeyValuePair.PlatformCache;
 
 namespace TorroZo.Data.Shippings;
 
@@ -64,7 +63,7 @@ public class ShippingRateCommand
                 .FetchAsync<ShippingRate, ShippingRateCollection>();
             if (result?.Count >= 0)
             {
-                await PlatformIndex.IndexItAsync(result,
+                await PlatformIndex.IndexItAsync<ShippingRate, ShippingRateCollection>(result,
                     ShippingRateCollection.GetShippingRateByAccountIndexId(accountId), null, true, true);
                 var totalRecordsFound = result.Count;
 

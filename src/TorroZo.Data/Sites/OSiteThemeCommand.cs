@@ -1,8 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using TorroZo.Common.Sites;
-using TorroZo.Common.Sites.Commerce;
-using TorroZo.Common.Sites.People;
 using TorroZo.Restme.Dapper;
 using static TorroZo.Restme.Dapper.QueryExtensions;
 

@@ -308,7 +308,7 @@ public static partial class FileItemCommand
                                                                            .ToArray()
                                        })
                                .Paginated(pageIndex, pageSize)
-                               .FetchAsync();
+                               .FetchAsync<FileItem, FileItemCollection>();
             }
         }
 
@@ -632,7 +632,7 @@ public static partial class FileItemCommand
                     var existingFiles =
                             await db.FileItemSiteAssociations.Query(siteQueryString)
                                     .Params(new { siteId })
-                                    .FetchAsync();
+                                    .FetchAsync<FileItemSiteAssociation, FileItemSiteAssociationCollection>();
 
                     var itemsToBeAdded =
                             updatedFileItemAssociations.Where(item =>
@@ -707,7 +707,7 @@ public static partial class FileItemCommand
                     var existingFiles =
                             await db.FileItemSiteContentAssociations.Query(siteQueryString)
                                     .Params(new { siteContentId })
-                                    .FetchAsync();
+                                    .FetchAsync<FileItemSiteContentAssociation, FileItemSiteContentAssociationCollection>();
 
                     var itemsToBeAdded =
                             updatedFileItemAssociations.Where(item =>
@@ -850,7 +850,7 @@ public static partial class FileItemCommand
                                       ") and  startedOnUtc is null and executionResult = 0";
                     var existingAssociations =
                             await newDb.FileItemImportExportAssociations.Query(queryString)
-                                       .FetchAsync();
+                                       .FetchAsync<FileItemImportExportAssociation, FileItemImportExportAssociationCollection>();
                     var idx = 0;
                     if (existingAssociations?.Count == importExportFiles?.Count)
                     {
@@ -896,7 +896,7 @@ public static partial class FileItemCommand
                                               ")";
 
                             return await newDb.FileItemImportsExports.Query(idListQuery)
-                                              .FetchAsync();
+                                              .FetchAsync<ImportExportFileItem, ImportExportFileItemCollection>();
                         }
                     }
                     else
@@ -1001,7 +1001,7 @@ public static partial class FileItemCommand
             }
 
             return await queryString.Paginated(sea.PageIndex, sea.PageSize, sea.Sort)
-                                    .FetchAsync();
+                                    .FetchAsync<ImportExportFileItem, ImportExportFileItemCollection>();
         }
     }
 

@@ -25,7 +25,7 @@ public class SystemSettingCommand
                 if (rows > 0)
                     trans.Commit();
             }
-            else if (setting is { Name.IsNotNullOrEmpty: true } && populateIfNotExist)
+            else if (setting is not null && setting.Name.IsNotNullOrEmpty() && populateIfNotExist)
             {
                 transId = await db.SystemSettings.Insert(setting).ExecuteInsertAsync();
                 if (transId > 0)

@@ -234,7 +234,7 @@ public class TorroZoUserCommand
                 result.CustomerId = customerId;
                 
                 result.Customer = await CustomerCommand.GetCustomerAsync(customerId, dbCentre, 
-                    fetchAddresses: true);
+                    skipCache: true);
 
                 if (newAddress != null && newAddress.Id <= 0 && newAddress.AddressLine1.IsNotNullOrEmpty())
                 {
@@ -455,7 +455,7 @@ public class TorroZoUserCommand
         userInfo = await db.Users.Query<TorroZoUser>(condition: "Id = @Id")
             .Params(new {Id = id}).FetchAsync<TorroZoUser>();
         if (userInfo?.Id > 0)
-            ThreadUtils.RunInBackgroundAndForget(PlatformIndex.IndexItAsync(userInfo, reIndexIfRequired: true));
+            ThreadUtils.RunInBackgroundAndForget(PlatformIndex.IndexItAsync(userInfo));
         return userInfo;
     }
 
@@ -558,7 +558,7 @@ public class TorroZoUserCommand
         using var db = new DbCentre();
         //try reading from external logins
         return await db.Users.Query<TorroZoUser>(condition:
-                " (select count(UserId) from UserLogins Where UserId=Users.Id and providerkey=@ProviderKey and loginProvider=@LoginProvider) > 0")
+                " (select count(UserId) from UserLogins Where UserId=vw_Users.Id and providerkey=@ProviderKey and loginProvider=@LoginProvider) > 0")
             .Params(new {loginInfo.ProviderKey, loginInfo.LoginProvider}).FetchAsync<TorroZoUser>();
     }
 

@@ -1,6 +1,5 @@
 using Microsoft.Extensions.Logging;
 using TorroZo.Common.Workflows;
-using TorroZo.Interfaces;
 using TorroZo.Restme;
 using TorroZo.Restme.Dapper;
 

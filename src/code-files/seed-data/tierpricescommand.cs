@@ -3,7 +3,6 @@ using static TorroZo.OeCore.Presets;
 using TorroZo;
 using TorroZo.Common;
 using TorroZo.Common.Products;
-using TorroZo.Interfaces;
 using TorroZo.Restme;
 using TorroZo.Restme.Dapper;
 using static System.String;
@@ -58,7 +57,7 @@ public class TierPriceCommand
                     if (currencyId > 0)
                         selectBase += " and currencyId=@CurrencyId";
                     if (status != null)
-                        selectBase += " and status=@EntityStatus";
+                        selectBase += " and status=@Status";
                     if (includeCostPrice.GetValueOrDefault())
                     {
                         if (showOnlyCostPrice.GetValueOrDefault())
@@ -264,7 +263,7 @@ public class TierPriceCommand
                             try
                             {
                                 var selectBase =
-                                    " select count(id) from vw_TierPrices where productId = @ProductId and Status = @EntityStatus and Id <> @TierPriceId";
+                                    " select count(id) from vw_TierPrices where productId = @ProductId and Status = @Status and Id <> @TierPriceId";
                                 if (tierPrice.ProductVariantId > 0)
                                 {
                                     selectBase += " and productVariantId=@ProductVariantId";
@@ -319,7 +318,7 @@ public class TierPriceCommand
 
                                 if (tierPrice.IsDefaultPrice)
                                     await db.ExecuteAsync(
-                                        "update TierPrices set IsDefaultPrice=0 where  Id <> @TierPriceId  and productId=@ProductId  and Status=@EntityStatus  and ISNULL(TierPriceGroupId,0)=@TierPriceGroupId and ISNULL(ProductVariantId,0)=@ProductVariantId",
+                                        "update TierPrices set IsDefaultPrice=0 where  Id <> @TierPriceId  and productId=@ProductId  and Status=@Status  and ISNULL(TierPriceGroupId,0)=@TierPriceGroupId and ISNULL(ProductVariantId,0)=@ProductVariantId",
                                         new
                                         {
                                             TierPriceId = tierPrice.Id, productId = tierPrice.ProductId, status = tierPrice.Status,

@@ -7,23 +7,17 @@ using System.Threading.Tasks;
 using TorroZo;
 using TorroZo.Common.Accounts;
 using TorroZo.Common.Addresses;
-using TorroZo.Common.BadgeTags;
 using TorroZo.Common.Customers;
-using TorroZo.Common.Integrations.Payments;
 using TorroZo.Common.Products;
 using TorroZo.Common.Sales;
 using TorroZo.Common.Sales.Reports;
 using TorroZo.Common.Shipping;
-using TorroZo.Common.Stores;
 using TorroZo.Common.Users;
 using TorroZo.Data.Addresses;
 using TorroZo.Restme.Utils;
 using Nest;
 using TorroZo.Common;
-using TorroZo.Common.Storefront.StateAndStats;
-using TorroZo.Data.Sequences;
 using TorroZo.Data.Shippings;
-using TorroZo.Data.Stores;
 using TorroZo.Data.Users;
 using TorroZo.Restme.Dapper;
 using TorroZo.Restme.GoogleUtils;
@@ -103,7 +97,7 @@ public class SalesOrderCommand
                         {
                             contact.OwnerAccountId = order.AccountId;
                             contact.AssociatedCustomerId = order.CustomerId;
-                            var newContact = await contact.CreateContactAsync(db);
+                            var newContact = await ContactCommand.CreateContactAsync(contact, db);
                             if (newContact != null && newContact.Id > 0)
                             {
                                 order.CustomerContactId = newContact.Id;
@@ -550,7 +544,7 @@ public class SalesOrderCommand
                 if (gids.Length > 0)
                 {
                     qry = $"select * from ShippingRateGroups where Id in ({string.Join(',', gids)})";
-                    rateGroups = await db.ShippingRateGroups.FullQuery(qry).FetchAsync();
+                    rateGroups = await db.ShippingRateGroups.FullQuery(qry).FetchAsync<ShippingRateGroup, ShippingRateGroupCollection>();
                 }
 
                 var excludes = new List<long>();
@@ -569,7 +563,7 @@ public class SalesOrderCommand
 
                 var rates = await db.ShippingRates.FullQuery(qryStr)
                                     .Params(new { ShippingMethodId = shippingMethod.Id })
-                                    .FetchAsync();
+                                    .FetchAsync<ShippingRate, ShippingRateCollection>();
 
                 IEnumerable<AddressLocation> locations = new AddressLocationCollection();
                 if (order.ShippingAddressPostcode.IsNotNullOrEmpty())
@@ -624,7 +618,7 @@ public class SalesOrderCommand
 
                         locations = await db.AddressLocations.FullQuery(qry)
                                             .Params(new { countryId = order.ShippingAddress.CountryId, listtext = locstr})
-                                            .FetchAsync();
+                                            .FetchAsync<AddressLocation, AddressLocationCollection>();
                     }
                 }
 

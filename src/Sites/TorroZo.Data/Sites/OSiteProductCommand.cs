@@ -1,7 +1,6 @@
 using TorroZo.Common.Entities;
 using TorroZo.Common.Products;
 using TorroZo.Common.Sites;
-using TorroZo.Common.Utils;
 using TorroZo.Common.Workflows;
 using TorroZo.Restme.Dapper;
 using Nest;
@@ -624,7 +623,7 @@ public partial class OSiteProductCommand
         }
         //remove wrong unit prices
         if (product.PreviousUnitPrice != null &&
-            product.DefaultUnitPrice?.Id != product.PreviousUnitPrice.Id)
+            product.CurrentUnitPrice?.Id != product.PreviousUnitPrice.Id)
         {
             product.PreviousUnitPrice = null;
         }

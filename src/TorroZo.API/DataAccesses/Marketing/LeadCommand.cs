@@ -1,6 +1,5 @@
 using TorroZo.Common;
 using TorroZo.Common.Customers;
-using TorroZo.Common.Exceptions;
 using TorroZo.Common.Marketing;
 using TorroZo.Common.Users;
 using System;
@@ -76,7 +75,7 @@ public static class LeadCommand
         using var trans = await db.GetDbTransactionAsync();
         Validate(lead, db);
         lead.UpdatedOnUtc = DateTime.UtcNow;
-        var oldLead = await db.Targets.Query("Id=@Id").Params(new { Id = lead.Id }).FetchAsync<Target>();
+        var oldLead = await db.Leads.Query("Id=@Id").Params(new { Id = lead.Id }).FetchAsync<Lead>();
         if (oldLead is null)
         {
             throw new Exception( "The lead id is invalid.");

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Nest;
 using TorroZo.Common.Entities;
-using TorroZo.Common.Models;
 using TorroZo.Common.Sites;
 using TorroZo.Data.Sites;
 using TorroZo.Restme;

@@ -122,7 +122,7 @@ public class CurrencyCommand
                     newAssociation.LastUpdatedByAccountOnUtc = DateTime.UtcNow;
                     
                     if (await db.CurrenciesInAccounts
-                        .Update(newAssociation, "accountId = @AccountId and id = @CurrencyId")
+                        .Update(newAssociation, "accountId = @AccountId and currencyId = @CurrencyId")
                         .Params(
                             new
                             {
@@ -184,7 +184,7 @@ public class CurrencyCommand
         {
             if (skipCache == false)
             {
-                result = await PlatformIndex.GetFromIndexAsync<AccountCurrency>(accountId);
+                result = await PlatformIndex.GetFromIndexAsync<AccountCurrency>(currencyId);
                 if (result?.AccountId == accountId)
                 {
                     return result;

@@ -20,7 +20,7 @@ public static class EntityUtils
 
                 break;
             case EntityType.Site:
-                if (searchType == EntityAssociationTableSearchType.AssociatedSiteProperties)
+                if (searchType == EntityAssociationTableSearchType.EntityFieldValueTable)
                 {
                     return "_SiteSetting";
                 }
@@ -41,7 +41,7 @@ public static class EntityUtils
 
                 break;
             case EntityType.ProductVariant:
-                if (searchType == EntityAssociationTableSearchType.AssociatedSiteProperties)
+                if (searchType == EntityAssociationTableSearchType.EntityFieldValueTable)
                 {
                     return "_ProductVariant";
                 }
@@ -50,7 +50,7 @@ public static class EntityUtils
             case EntityType.SiteTheme:
                 return "_SiteThemeTemplate";
             case EntityType.SitePage:
-                if (searchType == EntityAssociationTableSearchType.AssociatedSiteProperties)
+                if (searchType == EntityAssociationTableSearchType.EntityFieldValueTable)
                 {
                     return "_SiteContent";
                 }

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Nest;
 using TorroZo.Common;
 using TorroZo.Common.Entities;
-using TorroZo.Common.Privilege;
 using TorroZo.Common.Sites;
 using TorroZo.Common.Storage;
 using TorroZo.Common.Workflows;
@@ -336,15 +335,15 @@ public class OSiteNavigationItemCommand
                 {
                     if (originalProductParentId > 0)
                     {
-                        await centre.UpdateHasChildAsync(originalProductParentId);
+                        await EntityCategoryCommand.UpdateHasChildAsync(centre, originalProductParentId);
                     }
 
                     if (navItem.ParentId > 0)
                     {
-                        await centre.UpdateHasChildAsync(navItem.ParentId);
+                        await EntityCategoryCommand.UpdateHasChildAsync(centre, navItem.ParentId);
                     }
 
-                    await centre.UpdateHasChildAsync(navItem.Id);
+                    await EntityCategoryCommand.UpdateHasChildAsync(centre, navItem.Id);
                 }
 
                 var updateMediaQuery = centre.EntityCategorySiteNavigationItemAssociation.Update(
@@ -359,7 +358,7 @@ public class OSiteNavigationItemCommand
                         IsSiteHomePage = navItem.IsSiteHomePage,
                         HideInDisplay = navItem.HideInDisplay,
                         FeaturePictureId = navItem.FeaturePictureId,
-                        FeatureDescription = navItem.Description,
+                        FeatureDescription = navItem.FeatureDescription,
                         Html = navItem.Html,
                         Status = EntityStatus.Active,
                         CssClasses = navItem.CssClasses,
@@ -450,7 +449,7 @@ public class OSiteNavigationItemCommand
                 {
                     if (nav.ParentId > 0)
                     {
-                        await centre.UpdateHasChildAsync(nav.ParentId);
+                        await EntityCategoryCommand.UpdateHasChildAsync(centre, nav.ParentId);
                     }
 
                     if (nav.IsSiteHomePage)

@@ -1,7 +1,6 @@
 using Nest;
 using TorroZo.Common;
 using TorroZo.Common.Entities;
-using TorroZo.Common.Privilege;
 using TorroZo.Common.Sites;
 using TorroZo.Common.Workflows;
 using TorroZo.Data.Entities;

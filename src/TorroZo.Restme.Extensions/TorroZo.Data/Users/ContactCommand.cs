@@ -127,7 +127,7 @@ public class ContactCommand
 		//check cache first
 		if (!skipCache)
 		{
-			var contact0 = await contactId.GetFromIndexAsync<Contact>();
+			var contact0 = await PlatformIndex.GetFromIndexAsync<Contact>(contactId);
 			if (contact0?.Id == contactId)
 				return contact0;
 		}
@@ -138,7 +138,7 @@ public class ContactCommand
 				.FetchAsync<Contact>();
 
 		if (contact?.Id == contactId)
-			await contact.IndexItAsync(autoUpdateTimeStamps: true);
+			await contact.IndexItAsync();
 
 		return contact;
 	}

@@ -8,7 +8,6 @@ using TorroZo.Common.Directory;
 using TorroZo.Common.Shipping;
 using TorroZo.Common.Workflows;
 using TorroZo.Restme.Dapper;
-using TorroZo.Restme.Extensions;
 using TorroZo.Restme.GoogleUtils;
 using TorroZo.Restme.GoogleUtils.Models;
 
@@ -148,7 +147,7 @@ namespace TorroZo.Data.Shippings
 
                     if (idxCode.IsNotNullOrEmpty())
                     {
-                        await PlatformIndex.IndexItAsync(ret, idxCode);
+                        await PlatformIndex.IndexItAsync<ShippingMethod, ShippingMethodCollection>(ret, idxCode);
                     }
 
                     if (statuses?.Length > 0)
@@ -281,7 +280,7 @@ namespace TorroZo.Data.Shippings
                 sql = "select * from ShippingMethods_SalesChannels where ShippingMethodId in (" +
                       shippingMethod_ids + ")";
                 var saleschannels = await db.ShippingMethodSalesChannelAssociations.FullQuery(sql)
-                    .FetchAsync<ShippingMethodSalesChannel, ShippingMethodSalesChannelCollection>();
+                    .FetchAsync<ShippingMethodSalesChannelAssociation, ShippingMethodSalesChannelAssociationCollection>();
                 if (saleschannels.TotalRecordsCount > 0)
                 {
                     var exc_chs_ids = saleschannels.Where(p => p.SalesChannelId == salesChannelId && p.IsExclusion)
@@ -514,7 +513,7 @@ namespace TorroZo.Data.Shippings
                 if (result?.Count >= 0)
                 {
                     ThreadUtils.RunInBackgroundAndForget(
-                        PlatformIndex.IndexItAsync(result,
+                        PlatformIndex.IndexItAsync<ShippingMethod, ShippingMethodCollection>(result,
                             ShippingMethodCollection.GetShippingMethodsBySiteIndexId(siteId)));
                 }
             }
@@ -557,7 +556,7 @@ namespace TorroZo.Data.Shippings
                 if (result?.Count >= 0)
                 {
                     ThreadUtils.RunInBackgroundAndForget(
-                        PlatformIndex.IndexItAsync(result,
+                        PlatformIndex.IndexItAsync<ShippingMethod, ShippingMethodCollection>(result,
                             ShippingMethodCollection.GetShippingMethodsByCountryIndexId(accountId, countryId)));
                 }
             }
@@ -600,7 +599,7 @@ namespace TorroZo.Data.Shippings
 
                 if (result?.Count >= 0)
                 {
-                    ThreadUtils.RunInBackgroundAndForget(PlatformIndex.IndexItAsync(result,
+                    ThreadUtils.RunInBackgroundAndForget(PlatformIndex.IndexItAsync<ShippingMethod, ShippingMethodCollection>(result,
                         ShippingMethodCollection.GetShippingMethodsByCountryIndexId(accountId, addressLocationId)));
                 }
             }
@@ -641,7 +640,7 @@ namespace TorroZo.Data.Shippings
 
                 if (result?.Count >= 0)
                 {
-                    PlatformIndex.IndexItAsync(result,
+                    PlatformIndex.IndexItAsync<ShippingMethod, ShippingMethodCollection>(result,
                         ShippingMethodCollection.GetShippingMethodsBySalesChannelId(salesChannelId));
                 }
             }

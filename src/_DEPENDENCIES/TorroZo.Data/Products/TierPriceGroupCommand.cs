@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Logging;
 using TorroZo.Common.Products;
 
 namespace TorroZo.Data.Products;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Data;
 using TorroZo.Common.Addresses;
 using TorroZo.Data.Accounts;
-using TorroZo.Data.Contacts;
 using TorroZo.Data.Countries;
 using TorroZo.Restme.Dapper;
 
@@ -208,7 +207,7 @@ public class AddressCommand
                 .FetchAsync<Address, AddressCollection>();
             if (retval?.Count >= 0)
             {
-                ThreadUtils.RunInBackgroundAndForget(retval.IndexItAsync(
+                ThreadUtils.RunInBackgroundAndForget(retval.IndexItAsync<Address, AddressCollection>(
                     AddressCollection.GetAddressesByContactIndexId(ownerContactId)));
             }
         }
@@ -229,7 +228,7 @@ public class AddressCommand
                 .FetchAsync<Address, AddressCollection>();
             if (retval?.Count >= 0)
             {
-                ThreadUtils.RunInBackgroundAndForget(retval.IndexItAsync(
+                ThreadUtils.RunInBackgroundAndForget(retval.IndexItAsync<Address, AddressCollection>(
                     AddressCollection.GetAddressesByCustomerIndexId(ownerCustomerId)));
             }
         }

@@ -1,6 +1,4 @@
 using TorroZo.Common.Entities;
-using TorroZo.Common.Exceptions;
-using TorroZo.Common.Extensions;
 using TorroZo.Common.Inventory;
 using TorroZo.Common.Products;
 using TorroZo.Common.Storage;
@@ -362,7 +360,7 @@ public static class ProductSourcingCommand
                     var val = attributeValues.FirstOrDefault(p => p.ClonedFromValueId == ass.EntityFieldValueId);
                     if (val is not null)
                     {
-                        if (await db.ProductVariantValueAssociations.Insert(new ProductVariantValueAssociation()
+                        if (await db.EntityFieldValuesInProductVariants.Insert(new ProductVariantValueAssociation()
                             {
                                 EntityFieldValueId = val.Id,
                                 EntityId = va.Id,

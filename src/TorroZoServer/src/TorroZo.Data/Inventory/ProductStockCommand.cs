@@ -11,9 +11,7 @@ using TorroZo.Common.Workflows;
 using TorroZo.Data.Inventory.Entities;
 using TorroZo.Data.Products;
 using TorroZo.Restme.Dapper;
-using TorroZo.Source.Core;
 using TorroZo.Restme.Utils;
-using TorroZo.Restme.Utils.Extensions;
 using Stripe;
 
 namespace TorroZo.Data.Inventory;

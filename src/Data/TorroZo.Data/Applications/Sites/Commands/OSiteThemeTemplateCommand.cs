@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using TorroZo.Common.Sites;
-using TorroZo.Data.DbCentre;
 using TorroZo.Restme.Dapper;
 using TorroZo.Restme.Utils;
 
@@ -170,7 +169,7 @@ namespace TorroZo.Data.Sites
                         }
                     }, "Id=@Id", new
                     {
-                        Status = EntityStatus.Deleted,
+                        EntityStatus = EntityStatus.Deleted,
                         Id = templateId
                     });
                 if (await deleteQry.ExecuteAsync() > 0)

@@ -136,7 +136,7 @@ namespace TorroZo.Data.Workflows
             }
             if (customEntityId > 0)
             {
-                where += " and customEntityId = @customEntityId";
+                where += " and targetCustomEntityId = @customEntityId";
             }
             if (siteId > 0)
             {

@@ -2,7 +2,6 @@ using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
 using TorroZo.Common;
-using TorroZo.Common.Constants;
 using TorroZo.Common.Directory;
 using TorroZo.Common.Payments;
 using TorroZo.Common.Promotions;
@@ -11,7 +10,6 @@ using TorroZo.Common.Shipping;
 using TorroZo.Common.Sites;
 using TorroZo.Common.Workflows;
 using TorroZo.Restme.Dapper;
-using TorroZo.Services;
 
 namespace TorroZo.Data.Promotions;
 
@@ -42,7 +40,7 @@ public class PromotionCommand
         if (filter.AssociatedProductVariantId > 0)
         {
             condition += " and (select count(Id) from Promotions_Criteria v " +
-                         " where Promotions.Id = v.PromotionId and v.AssociatedProductVariantId =@associatedProductVariant and v.Status = 10)>0";
+                         " where Promotions.Id = v.PromotionId and v.AssociatedProductVariantId =@associatedProductVariantId and v.Status = 10)>0";
         }
         if (filter.AssociatedCustomerGroupId > 0)
         {

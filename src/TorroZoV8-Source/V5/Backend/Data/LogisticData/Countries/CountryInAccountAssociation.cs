@@ -1,5 +1,3 @@
-using TorroZo.Serialization.Json;
-
 namespace TorroZo.Data.Countries;
 
 [RestmeTable(tableName:"Countries_Accounts", ExcludedColumns = new []{"Id", "Status"})]

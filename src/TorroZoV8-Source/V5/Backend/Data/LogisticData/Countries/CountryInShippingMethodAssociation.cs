@@ -1,5 +1,3 @@
-using TorroZo.Serialization.Json;
-
 namespace TorroZo.Data.Countries;
 
 [RestmeTable(tableName:"ShippingMethods_Countries", ExcludedColumns = new []{"Id", "Status"})]

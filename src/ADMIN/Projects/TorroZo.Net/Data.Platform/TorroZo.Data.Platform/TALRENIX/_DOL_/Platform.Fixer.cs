@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Nest;
 using TorroZo.Common.Customers;
 using TorroZo.Common.Sites;
-using TorroZo.Common.Customers.Internal;
 using TorroZo.Restme.Dapper;
 
 namespace TorroZo.Data.Platform;

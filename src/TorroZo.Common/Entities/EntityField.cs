@@ -1,0 +1,29 @@
+namespace TorroZo.Common.Entities;
+
+public class EntityField : BaseEntity
+{
+    public long AccountId { get; set; }
+    public string Name { get; set; }
+    public EntityType FieldEntityType { get; set; }
+    public long FieldGroupId { get; set; }
+    public long EntityId { get; set; }
+    public long CustomEntityId { get; set; }
+    public CustomEntityType CustomEntityType { get; set; }
+    public long ClonedFromFieldId { get; set; }
+    public DateTime CreatedOnUtc { get; set; }
+    public DateTime UpdatedOnUtc { get; set; }
+}
+
+public class EntityFieldCollection : BaseEntityCollection<EntityField>
+{
+}
+
+public enum EntityFieldType
+{
+    Text,
+    TextArea,
+    RichText,
+    Number,
+    Json,
+    ObjectData
+}

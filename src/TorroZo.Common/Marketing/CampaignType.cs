@@ -1,0 +1,17 @@
+namespace TorroZo.Common.Marketing;
+
+public class CampaignType : BaseEntity
+{
+    public long AccountId { get; set; }
+
+    public string Name { get; set; }
+}
+
+public class CampaignTypeCollection : BaseEntityCollection<CampaignType>
+{
+}
+
+public class CampaignTypeQuery
+{
+    public long AccountId { get; set; }
+}

@@ -1,0 +1,13 @@
+namespace TorroZo.Common.Products;
+
+public class ProductCategory : BaseEntity
+{
+    public long AccountId { get; set; }
+    public long ParentId { get; set; }
+    public string Name { get; set; }
+    public int SortOrder { get; set; }
+}
+
+public class ProductCategoryCollection : BaseEntityCollection<ProductCategory>
+{
+}

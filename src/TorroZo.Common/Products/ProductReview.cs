@@ -1,0 +1,15 @@
+namespace TorroZo.Common.Products;
+
+public class ProductReview : BaseEntity
+{
+    public long ProductId { get; set; }
+    public long SiteId { get; set; }
+    public long SalesChannelId { get; set; }
+    public long ReviewedByUserId { get; set; }
+    public int Stars { get; set; }
+    public DateTime ReviewedOnUtc { get; set; }
+}
+
+public class ProductReviewCollection : BaseEntityCollection<ProductReview>
+{
+}

@@ -1,0 +1,12 @@
+namespace TorroZo.Common.Products;
+
+public class TierPriceGroup : BaseEntity
+{
+    public long AccountId { get; set; }
+    public string Name { get; set; }
+    public bool IsDefault { get; set; }
+}
+
+public class TierPriceGroupCollection : BaseEntityCollection<TierPriceGroup>
+{
+}

@@ -1,0 +1,6 @@
+namespace TorroZo.Common.Reporting;
+
+public class ProductSortingOrderReport
+{
+    public long AccountId { get; set; }
+}

@@ -1,0 +1,8 @@
+namespace TorroZo.Common.Sales;
+
+public class ShippingCost
+{
+    public decimal TotalExclTax { get; set; }
+
+    public decimal Tax { get; set; }
+}

@@ -1,0 +1,18 @@
+namespace TorroZo.Common.Sites;
+
+public class OSiteThemeTemplate : BaseEntity
+{
+    public string Name { get; set; }
+
+    public long AuthorAccountId { get; set; }
+
+    public long AuthorContactId { get; set; }
+
+    public DateTime CreatedOnUtc { get; set; }
+
+    public DateTime UpdatedOnUtc { get; set; }
+}
+
+public class OSiteThemeTemplateCollection : BaseEntityCollection<OSiteThemeTemplate>
+{
+}

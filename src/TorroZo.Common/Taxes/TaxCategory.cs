@@ -1,0 +1,14 @@
+namespace TorroZo.Common.Taxes;
+
+public class TaxCategory : BaseEntity
+{
+    public long AccountId { get; set; }
+
+    public long ParentId { get; set; }
+
+    public string Name { get; set; }
+}
+
+public class TaxCategoryCollection : BaseEntityCollection<TaxCategory>
+{
+}

@@ -1,0 +1,36 @@
+using TorroZo.Common.Entities;
+using TorroZo.Common.Forms;
+using TorroZo.Common.Tags;
+using TorroZo.Data.Entities;
+using TorroZo.Restme.Dapper;
+
+namespace TorroZo.Data;
+
+public partial class DbCentre
+{
+    public RestmeDbQuery<CustomEntity> CustomEntities => new(this, "CustomEntities");
+    public RestmeDbQuery<EntityField> EntityFields => new(this, "EntityFields");
+    public RestmeDbQuery<EntityFieldGroup> EntityFieldGroups => new(this, "EntityFieldGroups");
+    public RestmeDbQuery<EntityFieldValue> EntityFieldValues => new(this, "EntityFieldValues");
+
+    public RestmeDbQuery<ThemeSettingValueAssociation> EntityFieldValuesInSiteThemeTemplates =>
+        new(this, "EntityFieldValues_SiteThemeTemplate");
+
+    public RestmeDbQuery<EntityCategory> EntityCategories => new(this, "EntityCategories");
+
+    public RestmeDbQuery<EntityCategoryAssociation> EntityCategorySiteContentAssociations =>
+        new(this, "EntityCategories_SiteContent");
+
+    public RestmeDbQuery<DataForm> DataForms => new(this, "DataForms");
+    public RestmeDbQuery<DataFormRecord> DataFormRecords => new(this, "DataFormRecords");
+
+    public RestmeDbQuery<EntityTag> Tags => new(this, "Tags");
+    public RestmeDbQuery<ProductEntityTag> ProductTags => new(this, "Tags_Products");
+    public RestmeDbQuery<LeadEntityTag> LeadTags => new(this, "Tags_Leads");
+    public RestmeDbQuery<TargetEntityTag> TargetTags => new(this, "Tags_Targets");
+    public RestmeDbQuery<CustomerEntityTag> CustomerTags => new(this, "Tags_Customers");
+    public RestmeDbQuery<ProjectEntityTag> ProjectTags => new(this, "Tags_Projects");
+    public RestmeDbQuery<TaskEntityTag> TaskTags => new(this, "Tags_Tasks");
+    public RestmeDbQuery<SiteContentEntityTag> SiteContentTags => new(this, "Tags_SiteContents");
+    public RestmeDbQuery<SiteProductEntityTag> SiteProductTags => new(this, "Tags_SiteProducts");
+}

@@ -1,3 +1,0 @@
-create view vw_Accounts as
-select *
-from Accounts;
