@@ -43,7 +43,7 @@ namespace TorroZo.Data.Taxes
 
             if (pageIndex <= 0 && pageSize <= 0 && countryId <= 0 && taxCategoryId <= 0 &&
                 status == EntityStatus.Active)
-                await PlatformIndex.IndexItAsync<TaxRate, TaxRateCollection>(result ?? new TaxRateCollection(),
+                await PlatformIndex.IndexItAsync(result ?? new TaxRateCollection(),
                     TaxRateCollection.GetTaxesByAccountIndexId(accountId));
             return result;
         }

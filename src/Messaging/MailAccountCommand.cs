@@ -19,7 +19,7 @@ public class MailAccountCommand
         if (userId > 0) whereClause += " and (ISNULL(OwnerUserId, @userId)=@userId or SharedUserID = @userId)";
         result = await db.MailAccounts.Query(whereClause).Params(new { accountId, userId })
             .FetchAsync<MailAccount, MailAccountCollection>();
-        await PlatformIndex.IndexItAsync<MailAccount, MailAccountCollection>(result, MailAccount.GetAuthorizedMailAccounts(accountId, userId));
+        await PlatformIndex.IndexItAsync(result, MailAccount.GetAuthorizedMailAccounts(accountId, userId));
         return result;
     }
 

@@ -63,7 +63,7 @@ public class ShippingRateCommand
                 .FetchAsync<ShippingRate, ShippingRateCollection>();
             if (result?.Count >= 0)
             {
-                await PlatformIndex.IndexItAsync<ShippingRate, ShippingRateCollection>(result,
+                await PlatformIndex.IndexItAsync(result,
                     ShippingRateCollection.GetShippingRateByAccountIndexId(accountId), null, true, true);
                 var totalRecordsFound = result.Count;
 

@@ -147,7 +147,7 @@ namespace TorroZo.Data.Shippings
 
                     if (idxCode.IsNotNullOrEmpty())
                     {
-                        await PlatformIndex.IndexItAsync<ShippingMethod, ShippingMethodCollection>(ret, idxCode);
+                        await PlatformIndex.IndexItAsync(ret, idxCode);
                     }
 
                     if (statuses?.Length > 0)
@@ -513,7 +513,7 @@ namespace TorroZo.Data.Shippings
                 if (result?.Count >= 0)
                 {
                     ThreadUtils.RunInBackgroundAndForget(
-                        PlatformIndex.IndexItAsync<ShippingMethod, ShippingMethodCollection>(result,
+                        PlatformIndex.IndexItAsync(result,
                             ShippingMethodCollection.GetShippingMethodsBySiteIndexId(siteId)));
                 }
             }
@@ -556,7 +556,7 @@ namespace TorroZo.Data.Shippings
                 if (result?.Count >= 0)
                 {
                     ThreadUtils.RunInBackgroundAndForget(
-                        PlatformIndex.IndexItAsync<ShippingMethod, ShippingMethodCollection>(result,
+                        PlatformIndex.IndexItAsync(result,
                             ShippingMethodCollection.GetShippingMethodsByCountryIndexId(accountId, countryId)));
                 }
             }
@@ -599,7 +599,7 @@ namespace TorroZo.Data.Shippings
 
                 if (result?.Count >= 0)
                 {
-                    ThreadUtils.RunInBackgroundAndForget(PlatformIndex.IndexItAsync<ShippingMethod, ShippingMethodCollection>(result,
+                    ThreadUtils.RunInBackgroundAndForget(PlatformIndex.IndexItAsync(result,
                         ShippingMethodCollection.GetShippingMethodsByCountryIndexId(accountId, addressLocationId)));
                 }
             }
@@ -640,7 +640,7 @@ namespace TorroZo.Data.Shippings
 
                 if (result?.Count >= 0)
                 {
-                    PlatformIndex.IndexItAsync<ShippingMethod, ShippingMethodCollection>(result,
+                    PlatformIndex.IndexItAsync(result,
                         ShippingMethodCollection.GetShippingMethodsBySalesChannelId(salesChannelId));
                 }
             }

@@ -207,7 +207,7 @@ public class AddressCommand
                 .FetchAsync<Address, AddressCollection>();
             if (retval?.Count >= 0)
             {
-                ThreadUtils.RunInBackgroundAndForget(retval.IndexItAsync<Address, AddressCollection>(
+                ThreadUtils.RunInBackgroundAndForget(retval.IndexItAsync(
                     AddressCollection.GetAddressesByContactIndexId(ownerContactId)));
             }
         }
@@ -228,7 +228,7 @@ public class AddressCommand
                 .FetchAsync<Address, AddressCollection>();
             if (retval?.Count >= 0)
             {
-                ThreadUtils.RunInBackgroundAndForget(retval.IndexItAsync<Address, AddressCollection>(
+                ThreadUtils.RunInBackgroundAndForget(retval.IndexItAsync(
                     AddressCollection.GetAddressesByCustomerIndexId(ownerCustomerId)));
             }
         }

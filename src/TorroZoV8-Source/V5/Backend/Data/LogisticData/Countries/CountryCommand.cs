@@ -21,7 +21,7 @@ public class CountryCommand
         result = await db.Countries.Query().Where("status = 10").FetchAsync<Country, CountryCollection>();
         if (result?.Count > 0)
         {
-            await PlatformIndex.IndexItAsync<Country, CountryCollection>(result, CountryCollection.GetSystemEnabledCountries());
+            await PlatformIndex.IndexItAsync(result, CountryCollection.GetSystemEnabledCountries());
         }
 
         return result;
@@ -53,7 +53,7 @@ public class CountryCommand
             if (result?.Count >= 0)
             {
                 ThreadUtils.RunInBackgroundAndForget(
-                    PlatformIndex.IndexItAsync<Country, CountryCollection>(result, CountryCollection.GetEnabledCountriesByAccountSearchIndexId(accountId)));
+                    PlatformIndex.IndexItAsync(result, CountryCollection.GetEnabledCountriesByAccountSearchIndexId(accountId)));
             }
         }
 
@@ -86,7 +86,7 @@ public class CountryCommand
             if (result?.Count >= 0)
             {
                 ThreadUtils.RunInBackgroundAndForget(
-                    PlatformIndex.IndexItAsync<Country, CountryCollection>(result, CountryCollection.GetEnabledCountriesByShippingMethodIndexId(shippingMethodId)));
+                    PlatformIndex.IndexItAsync(result, CountryCollection.GetEnabledCountriesByShippingMethodIndexId(shippingMethodId)));
             }
         }
 
@@ -118,7 +118,7 @@ public class CountryCommand
             if (result?.Count >= 0)
             {
                 ThreadUtils.RunInBackgroundAndForget(
-                    PlatformIndex.IndexItAsync<Country, CountryCollection>(result, CountryCollection.GetEnabledCountriesBySalesChannelIndexId(salesChannelId)));
+                    PlatformIndex.IndexItAsync(result, CountryCollection.GetEnabledCountriesBySalesChannelIndexId(salesChannelId)));
             }
         }
 
@@ -151,7 +151,7 @@ public class CountryCommand
             if (result?.Count >= 0)
             {
                 ThreadUtils.RunInBackgroundAndForget(
-                    PlatformIndex.IndexItAsync<Country, CountryCollection>(result, CountryCollection.GetEnabledCountriesBySiteIndexId(siteId)));
+                    PlatformIndex.IndexItAsync(result, CountryCollection.GetEnabledCountriesBySiteIndexId(siteId)));
             }
         }
 
