@@ -2,7 +2,8 @@ using Npgsql;
 
 namespace TorroZo.Data.Tests;
 
-// Recreates the torrozo database from stubs/sqlserver-on-postgres.sql and src/db/*.sql once per run.
+// Recreates the torrozo database from stubs/sqlserver-on-postgres.sql and src/db/*.sql once per run, and empties
+// the cache, whose keys are the database's ids.
 public class DatabaseFixture
 {
     public DatabaseFixture()
@@ -25,6 +26,7 @@ public class DatabaseFixture
         Run(db, File.ReadAllText(Path.Combine(root, "stubs", "sqlserver-on-postgres.sql")));
         foreach (var file in Directory.GetFiles(Path.Combine(root, "src", "db"), "*.sql").Order(StringComparer.Ordinal))
             Run(db, File.ReadAllText(file));
+        OeCore.Instance.DataCacheRedis.Database.Execute("FLUSHDB");
     }
 
     private static void Run(NpgsqlConnection connection, string sql)
