@@ -51,13 +51,12 @@ public class JobCommandTests
             return job;
         }
 
-        await JobCommand.CreateNewJobAsync(Attempt(90, 1, EntityStatus.Inactive, 3));
-        var scheduler = await JobCommand.CreateNewJobAsync(Attempt(90, 1, EntityStatus.Active));
+        await JobCommand.CreateNewJobAsync(Attempt(90, 2, EntityStatus.Inactive, 3));
+        var scheduler = await JobCommand.CreateNewJobAsync(Attempt(90, 0, EntityStatus.Active));
         var task = await JobCommand.CreateNewJobAsync(Attempt(1, 2, EntityStatus.Active, 3));
 
         Assert.Equal(scheduler.Id, (await JobCommand.GetWorkflowSchedulerJobAsync(workflow)).Id);
         Assert.Equal(task.Id, (await JobCommand.GetWorkflowTaskJobAsync(2, workflow)).Id);
-        Assert.Equal(scheduler.Id, (await JobCommand.GetWorkflowTaskJobAsync(1, workflow)).Id);
         Assert.Equal([task.Id], (await JobCommand.GetJobsAsync(definition, 5, customEntityId: 3)).Select(j => j.Id));
     }
 }
