@@ -58,16 +58,29 @@ public class RestmeDb : IDisposable, IAsyncDisposable
     public async Task<TV> ExecuteScalarAsync<TV>(string sql, object parameters = null) =>
         await (await GetConnectionAsync()).ExecuteScalarAsync<TV>(await CommandAsync(sql, parameters));
 
-    public async Task<int> ExecuteAsync(string sql, object parameters = null) =>
-        await (await GetConnectionAsync()).ExecuteAsync(await CommandAsync(sql, parameters));
+    // A stored procedure is called with its parameters by name.
+    public async Task<int> ExecuteAsync(string sql, object parameters = null,
+        CommandType commandType = CommandType.Text)
+    {
+        if (commandType == CommandType.StoredProcedure)
+        {
+            sql = $"call {sql}({string.Join(", ", parameters?.GetType().GetProperties().Select(p => $"{p.Name} => @{p.Name}") ?? [])})";
+        }
+
+        return await (await GetConnectionAsync()).ExecuteAsync(await CommandAsync(sql, parameters));
+    }
 
     public async Task<TV> FetchAsync<TV>(string sql, object parameters = null) =>
         await (await GetConnectionAsync()).QueryFirstOrDefaultAsync<TV>(await CommandAsync(sql, parameters));
 
-    public async Task<IEnumerable<TV>> FetchEnumerableAsync<TV>(string sql, object parameters = null) =>
-        await (await GetConnectionAsync()).QueryAsync<TV>(await CommandAsync(sql, parameters));
+    public async Task<List<TV>> FetchEnumerableAsync<TV>(string sql, object parameters = null) =>
+        (await (await GetConnectionAsync()).QueryAsync<TV>(await CommandAsync(sql, parameters))).ToList();
 
-    public Task<long> ExecuteInsertAsync(RestmeDbQuery query) => query.ExecuteInsertAsync();
+    public RestmeDbQuery<T> DbQuery<T>() => new(this);
+
+    public Task<long> ExecuteInsertAsync(TorroZoDbQueryString query) => query.ExecuteInsertAsync();
+
+    public Task<int> ExecuteAsync(TorroZoDbQueryString query) => query.ExecuteAsync();
 
     public void Dispose()
     {

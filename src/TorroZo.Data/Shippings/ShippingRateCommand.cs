@@ -1,6 +1,5 @@
 using TorroZo.Common.Shipping;
 using TorroZo.Restme.Dapper;
-using TorroZo.Restme.KeyValuePair.PlatformCache;
 
 namespace TorroZo.Data.Shippings;
 

@@ -8,7 +8,6 @@ using TorroZo.Common.Directory;
 using TorroZo.Common.Shipping;
 using TorroZo.Common.Workflows;
 using TorroZo.Restme.Dapper;
-using TorroZo.Restme.Extensions;
 using TorroZo.Restme.GoogleUtils;
 using TorroZo.Restme.GoogleUtils.Models;
 
@@ -281,7 +280,7 @@ namespace TorroZo.Data.Shippings
                 sql = "select * from ShippingMethods_SalesChannels where ShippingMethodId in (" +
                       shippingMethod_ids + ")";
                 var saleschannels = await db.ShippingMethodSalesChannelAssociations.FullQuery(sql)
-                    .FetchAsync<ShippingMethodSalesChannel, ShippingMethodSalesChannelCollection>();
+                    .FetchAsync<ShippingMethodSalesChannelAssociation, ShippingMethodSalesChannelAssociationCollection>();
                 if (saleschannels.TotalRecordsCount > 0)
                 {
                     var exc_chs_ids = saleschannels.Where(p => p.SalesChannelId == salesChannelId && p.IsExclusion)

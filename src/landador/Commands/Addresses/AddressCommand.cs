@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Data;
 using TorroZo.Common.Addresses;
 using TorroZo.Data.Accounts;
-using TorroZo.Data.Contacts;
 using TorroZo.Data.Countries;
 using TorroZo.Restme.Dapper;
 
