@@ -10,7 +10,8 @@ public partial class DbCentre
     public RestmeDbQuery<WorkflowDefinition> WorkflowDefinitions => new(this, "WorkflowDefinitions");
     public RestmeDbQuery<WorkflowDefinitionStage> WorkflowDefinitionStages => new(this, "WorkflowDefinitionStages");
     public RestmeDbQuery<WorkflowTask> WorkflowDefinitionTasks => new(this, "WorkflowDefinitionTasks");
-    public RestmeDbQuery<WorkflowTransition> WorkflowDefinitionTransitions => new(this, "WorkflowDefinitionTransitions");
+    public RestmeDbQuery<WorkflowTransition> WorkflowDefinitionTransitions =>
+        new(this, "WorkflowDefinitionTransitions") { CustomSelectTableSource = "vw_WorkflowDefinitionTransitions" };
     public RestmeDbQuery<Job> Jobs => new(this, "Jobs");
     public RestmeDbQuery<TorroZoMessage> Messages => new(this, "Messages");
     public RestmeDbQuery<TorroZoMessageSender> MessageSenders => new(this, "MessageSenders");

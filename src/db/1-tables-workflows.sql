@@ -40,8 +40,6 @@ create table WorkflowDefinitionTransitions
     WorkflowDefinitionId            bigint,
     TransitFromStageId              bigint,
     TransitToStageId                bigint,
-    FromStageStatus                 int,
-    ToStageStatus                   int not null default 0,
     ToStageExecutionTriggerType     int not null default 0,
     TargetSystemEntityFullClassName text,
     TargetCustomEntityId            bigint,

@@ -1,6 +1,7 @@
 namespace TorroZo.Common.Workflows;
 
-// A transition between two stages of a workflow definition (table WorkflowDefinitionTransitions).
+// A transition between two stages of a workflow definition (table WorkflowDefinitionTransitions, read through
+// vw_WorkflowDefinitionTransitions, which adds the status of both stages).
 public class WorkflowTransition : BaseEntity
 {
     public long AccountId { get; set; }
