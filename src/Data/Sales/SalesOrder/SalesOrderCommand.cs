@@ -551,7 +551,7 @@ public class SalesOrderCommand
                 var includes = new List<long>();
 
                 var qryStr = $"select * from ShippingRates where Status=10 and ShippingMethodId=@ShippingMethodId " +
-                             $"and (RateGroupId is null";
+                             $"and (isnull(RateGroupId, 0) = 0";
                 if (gids.Length > 0)
                 {
                     qryStr += $" or RateGroupId in ({string.Join(',', gids)}))";
@@ -611,7 +611,7 @@ public class SalesOrderCommand
                         var locstr = String.Join("','",
                                                  new[] { countryLv1, countryLv2, countryTown }
                                                      .Select(p => p?.Replace("'", "")))
-                                           .Trim('\'').Trim(',');
+                                           .Trim('\'', ',');
                         qry =
                             "select * from AddressLocations where countryId=@countryId and Status=10  and REPLACE(ShortName,'''','') in ('" +
                             locstr + "')";
