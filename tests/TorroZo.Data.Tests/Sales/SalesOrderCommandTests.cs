@@ -35,7 +35,8 @@ public class SalesOrderCommandTests
         var first = await SalesOrderCommand.CreateSalesOrderAsync(NewOrder(account),
             new Customer { Name = "Ann Ltd", OwnerAccountId = account, BusinessTaxNumber = "GB1" },
             new Contact { FirstName = "Ann" }, NewAddress(), NewAddress(), saveNewShippingAddress: true);
-        Assert.True(first.CustomerId > 0 && first.CustomerContactId > 0);
+        Assert.True(first.CustomerId > 0);
+        Assert.True(first.CustomerContactId > 0);
         Assert.Equal(("GB1", OrderStatus.New, 30m, 6m, 6m + 1, 30m + 5 - 2),
             (first.CustomerVatNumber, first.OrderStatus, first.ItemsSubtotalExclTax, first.ItemsSubtotalTax,
                 first.OrderTotalTax, first.OrderTotalExclTax));
