@@ -17,8 +17,8 @@ public class PaymentMethodCommandTests
         Assert.Equal([card.Id], (await PaymentMethodCommand.GetPaymentMethodsAsync(0, 0, vendor, 5)).Select(m => m.Id));
 
         bank.PaymentSolutionId = 2;
-        Assert.Equal(2, (await PaymentMethodCommand.UpdatePaymentMethodAsync(bank)).PaymentSolutionId);
-        Assert.Equal((6L, 2L), ((await PaymentMethodCommand.GetPaymentMethodAsync(bank.Id)).CustomerId, bank.PaymentSolutionId));
+        var updated = await PaymentMethodCommand.UpdatePaymentMethodAsync(bank);
+        Assert.Equal((bank.Id, 6L, 2L), (updated.Id, updated.CustomerId, updated.PaymentSolutionId));
     }
 
     [Fact]

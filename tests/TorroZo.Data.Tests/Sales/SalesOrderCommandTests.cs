@@ -35,8 +35,7 @@ public class SalesOrderCommandTests
         var first = await SalesOrderCommand.CreateSalesOrderAsync(NewOrder(account),
             new Customer { Name = "Ann Ltd", OwnerAccountId = account, BusinessTaxNumber = "GB1" },
             new Contact { FirstName = "Ann" }, NewAddress(), NewAddress(), saveNewShippingAddress: true);
-        Assert.True(first.CustomerId > 0);
-        Assert.True(first.CustomerContactId > 0);
+        Assert.True(first.CustomerId > 0 && first.CustomerContactId > 0);
         Assert.Equal(("GB1", OrderStatus.New, 30m, 6m, 6m + 1, 30m + 5 - 2),
             (first.CustomerVatNumber, first.OrderStatus, first.ItemsSubtotalExclTax, first.ItemsSubtotalTax,
                 first.OrderTotalTax, first.OrderTotalExclTax));
@@ -56,6 +55,9 @@ public class SalesOrderCommandTests
 
         var all = await SalesOrderCommand.GetSalesOrdersAsync(new SalesOrderQuery { AccountId = account });
         Assert.Equal([second.Id, first.Id], all.Select(o => o.Id));
+        second.CustomerName = "Ann Smith";
+        var updated = await SalesOrderCommand.UpdateSalesOrderAsync(second);
+        Assert.Equal(("Ann Smith", 2, second.CreatedOnUtc), (updated.CustomerName, updated.OrderItems.Count, updated.CreatedOnUtc));
         Assert.True(await SalesOrderCommand.UpdateSalesOrderStatusAsync([second.Id], OrderStatus.Completed));
         var completed = await SalesOrderCommand.GetSalesOrdersAsync(
             new SalesOrderQuery { AccountId = account, OrderStatus = OrderStatus.Completed });
