@@ -17,9 +17,11 @@ create function iif(boolean, anycompatible, anycompatible) returns anycompatible
 create function sysutcdatetime() returns timestamp
     language sql stable as $$select now() at time zone 'utc'$$;
 
--- contains(column, text): full-text search, here a case-insensitive substring match
+-- contains(column, condition): full-text search, here every term of "a AND b" as a case-insensitive substring
 create function contains(text, text) returns boolean
-    language sql immutable as $$select $1 ilike '%' || trim(both '"*' from $2) || '%'$$;
+    language sql immutable as
+$$select bool_and($1 ilike '%' || trim(both '"*' from term) || '%')
+  from regexp_split_to_table($2, '\s+and\s+', 'i') as term$$;
 
 -- operator + on text
 create operator + (leftarg = text, rightarg = text, function = textcat);

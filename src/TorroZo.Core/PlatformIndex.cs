@@ -175,7 +175,7 @@ namespace TorroZo
     {
       public static async Task ReindexTaxRatesAsync(long accountId)
       {
-        await TaxCommand.GetTaxRatesAsync(0, 0, accountId: accountId, skipCache: true);
+        await TaxCommand.GetTaxRatesAsync(0, 0, accountId: accountId, status: EntityStatus.Active, skipCache: true);
       }
     }
 
@@ -381,8 +381,8 @@ namespace TorroZo
       return IndexItAsync<T, BaseEntityCollection<T>>(entity, indexId, indexName, indexRedis, indexEs);
     }
 
-    public static async Task<PlatformIndexResult<bool>> IndexDeleteAsync<T>(this T entity, string indexName = null,
-      bool indexRedis = true, bool indexEs = true) where
+    public static async Task<PlatformIndexResult<bool>> IndexDeleteAsync<T>(this T entity, string id = null,
+      string indexName = null, bool indexRedis = true, bool indexEs = true) where
       T : BaseEntity
     {
       if (indexName.IsNullOrEmpty())
@@ -394,8 +394,8 @@ namespace TorroZo
       {
         return new PlatformIndexResult<bool>
         {
-          ElasticDeleteResponse = indexEs ? await ElasticIndexDeleteAsync(entity, indexName) : null,
-          RedisResponse = indexRedis && await RedisDeleteAsync(entity, indexName)
+          ElasticDeleteResponse = indexEs ? await ElasticIndexDeleteAsync(entity, id, indexName) : null,
+          RedisResponse = indexRedis && await RedisDeleteAsync(entity, id, indexName)
         };
       }
       catch (Exception e)
@@ -590,7 +590,7 @@ namespace TorroZo
       return Task.FromResult<TC>(null);
     }
 
-    private static Task<bool> RedisDeleteAsync<T>(this T entity, string searchIndexName = null) where T : BaseEntity
+    private static Task<bool> RedisDeleteAsync<T>(this T entity, string id, string searchIndexName = null) where T : BaseEntity
     {
       if (searchIndexName.IsNullOrEmpty())
       {
@@ -606,7 +606,7 @@ namespace TorroZo
         {
           var sw = Stopwatch.StartNew();
           var response = entity is not null &&
-            await OeCore.Instance?.DataCacheRedis.DeleteAsync<bool>($"{searchIndexName}/{entity.SearchIndexId}");
+            await OeCore.Instance?.DataCacheRedis.DeleteAsync<bool>($"{searchIndexName}/{id ?? entity.SearchIndexId}");
           sw.CheckAndAlertPerformance("PlatformIndex.RedisDeleteAsync<T>() - " + (response ? "SUCCESS" : "FAILED"));
           return response;
         }, cancellationSource.Token);
@@ -894,7 +894,7 @@ namespace TorroZo
       return null;
     }
 
-    private static async Task<DeleteByQueryResponse> ElasticIndexDeleteAsync<T>(this T entity, string esIndex = null) where
+    private static async Task<DeleteByQueryResponse> ElasticIndexDeleteAsync<T>(this T entity, string id, string esIndex = null) where
       T : BaseEntity
     {
       if (OeCore.Instance.ElasticSearchEnabled is false)
@@ -920,7 +920,7 @@ namespace TorroZo
         cancellationSource.CancelAfter(OeCore.Instance.DefaultCancellationTokenTimeoutMilliseconds);
 
         var response = await OeCore.Instance?.Elastic?.DeleteByQueryAsync<T>(q => q.Index(esIndex).Query(a =>
-          a.Ids(v => v.Values(entity.SearchIndexId))), cancellationSource.Token);
+          a.Ids(v => v.Values(id ?? entity.SearchIndexId))), cancellationSource.Token);
 
         if (response.IsValid is false)
         {

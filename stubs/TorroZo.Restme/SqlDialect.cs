@@ -14,6 +14,8 @@ internal static class SqlDialect
     public static string ToPostgres(string sql)
     {
         sql = Regex.Replace(sql, @"\[(\w+)\]", "$1");
+        // a three-part name [database].[dbo].[table] is read in the database of the connection
+        sql = Regex.Replace(sql, @"\b\w+\.dbo\.(\w+)", "dbo.$1", RegexOptions.IgnoreCase);
         sql = Regex.Replace(sql, @"\bN'", "'");
         sql = Regex.Replace(sql, @"\bin\s+@(\w+)", "= any(@$1)", RegexOptions.IgnoreCase);
         // SQL Server's default collation compares text case-insensitively
@@ -101,6 +103,12 @@ internal static class SqlDialect
                 foreach (var (key, value) in dictionary) yield return (key, value, typeof(string));
                 yield break;
             case DynamicParameters dynamicParameters:
+                // the objects it was made from (Dapper keeps them aside), then the parameters added by name
+                var templates = typeof(DynamicParameters).GetField("templates", BindingFlags.NonPublic | BindingFlags.Instance)
+                    ?.GetValue(dynamicParameters) as IEnumerable<object>;
+                foreach (var template in templates ?? [])
+                foreach (var value in Values(template))
+                    yield return value;
                 foreach (var name in dynamicParameters.ParameterNames)
                 {
                     var value = ((SqlMapper.IParameterLookup)dynamicParameters)[name];
