@@ -25,6 +25,11 @@ public static class EntityUtils
                     return "_SiteSetting";
                 }
 
+                if (searchType == EntityAssociationTableSearchType.EntityCategoryTable)
+                {
+                    return "_SiteNavigation";
+                }
+
                 break;
             case EntityType.Post:
                 if (searchType == EntityAssociationTableSearchType.EntityCategoryTable)
@@ -69,6 +74,7 @@ public static class EntityUtils
                 }
 
                 break;
+            case EntityType.Account:
             case EntityType.InventoryLocation:
                 if (searchType == EntityAssociationTableSearchType.EntityCategoryTable)
                 {

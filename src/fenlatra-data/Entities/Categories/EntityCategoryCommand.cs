@@ -144,7 +144,7 @@ public class EntityCategoryCommand
                     break;
 
                 default:
-                    throw new ArgumentOutOfRangeException();
+                    break;
             }
             if (productCatNavItem?.Id > 0)
             {
