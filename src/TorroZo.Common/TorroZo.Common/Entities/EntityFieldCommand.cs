@@ -106,7 +106,8 @@ public static class EntityFieldCommand
         v.UpdatedOnUtc = DateTime.UtcNow;
         var newId = await db.EntityFields.Insert(v).ExecuteInsertAsync();
         var result = newId > 0;
-        if (result && v.EntityId > 0)
+        if (result && v.EntityId > 0 && EntityUtils.GetEntityAssociationTableSuffix(v.FieldEntityType,
+                EntityAssociationTableSearchType.EntityFieldTable, v.CustomEntityType).IsNotNullOrEmpty())
         {
             result =
                 await db.EntityFields.FullQuery(
@@ -346,7 +347,7 @@ public static class EntityFieldCommand
                     db.EntityFields.Query("Id in (" +
                                          string.Join(",",
                                              fieldIds.Select(item => item.Id)) + ")"),
-                    pageIndex,
+                    0,
                     pageSize,
                     orderBy).FetchAsync<EntityField, EntityFieldCollection>();
             if (result != null)
