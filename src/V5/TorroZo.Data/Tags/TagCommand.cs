@@ -303,13 +303,13 @@ public static class TagCommand
                     else if (tag is SiteProductEntityTag siteProductTag)
                     {
                         var existingSiteContentTag =
-                            await db.SiteContentTags
-                                .Query<SiteContentEntityTag>(
+                            await db.SiteProductTags
+                                .Query<SiteProductEntityTag>(
                                     "TagId = @tagId and siteProductId = @siteProductId")
                                 .Params(new
                                     { tagId = systemEntityTag.Id, siteProductId = siteProductTag.SiteProductId })
                                 .FetchAsync<SiteContentEntityTag>();
-                        if (!(existingSiteContentTag?.SiteContentId > 0))
+                        if (!(existingSiteContentTag?.TagId > 0))
                         {
                             var inserted = db.SiteProductTags.Insert(new SiteProductEntityTag
                                 {
