@@ -1,4 +1,4 @@
--- Sites and their domain names, routes (permalinks), site products and their categories, contents, navigation
+-- Sites and their domain names, routes (permalinks), the categories of site products, contents, navigation
 -- items, themes and theme templates, carts, product view history, and stored files with what they are attached to.
 create table OSites
 (
@@ -41,16 +41,6 @@ create table OSiteRoutes
     UrlExpression    text,
     DomainExpression text,
     IsPrimary        boolean
-);
-
-create table OSiteProducts
-(
-    Id                     bigserial primary key,
-    Status                 int       not null default 0,
-    AccountId              bigint,
-    SortOrder              bigint,
-    PermalinkUrlExpression text,
-    CreatedOnUtc           timestamp not null default sysutcdatetime()
 );
 
 -- The site product categories (entity categories) that a product sits in.

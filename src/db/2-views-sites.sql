@@ -49,3 +49,12 @@ select ec.*,
 from EntityCategories ec
          join EntityCategories_SiteNavigation nav on nav.EntityCategoryId = ec.Id
          left join EntityCategories_Language lang on lang.EntityCategoryId = ec.Id;
+
+-- Site products are the products with their primary permalink; written through, a new one takes the next
+-- product id.
+create view OSiteProducts as
+select p.*,
+       (select r.UrlExpression from OSiteRoutes r where r.ProductId = p.Id order by r.IsPrimary desc, r.Id limit 1)
+           as PermalinkUrlExpression
+from Products p;
+alter view OSiteProducts alter column Id set default nextval('products_id_seq');

@@ -3,11 +3,14 @@ namespace TorroZo.Common.Sites;
 // A product in the cart (or wish list) of a user, a cookie or a device fingerprint.
 public class CartItem : BaseEntity
 {
+    public CartType CartType { get; set; }
+
     public long AccountId { get; set; }
 
     public long SiteId { get; set; }
 
-    public long UserId { get; set; }
+    // null: a guest's item, bound to the user who signs in
+    public long? UserId { get; set; }
 
     public Guid CookieId { get; set; }
 

@@ -9,11 +9,13 @@ public class OSiteContent : BaseEntity
 
     public string Name { get; set; }
 
-    public long LanguageId { get; set; }
+    // null: in no particular language, listed with the site's default language
+    public long? LanguageId { get; set; }
 
     public long DefaultLanguageId { get; set; }
 
-    public long OriginalContentId { get; set; }
+    // null: an original
+    public long? OriginalContentId { get; set; }
 
     public long VersionId { get; set; }
 
@@ -38,9 +40,9 @@ public class OSiteContentVersionAssociation : BaseEntity
 {
     public long ContentId { get; set; }
 
-    public long OriginalContentId { get; set; }
+    public long? OriginalContentId { get; set; }
 
-    public long LanguageId { get; set; }
+    public long? LanguageId { get; set; }
 
     public OSiteContentVersionType VersionType { get; set; }
 }

@@ -7,6 +7,8 @@ public class OSiteTheme : BaseEntity
 
     public long ThemeTemplateId { get; set; }
 
+    public bool IsActive { get; set; }
+
     public DateTime PurchasedOnUtc { get; set; }
 }
 

@@ -8,6 +8,11 @@ public class OSiteThemeTemplate : BaseEntity
 
     public long AuthorContactId { get; set; }
 
+    public decimal PurchasePrice { get; set; }
+
+    // null: for every site
+    public long? SpecificForSiteId { get; set; }
+
     public DateTime CreatedOnUtc { get; set; }
 
     public DateTime UpdatedOnUtc { get; set; }

@@ -1,0 +1,53 @@
+using TorroZo.Common.Storage;
+using TorroZo.Data.Storage;
+
+namespace TorroZo.Data.Tests.Sites;
+
+[Collection("db")]
+public class FileItemCommandTests
+{
+    private static Task<FileItem> Create(long account, string name, StorageType type = StorageType.General,
+        ImportExportConfig config = null) =>
+        FileItemCommand.CreateFileItemAsync(new FileItem { AccountId = account, Name = name, StorageType = type },
+            new FileItemAssociationData { ImportExportConfig = config });
+
+    [Fact]
+    public async Task Files_are_created_listed_renamed_and_deleted()
+    {
+        var account = Random.Shared.NextInt64(1, long.MaxValue);
+        var logo = await Create(account, "logo.png");
+        var banner = await Create(account, "banner.png");
+        var owner = new FileItemAssociationData { OwnerAccountId = account, StorageType = StorageType.General };
+        Assert.Equal([logo.Id, banner.Id], (await FileItemCommand.GetFileItemsAsync(0, 10, owner)).Select(f => f.Id).Order());
+
+        logo.Name = "logo-2.png";
+        Assert.Equal("logo-2.png", (await FileItemCommand.UpdateFileItemAsync(logo)).Name);
+        banner.Status = EntityStatus.Deleted;
+        await FileItemCommand.UpdateFileItemAsync(banner);
+        Assert.Equal(["logo-2.png"], (await FileItemCommand.GetFileItemsAsync(0, 10, owner)).Select(f => f.Name));
+    }
+
+    [Fact]
+    public async Task A_file_without_a_name_is_refused()
+    {
+        Assert.Null(await Create(Random.Shared.NextInt64(1, long.MaxValue), ""));
+    }
+
+    [Fact]
+    public async Task Files_are_attached_to_a_page_and_exports_are_listed_with_their_run()
+    {
+        var account = Random.Shared.NextInt64(1, long.MaxValue);
+        var page = Random.Shared.NextInt64(1, long.MaxValue);
+        var photo = await Create(account, "photo.jpg", StorageType.SiteContentPicture);
+        await Create(account, "other.jpg", StorageType.SiteContentPicture);
+        var attached = await FileItemCommand.UpdateFileItemAssociationsAsync([photo], new FileItemAssociationData
+            { OwnerAccountId = account, StorageType = StorageType.SiteContentPicture, SiteContentId = page });
+        Assert.Equal([photo.Id], attached.Select(f => f.Id));
+
+        var export = await Create(account, "orders.csv", StorageType.ExportGenerated,
+            new ImportExportConfig { SystemDefinedFullClassName = "Orders" });
+        var listed = await FileItemCommand.GetImportExportFileItemList(new ImportExportFileItemQuery
+            { OwnerAccountId = account, PageSize = 10 });
+        Assert.Equal([export.Id], listed.Select(f => f.Id));
+    }
+}

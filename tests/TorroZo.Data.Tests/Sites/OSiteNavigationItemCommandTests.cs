@@ -1,0 +1,51 @@
+using TorroZo.Common.Sites;
+using TorroZo.Data.Sites;
+
+namespace TorroZo.Data.Tests.Sites;
+
+[Collection("db")]
+public class OSiteNavigationItemCommandTests
+{
+    private static Task<OSiteNavigationItem> Create(long site, string name, bool home = false,
+        EntityType type = EntityType.Site) =>
+        OSiteNavigationItemCommand.CreateNavigationItemAsync(new OSiteNavigationItem
+        {
+            AccountId = 1, EntityId = site, EntityType = type, Name = name, SiteContentType = OSiteContentType.Page,
+            IsSiteHomePage = home
+        });
+
+    private static async Task<IEnumerable<string>> Names(long site) =>
+        (await OSiteNavigationItemCommand.GetNavigationItemsAsync(new OSiteNavigationItemSearchQuery
+            { SiteId = site, SkipCache = true })).OrderBy(i => i.Id).Select(i => i.Name);
+
+    [Fact]
+    public async Task Navigation_items_are_created_listed_renamed_and_deleted()
+    {
+        var site = Random.Shared.NextInt64(1, long.MaxValue);
+        var home = await Create(site, "Home");
+        var shop = await Create(site, "Shop");
+        Assert.Equal(["Home", "Shop"], await Names(site));
+
+        shop.Name = "Store";
+        Assert.Equal("Store", (await OSiteNavigationItemCommand.UpdateNavigationItemAsync(shop)).Name);
+        Assert.True(await OSiteNavigationItemCommand.ChangeNavigationItemStatus(home.Id, EntityStatus.Deleted));
+        Assert.Equal(["Store"], await Names(site));
+    }
+
+    [Fact]
+    public async Task An_item_of_another_entity_than_a_site_is_refused()
+    {
+        Assert.Null(await Create(Random.Shared.NextInt64(1, long.MaxValue), "Menu", type: EntityType.Product));
+    }
+
+    [Fact]
+    public async Task A_new_home_page_takes_the_flag_from_the_old_one()
+    {
+        var site = Random.Shared.NextInt64(1, long.MaxValue);
+        var old = await Create(site, "Welcome", home: true);
+        var home = await Create(site, "Start", home: true);
+
+        Assert.Equal(home.Id, (await OSiteNavigationItemCommand.GetHomePageNavigationItemAsync(site, true)).Id);
+        Assert.False((await OSiteNavigationItemCommand.GetNavigationItemAsync(old.Id, skipCache: true)).IsSiteHomePage);
+    }
+}

@@ -1,0 +1,57 @@
+using TorroZo.Common.Sites;
+using TorroZo.Data.Sites;
+
+namespace TorroZo.Data.Tests.Sites;
+
+[Collection("db")]
+public class OSiteRouteCommandTests
+{
+    private static Task<OSiteRoute> Create(long site, string url, bool primary = false) =>
+        OSiteRouteCommand.CreatePermalinkRouteAsync(new OSiteRoute
+        {
+            SiteId = site, ProductId = 7, SiteContentType = OSiteContentType.Product, UrlExpression = url,
+            IsPrimary = primary
+        });
+
+    [Fact]
+    public async Task Routes_are_created_listed_changed_and_deleted_and_a_new_primary_takes_the_flag()
+    {
+        var site = Random.Shared.NextInt64(1, long.MaxValue);
+        var first = await Create(site, "red-shoe");
+        var second = await Create(site, "shoes/red", primary: true);
+
+        var listed = await OSiteRouteCommand.GetPermalinkRoutesAsync(0, 10, site, productId: 7);
+        Assert.Equal([(second.Id, true), (first.Id, false)], listed.Select(r => (r.Id, r.IsPrimary)));
+
+        second.UrlExpression = "shoes/red-shoe";
+        await OSiteRouteCommand.UpdatePermalinkRouteAsync(second);
+        Assert.Equal(second.Id, (await OSiteRouteCommand.GetPermalinkRouteAsync(site, "Shoes/Red-Shoe")).Id);
+        Assert.Equal(first.Id, (await OSiteRouteCommand.GetPermalinkRouteAsync(site, "red-shoe")).Id);
+        Assert.True(await OSiteRouteCommand.DeleteRouteAsync(first.Id));
+        Assert.Equal([second.Id], (await OSiteRouteCommand.GetPermalinkRoutesAsync(0, 10, site)).Select(r => r.Id));
+        Assert.Null(await OSiteRouteCommand.GetPermalinkRouteAsync(site, "red-shoe"));
+    }
+
+    [Fact]
+    public async Task A_url_that_the_site_already_has_is_refused()
+    {
+        var site = Random.Shared.NextInt64(1, long.MaxValue);
+        await Create(site, "sale");
+        var refused = await Assert.ThrowsAsync<TorroZoException>(() => Create(site, "sale"));
+        Assert.Equal("Url has exist. please input an other one.", refused.Message);
+    }
+
+    [Fact]
+    public async Task A_page_gets_one_generated_route_and_a_taken_url_gets_the_page_id()
+    {
+        var site = Random.Shared.NextInt64(1, long.MaxValue);
+        Task<OSiteRoute> Generate(long page, string url) => OSiteRouteCommand.GenerateRouteAsync(new OSiteRoute
+            { SiteId = site, SiteContentType = OSiteContentType.Page, SiteContentId = page, UrlExpression = url });
+        var about = await Generate(1, "about");
+        var again = await Generate(1, "about-us");
+        var other = await Generate(2, "about");
+
+        Assert.Equal((about.Id, "about"), (again.Id, again.UrlExpression));
+        Assert.Equal("about2", other.UrlExpression);
+    }
+}
