@@ -47,7 +47,6 @@ public class OSiteCommandTests
 
         Assert.Equal(site.Id, (await OSiteCommand.GetOSiteByFqdnAsync($"WWW.{account}.example")).Id);
         Assert.Equal(site.Id, (await OSiteCommand.GetOSiteByFqdnAsync($"{account}.example.org")).Id);
-        await OSiteCommand.RebuildSiteCacheAsync(site.Id);
         var cache = await OSiteCommand.GetSiteCacheAsync(site.Id);
         Assert.Equal([$"{account}.example", $"{account}.example.org"], cache.EnabledRootDomains);
     }
