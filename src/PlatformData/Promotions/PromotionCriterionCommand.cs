@@ -22,7 +22,8 @@ public class PromotionCriterionCommand
                 return retval;
             
              retval = await PlatformIndex.GetFromIndexAsync<PromotionCriterion, PromotionCriterionCollection>(
-                PromotionCriterionCollection.GetAllCriteriaByAccountIndexId(filter.AccountId));
+                PromotionCriterionCollection.GetAllCriteriaByAccountIndexId(filter.AccountId))
+                ?? await GetPromotionCriteriaByAccountAsync(filter.AccountId, true);
              var promotionCriteria = retval as IEnumerable<PromotionCriterion>;
              if (filter.PromotionId > 0)
              {
