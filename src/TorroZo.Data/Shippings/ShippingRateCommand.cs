@@ -21,9 +21,9 @@ public class ShippingRateCommand
                         ShippingRateCollection.GetShippingRateByAccountIndexId(accountId));
             if (recordsFound?.Count >= 0)
             {
-                var totalCachedRecordsFound = recordsFound.Count;
                 var query1Result = recordsFound?.Where(item =>
                     (statuses?.Length ?? 0) == 0 || statuses.Contains(item.Status));
+                var totalCachedRecordsFound = query1Result.Count();
                 if (shippingMethodId > 0)
                 {
                     query1Result = query1Result.Where(item => item.ShippingMethodId == shippingMethodId);
@@ -65,10 +65,10 @@ public class ShippingRateCommand
             {
                 await PlatformIndex.IndexItAsync(result,
                     ShippingRateCollection.GetShippingRateByAccountIndexId(accountId), null, true, true);
-                var totalRecordsFound = result.Count;
 
                 var query2Result = result?.Where(item =>
                     (statuses?.Length ?? 0) == 0 || statuses.Contains(item.Status));
+                var totalRecordsFound = query2Result.Count();
                 if (shippingMethodId > 0)
                 {
                     query2Result = query2Result.Where(item => item.ShippingMethodId == shippingMethodId);

@@ -231,7 +231,7 @@ namespace TorroZo.Data.Shippings
                     }
 
                     var lacationsStr = string.Join("','",
-                        new string[] { state, county, town }.Select(p => p?.Replace("'", "")));
+                        new string[] { state, county, town }.Where(p => p.IsNotNullOrEmpty()).Select(p => p.Replace("'", "")));
                     lacationsStr = lacationsStr.Trim('\'').Trim(',');
                     sql = "select * from AddressLocations where countryId=@countryId and Status=10  and REPLACE(ShortName,'''','') in ('" +
                           lacationsStr + "')";

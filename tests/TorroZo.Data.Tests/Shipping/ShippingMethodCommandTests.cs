@@ -1,0 +1,60 @@
+using TorroZo.Data.Shippings;
+
+namespace TorroZo.Data.Tests.Shipping;
+
+[Collection("db")]
+public class ShippingMethodCommandTests
+{
+    private static async Task<IEnumerable<long>> Ids(long account, long siteId = 0, long countryId = 0) =>
+        (await ShippingMethodCommand.GetShippingMethodsAsync(account, countryId: countryId, siteId: siteId, skipCache: true)).Select(m => m.Id);
+
+    [Fact]
+    public async Task Methods_are_created_listed_in_their_order_renamed_and_deleted()
+    {
+        var account = Seed.Account();
+        var post = await Seed.MethodAsync(account, "Post", 2);
+        var courier = await Seed.MethodAsync(account, "Courier", 1);
+        Assert.Equal([courier.Id, post.Id], await Ids(account));
+
+        post.Name = "Parcel";
+        Assert.Equal("Parcel", (await ShippingMethodCommand.UpdateShippingMethodAsync(post)).Name);
+        Assert.True(await ShippingMethodCommand.DeleteShippingMethodAsync(courier.Id));
+        Assert.Null(await ShippingMethodCommand.GetShippingMethodAsync(courier.Id, true));
+        Assert.Equal([post.Id], await Ids(account));
+    }
+
+    [Fact]
+    public async Task A_method_without_account_or_name_is_refused()
+    {
+        Assert.Null(await ShippingMethodCommand.CreateShippingMethodAsync(new() { Name = "Post" }));
+        Assert.Null(await ShippingMethodCommand.CreateShippingMethodAsync(new() { AccountId = Seed.Account() }));
+        Assert.False(await ShippingMethodCommand.DeleteShippingMethodAsync(0));
+    }
+
+    [Fact]
+    public async Task Methods_linked_to_sites_countries_and_locations_are_kept_to_them()
+    {
+        var account = Seed.Account();
+        var (site, otherSite) = (Seed.Account(), Seed.Account());
+        var everywhere = await Seed.MethodAsync(account, "Everywhere", 1);
+        var local = await Seed.MethodAsync(account, "Local", 2);
+        var elsewhere = await Seed.MethodAsync(account, "Elsewhere", 3);
+        var country = await Seed.CountryAsync("Ruritania");
+        var region = await Seed.RowAsync("insert into AddressLocations (Status, CountryId, ShortName) values (10, @country, 'Strelsau')", new { country });
+
+        Assert.Equal([local.Id], (await ShippingMethodCommand.AssociateShippingMethodsToSiteAsync(site, [local.Id])).Select(m => m.Id));
+        await ShippingMethodCommand.AssociateShippingMethodsToSiteAsync(otherSite, [elsewhere.Id]);
+        Assert.Equal([everywhere.Id, local.Id], await Ids(account, siteId: site));
+
+        await ShippingMethodCommand.AssociateShippingMethodsToCountryAsync(account, country, [elsewhere.Id]);
+        await ShippingMethodCommand.AssociateShippingMethodsToCountryAsync(account, country, [elsewhere.Id], true);
+        Assert.Equal([everywhere.Id, local.Id], await Ids(account, countryId: country));
+
+        // the geocoding stand-in reads "Strelsau" as the region of the country named after it
+        await ShippingMethodCommand.AssociateShippingMethodsToAddressLocationAsync(account, region, [local.Id], true);
+        async Task<IEnumerable<long>> Eligible(string postcode) =>
+            (await ShippingMethodCommand.GetEligibleShippingMethodsAsync(postcode, account, country, site)).Select(m => m.Id).Order();
+        Assert.Equal([everywhere.Id, local.Id], await Eligible("1234"));
+        Assert.Equal([everywhere.Id], await Eligible("1234, Strelsau"));
+    }
+}
