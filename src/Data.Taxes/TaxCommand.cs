@@ -108,8 +108,8 @@ namespace TorroZo.Data.Taxes
                         Status = EntityStatus.Deleted
                     });
                 if (await dbQuery.ExecuteAsync() <= 0) return false;
-                await PlatformIndex.Taxation.ReindexTaxRatesAsync(rate.AccountId);
                 transaction.Commit();
+                await PlatformIndex.Taxation.ReindexTaxRatesAsync(rate.AccountId);
             }
 
             return true;
