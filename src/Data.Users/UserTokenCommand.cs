@@ -25,7 +25,7 @@ namespace TorroZo.Data.Users
                     var deleteDbQuery =
                         TorroZo.Restme.Dapper.QueryExtensions
                             .FullQuery<UserToken>(db.UserTokens, $@"delete from UserTokens 
-                                where ISNULL(ExpiresOnUtc, SysUtcDatetime()) <= SysUtcDatetime()
+                                where ISNULL(ExpiresOnUtc, SysUtcDatetime()) < SysUtcDatetime()
                                     or (UserId = @userId and LoginProvider = @loginProvider and name = @name)")
                             .Params(new { userId = token.UserId, loginProvider = token.LoginProvider, name = token.Name });
 
@@ -33,7 +33,7 @@ namespace TorroZo.Data.Users
                     {
                         var dbQuery = TorroZo.Restme.Dapper.QueryExtensions.Insert<TorroZo.Common.Users.UserToken, UserToken>(db.UserTokens, token);
 
-                        if (await TorroZo.Restme.Dapper.QueryExtensions.ExecuteInsertAsync(dbQuery) > 0)
+                        if ((token.Id = await TorroZo.Restme.Dapper.QueryExtensions.ExecuteInsertAsync(dbQuery)) > 0)
                         {
                             transaction.Commit();
                             await PlatformIndex.IndexItAsync(token);
