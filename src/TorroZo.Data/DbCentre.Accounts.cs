@@ -26,7 +26,8 @@ public partial class DbCentre
     public RestmeDbQuery<AppToken> AppTokens => new(this, "AppTokens");
     public RestmeDbQuery<AppAuthorization> AppAuthorizations => new(this, "AppAuthorizations");
     public RestmeDbQuery<License> Licenses => new(this, "Licenses");
-    public RestmeDbQuery<LicenseEntitlement> LicenseEntitlements => new(this, "Licenses_Entitlements");
+    public RestmeDbQuery<LicenseEntitlement> LicenseEntitlements =>
+        new(this, "Licenses_Entitlements") { CustomSelectTableSource = "vw_Licenses_Entitlements" };
     public RestmeDbQuery<Language> Languages => new(this, "Languages");
     public RestmeDbQuery<SiteLanguageAssociation> LanguagesInSites => new(this);
     public RestmeDbQuery<AccountLanguageAssociation> LanguagesInAccounts => new(this);

@@ -174,24 +174,20 @@ create table Licenses
     AssociatedProductVariantId bigint
 );
 
+-- The product, account and order of an entitlement come from its licence and order item (vw_Licenses_Entitlements).
 create table Licenses_Entitlements
 (
-    Id                         bigserial primary key,
-    Status                     int not null default 0,
-    LicenseId                  bigint,
-    CustomerId                 bigint,
-    OwnerAccountId             bigint,
-    AssociatedProductId        bigint,
-    AssociatedProductVariantId bigint,
-    LicenseSysIdentifier       text,
-    AssociatedOrderId          bigint,
-    AssociatedOrderItemId      bigint,
-    LicenseCreatedOnUtc        timestamp,
-    LicenseTrialEndedOnUtc     timestamp,
-    LicenseActivatedOnUtc      timestamp,
-    LicenseDeactivatedOnUtc    timestamp,
-    NextRenewalOnUtc           timestamp,
-    LastRenewedOnUtc           timestamp
+    Id                      bigserial primary key,
+    Status                  int not null default 0,
+    LicenseId               bigint,
+    CustomerId              bigint,
+    AssociatedOrderItemId   bigint,
+    LicenseCreatedOnUtc     timestamp,
+    LicenseTrialEndedOnUtc  timestamp,
+    LicenseActivatedOnUtc   timestamp,
+    LicenseDeactivatedOnUtc timestamp,
+    NextRenewalOnUtc        timestamp,
+    LastRenewedOnUtc        timestamp
 );
 
 create table Languages

@@ -30,3 +30,17 @@ from Users u
 create view vw_Contacts as
 select *
 from Contacts;
+
+-- An entitlement with its licence's product and identifier, the account that sells the product and the order of
+-- its order item.
+create view vw_Licenses_Entitlements as
+select e.*,
+       p.AccountId                  as OwnerAccountId,
+       l.AssociatedProductId,
+       l.AssociatedProductVariantId,
+       l.SysIdentifier              as LicenseSysIdentifier,
+       i.OrderId                    as AssociatedOrderId
+from Licenses_Entitlements e
+         left join Licenses l on l.Id = e.LicenseId
+         left join Products p on p.Id = l.AssociatedProductId
+         left join SalesOrderItems i on i.Id = e.AssociatedOrderItemId;

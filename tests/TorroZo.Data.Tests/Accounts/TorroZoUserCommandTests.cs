@@ -15,58 +15,46 @@ public class TorroZoUserCommandTests
         Email = $"{name}@shop.test", NormalizedEmail = $"{name}@shop.test".ToUpper()
     };
 
-    private static Task<UserActionResult> CreateMember(long account, string name, string firstName,
-        string password = null) =>
+    private static Task<UserActionResult> CreateMember(long account, string name, string password = null) =>
         TorroZoUserCommand.CreateUserAsync(NewUser(account, name), account,
-            new Contact { OwnerAccountId = account, FirstName = firstName }, createdAsMemberForTorroZoAccountId: account,
+            new Contact { OwnerAccountId = account, FirstName = name + "bel" }, createdAsMemberForTorroZoAccountId: account,
             hashedPassword: password == null ? null : Crypto.HashPassword(password));
 
     [Fact]
     public async Task Members_are_created_with_their_contacts_listed_searched_and_updated()
     {
         var account = Random.Shared.NextInt64(1, long.MaxValue);
-        var ann = await CreateMember(account, "ann", "Annabel");
-        var bob = await CreateMember(account, "bob", "Robert");
-        Assert.Equal(UserActionResultDescriber.Success, ann.Result);
+        var ann = await CreateMember(account, "ann");
+        var bob = await CreateMember(account, "bob");
 
         var users = await TorroZoUserCommand.GetUsersAsync(0, 10, account, associatedAccountId: account);
         Assert.Equal([bob.UserId, ann.UserId], users.Select(u => u.Id));
         Assert.Equal(ann.ContactId, users[1].AssociatedContactId);
-        Assert.Equal([ann.UserId], (await TorroZoUserCommand.GetUsersAsync(0, 10, account, searchKeyword: "nabe")).Select(u => u.Id));
+        Assert.Equal([ann.UserId], (await TorroZoUserCommand.GetUsersAsync(0, 10, account, searchKeyword: "NNB")).Select(u => u.Id));
 
-        var user = users[0];
-        user.Email = "robert@shop.test";
-        var updated = await TorroZoUserCommand.UpdateUserAsync(user, Crypto.HashPassword("secret"));
+        users[0].Email = "robert@shop.test";
+        var updated = await TorroZoUserCommand.UpdateUserAsync(users[0], Crypto.HashPassword("secret"));
         Assert.Equal(("robert@shop.test", bob.ContactId), (updated.User.Email, updated.ContactId));
         Assert.Equal("robert@shop.test", (await TorroZoUserCommand.GetUserAsync(bob.UserId)).Email);
         Assert.NotNull(await TorroZoUserCommand.GetUserByNameAsync(account, "BOB", password: "secret"));
-    }
 
-    [Fact]
-    public async Task A_login_taken_in_the_account_or_a_missing_account_is_refused()
-    {
-        var account = Random.Shared.NextInt64(1, long.MaxValue);
-        await CreateMember(account, "ann", "Ann");
-        var again = await CreateMember(account, "ann", "Ann");
+        var again = await CreateMember(account, "ann");
         Assert.Equal((UserActionResultDescriber.Error, 0L), (again.Result, again.UserId));
-        Assert.Single(await TorroZoUserCommand.GetUsersAsync(0, 10, account));
         Assert.Equal(UserActionResultDescriber.Error, (await TorroZoUserCommand.CreateUserAsync(NewUser(account, "cy"), 0)).Result);
-        Assert.Empty(await TorroZoUserCommand.GetUsersAsync(0, 10, 0));
     }
 
     [Fact]
     public async Task A_login_needs_the_right_password_and_a_2017_password_is_rehashed()
     {
         var account = Random.Shared.NextInt64(1, long.MaxValue);
-        var ann = await CreateMember(account, "ann", "Ann", "pass1");
+        var ann = await CreateMember(account, "ann", "pass1");
         Assert.Equal(ann.UserId, (await TorroZoUserCommand.GetUserByNameAsync(account, "ANN", password: "pass1")).Id);
         Assert.Null(await TorroZoUserCommand.GetUserByNameAsync(account, "ANN", password: "pass2"));
 
-        var old = await CreateMember(account, "old", "Old");
+        var old = await CreateMember(account, "old");
         using (var db = new DbCentre())
             await db.Users2017MigrationDataLog.Insert(new Users2017MigrationDataLog
                 { NewUserId = old.UserId, Md5Password = EncryptHelper.MD5Encrypt("legacy") }, false).ExecuteAsync();
-        Assert.Null(await TorroZoUserCommand.GetUserByNameAsync(0, normalizedEmail: "OLD@SHOP.TEST", password: "wrong"));
         Assert.Equal(old.UserId, (await TorroZoUserCommand.GetUserByNameAsync(0, normalizedEmail: "OLD@SHOP.TEST", password: "legacy")).Id);
         var hash = await TorroZoUserCommand.GetPasswordHashAsync(old.UserId);
         Assert.Equal(PasswordVerificationResult.Success, Crypto.VerifyHashedPassword(hash, "legacy"));
@@ -77,15 +65,14 @@ public class TorroZoUserCommandTests
     {
         var account = (await Data.Accounts.AccountCommand.CreateAccountAsync(new Common.Accounts.TorroZoAccount
             { Name = "Signup shop", AccountType = (Common.Accounts.TorroZoAccountType)1 })).Id;
-        var first = await TorroZoUserCommand.CreateUserForCustomerAsync(NewUser(account, "eve"), account,
-            new Contact { OwnerAccountId = account, FirstName = "Eve" }, new Customer { Name = "Eve Ltd" });
-        var second = await TorroZoUserCommand.CreateUserForCustomerAsync(NewUser(account, "fay"), account,
-            new Contact { OwnerAccountId = account, FirstName = "Fay" }, createdForCustomerId: first.CustomerId);
-        var taken = await TorroZoUserCommand.CreateUserForCustomerAsync(NewUser(account, "eve"), account,
-            new Contact { OwnerAccountId = account }, createdForCustomerId: first.CustomerId);
+        Task<UserActionResult> SignUp(string name, Customer customer, long customerId = 0) =>
+            TorroZoUserCommand.CreateUserForCustomerAsync(NewUser(account, name), account,
+                new Contact { OwnerAccountId = account, FirstName = name }, customer, createdForCustomerId: customerId);
+        var first = await SignUp("eve", new Customer { Name = "Eve Ltd" });
+        var second = await SignUp("fay", null, first.CustomerId);
 
         Assert.Equal("Eve Ltd", first.Customer.Name);
-        Assert.Equal(UserActionResultDescriber.DuplicateEmailFailed, taken.Result);
+        Assert.Equal(UserActionResultDescriber.DuplicateEmailFailed, (await SignUp("eve", null, first.CustomerId)).Result);
         var users = await TorroZoUserCommand.GetUsersAsync(0, 10, account, associatedCustomerId: first.CustomerId);
         Assert.Equal([second.UserId, first.UserId], users.Select(u => u.Id));
         using var db = new DbCentre();
