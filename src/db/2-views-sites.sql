@@ -54,7 +54,7 @@ from EntityCategories ec
 -- product id.
 create view OSiteProducts as
 select p.*,
-       (select r.UrlExpression from OSiteRoutes r where r.ProductId = p.Id order by r.IsPrimary desc, r.Id limit 1)
+       (select r.UrlExpression from OSiteRoutes r where r.ProductId = p.Id order by r.IsPrimary desc nulls last, r.Id limit 1)
            as PermalinkUrlExpression
 from Products p;
 alter view OSiteProducts alter column Id set default nextval('products_id_seq');

@@ -38,10 +38,11 @@ public class FixerCommandTests
     public async Task Site_products_without_routes_and_routes_without_category_are_found_and_sound_ones_are_not()
     {
         using var db = new DbCentre();
-        var products = await InsertAsync(db,
-            "insert into OSiteProducts (status, permalinkUrlExpression) values (10, null), (10, 'shoes')");
-        var routes = await InsertAsync(db,
-            "insert into OSiteRoutes (status, productId, entityCategoryId) values (10, 5, null), (10, 5, 3)");
+        var products = await InsertAsync(db, "insert into OSiteProducts (status) values (10), (10)");
+        await db.ExecuteAsync("insert into OSiteRoutes (status, productId, isPrimary, urlExpression) " +
+                              "values (10, @id, true, 'shoes')", new { id = products[1] });
+        var routes = await InsertAsync(db, "insert into OSiteRoutes (status, productId, entityCategoryId) " +
+                                           $"values (10, {products[0]}, null), (10, {products[0]}, 3)");
 
         var withoutRoutes = (await FixerCommand.GetAllSiteProductsWithNoRoutesAsync()).Select(p => p.Id).ToList();
         var withoutCategory = (await FixerCommand.GetAllSiteProductRoutesWithNoEntityCategoryAsync()).Select(r => r.Id).ToList();
