@@ -117,7 +117,7 @@ public abstract class TorroZoDbQueryString
     internal async Task<string> PagedSqlAsync()
     {
         var sql = await SelectSqlAsync();
-        var orderBy = string.IsNullOrWhiteSpace(OrderBy) ? "" : $" order by {SqlDialect.OrderBy(OrderBy)}";
+        var orderBy = string.IsNullOrWhiteSpace(OrderBy) ? "" : $" order by {OrderBy}";
         if (PageIndex == null) return sql + orderBy;
         sql = $"select * from ({sql}) as paged{orderBy}";
         return PageSize > 0 ? $"{sql} offset {PageIndex * PageSize} limit {PageSize}" : sql;

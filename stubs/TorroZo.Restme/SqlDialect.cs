@@ -4,6 +4,7 @@
 using System.Collections;
 using System.Data;
 using System.Reflection;
+using System.Text;
 using System.Text.RegularExpressions;
 using Dapper;
 
@@ -22,11 +23,35 @@ internal static class SqlDialect
         sql = Regex.Replace(sql, @"\blike\b", "ilike", RegexOptions.IgnoreCase);
         var top = Regex.Match(sql, @"^\s*select\s+top\s*\(?\s*(\d+)\s*\)?\s+(.*)$",
             RegexOptions.IgnoreCase | RegexOptions.Singleline);
-        return top.Success ? $"select {top.Groups[2].Value} limit {top.Groups[1].Value}" : sql;
+        return OrderByClauses(top.Success ? $"select {top.Groups[2].Value} limit {top.Groups[1].Value}" : sql);
+    }
+
+    // Each "order by" list, up to the end of its (sub)query, sorts NULL as SQL Server does.
+    private static string OrderByClauses(string sql)
+    {
+        var result = new StringBuilder();
+        var position = 0;
+        foreach (Match match in Regex.Matches(sql, @"\border\s+by\s", RegexOptions.IgnoreCase))
+        {
+            if (match.Index < position) continue;
+            var end = match.Index + match.Length;
+            for (var depth = 0; end < sql.Length; end++)
+            {
+                if (sql[end] == '(') depth++;
+                else if (sql[end] == ')' && --depth < 0) break;
+                else if (depth == 0 && Regex.IsMatch(sql[end..], @"^\b(limit|offset|for)\b", RegexOptions.IgnoreCase)) break;
+            }
+
+            result.Append(sql, position, match.Index + match.Length - position)
+                .Append(OrderBy(sql[(match.Index + match.Length)..end])).Append(' ');
+            position = end;
+        }
+
+        return result.Append(sql, position, sql.Length - position).ToString();
     }
 
     // SQL Server sorts NULL lowest: first going up, last going down.
-    public static string OrderBy(string orderBy)
+    private static string OrderBy(string orderBy)
     {
         var terms = new List<string>();
         var depth = 0;
