@@ -3,8 +3,8 @@ namespace TorroZo.Common.Products;
 public class TierPrice : BaseEntity
 {
     public long ProductId { get; set; }
-    public long? ProductVariantId { get; set; }
-    public long? TierPriceGroupId { get; set; }
+    public long ProductVariantId { get; set; }
+    public long TierPriceGroupId { get; set; }
     public long MeasureUnitId { get; set; }
     public long CurrencyId { get; set; }
     public decimal UnitPrice { get; set; }

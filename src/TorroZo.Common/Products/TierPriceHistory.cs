@@ -18,9 +18,10 @@ public class TierPriceHistoryCollection : BaseEntityCollection<TierPriceHistory>
 {
 }
 
+// A price changed by hand (UpdateTierPriceAsync's default) is the update that a product's previous price is read from.
 public enum TierPriceChangeType
 {
     Created = 1,
     Update = 2,
-    Manual = 3
+    Manual = Update
 }
