@@ -1,0 +1,49 @@
+using TorroZo.Common.Products;
+using TorroZo.Data.Products;
+
+namespace TorroZo.Data.Tests.Products;
+
+[Collection("db")]
+public class ProductVariantCommandTests
+{
+    [Fact]
+    public async Task Variants_are_created_listed_and_the_default_moves_on_update_and_delete()
+    {
+        var product = await Make.Product(Make.Account());
+        var red = await Make.Variant(product.Id, "Red");
+        var blue = await Make.Variant(product.Id, "Blue", sortOrder: 1);
+        Assert.True(red.IsDefaultVariant);
+        Assert.False(blue.IsDefaultVariant);
+
+        var listed = await ProductVariantCommand.GetVariantsAsync(new ProductVariantQuery
+            { ProductId = product.Id, SkipCache = true });
+        Assert.Equal([blue.Id, red.Id], listed.Select(v => v.Id));
+
+        blue.Name = "Navy";
+        blue.IsDefaultVariant = true;
+        var navy = await ProductVariantCommand.UpdateVariantAsync(blue);
+        Assert.Equal("Navy", navy.Name);
+        Assert.True(navy.IsDefaultVariant);
+        Assert.False((await ProductVariantCommand.GetVariantAsync(red.Id, skipCache: true)).IsDefaultVariant);
+
+        Assert.True(await ProductVariantCommand.DeleteVariantAsync(blue.Id));
+        Assert.True((await ProductVariantCommand.GetVariantAsync(red.Id, skipCache: true)).IsDefaultVariant);
+        Assert.Null(await ProductVariantCommand.CreateVariantAsync(new ProductVariant { ProductId = product.Id }, [1]));
+    }
+
+    [Fact]
+    public async Task A_variant_is_forced_out_of_stock_and_deactivated_and_a_status_filter_lists_only_those()
+    {
+        var product = await Make.Product(Make.Account());
+        var red = await Make.Variant(product.Id, "Red");
+        var blue = await Make.Variant(product.Id, "Blue");
+
+        Assert.True((await ProductVariantCommand.ForceVariantStockAsync(red.Id, true)).ForceOutOfStock);
+        Assert.Equal(EntityStatus.Inactive,
+            (await ProductVariantCommand.ChangeVariantStatusAsync(blue.Id, EntityStatus.Inactive)).Status);
+        var inactive = await ProductVariantCommand.GetVariantsAsync(new ProductVariantQuery
+            { ProductId = product.Id, Statuses = [EntityStatus.Inactive], SkipCache = true });
+        Assert.Equal([blue.Id], inactive.Select(v => v.Id));
+        Assert.False((await ProductVariantCommand.GetVariantAsync(blue.Id, skipCache: true)).ForceOutOfStock);
+    }
+}
