@@ -766,7 +766,7 @@ public class ProductPictureCommand
             var def = picItems.OrderBy(item => item.SortOrder).FirstOrDefault();
             def.IsDefaultPicture = true;
             success = success && await db.ProductPictureFileItems.Update(def,
-                    "ProductId = @productId",
+                    "ProductId = @productId and FileItemId = @FileItemId",
                     null,
                     null)
                 .ExecuteAsync() >= 0;
