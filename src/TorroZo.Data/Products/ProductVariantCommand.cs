@@ -431,7 +431,7 @@ public static class ProductVariantCommand
                             {
                                 variant.Id,
                                 productId = variant.ProductId,
-                                PriceChangeType = TierPriceChangeType.Created,
+                                PriceChangeType = TierPriceChangeType.Update,
                                 tierPriceGroupId
                             })
                             .Paginated(0, 1, $"{nameof(TierPriceHistory.Id)} desc")
