@@ -32,4 +32,18 @@ public class ProductPictureCommandTests
         Assert.True(await ProductPictureCommand.DeleteProductPictureAsync(product.Id, front.Id));
         Assert.Equal(EntityStatus.Deleted, (await ProductPictureCommand.GetProductPictureAsync(product.Id, front.Id)).Status);
     }
+
+    [Fact]
+    public async Task Taking_the_default_off_moves_it_to_the_first_picture_and_keeps_the_others()
+    {
+        var product = await Make.Product(Make.Account());
+        var front = await ProductPictureCommand.CreateProductPictureAsync(product.Id, await File("front"), isDefaultPicture: true);
+        var back = await ProductPictureCommand.CreateProductPictureAsync(product.Id, await File("back"));
+        front.IsDefaultPicture = false;
+        front.SortOrder = 5;
+        Assert.False((await ProductPictureCommand.UpdateProductPictureAsync(front)).IsDefaultPicture);
+        var listed = await ProductPictureCommand.GetProductPicturesAsync(new ProductPictureSearchQuery
+            { ProductId = product.Id, SkipCache = true });
+        Assert.Equal([(back.Id, true), (front.Id, false)], listed.Select(p => (p.Id, p.IsDefaultPicture)));
+    }
 }

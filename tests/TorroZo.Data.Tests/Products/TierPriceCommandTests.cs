@@ -48,6 +48,7 @@ public class TierPriceCommandTests
         await TierPriceCommand.UpdateTierPriceAsync(own);
         Assert.Equal(12, (await ProductVariantCommand.GetVariantAsync(variant.Id)).AssignedUnitPrice.UnitPrice);
         await OeCore.Instance.ProductPriceEngine.RefreshCacheForProductVariantAsync(variant.Id);
-        Assert.Equal(11, (await ProductVariantCommand.GetVariantAsync(variant.Id)).AssignedUnitPrice.UnitPrice);
+        var cached = await ProductVariantCommand.GetVariantAsync(variant.Id);
+        Assert.Equal((11, 12), (cached.AssignedUnitPrice.UnitPrice, cached.PreviousUnitPrice.UnitPrice));
     }
 }
