@@ -9,7 +9,7 @@ public class InventoryLocationCommandTests
     private static Task<InventoryLocation> Create(long account, string name, string code) =>
         InventoryLocationCommand.CreateInventoryLocationAsync(new InventoryLocation
         {
-            AccountId = account, EntityId = account, EntityType = EntityType.InventoryLocation, Name = name,
+            AccountId = account, EntityId = account, EntityType = EntityType.Account, Name = name,
             LocationCode = code
         });
 
