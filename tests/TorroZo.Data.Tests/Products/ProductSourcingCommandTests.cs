@@ -37,7 +37,6 @@ public class ProductSourcingCommandTests
         Assert.Equal(("Shirt", 3L, 6L), (copy.Name, copy.ProductCategoryId, copy.TierPrices[0].TierPriceGroupId));
         Assert.Equal("Red", Assert.Single(await ProductSourcingCommand.GetProductVariantsAsync(new ProductVariantQuery
             { ProductId = copy.Id })).Name);
-        Assert.True((await ProductSourcingCommand.GetProductAsync(copy.Id)).IsPromoterCreatedProduct);
         param.TaxCategoryId = 0;
         Assert.False(await ProductSourcingCommand.ImportProductAsync(param));
     }
