@@ -1,0 +1,37 @@
+using TorroZo.Common.Products;
+using TorroZo.Common.Storage;
+using TorroZo.Data.Products;
+
+namespace TorroZo.Data.Tests.Products;
+
+[Collection("db")]
+public class ProductPictureCommandTests
+{
+    private static async Task<long> File(string name)
+    {
+        using var db = new DbCentre();
+        return await db.FileItems.Insert(new FileItem { Name = name }).ExecuteInsertAsync();
+    }
+
+    [Fact]
+    public async Task Pictures_are_added_listed_the_default_moved_both_ways_and_one_deleted()
+    {
+        var product = await Make.Product(Make.Account());
+        var front = await ProductPictureCommand.CreateProductPictureAsync(product.Id, await File("front"), isDefaultPicture: true);
+        var back = await ProductPictureCommand.CreateProductPictureAsync(product.Id, await File("back"));
+        var query = new ProductPictureSearchQuery { ProductId = product.Id, SkipCache = true };
+        Assert.Equal([front.Id, back.Id], (await ProductPictureCommand.GetProductPicturesAsync(query)).Select(p => p.Id));
+
+        Assert.True(await ProductPictureCommand.SetDefaultPictureAsync(product.Id, back.Id));
+        Assert.Equal(back.Id, await ProductPictureCommand.GetDefaultPictureFileItemIdAsync(product.Id));
+        back.IsDefaultPicture = false; // the first picture by sort order becomes the default
+        back.SortOrder = 5;
+        Assert.False((await ProductPictureCommand.UpdateProductPictureAsync(back)).IsDefaultPicture);
+        Assert.Equal([(front.Id, true), (back.Id, false)],
+            (await ProductPictureCommand.GetProductPicturesAsync(query)).Select(p => (p.Id, p.IsDefaultPicture)));
+
+        await Assert.ThrowsAsync<TorroZoDbException>(() => ProductPictureCommand.DeleteProductPictureAsync(product.Id, front.Id));
+        Assert.True(await ProductPictureCommand.DeleteProductPictureAsync(product.Id, back.Id));
+        Assert.Equal(EntityStatus.Deleted, (await ProductPictureCommand.GetProductPictureAsync(product.Id, back.Id)).Status);
+    }
+}
