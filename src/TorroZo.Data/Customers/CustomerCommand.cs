@@ -265,7 +265,7 @@ public class CustomerCommand
                     .Insert(new EntityCategoryCustomerInGroupAssociation()
                     {
                         EntityCategoryId = customerGroupId,
-                        EntityId = customer.Id
+                        EntityId = result
                     }, false);
                 await insert.ExecuteAsync();
             }
