@@ -149,7 +149,6 @@ public class CurrencyCommand
                         result = await GetAccountCurrencyAsync(newAssociation.AccountId, newAssociation.CurrencyId, true);
                     }
                 }
-                transaction.Rollback();;
             }
             catch (TorroZoDbException e)
             {
