@@ -144,6 +144,7 @@ create table Currencies_Accounts
     LastUpdatedByAccountOnUtc  timestamp
 );
 
+-- DoNotCall and DoNotEmail are no unless set (the lead searches compare them with no).
 create table Leads
 (
     Id                                  bigserial primary key,
@@ -166,10 +167,10 @@ create table Leads
     OpportunityName                     text,
     OpportunityAmount                   numeric(18, 4),
     OpportunityCurrencyId               bigint,
-    DoNotCall                           boolean,
+    DoNotCall                           boolean default false,
     DoNotCallRequestedByRecipient       boolean,
     DoNotCallRequestedByRecipientOnUtc  timestamp,
-    DoNotEmail                          boolean,
+    DoNotEmail                          boolean default false,
     DoNotEmailRequestedByRecipient      boolean,
     DoNotEmailRequestedByRecipientOnUtc timestamp,
     CreatedOnUtc                        timestamp,
