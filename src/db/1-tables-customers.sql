@@ -307,6 +307,7 @@ create table Business_Events
     Priority       int,
     StartOnUtc     timestamp,
     EndOnUtc       timestamp,
+    FreeBusyStatus int not null default 0,
     IsCompleted    boolean,
     CreatedOnUtc   timestamp
 );

@@ -13,6 +13,8 @@ public class BusinessEvent : BaseEntity
 
     public DateTime? EndOnUtc { get; set; }
 
+    public int FreeBusyStatus { get; set; }
+
     public bool IsCompleted { get; set; }
 
     public DateTime CreatedOnUtc { get; set; }

@@ -174,7 +174,7 @@ public class BusinessEventCommand
 
         if (sea.FreeBusyStatus != null)
         {
-            where += " and EventType=@FreeBusyStatus";
+            where += " and FreeBusyStatus=@FreeBusyStatus";
         }
 
         if (sea.IsCompleted != null) { where += " and IsCompleted = " + (sea.IsCompleted == true ? "1" : "0"); }
