@@ -20,11 +20,6 @@ public class CampaignTypeCommandTests
         Assert.Equal("Trade fair", (await CampaignTypeCommand.UpdateCampaignTypeAsync(fair)).Name);
         Assert.True(await CampaignTypeCommand.DeleteCampaignTypesAsync([mail.Id]));
         Assert.Equal(["Trade fair"], (await CampaignTypeCommand.GetCampaignTypesAsync(query)).Select(t => t.Name));
-    }
-
-    [Fact]
-    public async Task A_campaign_type_without_name_is_not_created()
-    {
         Assert.Null(await CampaignTypeCommand.CreateNewCampaignTypeAsync(new CampaignType { AccountId = 1, Name = "" }));
     }
 }

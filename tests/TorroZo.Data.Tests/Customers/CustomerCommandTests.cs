@@ -21,27 +21,22 @@ public class CustomerCommandTests
         await CustomerCommand.CreateCustomerAsync(new Customer
             { OwnerAccountId = account, Name = "Self", BusinessType = CustomerBusinessType.SelfCustomer });
 
-        Assert.Equal(EntityStatus.Active, anna.Status);
-        Assert.Equal([new(group, "Wholesale")], anna.CustomerGroups);
-        var all = await CustomerCommand.GetCustomersAsync(new CustomerQuery
-            { OwnerAccountId = account, Sort = "name_ascending", PageSize = 1 });
+        Assert.Equal((EntityStatus.Active, KeyValuePair.Create(group, "Wholesale")), (anna.Status, anna.CustomerGroups.Single()));
+        async Task<CustomerCollection> FindAsync(CustomerQuery query)
+        {
+            query.OwnerAccountId = account;
+            return await CustomerCommand.GetCustomersAsync(query);
+        }
+        var all = await FindAsync(new() { Sort = "name_ascending", PageSize = 1 });
         Assert.Equal((2, anna.Id), (all.TotalRecordsCount, all.Single().Id));
-        Assert.Equal([bert.Id], (await CustomerCommand.GetCustomersAsync(new CustomerQuery
-            { OwnerAccountId = account, NameKeywords = "555" })).Select(c => c.Id));
-        Assert.Equal([anna.Id], (await CustomerCommand.GetCustomersAsync(new CustomerQuery
-            { OwnerAccountId = account, CustomerGroupIds = [group] })).Select(c => c.Id));
+        Assert.Equal(bert.Id, (await FindAsync(new() { NameKeywords = "555" })).Single().Id);
+        Assert.Equal(anna.Id, (await FindAsync(new() { CustomerGroupIds = [group] })).Single().Id);
 
         bert.Name = "Bert & Sons";
         Assert.Equal("Bert & Sons", (await CustomerCommand.UpdateCustomerAsync(bert)).Name);
         Assert.True(await CustomerCommand.DeleteCustomerAsync(anna.Id));
-        Assert.Equal([bert.Id], (await CustomerCommand.GetCustomersAsync(new CustomerQuery
-            { OwnerAccountId = account, Status = EntityStatus.Active })).Select(c => c.Id));
+        Assert.Equal(bert.Id, (await FindAsync(new() { Status = EntityStatus.Active })).Single().Id);
         Assert.Equal(2, (await CustomerCommand.GetCustomerSummaryReportAsync(account)).TotalCustomers); // Bert and Self
-    }
-
-    [Fact]
-    public async Task A_customer_without_name_is_not_created()
-    {
         Assert.Null(await CustomerCommand.CreateCustomerAsync(new Customer { OwnerAccountId = 1, Name = "" }));
     }
 }

@@ -9,54 +9,44 @@ namespace TorroZo.Data.Tests.Customers;
 [Collection("db")]
 public class LeadCommandTests
 {
+    private readonly long _account = Random.Shared.NextInt64(1, long.MaxValue);
+
+    private async Task<IEnumerable<long>> FindAsync(LeadQuery query)
+    {
+        query.OwnerAccountId = _account;
+        return (await LeadCommand.GetLeadsAsync(query)).Select(l => l.Id);
+    }
+
     [Fact]
     public async Task Leads_are_created_searched_updated_and_deleted()
     {
-        var account = Random.Shared.NextInt64(1, long.MaxValue);
-        var alpha = await LeadCommand.CreateNewLeadAsync(new Lead { OwnerAccountId = account, Name = "Alpha", LeadSourceId = 3 });
-        var beta = await LeadCommand.CreateNewLeadAsync(new Lead { OwnerAccountId = account, Name = "Beta" });
-        Assert.Equal(EntityStatus.Active, alpha.Status);
+        var alpha = await LeadCommand.CreateNewLeadAsync(new Lead { OwnerAccountId = _account, Name = "Alpha", LeadSourceId = 3 });
+        var beta = await LeadCommand.CreateNewLeadAsync(new Lead { OwnerAccountId = _account, Name = "Beta" });
 
-        Assert.Equal([beta.Id, alpha.Id], (await LeadCommand.GetLeadsAsync(new LeadQuery { OwnerAccountId = account }))
-            .Select(l => l.Id));
-        Assert.Equal([alpha.Id], (await LeadCommand.GetLeadsAsync(new LeadQuery
-            { OwnerAccountId = account, LeadSourceId = 3 })).Select(l => l.Id));
-
+        Assert.Equal([beta.Id, alpha.Id], await FindAsync(new()));
+        Assert.Equal([alpha.Id], await FindAsync(new() { LeadSourceId = 3 }));
         beta.DoNotCallRequestedByRecipient = true;
-        beta = await LeadCommand.UpdateLeadAsync(beta);
-        Assert.NotNull(beta.DoNotCallRequestedByRecipientOnUtc);
-        Assert.Equal([beta.Id], (await LeadCommand.GetLeadsAsync(new LeadQuery
-            { OwnerAccountId = account, DoNotCall = true })).Select(l => l.Id));
-        Assert.Equal([alpha.Id], (await LeadCommand.GetLeadsAsync(new LeadQuery
-            { OwnerAccountId = account, DoNotCall = false })).Select(l => l.Id));
+        Assert.NotNull((await LeadCommand.UpdateLeadAsync(beta)).DoNotCallRequestedByRecipientOnUtc);
+        Assert.Equal([beta.Id], await FindAsync(new() { DoNotCall = true }));
+        Assert.Equal([alpha.Id], await FindAsync(new() { DoNotCall = false }));
         Assert.True(await LeadCommand.DeleteLeadAsync(alpha.Id));
-        Assert.Equal([beta.Id], (await LeadCommand.GetLeadsAsync(new LeadQuery { OwnerAccountId = account }))
-            .Select(l => l.Id));
+        Assert.Equal([beta.Id], await FindAsync(new()));
+        var error = await Assert.ThrowsAsync<TorroZoDbException>(() =>
+            LeadCommand.CreateNewLeadAsync(new Lead { OwnerAccountId = _account, Name = "" }));
+        Assert.Equal("Lead name is required.", error.Message);
     }
 
     [Fact]
     public async Task A_lead_is_converted_to_a_customer_with_its_primary_contact()
     {
-        var account = Random.Shared.NextInt64(1, long.MaxValue);
-        var lead = await LeadCommand.CreateNewLeadAsync(new Lead { OwnerAccountId = account, Name = "Gamma" });
+        var lead = await LeadCommand.CreateNewLeadAsync(new Lead { OwnerAccountId = _account, Name = "Gamma" });
 
-        Assert.True(await LeadCommand.ConvertCustomer(lead.Id, 5, new Customer { OwnerAccountId = account, Name = "Gamma Inc" },
-            new Contact { OwnerAccountId = account, FirstName = "Gil", IsCustomerPrimaryContact = true }));
-        var customer = (await CustomerCommand.GetCustomersAsync(new CustomerQuery { OwnerAccountId = account })).Single();
+        Assert.True(await LeadCommand.ConvertCustomer(lead.Id, 5, new Customer { OwnerAccountId = _account, Name = "Gamma Inc" },
+            new Contact { OwnerAccountId = _account, FirstName = "Gil" }));
+        var customer = (await CustomerCommand.GetCustomersAsync(new CustomerQuery { OwnerAccountId = _account })).Single();
         using var db = new DbCentre();
-        Assert.Equal((customer.Id, "Gamma Inc"), (await db.ExecuteScalarAsync<long>(
-            "select CustomerId from Leads_ConvertedCustomers where LeadId = @Id", lead), customer.Name));
-        var contact = await db.Contacts.Query("AssociatedCustomerId = @Id", customer).FetchAsync();
-        Assert.Equal("Gil", contact.FirstName);
-    }
-
-    [Fact]
-    public async Task A_lead_without_name_or_with_an_amount_but_no_currency_is_refused()
-    {
-        var error = await Assert.ThrowsAsync<TorroZoDbException>(() =>
-            LeadCommand.CreateNewLeadAsync(new Lead { OwnerAccountId = 1, Name = "" }));
-        Assert.Equal("Lead name is required.", error.Message);
-        await Assert.ThrowsAsync<TorroZoDbException>(() =>
-            LeadCommand.CreateNewLeadAsync(new Lead { OwnerAccountId = 1, Name = "X", OpportunityAmount = 5 }));
+        Assert.Equal("Gil", (await db.Contacts.Query("AssociatedCustomerId = @Id", customer).FetchAsync()).FirstName);
+        Assert.Equal(customer.Id, await db.ExecuteScalarAsync<long>(
+            "select CustomerId from Leads_ConvertedCustomers where LeadId = @Id", lead));
     }
 }

@@ -30,13 +30,7 @@ public class TargetCommandTests
         Assert.Equal("Tara B", (await TargetCommand.UpdateTargetAsync(tara)).Name);
         Assert.True(await TargetCommand.DeleteTargetAsync(tom.Id));
         Assert.Equal(["Tara B"], (await Seen(7)).Select(t => t.Name));
-    }
-
-    [Fact]
-    public async Task A_target_without_name_is_refused()
-    {
-        var error = await Assert.ThrowsAsync<TorroZoDbException>(() =>
-            TargetCommand.CreateTargetAsync(new Target { OwnerAccountId = 1 }));
-        Assert.Equal("Target name is required.", error.Message);
+        Assert.Equal("Target name is required.", (await Assert.ThrowsAsync<TorroZoDbException>(() =>
+            TargetCommand.CreateTargetAsync(new Target { OwnerAccountId = account }))).Message);
     }
 }
