@@ -30,6 +30,7 @@ public class AddressCommandTests
         depot.Name = "Main depot";
         Assert.Equal("Main depot", (await AddressCommand.UpdateAddressAsync(depot)).Name);
         Assert.True(await AddressCommand.DeleteAddressAsync(office.Id));
+        Assert.Equal(EntityStatus.Deleted, (await AddressCommand.GetAddressAsync(office.Id)).Status);
         Assert.Equal(["Main depot"], await NamesAsync());
         Assert.Null(await AddressCommand.CreateAddressAsync(new Address { CountryId = 44 }));
     }

@@ -699,6 +699,7 @@ public class AddressCommand
             transaction.Commit();
             if (deletingAddress?.Id > 0)
             {
+                deletingAddress.Status = EntityStatus.Deleted;
                 await deletingAddress.IndexItAsync();
             }
             if (deletingAddress?.OwnerContactId > 0)
