@@ -1,7 +1,6 @@
 // Stand-in for the maker's Restme.Dapper fluent calls (QueryExtensions), written from their callers:
 // db.Table.Query(where).Params(..).Paginated(..).FetchAsync<T, TC>(), Insert(..).ExecuteInsertAsync(),
 // Update(..), Delete(..), FullQuery(sql).
-using Dapper;
 
 namespace TorroZo.Restme.Dapper;
 
