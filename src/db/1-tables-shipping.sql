@@ -113,6 +113,23 @@ create table ShippingRates
     TaxRate              numeric(18, 4)
 );
 
+-- A rate of no group is stored with NULL there, as the commands' SQL reads it ("RateGroupId is null"), where the
+-- entity writes 0.
+create function ShippingRates_NoGroupAsNull() returns trigger
+    language plpgsql as
+$$
+begin
+    new.RateGroupId := nullif(new.RateGroupId, 0);
+    return new;
+end
+$$;
+
+create trigger ShippingRates_NoGroupAsNull
+    before insert or update
+    on ShippingRates
+    for each row
+execute function ShippingRates_NoGroupAsNull();
+
 create table ShippingRateGroups
 (
     Id                        bigserial primary key,

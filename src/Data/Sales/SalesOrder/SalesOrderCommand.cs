@@ -551,7 +551,7 @@ public class SalesOrderCommand
                 var includes = new List<long>();
 
                 var qryStr = $"select * from ShippingRates where Status=10 and ShippingMethodId=@ShippingMethodId " +
-                             $"and (isnull(RateGroupId, 0) = 0";
+                             $"and (RateGroupId is null";
                 if (gids.Length > 0)
                 {
                     qryStr += $" or RateGroupId in ({string.Join(',', gids)}))";
