@@ -100,20 +100,11 @@ create table FileItems_ProductPictures
 
 -- A product's own picture has no variant: stored as NULL, as the commands' SQL reads it ("ProductVariantId is
 -- null"), where the association entity writes 0.
-create function FileItems_ProductPictures_NoVariantAsNull() returns trigger
-    language plpgsql as
-$$
-begin
-    new.ProductVariantId := nullif(new.ProductVariantId, 0);
-    return new;
-end
-$$;
-
 create trigger FileItems_ProductPictures_NoVariantAsNull
     before insert or update
     on FileItems_ProductPictures
     for each row
-execute function FileItems_ProductPictures_NoVariantAsNull();
+execute function ZeroAsNull('ProductVariantId');
 
 create table ProductCategories
 (
@@ -224,21 +215,11 @@ create table TierPrices
 
 -- A price of the product itself (no variant) or of no price group is stored with NULL there, as the commands'
 -- SQL reads it ("productVariantId is null", "TierPriceGroupId is null"), where the entity writes 0.
-create function TierPrices_NoneAsNull() returns trigger
-    language plpgsql as
-$$
-begin
-    new.ProductVariantId := nullif(new.ProductVariantId, 0);
-    new.TierPriceGroupId := nullif(new.TierPriceGroupId, 0);
-    return new;
-end
-$$;
-
 create trigger TierPrices_NoneAsNull
     before insert or update
     on TierPrices
     for each row
-execute function TierPrices_NoneAsNull();
+execute function ZeroAsNull('ProductVariantId', 'TierPriceGroupId');
 
 create table TierPriceHistories
 (

@@ -115,20 +115,11 @@ create table ShippingRates
 
 -- A rate of no group is stored with NULL there, as the commands' SQL reads it ("RateGroupId is null"), where the
 -- entity writes 0.
-create function ShippingRates_NoGroupAsNull() returns trigger
-    language plpgsql as
-$$
-begin
-    new.RateGroupId := nullif(new.RateGroupId, 0);
-    return new;
-end
-$$;
-
 create trigger ShippingRates_NoGroupAsNull
     before insert or update
     on ShippingRates
     for each row
-execute function ShippingRates_NoGroupAsNull();
+execute function ZeroAsNull('RateGroupId');
 
 create table ShippingRateGroups
 (
