@@ -21,7 +21,7 @@ public class RestmeRedisClient(string configuration)
     public async Task<T> PostAsync<T>(string key, T value)
     {
         await Database.StringSetAsync(key, Serialize(value));
-        return await GetAsync<T>(key);
+        return value;
     }
 
     public async Task<T> DeleteAsync<T>(string key) =>
