@@ -1,5 +1,5 @@
-// Stand-in for the maker's Restme.Dapper RestmeDb, written from its callers: one Npgsql connection
-// (PostgreSQL standing in for SQL Server) and the transaction that the queries made through it share.
+// Stand-in for the maker's Restme.Dapper RestmeDb, written from its callers: Npgsql connections (PostgreSQL
+// standing in for SQL Server) and the transaction that the queries made through it share.
 using System.Data;
 using Dapper;
 using Microsoft.Extensions.Logging;
@@ -10,7 +10,6 @@ namespace TorroZo.Restme.Dapper;
 public class RestmeDb : IDisposable, IAsyncDisposable
 {
     private readonly string _connectionString;
-    private NpgsqlConnection _connection;
     private RestmeDbTransaction _transaction;
 
     static RestmeDb()
@@ -28,35 +27,36 @@ public class RestmeDb : IDisposable, IAsyncDisposable
 
     internal IDbTransaction Transaction => _transaction is { IsCompleted: false } ? _transaction.Inner : null;
 
-    internal async Task<NpgsqlConnection> GetConnectionAsync()
+    // Outside a transaction, each statement runs on a pooled connection of its own, closed after it, so that no
+    // connection is held between statements; inside one, on the transaction's connection.
+    internal async Task<TV> RunAsync<TV>(string sql, object parameters,
+        Func<NpgsqlConnection, CommandDefinition, Task<TV>> run)
     {
-        if (_connection == null)
-        {
-            _connection = new NpgsqlConnection(_connectionString);
-            await _connection.OpenAsync();
-        }
-
-        return _connection;
+        var command = Command(sql, parameters);
+        if (Transaction != null) return await run(_transaction.Inner.Connection, command);
+        await using var connection = new NpgsqlConnection(_connectionString);
+        await connection.OpenAsync();
+        return await run(connection, command);
     }
 
     public async Task<IDbTransaction> GetDbTransactionAsync()
     {
-        var connection = await GetConnectionAsync();
+        var connection = new NpgsqlConnection(_connectionString);
+        await connection.OpenAsync();
         _transaction = new RestmeDbTransaction(await connection.BeginTransactionAsync());
         return _transaction;
     }
 
-    internal async Task<CommandDefinition> CommandAsync(string sql, object parameters)
+    private CommandDefinition Command(string sql, object parameters)
     {
-        var connection = await GetConnectionAsync();
         var command = new CommandDefinition(SqlDialect.ToPostgres(sql), SqlDialect.Parameters(sql, parameters),
             Transaction);
         Logger?.LogTrace("{Sql}", command.CommandText);
         return command;
     }
 
-    public async Task<TV> ExecuteScalarAsync<TV>(string sql, object parameters = null) =>
-        await (await GetConnectionAsync()).ExecuteScalarAsync<TV>(await CommandAsync(sql, parameters));
+    public Task<TV> ExecuteScalarAsync<TV>(string sql, object parameters = null) =>
+        RunAsync(sql, parameters, (connection, command) => connection.ExecuteScalarAsync<TV>(command));
 
     // A stored procedure is called with its parameters by name.
     public async Task<int> ExecuteAsync(string sql, object parameters = null,
@@ -67,14 +67,14 @@ public class RestmeDb : IDisposable, IAsyncDisposable
             sql = $"call {sql}({string.Join(", ", parameters?.GetType().GetProperties().Select(p => $"{p.Name} => @{p.Name}") ?? [])})";
         }
 
-        return await (await GetConnectionAsync()).ExecuteAsync(await CommandAsync(sql, parameters));
+        return await RunAsync(sql, parameters, (connection, command) => connection.ExecuteAsync(command));
     }
 
-    public async Task<TV> FetchAsync<TV>(string sql, object parameters = null) =>
-        await (await GetConnectionAsync()).QueryFirstOrDefaultAsync<TV>(await CommandAsync(sql, parameters));
+    public Task<TV> FetchAsync<TV>(string sql, object parameters = null) =>
+        RunAsync(sql, parameters, (connection, command) => connection.QueryFirstOrDefaultAsync<TV>(command));
 
     public async Task<List<TV>> FetchEnumerableAsync<TV>(string sql, object parameters = null) =>
-        (await (await GetConnectionAsync()).QueryAsync<TV>(await CommandAsync(sql, parameters))).ToList();
+        (await RunAsync(sql, parameters, (connection, command) => connection.QueryAsync<TV>(command))).ToList();
 
     public RestmeDbQuery<T> DbQuery<T>() => new(this);
 
@@ -85,21 +85,21 @@ public class RestmeDb : IDisposable, IAsyncDisposable
     public void Dispose()
     {
         _transaction?.Dispose();
-        _connection?.Dispose();
         GC.SuppressFinalize(this);
     }
 
     public async ValueTask DisposeAsync()
     {
         _transaction?.Dispose();
-        if (_connection != null) await _connection.DisposeAsync();
         GC.SuppressFinalize(this);
     }
 }
 
-// The transaction that the queries of a RestmeDb share until it is committed or rolled back.
+// The transaction that the queries of a RestmeDb share until it is committed or rolled back, which closes its
+// connection.
 internal class RestmeDbTransaction(NpgsqlTransaction inner) : IDbTransaction
 {
+    private readonly NpgsqlConnection _connection = inner.Connection;
     public NpgsqlTransaction Inner { get; } = inner;
     public bool IsCompleted { get; private set; }
     public IDbConnection Connection => Inner.Connection;
@@ -108,18 +108,19 @@ internal class RestmeDbTransaction(NpgsqlTransaction inner) : IDbTransaction
     public void Commit()
     {
         Inner.Commit();
-        IsCompleted = true;
+        Dispose();
     }
 
     public void Rollback()
     {
         Inner.Rollback();
-        IsCompleted = true;
+        Dispose();
     }
 
     public void Dispose()
     {
         Inner.Dispose();
+        _connection.Dispose();
         IsCompleted = true;
     }
 }

@@ -142,8 +142,7 @@ public abstract class TorroZoDbQueryString
     {
         var sql = await StatementSqlAsync();
         if (Kind == Statement.Write) sql = Regex.Replace(sql, @"\s+returning\s+\w+$", "") + " returning *";
-        var connection = await Db.GetConnectionAsync();
-        return (await connection.QueryAsync(rowType, await Db.CommandAsync(sql, Parameters))).ToList();
+        return (await Db.RunAsync(sql, Parameters, (connection, command) => connection.QueryAsync(rowType, command))).ToList();
     }
 
     internal async Task<List<TR>> QueryAsync<TR>() => (await QueryAsync(typeof(TR))).Cast<TR>().ToList();
