@@ -221,6 +221,7 @@ create table DataForms
     Status       int not null default 0,
     AccountId    bigint,
     Name         text,
+    FormIoTemplateConfig text,
     CreatedOnUtc timestamp
 );
 

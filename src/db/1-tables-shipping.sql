@@ -110,7 +110,8 @@ create table ShippingRates
     Rate                 numeric(18, 4),
     MinRateTotalPerOrder numeric(18, 4),
     MaxRateTotalPerOrder numeric(18, 4),
-    TaxRate              numeric(18, 4)
+    TaxRate              numeric(18, 4),
+    ShippingRateCriteria text
 );
 
 -- A rate of no group is stored with NULL there, as the commands' SQL reads it ("RateGroupId is null"), where the

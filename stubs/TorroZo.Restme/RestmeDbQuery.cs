@@ -88,7 +88,7 @@ public abstract class TorroZoDbQueryString
         var skipped = new HashSet<string>(TableExcludedColumns.Concat(excludedColumns ?? []).Concat(readOnly),
             StringComparer.OrdinalIgnoreCase);
         var properties = entity.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance)
-            .Where(p => p.CanRead && p.GetIndexParameters().Length == 0 && SqlDialect.IsValue(p.PropertyType))
+            .Where(p => p.CanRead && p.GetIndexParameters().Length == 0 && (SqlDialect.IsValue(p.PropertyType) || SqlDialect.IsJson(p)))
             .Select(p => p.Name)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         return tableColumns
@@ -142,6 +142,7 @@ public abstract class TorroZoDbQueryString
     {
         var sql = await StatementSqlAsync();
         if (Kind == Statement.Write) sql = Regex.Replace(sql, @"\s+returning\s+\w+$", "") + " returning *";
+        SqlDialect.MapJson(rowType);
         return (await Db.RunAsync(sql, Parameters, (connection, command) => connection.QueryAsync(rowType, command))).ToList();
     }
 

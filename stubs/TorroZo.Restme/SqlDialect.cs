@@ -7,6 +7,8 @@ using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using Dapper;
+using Newtonsoft.Json;
+using TorroZo.Restme.Dapper.Common;
 
 namespace TorroZo.Restme.Dapper;
 
@@ -144,8 +146,11 @@ internal static class SqlDialect
             default:
                 foreach (var property in source.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
                 {
-                    if (property.GetIndexParameters().Length > 0 || !IsValue(property.PropertyType)) continue;
-                    yield return (property.Name, property.GetValue(source), property.PropertyType);
+                    if (property.GetIndexParameters().Length > 0 || !IsValue(property.PropertyType) && !IsJson(property)) continue;
+                    var value = property.GetValue(source);
+                    yield return IsJson(property)
+                        ? (property.Name, value == null ? null : JsonConvert.SerializeObject(value), typeof(string))
+                        : (property.Name, value, property.PropertyType);
                 }
 
                 yield break;
@@ -168,6 +173,24 @@ internal static class SqlDialect
 
     private static bool IsScalar(Type type) =>
         IsValue(type) && (type == typeof(string) || !typeof(IEnumerable).IsAssignableFrom(type));
+
+    // A member marked [RestmeDbColumn(dbType: "json")] is stored as JSON text (Newtonsoft) in its column.
+    public static bool IsJson(PropertyInfo property) =>
+        property.GetCustomAttribute<RestmeDbColumnAttribute>()?.DbType == "json";
+
+    // Lets Dapper read the JSON members of the rows of this type.
+    public static void MapJson(Type rowType)
+    {
+        foreach (var property in rowType.GetProperties().Where(IsJson))
+            if (!SqlMapper.HasTypeHandler(property.PropertyType)) SqlMapper.AddTypeHandler(property.PropertyType, new JsonHandler());
+    }
+
+    private class JsonHandler : SqlMapper.ITypeHandler
+    {
+        public void SetValue(IDbDataParameter parameter, object value) => parameter.Value = JsonConvert.SerializeObject(value);
+
+        public object Parse(Type destinationType, object value) => JsonConvert.DeserializeObject((string)value, destinationType);
+    }
 }
 
 internal class ParameterList : List<object>

@@ -1,9 +1,12 @@
+using TorroZo.Restme.Dapper.Common;
+
 namespace TorroZo.Common.Forms;
 
 public class DataForm : BaseEntity
 {
     public long AccountId { get; set; }
     public string Name { get; set; }
+    [RestmeDbColumn(dbType: "json")]
     public FormIoTemplateConfig FormIoTemplateConfig { get; set; }
     public DateTime CreatedOnUtc { get; set; }
 }

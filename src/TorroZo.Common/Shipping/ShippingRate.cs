@@ -1,3 +1,5 @@
+using TorroZo.Restme.Dapper.Common;
+
 namespace TorroZo.Common.Shipping;
 
 public class ShippingRate : BaseEntity
@@ -16,6 +18,7 @@ public class ShippingRate : BaseEntity
 
     public decimal TaxRate { get; set; }
 
+    [RestmeDbColumn(dbType: "json")]
     public ShippingRateCriteria ShippingRateCriteria { get; set; }
 }
 

@@ -18,6 +18,7 @@ public class DataFormCommandTests
 
         Assert.Equal([second.Id, first.Id], (await DataFormCommand.GetDataFormsAsync(0, 0, account)).Select(f => f.Id));
         Assert.Equal([second.Id], (await DataFormCommand.GetDataFormsAsync(0, 0, account, nameKeywords: "RDE")).Select(f => f.Id));
+        Assert.Equal(["field"], (await DataFormCommand.GetDataFormAsync(first.Id, true)).FormIoTemplateConfig.Components);
         for (var i = 0; i < 150; i++) Assert.NotNull(await DataFormCommand.GetDataFormAsync(first.Id, true));
 
         var renamed = NewForm(account, "orders");

@@ -120,6 +120,8 @@ public class SalesOrderCommandTests
             await db.ShippingRates.Insert(new ShippingRate
                 { Status = EntityStatus.Active, ShippingMethodId = method, Rate = rate, TaxRate = 0.2m, MaxRateTotalPerOrder = 7 })
                 .ExecuteInsertAsync();
+        await db.ShippingRates.Insert(new ShippingRate { Status = EntityStatus.Active, ShippingMethodId = method, Rate = 5,
+            ShippingRateCriteria = new() { LimitedToCountryIds = [country + 1] } }).ExecuteInsertAsync();
 
         var order = NewOrder(1);
         (order.ShippingMethodId, order.ShippingAddressPostcode) = (method, "Maidstone, Kent, ME1 1AA");
