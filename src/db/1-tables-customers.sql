@@ -270,7 +270,8 @@ create table Contacts_Campaigns
     CampaignId   bigint,
     ContactId    bigint,
     Status       int not null default 0,
-    CreatedOnUtc timestamp
+    CreatedOnUtc timestamp,
+    primary key (CampaignId, ContactId)
 );
 
 create table Customers_Campaigns
@@ -278,7 +279,8 @@ create table Customers_Campaigns
     CampaignId   bigint,
     CustomerId   bigint,
     Status       int not null default 0,
-    CreatedOnUtc timestamp
+    CreatedOnUtc timestamp,
+    primary key (CampaignId, CustomerId)
 );
 
 create table Leads_Campaigns
@@ -286,7 +288,8 @@ create table Leads_Campaigns
     CampaignId   bigint,
     LeadId       bigint,
     Status       int not null default 0,
-    CreatedOnUtc timestamp
+    CreatedOnUtc timestamp,
+    primary key (CampaignId, LeadId)
 );
 
 create table Targets_Campaigns
@@ -294,7 +297,8 @@ create table Targets_Campaigns
     CampaignId   bigint,
     TargetId     bigint,
     Status       int not null default 0,
-    CreatedOnUtc timestamp
+    CreatedOnUtc timestamp,
+    primary key (CampaignId, TargetId)
 );
 
 create table Business_Events

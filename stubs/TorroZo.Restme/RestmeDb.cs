@@ -28,12 +28,28 @@ public class RestmeDb : IDisposable, IAsyncDisposable
     internal IDbTransaction Transaction => _transaction is { IsCompleted: false } ? _transaction.Inner : null;
 
     // Outside a transaction, each statement runs on a pooled connection of its own, closed after it, so that no
-    // connection is held between statements; inside one, on the transaction's connection.
+    // connection is held between statements; inside one, on the transaction's connection under a savepoint, so that
+    // a statement that fails leaves the transaction going, as on SQL Server.
     internal async Task<TV> RunAsync<TV>(string sql, object parameters,
         Func<NpgsqlConnection, CommandDefinition, Task<TV>> run)
     {
         var command = Command(sql, parameters);
-        if (Transaction != null) return await run(_transaction.Inner.Connection, command);
+        if (Transaction != null)
+        {
+            await _transaction.Inner.SaveAsync("statement");
+            try
+            {
+                var result = await run(_transaction.Inner.Connection, command);
+                await _transaction.Inner.ReleaseAsync("statement");
+                return result;
+            }
+            catch (PostgresException)
+            {
+                await _transaction.Inner.RollbackAsync("statement");
+                throw;
+            }
+        }
+
         await using var connection = new NpgsqlConnection(_connectionString);
         await connection.OpenAsync();
         return await run(connection, command);

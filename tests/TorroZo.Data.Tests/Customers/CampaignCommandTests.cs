@@ -43,6 +43,9 @@ public class CampaignCommandTests
         Assert.Equal([5, 6, 7],
             enrolled.SucceededCustomerIds.Concat(enrolled.SucceededLeadIds).Concat(enrolled.SucceededTargetIds));
         await CampaignCommand.EnrollAsync(second.Id, null, [5], null, null);
+        var again = await CampaignCommand.EnrollAsync(second.Id, null, [5, 8], null, null);
+        Assert.Equal([5L], again.FailedCustomerIds);
+        Assert.Equal([second.Id], await FindAsync(new() { AssociatedCustomerId = 8 }));
         Assert.Equal([second.Id, first.Id], await FindAsync(new() { AssociatedCustomerId = 5 }));
         Assert.Equal([first.Id], await FindAsync(new() { AssociatedLeadId = 6 }));
 
