@@ -5,6 +5,12 @@ public class Campaign : BaseEntity
     public long AccountId { get; set; }
 
     public string Name { get; set; }
+
+    public long CampaignTypeId { get; set; }
+
+    public long CampaignCurrencyId { get; set; }
+
+    public decimal BudgetedCost { get; set; }
 }
 
 public class CampaignCollection : BaseEntityCollection<Campaign>

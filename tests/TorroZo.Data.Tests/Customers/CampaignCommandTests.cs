@@ -31,6 +31,9 @@ public class CampaignCommandTests
         Assert.Equal([autumn.Id], await FindAsync(new() { NameKeywords = "sale" }));
         var error = await Assert.ThrowsAsync<TorroZoDbException>(() => CreateAsync(null));
         Assert.Equal("Campaign name is required.", error.Message);
+        var typed = await CampaignCommand.CreateNewCampaignAsync(new Campaign
+            { AccountId = _account, Name = "Typed", CampaignTypeId = 3, CampaignCurrencyId = 2, BudgetedCost = 50 });
+        Assert.Equal([typed.Id], await FindAsync(new() { CampaignTypeId = 3, CampaignCurrencyId = 2, BudgetedCostFrom = 40 }));
     }
 
     [Fact]
