@@ -240,7 +240,7 @@ public class CustomerCommand
         }
 
         OeCore.Instance.QueueJob<Customer>(JobQueueType.IndexItem, customerId);
-        var info = await GetCustomerAsync(customerId);
+        var info = await GetCustomerAsync(customerId, skipCache: true);
         return info is { Status: EntityStatus.Deleted };
     }
 

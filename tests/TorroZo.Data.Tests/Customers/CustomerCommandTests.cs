@@ -34,6 +34,7 @@ public class CustomerCommandTests
 
         bert.Name = "Bert & Sons";
         Assert.Equal("Bert & Sons", (await CustomerCommand.UpdateCustomerAsync(bert)).Name);
+        Assert.Equal(anna.Id, (await CustomerCommand.GetCustomerAsync(anna.Id)).Id); // cached before the delete
         Assert.True(await CustomerCommand.DeleteCustomerAsync(anna.Id));
         Assert.Equal(bert.Id, (await FindAsync(new() { Status = EntityStatus.Active })).Single().Id);
         Assert.Equal(2, (await CustomerCommand.GetCustomerSummaryReportAsync(account)).TotalCustomers); // Bert and Self
