@@ -27,6 +27,8 @@ public class AddressCommandTests
 
         Assert.Equal(["Depot", "Office"], await NamesAsync());
         Assert.Equal(["Office"], await NamesAsync(AddressPurpose.Billing));
+        Assert.Empty(await AddressCommand.GetAddressesAsync(new AddressQuery
+            { OwnerCustomerId = _customer, CountryId = 353, SkipCache = true }));
         depot.Name = "Main depot";
         Assert.Equal("Main depot", (await AddressCommand.UpdateAddressAsync(depot)).Name);
         Assert.True(await AddressCommand.DeleteAddressAsync(office.Id));

@@ -169,6 +169,11 @@ public class AddressCommand
             }
         }
 
+        if (filters.CountryId > 0)
+        {
+            query += "  and countryId = @countryId";
+        }
+
         if (filters.AddressLocationId > 0)
         {
             query += "  and addressLocationId = @addressLocationId";
