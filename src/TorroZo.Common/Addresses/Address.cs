@@ -6,6 +6,8 @@ public class Address : BaseEntity
 
     public long CountryId { get; set; }
 
+    public long AddressLocationId { get; set; }
+
     public string AddressLine1 { get; set; }
 
     public string ZipPostcode { get; set; }

@@ -30,7 +30,10 @@ public class AddressCommandTests
         Assert.Empty(await AddressCommand.GetAddressesAsync(new AddressQuery
             { OwnerCustomerId = _customer, CountryId = 353, SkipCache = true }));
         depot.Name = "Main depot";
+        depot.AddressLocationId = 7;
         Assert.Equal("Main depot", (await AddressCommand.UpdateAddressAsync(depot)).Name);
+        Assert.Equal(depot.Id, (await AddressCommand.GetAddressesAsync(new AddressQuery
+            { OwnerCustomerId = _customer, AddressLocationId = 7, SkipCache = true })).Single().Id);
         Assert.True(await AddressCommand.DeleteAddressAsync(office.Id));
         Assert.Equal(EntityStatus.Deleted, (await AddressCommand.GetAddressAsync(office.Id)).Status);
         Assert.Equal(["Main depot"], await NamesAsync());
