@@ -26,6 +26,7 @@ public class CurrencyCommandTests
         Assert.Equal((eur, account, true), (euro.Id, euro.AccountId, euro.IsBaseCurrency));
         await SaveAsync(usd, 1.1m);
         Assert.Null(await SaveAsync(own, 1, true));
+        Assert.True((await SaveAsync(eur, 1, true)).IsBaseCurrency); // the base currency saved again
         Assert.Equal(1.2m, (await SaveAsync(usd, 1.2m)).ExchangeRateToBaseCurrency);
 
         var mine = await CurrencyCommand.GetAccountCurrenciesAsync(account, skipCache: true);

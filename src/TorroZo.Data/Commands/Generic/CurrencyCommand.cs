@@ -102,7 +102,7 @@ public class CurrencyCommand
                     long existingBaseCurrencyId = await db.ExecuteScalarAsync<long>(
                         "select currencyId from Currencies_Accounts where accountId = @AccountId and isBaseCurrency = 1 and status = @EntityStatus",
                         new { newAssociation.AccountId, EntityStatus = EntityStatus.Active });
-                    if (existingBaseCurrencyId > 0)
+                    if (existingBaseCurrencyId > 0 && existingBaseCurrencyId != newAssociation.CurrencyId)
                     {
                         throw new TorroZoDbException("Account has already been assigned with a base currency.",
                             LogEventIds.General.BusinessLogicCustomErrorId,
