@@ -32,7 +32,8 @@ public class AppAuthorizationCommand
 
     public static async ValueTask<bool> DeleteAsync(AppAuthorization authorization)
     {
-        return true;
+        using var db = new DbCentre();
+        return await db.AppAuthorizations.Delete(authorization, "Id = @Id").ExecuteAsync() > 0;
     }
 
 

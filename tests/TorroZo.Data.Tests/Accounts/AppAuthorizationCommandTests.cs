@@ -22,6 +22,7 @@ public class AppAuthorizationCommandTests
         Assert.Equal([valid.Id], await AppAuthorizationCommand.FindAsync(subject, 0, "valid", "permanent").Select(a => a.Id).ToListAsync());
         Assert.Equal(3, await AppAuthorizationCommand.FindBySubjectAsync(subject).CountAsync());
         Assert.Equal("revoked", (await AppAuthorizationCommand.FindByIdAsync(revoked.Id)).AuthStatus);
+        Assert.Equal((true, false), (await AppAuthorizationCommand.DeleteAsync(revoked), await AppAuthorizationCommand.DeleteAsync(revoked)));
         Assert.Null(await AppAuthorizationCommand.CreateAsync(new AppAuthorization { AppClientId = client, Subject = subject }));
     }
 }
