@@ -22,6 +22,8 @@ public class AppTokenCommandTests
         var other = await Create($"{clientId}-b", "valid", 1, 8);
 
         Assert.Equal([valid.Id, revoked.Id, other.Id], await AppTokenCommand.FindByApplicationIdAsync(client.Id).Select(t => t.Id).Order().ToListAsync());
+        Assert.Equal([valid.Id, revoked.Id], await AppTokenCommand.FindAsync($"{clientId}-a", clientId).Select(t => t.Id).Order().ToListAsync());
+        Assert.Empty(await AppTokenCommand.FindAsync($"{clientId}-a", "unknown").ToListAsync());
         Assert.Equal([revoked.Id], await AppTokenCommand.FindAsync($"{clientId}-a", clientId, "revoked").Select(t => t.Id).ToListAsync());
         Assert.Equal([valid.Id], await AppTokenCommand.FindAsync($"{clientId}-a", clientId, tokenType: (AppTokenType)1).Select(t => t.Id).ToListAsync());
         Assert.Equal([other.Id], await AppTokenCommand.FindBySubjectAsync($"{clientId}-b").Select(t => t.Id).ToListAsync());

@@ -21,14 +21,17 @@ public class AppTokenCommand
                 filter += $" and tokenStatus = @tokenStatus";
             if (tokenType != null)
                 filter += $"  and tokenType = @tokenType";
-            yield return await db.AppTokens.Query(filter)
+            foreach (var token in await db.AppTokens.Query(filter)
                 .Params(new
                 {
                     subject,
                     clientId,
                     tokenStatus,
                     tokenType
-                }).FetchAsync<AppToken>();
+                }).FetchAsync<AppToken, AppTokenCollection>())
+            {
+                yield return token;
+            }
         }
     }
 
