@@ -159,11 +159,11 @@ public static class MessageCommand
                         associatedJobId
                     })
                     .Paginated(pageIndex, pageSize, "Id asc")
-                    .FetchAsync<TorroZoMessage, TorroZoMessageCollection>();
+                    .FetchAsync<TC>();
 
 
         if (typeof(T) != typeof(WebhookPayload)) return (object)messages as TC;
-        var payloadResult = new WebhookPayloadCollection();
+        var payloadResult = new WebhookPayloadCollection { TotalRecordsCount = messages.TotalRecordsCount };
         if (!(messages?.Count > 0)) return (object)payloadResult as TC;
         payloadResult.AddRange(messages.Select(item => item as WebhookPayload));
 

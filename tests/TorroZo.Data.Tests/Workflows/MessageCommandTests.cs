@@ -28,6 +28,9 @@ public class MessageCommandTests
         var listed = await List(0, 10, job);
         Assert.Equal([first.Id, second.Id], listed.Select(m => m.Id));
         Assert.Equal("b@x.io", listed[1].RecipientAddressesInString);
+        var hooks = await MessageCommand.GetMessagesAsync<WebhookPayload, WebhookPayloadCollection>(0, 10, associatedJobId: job);
+        Assert.Equal([first.Id, second.Id], hooks.Select(m => m.Id));
+        Assert.Equal(2, hooks.TotalRecordsCount);
 
         Assert.True(await MessageCommand.MarkMessageAsSentAsync(second.Id, "250 OK"));
         var sent = await MessageCommand.GetMessageAsync(second.Id);
