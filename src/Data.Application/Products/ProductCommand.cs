@@ -193,7 +193,8 @@ public static partial class ProductCommand
 			}
 		}
 
-		var productFromDb = await FetchProductDataAsync(productId);
+		var productFromDb = GetFilteredProduct(await FetchProductDataAsync(productId, priceGroupId: priceGroupId),
+		                                       productVariantId, priceGroupId);
 		if (!skipCache)
 			OeCore.Instance.QueueJob<Product>(JobQueueType.IndexProduct, productId);
 		return productFromDb;

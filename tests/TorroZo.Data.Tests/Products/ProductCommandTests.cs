@@ -16,6 +16,12 @@ public class ProductCommandTests
         var listed = await ProductCommand.GetProductsAsync(new ProductQuery { QueryingAccountId = account, SkipCache = true });
         Assert.Equal([shirt.Id, hat.Id], listed.Select(p => p.Id));
         Assert.Equal(9.5m, Assert.Single(listed[0].TierPrices).UnitPrice);
+        var (wholesale, red) = (Make.Account(), await Make.Variant(shirt.Id, "Red"));
+        foreach (var (variant, price) in new[] { (0L, 8m), (red.Id, 7m) })
+            await TierPriceCommand.CreateTierPriceAsync(new TierPrice
+                { ProductId = shirt.Id, ProductVariantId = variant, TierPriceGroupId = wholesale, CurrencyId = 1, UnitPrice = price });
+        var seen = await ProductCommand.GetProductAsync(shirt.Id, red.Id, wholesale, skipCache: true);
+        Assert.Equal((7m, 2), (seen.CurrentUnitPrice?.UnitPrice, seen.TierPrices.Count));
 
         hat.Name = "Cap";
         Assert.Equal("Cap", (await ProductCommand.UpdateProductAsync(hat)).Name);
