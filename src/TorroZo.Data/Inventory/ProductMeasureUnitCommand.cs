@@ -174,7 +174,7 @@ public class ProductMeasureUnitCommand
 
         if (unitGroupId > 0)
         {
-            whereClause += " and (select count(UnitId) from MeasureUnitsInGroups where UnitGroupId=@UnitGroupId)>0 ";
+            whereClause += " and (select count(UnitId) from MeasureUnitsInGroups where UnitGroupId=@UnitGroupId and UnitId=Id)>0 ";
         }
 
         if (unitName.IsNotNullOrEmpty())

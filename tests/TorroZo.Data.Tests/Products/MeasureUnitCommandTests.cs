@@ -14,6 +14,9 @@ public class MeasureUnitCommandTests
         var box = await MeasureUnitCommand.CreateUnitAsync(new MeasureUnit { AccountId = account, Name = "Box" });
 
         Assert.Equal([box.Id, piece.Id], (await MeasureUnitCommand.GetUnitsAsync(0, 10, account)).Select(u => u.Id));
+        using (var db = new DbCentre())
+            await db.ExecuteAsync("insert into MeasureUnitsInGroups values (@Id, 77)", new { piece.Id });
+        Assert.Equal([piece.Id], (await MeasureUnitCommand.GetUnitsAsync(0, 10, account, 77)).Select(u => u.Id));
         box.Name = "Crate";
         Assert.Equal("Crate", (await MeasureUnitCommand.UpdateUnitAsync(box)).Name);
         Assert.True(await MeasureUnitCommand.DeleteUnitAsync(piece.Id));

@@ -17,6 +17,9 @@ public class ProductMeasureUnitCommandTests
         var units = await ProductMeasureUnitCommand.GetUnitsAsync(0, 0, product.Id);
         Assert.Equal([box, pack, piece], units.Select(u => u.Id));
         Assert.True(units[2].IsBaseUnit);
+        using (var db = new DbCentre())
+            await db.ExecuteAsync("insert into MeasureUnitsInGroups values (@pack, 78)", new { pack });
+        Assert.Equal([pack], (await ProductMeasureUnitCommand.GetUnitsAsync(0, 0, product.Id, unitGroupId: 78)).Select(u => u.Id));
 
         Assert.Equal(24, (await ProductMeasureUnitCommand.UpdateUnitAsync(product.Id, box, 24, false)).VolumeToBaseUnit);
         Assert.True(await ProductMeasureUnitCommand.DeleteUnitAsync(product.Id, pack));

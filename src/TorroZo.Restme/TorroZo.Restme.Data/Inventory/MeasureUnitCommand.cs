@@ -109,7 +109,7 @@ public class MeasureUnitCommand
 
                 //clause to retrieve unit within a group category
                 if (unitGroupId > 0)
-                    sqlCondition += " and (select count(UnitId) from MeasureUnitsInGroups where UnitGroupId=@UnitGroupId)>0 ";
+                    sqlCondition += " and (select count(UnitId) from MeasureUnitsInGroups where UnitGroupId=@UnitGroupId and UnitId=Id)>0 ";
                     
                 //get units by name keyword
                 if (unitName.IsNotNullOrEmpty())
