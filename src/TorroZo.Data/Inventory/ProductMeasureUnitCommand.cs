@@ -255,7 +255,10 @@ public class ProductMeasureUnitCommand
                     new { ProductId = productId, VolumeToBaseUnit = unitVolume });
                 if (result > 0)
                 {
-                    productBaseUnit = await GetUnitAsync(productId, newBaseUnitId);
+                    productBaseUnit = await db.MeasureUnitsInProducts
+                        .Query<ProductMeasureUnit, MeasureUnitInProduct>("productId=@ProductId and id=@MeasureUnitId")
+                        .Params(new { ProductId = productId, MeasureUnitId = newBaseUnitId})
+                        .FetchAsync();
                     if (productBaseUnit != null && productBaseUnit.Id == newBaseUnitId &&
                         productBaseUnit?.ProductId == productId)
                     {

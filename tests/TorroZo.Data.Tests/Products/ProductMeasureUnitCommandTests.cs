@@ -36,7 +36,7 @@ public class ProductMeasureUnitCommandTests
         var product = await Make.Product(account, unit: piece);
         await ProductMeasureUnitCommand.CreateUnitAsync(product.Id, box, 4, false);
 
-        Assert.NotNull(await ProductMeasureUnitCommand.SwitchBaseMeasureUnit(product.Id, box));
+        Assert.True((await ProductMeasureUnitCommand.SwitchBaseMeasureUnit(product.Id, box)).IsBaseUnit);
         Assert.True((await ProductMeasureUnitCommand.GetUnitAsync(product.Id, box)).IsBaseUnit);
         var old = await ProductMeasureUnitCommand.GetUnitAsync(product.Id, piece);
         Assert.Equal((false, 0.25m), (old.IsBaseUnit, old.VolumeToBaseUnit));
