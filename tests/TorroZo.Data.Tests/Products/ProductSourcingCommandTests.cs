@@ -1,5 +1,6 @@
 using TorroZo.Common.Products;
 using TorroZo.Common.Sales;
+using TorroZo.Common.Storage;
 using TorroZo.Data.Products;
 
 namespace TorroZo.Data.Tests.Products;
@@ -25,7 +26,13 @@ public class ProductSourcingCommandTests
     public async Task A_promoted_product_is_listed_for_its_channel_type_and_imported_with_its_variants_and_prices()
     {
         var (product, _) = await PromotedProduct(OeCore.Instance.TorroZoAccountId);
-        await Make.Variant(product.Id, "Red");
+        var red = await Make.Variant(product.Id, "Red");
+        var price = await TierPriceCommand.CreateTierPriceAsync(new TierPrice { ProductId = product.Id, ProductVariantId = red.Id, CurrencyId = 1, UnitPrice = 7 });
+        using (var db = new DbCentre())
+            await ProductPictureCommand.CreateProductPictureAsync(product.Id,
+                await db.FileItems.Insert(new FileItem { Name = "red" }).ExecuteInsertAsync(), red.Id, isDefaultPicture: true);
+        var sourced = Assert.Single(await ProductSourcingCommand.GetProductVariantsAsync(new ProductVariantQuery { ProductId = product.Id }));
+        Assert.Equal((price.Id, 1), (sourced.CurrentUnitPrice?.Id, sourced.Pictures?.Count));
         var listed = await ProductSourcingCommand.GetProductsAsync(new ProductQuery { SalesChannelType = SalesChannelType.InStore });
         Assert.Contains(product.Id, listed.Select(p => p.Id));
 

@@ -87,17 +87,23 @@ public static class ProductSourcingCommand
         {
             // get variant prices
             queryString =
-                "select * from TierPrices a inner join ProductVariants b on a.ProductVariantId=b.Id where a.IsDefaultPrice=1 and a.ProductId=@productId";
-            await db.TierPrices.FullQuery(queryString).Params(new { productId = productId })
+                "select a.* from TierPrices a inner join ProductVariants b on a.ProductVariantId=b.Id where a.IsDefaultPrice=1 and a.ProductId=@productId";
+            var prices = await db.TierPrices.FullQuery(queryString).Params(new { productId = productId })
                 .FetchAsync<TierPrice, TierPriceCollection>();
 
             
             // Get Pictures
             queryString =
                 "select * from FileItems a inner join FileItems_ProductPictures b on a.Id=b.FileItemId where a.Status=@Status and b.IsDefaultPicture=1 and b.ProductId=@productId";
-            await db.ProductPictures.FullQuery(queryString)
+            var pictures = await db.ProductPictures.FullQuery(queryString)
                 .Params(new { productId = productId, Status = EntityStatus.Active })
                 .FetchAsync<ProductPicture, ProductPictureCollection>();
+            foreach (var variant in ret)
+            {
+                variant.CurrentUnitPrice = prices.FirstOrDefault(p => p.ProductVariantId == variant.Id);
+                variant.Pictures = new ProductPictureCollection();
+                variant.Pictures.AddRange(pictures.Where(p => p.ProductVariantId == variant.Id));
+            }
         }
 
         return ret;
