@@ -42,8 +42,8 @@ public class ProductSourcingCommandTests
         Assert.True(await ProductSourcingCommand.ImportProductAsync(param));
         var copy = Assert.Single(await ProductCommand.GetProductsAsync(new ProductQuery { QueryingAccountId = account, SkipCache = true }));
         Assert.Equal(("Shirt", 3L, 6L), (copy.Name, copy.ProductCategoryId, copy.TierPrices[0].TierPriceGroupId));
-        Assert.Equal("Red", Assert.Single(await ProductSourcingCommand.GetProductVariantsAsync(new ProductVariantQuery
-            { ProductId = copy.Id })).Name);
+        var copied = Assert.Single(await ProductSourcingCommand.GetProductVariantsAsync(new ProductVariantQuery { ProductId = copy.Id }));
+        Assert.Equal(("Red", 7m), (copied.Name, copied.CurrentUnitPrice?.UnitPrice));
         param.TaxCategoryId = 0;
         Assert.False(await ProductSourcingCommand.ImportProductAsync(param));
     }

@@ -341,6 +341,7 @@ public static class ProductSourcingCommand
             .FetchAsync<ProductVariant, ProductVariantCollection>();
 
         var newVariants = new ProductVariantCollection();
+        var variantIds = new Dictionary<long, long>();
         
         if (variants is not null && variants.Count() > 0)
         {
@@ -354,6 +355,7 @@ public static class ProductSourcingCommand
                 // Clone each variant to the product which belongs to the same account
                 va.ProductId = product.Id;
                 va.CreatedOnUtc = DateTime.UtcNow;
+                var sourceVariantId = va.Id;
                 va.Id = await db.ProductVariants.Insert(va).ExecuteInsertAsync();
 
                 if (va.Id <= 0)
@@ -378,6 +380,7 @@ public static class ProductSourcingCommand
                 }
                 
                 newVariants.Add(va);
+                variantIds.Add(sourceVariantId, va.Id);
             }            
         }
 
@@ -406,6 +409,12 @@ public static class ProductSourcingCommand
                     {
                         tierPrice.MeasureUnitId = measure.Id;
                     }
+                }
+                
+                // if a variant is specified, map it to the copy's variant
+                if (variantIds.TryGetValue(tierPrice.ProductVariantId, out var variantId))
+                {
+                    tierPrice.ProductVariantId = variantId;
                 }
                 
                 tierPrice.Id = await db.TierPrices.Insert(tierPrice).ExecuteInsertAsync();
