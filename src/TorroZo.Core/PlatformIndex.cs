@@ -51,6 +51,10 @@ namespace TorroZo
       public static async Task ReindexAsync(long productId)
       {
         var product = await ProductCommand.GetProductAsync(productId, skipCache: true);
+        if (product?.Id > 0)
+        {
+          await product.IndexItAsync();
+        }
 
 
         await ProductPictureCommand.GetProductPicturesAsync(new ProductPictureSearchQuery { ProductId = productId, SkipCache = true });

@@ -56,8 +56,10 @@ public class PlatformIndexTests
             variants.Add(await ProductVariantCommand.CreateVariantAsync(
                 new ProductVariant { ProductId = product.Id, AccountId = product.AccountId, Name = name }, [1]));
         foreach (var variant in variants) await Redis.KeyDeleteAsync($"productvariant/{variant.Id}");
+        await Redis.KeyDeleteAsync($"product/{product.Id}");
 
         await PlatformIndex.Products.ReindexAsync(product.Id);
+        Assert.Equal("Reindexed", JObject.Parse(await Redis.StringGetAsync($"product/{product.Id}"))["Name"]!.ToString());
 
         foreach (var variant in variants)
         {
