@@ -17,6 +17,9 @@ public class ProductMeasureUnitCommandTests
         var units = await ProductMeasureUnitCommand.GetUnitsAsync(0, 0, product.Id);
         Assert.Equal([box, pack, piece], units.Select(u => u.Id));
         Assert.True(units[2].IsBaseUnit);
+        using (var db = new DbCentre())
+            await db.ExecuteAsync("insert into MeasureUnitsInGroups values (@pack, 78)", new { pack });
+        Assert.Equal([pack], (await ProductMeasureUnitCommand.GetUnitsAsync(0, 0, product.Id, unitGroupId: 78)).Select(u => u.Id));
 
         Assert.Equal(24, (await ProductMeasureUnitCommand.UpdateUnitAsync(product.Id, box, 24, false)).VolumeToBaseUnit);
         Assert.True(await ProductMeasureUnitCommand.DeleteUnitAsync(product.Id, pack));
@@ -33,7 +36,7 @@ public class ProductMeasureUnitCommandTests
         var product = await Make.Product(account, unit: piece);
         await ProductMeasureUnitCommand.CreateUnitAsync(product.Id, box, 4, false);
 
-        Assert.NotNull(await ProductMeasureUnitCommand.SwitchBaseMeasureUnit(product.Id, box));
+        Assert.True((await ProductMeasureUnitCommand.SwitchBaseMeasureUnit(product.Id, box)).IsBaseUnit);
         Assert.True((await ProductMeasureUnitCommand.GetUnitAsync(product.Id, box)).IsBaseUnit);
         var old = await ProductMeasureUnitCommand.GetUnitAsync(product.Id, piece);
         Assert.Equal((false, 0.25m), (old.IsBaseUnit, old.VolumeToBaseUnit));

@@ -87,17 +87,23 @@ public static class ProductSourcingCommand
         {
             // get variant prices
             queryString =
-                "select * from TierPrices a inner join ProductVariants b on a.ProductVariantId=b.Id where a.IsDefaultPrice=1 and a.ProductId=@productId";
-            await db.TierPrices.FullQuery(queryString).Params(new { productId = productId })
+                "select a.* from TierPrices a inner join ProductVariants b on a.ProductVariantId=b.Id where a.IsDefaultPrice=1 and a.ProductId=@productId";
+            var prices = await db.TierPrices.FullQuery(queryString).Params(new { productId = productId })
                 .FetchAsync<TierPrice, TierPriceCollection>();
 
             
             // Get Pictures
             queryString =
                 "select * from FileItems a inner join FileItems_ProductPictures b on a.Id=b.FileItemId where a.Status=@Status and b.IsDefaultPicture=1 and b.ProductId=@productId";
-            await db.ProductPictures.FullQuery(queryString)
+            var pictures = await db.ProductPictures.FullQuery(queryString)
                 .Params(new { productId = productId, Status = EntityStatus.Active })
                 .FetchAsync<ProductPicture, ProductPictureCollection>();
+            foreach (var variant in ret)
+            {
+                variant.CurrentUnitPrice = prices.FirstOrDefault(p => p.ProductVariantId == variant.Id);
+                variant.Pictures = new ProductPictureCollection();
+                variant.Pictures.AddRange(pictures.Where(p => p.ProductVariantId == variant.Id));
+            }
         }
 
         return ret;
@@ -335,6 +341,7 @@ public static class ProductSourcingCommand
             .FetchAsync<ProductVariant, ProductVariantCollection>();
 
         var newVariants = new ProductVariantCollection();
+        var variantIds = new Dictionary<long, long>();
         
         if (variants is not null && variants.Count() > 0)
         {
@@ -348,6 +355,7 @@ public static class ProductSourcingCommand
                 // Clone each variant to the product which belongs to the same account
                 va.ProductId = product.Id;
                 va.CreatedOnUtc = DateTime.UtcNow;
+                var sourceVariantId = va.Id;
                 va.Id = await db.ProductVariants.Insert(va).ExecuteInsertAsync();
 
                 if (va.Id <= 0)
@@ -372,6 +380,7 @@ public static class ProductSourcingCommand
                 }
                 
                 newVariants.Add(va);
+                variantIds.Add(sourceVariantId, va.Id);
             }            
         }
 
@@ -400,6 +409,12 @@ public static class ProductSourcingCommand
                     {
                         tierPrice.MeasureUnitId = measure.Id;
                     }
+                }
+                
+                // if a variant is specified, map it to the copy's variant
+                if (variantIds.TryGetValue(tierPrice.ProductVariantId, out var variantId))
+                {
+                    tierPrice.ProductVariantId = variantId;
                 }
                 
                 tierPrice.Id = await db.TierPrices.Insert(tierPrice).ExecuteInsertAsync();
