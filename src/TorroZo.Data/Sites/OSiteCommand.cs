@@ -23,7 +23,7 @@ public class OSiteRouteCommand
                     switch (route.SiteContentType)
                     {
                         case OSiteContentType.Product:
-                            query += " and FileItemId = @ContentId";
+                            query += " and ProductId = @ContentId";
                             if (route.EntityCategoryId > 0)
                             {
                                 query += " and entityCategoryId = @entityCategoryId";
@@ -33,7 +33,7 @@ public class OSiteRouteCommand
                             {
                                 { "SiteId", route.SiteId },
                                 {"SiteContentType", route.SiteContentType},
-                                {"ContentId", route.FileItemId},
+                                {"ContentId", route.ProductId},
                                 {"EntityCategoryId", route.EntityCategoryId},
                             };
                             break;

@@ -54,4 +54,16 @@ public class OSiteRouteCommandTests
         Assert.Equal((about.Id, "about"), (again.Id, again.UrlExpression));
         Assert.Equal("about2", other.UrlExpression);
     }
+
+    [Fact]
+    public async Task Each_product_gets_its_own_generated_route()
+    {
+        var site = Random.Shared.NextInt64(1, long.MaxValue);
+        Task<OSiteRoute> Generate(long product, string url) => OSiteRouteCommand.GenerateRouteAsync(new OSiteRoute
+            { SiteId = site, SiteContentType = OSiteContentType.Product, ProductId = product, UrlExpression = url });
+        await Generate(1, "boot");
+        var scarf = await Generate(2, "scarf");
+
+        Assert.Equal((2L, "scarf"), (scarf.ProductId, scarf.UrlExpression));
+    }
 }
