@@ -37,6 +37,7 @@ public class OSiteProductCommandTests
         Assert.Equal(["Boot"], listed.Select(p => p.Name));
         Assert.True(listed[0].SiteProductCategoryAssociations.Single().IsFeatured);
         Assert.Equal("Shoes", listed[0].AssociatedSiteProductCategories.Single().Name);
+        Assert.Equal("Sandal", (await OSiteProductCommand.GetSiteProductAsync(sandal, skipCache: true)).Name);
     }
 
     [Fact]

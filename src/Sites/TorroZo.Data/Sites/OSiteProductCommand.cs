@@ -28,7 +28,8 @@ public partial class OSiteProductCommand
             }
         }
 
-        oSiteProduct = await FetchSiteProductDataAsync(productId, siteId, priceGroupId: priceGroupId);
+        using DbCentre db = new();
+        oSiteProduct = await FetchSiteProductDataAsync(productId, siteId, db, priceGroupId);
         if (oSiteProduct is { Id: > 0 } && oSiteProduct.Id == productId && !skipCache)
         {
             OeCore.Instance.QueueJob<Product>(JobQueueType.CatalogProductIndexing, oSiteProduct.Id);
