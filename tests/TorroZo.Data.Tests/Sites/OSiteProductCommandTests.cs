@@ -38,6 +38,8 @@ public class OSiteProductCommandTests
         Assert.True(listed[0].SiteProductCategoryAssociations.Single().IsFeatured);
         Assert.Equal("Shoes", listed[0].AssociatedSiteProductCategories.Single().Name);
         Assert.Equal("Sandal", (await OSiteProductCommand.GetSiteProductAsync(sandal, skipCache: true)).Name);
+        Assert.Empty(await OSiteProductCommand.GetSiteProductsAsync(new SiteProductSearchQuery
+            { SiteId = site, ProductId = long.MaxValue, SkipCache = true }));
     }
 
     [Fact]

@@ -20,6 +20,7 @@ public partial class OSiteProductCommand
                 { nameof(filters.AccountId), filters.AccountId },
                 { nameof(filters.SiteId), filters.SiteId },
                 { nameof(filters.SiteProductCategoryId), filters.SiteProductCategoryId },
+                { nameof(filters.ProductId), filters.ProductId },
                 { nameof(filters.ProductIds), filters.ProductIds },
                 { nameof(filters.ProductVariantId), filters.ProductVariantId }
             }
@@ -47,6 +48,12 @@ public partial class OSiteProductCommand
         {
             searchDbQueryObj.Query +=
                 " and Id in (select sp.EntityId from EntityCategories_SiteProduct sp where sp.EntityCategoryId = @SiteProductCategoryId or sp.EntityCategoryId in (select f.Id from vw_FlattenedEntityCategoryHierarchy f where f.parentId = @SiteProductCategoryId))";
+        }
+
+        if (filters.ProductId > 0)
+        {
+            searchDbQueryObj.Query += " and Id = @ProductId";
+            searchDbQueryObj.EsQueryContainer &= searchDbQueryObj.EsQueryDescriptor.Ids(i => i.Values(filters.ProductId));
         }
 
         if (filters.ProductIds is { Length: > 0 })
