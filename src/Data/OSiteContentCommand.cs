@@ -86,6 +86,7 @@ public class OSiteContentCommand
                 {
                     var newContentId = await db.OSiteContents.Insert(content, grabKey: true).ExecuteInsertAsync();
                     var success = newContentId > 0;
+                    content.Id = newContentId;
                     if (success && content.OriginalContentId > 0)
                     {
                         var whereCondition = "ISNULL(originalContentId,0) = @originalContentId and ISNULL(versionType,@versionType) = @versionType and ISNULL(languageId,0) = @languageId";

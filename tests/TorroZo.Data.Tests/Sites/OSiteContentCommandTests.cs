@@ -1,3 +1,4 @@
+using Newtonsoft.Json.Linq;
 using TorroZo.Common.Sites;
 using TorroZo.Data.Sites;
 
@@ -23,6 +24,8 @@ public class OSiteContentCommandTests
         var about = await Create(site, "About us");
         var faq = await Create(site, "FAQ");
         Assert.Equal([about.Id, faq.Id], (await List(site)).Select(c => c.Id));
+        var jobs = (await OeCore.Instance.DataCacheRedis.Database.ListRangeAsync(OeCore.JobQueueKey)).Select(j => JObject.Parse(j));
+        Assert.Contains(jobs, j => (string)j["EntityType"] == typeof(OSiteContent).FullName && (long?)j["Id"] == faq.Id);
 
         about.Name = "Who we are";
         Assert.Equal("Who we are", (await OSiteContentCommand.UpdateContentAsync(about)).Name);

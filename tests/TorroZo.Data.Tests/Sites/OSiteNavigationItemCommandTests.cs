@@ -1,3 +1,4 @@
+using Newtonsoft.Json.Linq;
 using TorroZo.Common.Sites;
 using TorroZo.Data.Sites;
 
@@ -25,6 +26,9 @@ public class OSiteNavigationItemCommandTests
         var home = await Create(site, "Home");
         var shop = await Create(site, "Shop");
         Assert.Equal(["Home", "Shop"], await Names(site));
+        var jobs = (await OeCore.Instance.DataCacheRedis.Database.ListRangeAsync(OeCore.JobQueueKey)).Select(j => JObject.Parse(j));
+        Assert.Contains(jobs, j => (string)j["EntityType"] == typeof(OSiteNavigationItem).FullName && (long?)j["Id"] == shop.Id);
+        Assert.Contains(jobs, j => (string)j["EntityType"] == typeof(OSite).FullName && (long?)j["Id"] == site);
 
         shop.Name = "Store";
         Assert.Equal("Store", (await OSiteNavigationItemCommand.UpdateNavigationItemAsync(shop)).Name);

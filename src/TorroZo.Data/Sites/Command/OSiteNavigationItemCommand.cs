@@ -296,6 +296,8 @@ public class OSiteNavigationItemCommand
             }
 
             transaction.Commit();
+            newNavItem = await centre.OSiteNavigationItems.Query("Id = @newId").Params(new { newId })
+                .FetchAsync<OSiteNavigationItem>();
             newNavItem = await FetchSiteNavItemDataAsync(newNavItem, centre);
             await PlatformIndex.IndexItAsync(newNavItem);
             OeCore.Instance.QueueJob<OSiteNavigationItem>(JobQueueType.ReIndexEntity, newNavItem.Id);
