@@ -32,6 +32,8 @@ public class OSiteNavigationItemCommandTests
 
         shop.Name = "Store";
         Assert.Equal("Store", (await OSiteNavigationItemCommand.UpdateNavigationItemAsync(shop)).Name);
+        Assert.True(await OSiteNavigationItemCommand.UpdatePromotionIdsInStringAsync(
+            new OSiteNavigationItemAssociation { EntityId = site, EntityCategoryId = shop.Id, PromotionIdsInString = "1,2" }));
         Assert.True(await OSiteNavigationItemCommand.ChangeNavigationItemStatus(home.Id, EntityStatus.Deleted));
         Assert.Equal(["Store"], await Names(site));
     }

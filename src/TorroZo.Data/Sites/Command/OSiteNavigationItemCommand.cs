@@ -524,7 +524,7 @@ public class OSiteNavigationItemCommand
         {
             using var db = new DbCentre();
             using var trans = await db.GetDbTransactionAsync();
-            await db.EntityCategorySiteNavigationItemAssociation
+            var updated = await db.EntityCategorySiteNavigationItemAssociation
                 .FullQuery(
                     "Update EntityCategories_SiteNavigation Set PromotionIdsInString=@promotionIdsInString where EntityId=@entityId and EntityCategoryId=@entityCategoryId")
                 .Params(new {model.EntityId, model.EntityCategoryId, model.PromotionIdsInString})
@@ -544,6 +544,8 @@ public class OSiteNavigationItemCommand
                     await PlatformIndex.IndexItAsync(siteNav);
                 }
             }
+
+            return updated > 0;
         }
         
         return false;
