@@ -226,7 +226,7 @@ public class CartItemCommand
 		using var db = new DbCentre();
 		return await db.CartItems
 			.FullQuery("delete from OSiteCartItems where id in (" + string.Join(',', cartItemIds) + ")")
-			.ExecuteScalarAsync<int>() > 0;
+			.ExecuteAsync() > 0;
 	}
 
 	public static async Task<bool> ClearCartItemsAsync(long accountId, CartType cartType, long userId,

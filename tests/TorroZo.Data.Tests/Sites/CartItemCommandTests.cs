@@ -32,6 +32,7 @@ public class CartItemCommandTests
         Assert.Equal(4, (await CartItemCommand.UpdateCartItemAsync(shoe)).Quantity);
         Assert.True(await CartItemCommand.DeleteCartItemAsync(hat.Id));
         Assert.Equal([(7L, 4m)], await Items(account, user));
+        Assert.True(await CartItemCommand.ClearCustomerCartAsync([shoe.Id]));
     }
 
     [Fact]
