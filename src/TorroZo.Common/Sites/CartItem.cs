@@ -23,6 +23,8 @@ public class CartItem : BaseEntity
     public decimal Quantity { get; set; }
 
     public long QuantityMeasureUnitId { get; set; }
+
+    public string JsonAttributeValues { get; set; }
 }
 
 public class CartItemCollection : BaseEntityCollection<CartItem>

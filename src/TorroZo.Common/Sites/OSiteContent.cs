@@ -9,6 +9,10 @@ public class OSiteContent : BaseEntity
 
     public string Name { get; set; }
 
+    public string BodyContent { get; set; }
+
+    public OSiteContentType SiteContentType { get; set; }
+
     // null: in no particular language, listed with the site's default language
     public long? LanguageId { get; set; }
 

@@ -7,11 +7,11 @@ namespace TorroZo.Data.Tests.Sites;
 public class CartItemCommandTests
 {
     private static Task<CartItem> Add(long account, long? user, long product, decimal quantity = 1,
-        string device = null) =>
+        string device = null, string attributes = null) =>
         CartItemCommand.AddNewItemAsync(new CartItem
         {
             AccountId = account, SiteId = 3, UserId = user, CartFingerprint = device, ProductId = product,
-            Quantity = quantity, QuantityMeasureUnitId = 1, CartType = CartType.Wishlist
+            Quantity = quantity, QuantityMeasureUnitId = 1, CartType = CartType.Wishlist, JsonAttributeValues = attributes
         });
 
     private static async Task<IEnumerable<(long, decimal)>> Items(long account, long user) =>
@@ -23,10 +23,12 @@ public class CartItemCommandTests
     {
         var account = Random.Shared.NextInt64(1, long.MaxValue);
         var user = Random.Shared.NextInt64(1, long.MaxValue);
-        var shoe = await Add(account, user, 7);
-        var hat = await Add(account, user, 8, 2);
+        var shoe = await Add(account, user, 7, attributes: "[{\"AttributeId\":12,\"Value\":\"Red\"}]");
+        var hat = await Add(account, user, 8, 2, attributes: "[{\"AttributeId\":12,\"Value\":\"Blue\"}]");
         await Add(account, user, 8, 3);
         Assert.Equal([(8L, 5m), (7L, 1m)], await Items(account, user));
+        Assert.Equal([7L], (await CartItemCommand.GetCartItemsAsync(0, 10, CartType.Wishlist, account, userId: user,
+            attributeValues: new() { [12] = "Red" })).Select(i => i.ProductId));
 
         shoe.Quantity = 4;
         Assert.Equal(4, (await CartItemCommand.UpdateCartItemAsync(shoe)).Quantity);

@@ -11,7 +11,7 @@ public class OSiteContentCommandTests
         OSiteContentCommand.CreateContentAsync(new OSiteContent
         {
             SiteId = site, AuthorUserId = 1, Name = name, Status = EntityStatus.Active, LanguageId = language,
-            OriginalContentId = original
+            OriginalContentId = original, SiteContentType = OSiteContentType.Page, BodyContent = $"Welcome to {name}"
         });
 
     private static Task<OSiteContentCollection> List(long site, long language = 0) =>
@@ -24,6 +24,8 @@ public class OSiteContentCommandTests
         var about = await Create(site, "About us");
         var faq = await Create(site, "FAQ");
         Assert.Equal([about.Id, faq.Id], (await List(site)).Select(c => c.Id));
+        Assert.Equal([about.Id, faq.Id], (await OSiteContentCommand.GetContentsAsync(0, 10, site, "welcome",
+            OSiteContentType.Page, 0, null, "name_asc")).Select(c => c.Id));
         var jobs = (await OeCore.Instance.DataCacheRedis.Database.ListRangeAsync(OeCore.JobQueueKey)).Select(j => JObject.Parse(j));
         Assert.Contains(jobs, j => (string)j["EntityType"] == typeof(OSiteContent).FullName && (long?)j["Id"] == faq.Id);
 
