@@ -43,6 +43,14 @@ create table OSiteRoutes
     IsPrimary        boolean
 );
 
+-- A route of no product or no category is stored with NULL there, as the commands' SQL reads it ("productId is
+-- null", "EntityCategoryId is null"), where the entity writes 0.
+create trigger OSiteRoutes_NoneAsNull
+    before insert or update
+    on OSiteRoutes
+    for each row
+execute function ZeroAsNull('ProductId', 'EntityCategoryId');
+
 -- The site product categories (entity categories) that a product sits in.
 create table EntityCategories_SiteProduct
 (

@@ -419,7 +419,7 @@ public class OSiteRouteCommand
 
     private static async Task<OSiteRouteCollection?> CancelOthersPrimary(OSiteRoute route, DbCentre db)
     {
-        var query = " isPrimary=1 and siteId=@SiteId and ProductId=@ProductId and EntityCategoryId=@EntityCategoryId";
+        var query = " isPrimary=1 and siteId=@SiteId and ISNULL(ProductId,0)=@ProductId and ISNULL(EntityCategoryId,0)=@EntityCategoryId";
         if (route.Id > 0)
         {
             query += " and Id<>@Id";

@@ -1,4 +1,6 @@
+using TorroZo.Common.Sites;
 using TorroZo.Data.Platform;
+using TorroZo.Data.Sites;
 
 namespace TorroZo.Data.Tests.Platform;
 
@@ -43,6 +45,8 @@ public class FixerCommandTests
                               "values (10, @id, true, 'shoes')", new { id = products[1] });
         var routes = await InsertAsync(db, "insert into OSiteRoutes (status, productId, entityCategoryId) " +
                                            $"values (10, {products[0]}, null), (10, {products[0]}, 3)");
+        var made = await OSiteRouteCommand.CreatePermalinkRouteAsync(new OSiteRoute
+            { SiteId = Random.Shared.NextInt64(1, long.MaxValue), ProductId = products[1], UrlExpression = "boots" });
 
         var withoutRoutes = (await FixerCommand.GetAllSiteProductsWithNoRoutesAsync()).Select(p => p.Id).ToList();
         var withoutCategory = (await FixerCommand.GetAllSiteProductRoutesWithNoEntityCategoryAsync()).Select(r => r.Id).ToList();
@@ -50,6 +54,7 @@ public class FixerCommandTests
         Assert.Contains(products[0], withoutRoutes);
         Assert.DoesNotContain(products[1], withoutRoutes);
         Assert.Contains(routes[0], withoutCategory);
+        Assert.Contains(made.Id, withoutCategory);
         Assert.DoesNotContain(routes[1], withoutCategory);
     }
 }

@@ -8,10 +8,10 @@ namespace TorroZo.Data.Tests.Sites;
 public class OSiteNavigationItemCommandTests
 {
     private static Task<OSiteNavigationItem> Create(long site, string name, bool home = false,
-        EntityType type = EntityType.Site) =>
+        EntityType type = EntityType.Site, OSiteContentType content = OSiteContentType.Page) =>
         OSiteNavigationItemCommand.CreateNavigationItemAsync(new OSiteNavigationItem
         {
-            AccountId = 1, EntityId = site, EntityType = type, Name = name, SiteContentType = OSiteContentType.Page,
+            AccountId = 1, EntityId = site, EntityType = type, Name = name, SiteContentType = content,
             IsSiteHomePage = home
         });
 
@@ -53,5 +53,20 @@ public class OSiteNavigationItemCommandTests
 
         Assert.Equal(home.Id, (await OSiteNavigationItemCommand.GetHomePageNavigationItemAsync(site, true)).Id);
         Assert.False((await OSiteNavigationItemCommand.GetNavigationItemAsync(old.Id, skipCache: true)).IsSiteHomePage);
+    }
+
+    [Fact]
+    public async Task A_site_product_category_shows_its_permalink()
+    {
+        var site = Random.Shared.NextInt64(1, long.MaxValue);
+        var shoes = await Create(site, "Shoes", content: OSiteContentType.SiteProductCategory);
+        var route = await OSiteRouteCommand.CreatePermalinkRouteAsync(new OSiteRoute
+        {
+            SiteId = site, EntityCategoryId = shoes.Id, SiteContentType = OSiteContentType.SiteProductCategory,
+            UrlExpression = "shoes"
+        });
+
+        Assert.Equal(route.Id,
+            (await OSiteNavigationItemCommand.GetNavigationItemAsync(shoes.Id, skipCache: true)).SiteProductCategoryPermalink?.Id);
     }
 }
