@@ -23,7 +23,7 @@ public class OSiteRouteCommand
                     switch (route.SiteContentType)
                     {
                         case OSiteContentType.Product:
-                            query += " and FileItemId = @ContentId";
+                            query += " and ProductId = @ContentId";
                             if (route.EntityCategoryId > 0)
                             {
                                 query += " and entityCategoryId = @entityCategoryId";
@@ -33,7 +33,7 @@ public class OSiteRouteCommand
                             {
                                 { "SiteId", route.SiteId },
                                 {"SiteContentType", route.SiteContentType},
-                                {"ContentId", route.FileItemId},
+                                {"ContentId", route.ProductId},
                                 {"EntityCategoryId", route.EntityCategoryId},
                             };
                             break;
@@ -419,7 +419,7 @@ public class OSiteRouteCommand
 
     private static async Task<OSiteRouteCollection?> CancelOthersPrimary(OSiteRoute route, DbCentre db)
     {
-        var query = " isPrimary=1 and siteId=@SiteId and ProductId=@ProductId and EntityCategoryId=@EntityCategoryId";
+        var query = " isPrimary=1 and siteId=@SiteId and ISNULL(ProductId,0)=@ProductId and ISNULL(EntityCategoryId,0)=@EntityCategoryId";
         if (route.Id > 0)
         {
             query += " and Id<>@Id";

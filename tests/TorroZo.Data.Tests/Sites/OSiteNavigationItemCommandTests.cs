@@ -1,3 +1,4 @@
+using Newtonsoft.Json.Linq;
 using TorroZo.Common.Sites;
 using TorroZo.Data.Sites;
 
@@ -7,10 +8,10 @@ namespace TorroZo.Data.Tests.Sites;
 public class OSiteNavigationItemCommandTests
 {
     private static Task<OSiteNavigationItem> Create(long site, string name, bool home = false,
-        EntityType type = EntityType.Site) =>
+        EntityType type = EntityType.Site, OSiteContentType content = OSiteContentType.Page) =>
         OSiteNavigationItemCommand.CreateNavigationItemAsync(new OSiteNavigationItem
         {
-            AccountId = 1, EntityId = site, EntityType = type, Name = name, SiteContentType = OSiteContentType.Page,
+            AccountId = 1, EntityId = site, EntityType = type, Name = name, SiteContentType = content,
             IsSiteHomePage = home
         });
 
@@ -25,9 +26,14 @@ public class OSiteNavigationItemCommandTests
         var home = await Create(site, "Home");
         var shop = await Create(site, "Shop");
         Assert.Equal(["Home", "Shop"], await Names(site));
+        var jobs = (await OeCore.Instance.DataCacheRedis.Database.ListRangeAsync(OeCore.JobQueueKey)).Select(j => JObject.Parse(j));
+        Assert.Contains(jobs, j => (string)j["EntityType"] == typeof(OSiteNavigationItem).FullName && (long?)j["Id"] == shop.Id);
+        Assert.Contains(jobs, j => (string)j["EntityType"] == typeof(OSite).FullName && (long?)j["Id"] == site);
 
         shop.Name = "Store";
         Assert.Equal("Store", (await OSiteNavigationItemCommand.UpdateNavigationItemAsync(shop)).Name);
+        Assert.True(await OSiteNavigationItemCommand.UpdatePromotionIdsInStringAsync(
+            new OSiteNavigationItemAssociation { EntityId = site, EntityCategoryId = shop.Id, PromotionIdsInString = "1,2" }));
         Assert.True(await OSiteNavigationItemCommand.ChangeNavigationItemStatus(home.Id, EntityStatus.Deleted));
         Assert.Equal(["Store"], await Names(site));
     }
@@ -47,5 +53,20 @@ public class OSiteNavigationItemCommandTests
 
         Assert.Equal(home.Id, (await OSiteNavigationItemCommand.GetHomePageNavigationItemAsync(site, true)).Id);
         Assert.False((await OSiteNavigationItemCommand.GetNavigationItemAsync(old.Id, skipCache: true)).IsSiteHomePage);
+    }
+
+    [Fact]
+    public async Task A_site_product_category_shows_its_permalink()
+    {
+        var site = Random.Shared.NextInt64(1, long.MaxValue);
+        var shoes = await Create(site, "Shoes", content: OSiteContentType.SiteProductCategory);
+        var route = await OSiteRouteCommand.CreatePermalinkRouteAsync(new OSiteRoute
+        {
+            SiteId = site, EntityCategoryId = shoes.Id, SiteContentType = OSiteContentType.SiteProductCategory,
+            UrlExpression = "shoes"
+        });
+
+        Assert.Equal(route.Id,
+            (await OSiteNavigationItemCommand.GetNavigationItemAsync(shoes.Id, skipCache: true)).SiteProductCategoryPermalink?.Id);
     }
 }

@@ -296,6 +296,8 @@ public class OSiteNavigationItemCommand
             }
 
             transaction.Commit();
+            newNavItem = await centre.OSiteNavigationItems.Query("Id = @newId").Params(new { newId })
+                .FetchAsync<OSiteNavigationItem>();
             newNavItem = await FetchSiteNavItemDataAsync(newNavItem, centre);
             await PlatformIndex.IndexItAsync(newNavItem);
             OeCore.Instance.QueueJob<OSiteNavigationItem>(JobQueueType.ReIndexEntity, newNavItem.Id);
@@ -522,7 +524,7 @@ public class OSiteNavigationItemCommand
         {
             using var db = new DbCentre();
             using var trans = await db.GetDbTransactionAsync();
-            await db.EntityCategorySiteNavigationItemAssociation
+            var updated = await db.EntityCategorySiteNavigationItemAssociation
                 .FullQuery(
                     "Update EntityCategories_SiteNavigation Set PromotionIdsInString=@promotionIdsInString where EntityId=@entityId and EntityCategoryId=@entityCategoryId")
                 .Params(new {model.EntityId, model.EntityCategoryId, model.PromotionIdsInString})
@@ -542,6 +544,8 @@ public class OSiteNavigationItemCommand
                     await PlatformIndex.IndexItAsync(siteNav);
                 }
             }
+
+            return updated > 0;
         }
         
         return false;
