@@ -133,6 +133,7 @@ public class PromotionCriterionCommand
         if (recordsChanged == 1)
         {
             trans.Commit();
+            await GetPromotionCriteriaByAccountAsync((await GetPromotionCriterionAsync(id)).AccountId, true);
             OeCore.Instance.QueueJob<PromotionCriterion>(JobQueueType.DeleteSearchableEntity, id);
             return true;
         }
