@@ -5,8 +5,8 @@ namespace TorroZo.Data.Tests.Shipping;
 [Collection("db")]
 public class ShippingMethodCommandTests
 {
-    private static async Task<IEnumerable<long>> Ids(long account, long siteId = 0, long countryId = 0) =>
-        (await ShippingMethodCommand.GetShippingMethodsAsync(account, countryId: countryId, siteId: siteId, skipCache: true)).Select(m => m.Id);
+    private static async Task<IEnumerable<long>> Ids(long account, long siteId = 0, long countryId = 0, long salesChannelId = 0) =>
+        (await ShippingMethodCommand.GetShippingMethodsAsync(account, countryId: countryId, siteId: siteId, salesChannelId: salesChannelId, skipCache: true)).Select(m => m.Id);
 
     [Fact]
     public async Task Methods_are_created_listed_in_their_order_renamed_and_deleted()
@@ -36,22 +36,30 @@ public class ShippingMethodCommandTests
     {
         var account = Seed.Account();
         var (site, otherSite) = (Seed.Account(), Seed.Account());
+        var (till, online) = (Seed.Account(), Seed.Account());
         var everywhere = await Seed.MethodAsync(account, "Everywhere", 1);
         var local = await Seed.MethodAsync(account, "Local", 2);
         var elsewhere = await Seed.MethodAsync(account, "Elsewhere", 3);
         var country = await Seed.CountryAsync("Ruritania");
         var region = await Seed.RowAsync("insert into AddressLocations (Status, CountryId, ShortName) values (10, @country, 'Strelsau')", new { country });
+        var town = await Seed.RowAsync("insert into AddressLocations (Status, CountryId, ShortName) values (10, @country, 'Zenda')", new { country });
 
         Assert.Equal([local.Id], (await ShippingMethodCommand.AssociateShippingMethodsToSiteAsync(site, [local.Id])).Select(m => m.Id));
         await ShippingMethodCommand.AssociateShippingMethodsToSiteAsync(otherSite, [elsewhere.Id]);
         Assert.Equal([everywhere.Id, local.Id], await Ids(account, siteId: site));
 
+        await ShippingMethodCommand.AssociateShippingMethodsToSalesChannelAsync(till, [local.Id]);
+        Assert.Equal([everywhere.Id, elsewhere.Id], await Ids(account, salesChannelId: online));
+
         await ShippingMethodCommand.AssociateShippingMethodsToCountryAsync(account, country, [elsewhere.Id]);
         await ShippingMethodCommand.AssociateShippingMethodsToCountryAsync(account, country, [elsewhere.Id], true);
         Assert.Equal([everywhere.Id, local.Id], await Ids(account, countryId: country));
 
-        // the geocoding stand-in reads "Strelsau" as the region of the country named after it
         await ShippingMethodCommand.AssociateShippingMethodsToAddressLocationAsync(account, region, [local.Id], true);
+        Assert.Equal([everywhere.Id, elsewhere.Id], (await ShippingMethodCommand.GetShippingMethodsAsync(account,
+            addressLocations: [new() { Id = town }, new() { Id = region }])).Select(m => m.Id));
+
+        // the geocoding stand-in reads "Strelsau" as the region of the country named after it
         async Task<IEnumerable<long>> Eligible(string postcode) =>
             (await ShippingMethodCommand.GetEligibleShippingMethodsAsync(postcode, account, country, site)).Select(m => m.Id).Order();
         Assert.Equal([everywhere.Id, local.Id], await Eligible("1234"));

@@ -106,6 +106,12 @@ namespace TorroZo.Data.Shippings
                         " and ((select count(shippingMethodId) from ShippingMethods_Sites where shippingMethodId=id)=0 or (id in (select shippingMethodId from ShippingMethods_Sites where siteId=@SiteId and ISNULL(IsExclusion,0) = 0)))";
                 }
 
+                if (salesChannelId > 0)
+                {
+                    whereClause1 +=
+                        " and ((select count(shippingMethodId) from ShippingMethods_SalesChannels where shippingMethodId=id)=0 or (id in (select shippingMethodId from ShippingMethods_SalesChannels where salesChannelId=@SalesChannelId and ISNULL(IsExclusion,0) = 0)))";
+                }
+
                 if (addressLocations?.Count>0)
                 {
                     whereClause1 +=" and (";
@@ -114,7 +120,7 @@ namespace TorroZo.Data.Shippings
                         whereClause1 += $" (select count(addressLocationId) from ShippingMethods_AddressLocations al where al.ShippingMethodId = Id and al.isExclusion = 1 and al.addressLocationId={location.Id} ) = 0";
                         if (addressLocations.IndexOf(location) != addressLocations.Count - 1)
                         {
-                            whereClause1 += " or ";
+                            whereClause1 += " and ";
                         }
                     }
 
@@ -123,7 +129,7 @@ namespace TorroZo.Data.Shippings
 
                 var ret = await db.ShippingMethods
                     .Query(whereClause1, "SortOrder asc, Name Asc")
-                    .Params(new { accountId, countryId, siteId })
+                    .Params(new { accountId, countryId, siteId, salesChannelId })
                     .FetchAsync<ShippingMethod, ShippingMethodCollection>();
                 if (addressLocations == null || !(addressLocations?.Count > 0))
                 {
