@@ -21,4 +21,9 @@ public class ShippingMethodCollection : BaseEntityCollection<ShippingMethod>
     public static string GetShippingMethodsBySiteIndexId(long siteId) => $"site_{siteId}";
 
     public static string GetShippingMethodsBySalesChannelId(long salesChannelId) => $"salesChannel_{salesChannelId}";
+
+    public static string GetShippingMethodsByAddressLocationIndexId(long accountId, long addressLocationId) =>
+        $"account_{accountId}_location_{addressLocationId}";
+
+    public static string GetEnabledShippingMethodsIndexId(string indexId) => $"enabled_{indexId}";
 }

@@ -5,8 +5,8 @@ namespace TorroZo.Data.Tests.Shipping;
 [Collection("db")]
 public class ShippingMethodCommandTests
 {
-    private static async Task<IEnumerable<long>> Ids(long account, long siteId = 0, long countryId = 0, long salesChannelId = 0) =>
-        (await ShippingMethodCommand.GetShippingMethodsAsync(account, countryId: countryId, siteId: siteId, salesChannelId: salesChannelId, skipCache: true)).Select(m => m.Id);
+    private static async Task<IEnumerable<long>> Ids(long account, long siteId = 0, long countryId = 0, long salesChannelId = 0, bool skipCache = true) =>
+        (await ShippingMethodCommand.GetShippingMethodsAsync(account, countryId: countryId, siteId: siteId, salesChannelId: salesChannelId, skipCache: skipCache)).Select(m => m.Id);
 
     [Fact]
     public async Task Methods_are_created_listed_in_their_order_renamed_and_deleted()
@@ -44,18 +44,24 @@ public class ShippingMethodCommandTests
         var region = await Seed.RowAsync("insert into AddressLocations (Status, CountryId, ShortName) values (10, @country, 'Strelsau')", new { country });
         var town = await Seed.RowAsync("insert into AddressLocations (Status, CountryId, ShortName) values (10, @country, 'Zenda')", new { country });
 
+        await Ids(account, siteId: site, skipCache: false);
         Assert.Equal([local.Id], (await ShippingMethodCommand.AssociateShippingMethodsToSiteAsync(site, [local.Id])).Select(m => m.Id));
         await ShippingMethodCommand.AssociateShippingMethodsToSiteAsync(otherSite, [elsewhere.Id]);
-        Assert.Equal([everywhere.Id, local.Id], await Ids(account, siteId: site));
+        Assert.Equal([everywhere.Id, local.Id], await Ids(account, siteId: site, skipCache: false));
+        Assert.Equal([local.Id], (await ShippingMethodCommand.GetEnabledShippingMethodsBySiteAsync(site)).Select(m => m.Id));
 
         await ShippingMethodCommand.AssociateShippingMethodsToSalesChannelAsync(till, [local.Id]);
         Assert.Equal([everywhere.Id, elsewhere.Id], await Ids(account, salesChannelId: online));
+        Assert.Empty(await ShippingMethodCommand.GetEnabledShippingMethodsBySalesChannelAsync(online));
 
         await ShippingMethodCommand.AssociateShippingMethodsToCountryAsync(account, country, [elsewhere.Id]);
         await ShippingMethodCommand.AssociateShippingMethodsToCountryAsync(account, country, [elsewhere.Id], true);
         Assert.Equal([everywhere.Id, local.Id], await Ids(account, countryId: country));
+        Assert.Equal([elsewhere.Id], (await ShippingMethodCommand.GetEnabledShippingMethodsByCountryAsync(account, country)).Select(m => m.Id));
 
         await ShippingMethodCommand.AssociateShippingMethodsToAddressLocationAsync(account, region, [local.Id], true);
+        await Ids(account, countryId: region); // caches a country's list under the region's id
+        Assert.Equal([local.Id], (await ShippingMethodCommand.GetEnabledShippingMethodsByAddressLocationAsync(account, region)).Select(m => m.Id));
         Assert.Equal([everywhere.Id, elsewhere.Id], (await ShippingMethodCommand.GetShippingMethodsAsync(account,
             addressLocations: [new() { Id = town }, new() { Id = region }])).Select(m => m.Id));
 

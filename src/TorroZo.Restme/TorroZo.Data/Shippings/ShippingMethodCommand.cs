@@ -500,7 +500,7 @@ namespace TorroZo.Data.Shippings
                 {
                     result = await PlatformIndex
                         .GetFromIndexAsync<ShippingMethod, ShippingMethodCollection>(ShippingMethodCollection
-                            .GetShippingMethodsBySiteIndexId(siteId));
+                            .GetEnabledShippingMethodsIndexId(ShippingMethodCollection.GetShippingMethodsBySiteIndexId(siteId)));
                     if (result != null)
                     {
                         return result;
@@ -520,7 +520,7 @@ namespace TorroZo.Data.Shippings
                 {
                     ThreadUtils.RunInBackgroundAndForget(
                         PlatformIndex.IndexItAsync(result,
-                            ShippingMethodCollection.GetShippingMethodsBySiteIndexId(siteId)));
+                            ShippingMethodCollection.GetEnabledShippingMethodsIndexId(ShippingMethodCollection.GetShippingMethodsBySiteIndexId(siteId))));
                 }
             }
 
@@ -543,7 +543,7 @@ namespace TorroZo.Data.Shippings
                 if (!skipCache)
                 {
                     result = await PlatformIndex.GetFromIndexAsync<ShippingMethod, ShippingMethodCollection>(
-                        ShippingMethodCollection.GetShippingMethodsByCountryIndexId(accountId, countryId));
+                        ShippingMethodCollection.GetEnabledShippingMethodsIndexId(ShippingMethodCollection.GetShippingMethodsByCountryIndexId(accountId, countryId)));
                     if (result != null)
                     {
                         return result;
@@ -563,7 +563,7 @@ namespace TorroZo.Data.Shippings
                 {
                     ThreadUtils.RunInBackgroundAndForget(
                         PlatformIndex.IndexItAsync(result,
-                            ShippingMethodCollection.GetShippingMethodsByCountryIndexId(accountId, countryId)));
+                            ShippingMethodCollection.GetEnabledShippingMethodsIndexId(ShippingMethodCollection.GetShippingMethodsByCountryIndexId(accountId, countryId))));
                 }
             }
 
@@ -587,7 +587,7 @@ namespace TorroZo.Data.Shippings
                 if (!skipCache)
                 {
                     result = await PlatformIndex.GetFromIndexAsync<ShippingMethod, ShippingMethodCollection>(
-                        ShippingMethodCollection.GetShippingMethodsByCountryIndexId(accountId, addressLocationId));
+                        ShippingMethodCollection.GetShippingMethodsByAddressLocationIndexId(accountId, addressLocationId));
                     if (result != null)
                     {
                         return result;
@@ -606,7 +606,7 @@ namespace TorroZo.Data.Shippings
                 if (result?.Count >= 0)
                 {
                     ThreadUtils.RunInBackgroundAndForget(PlatformIndex.IndexItAsync(result,
-                        ShippingMethodCollection.GetShippingMethodsByCountryIndexId(accountId, addressLocationId)));
+                        ShippingMethodCollection.GetShippingMethodsByAddressLocationIndexId(accountId, addressLocationId)));
                 }
             }
 
@@ -628,7 +628,7 @@ namespace TorroZo.Data.Shippings
                 if (!skipCache)
                 {
                     result = await PlatformIndex.GetFromIndexAsync<ShippingMethod, ShippingMethodCollection>(
-                        ShippingMethodCollection.GetShippingMethodsBySalesChannelId(salesChannelId));
+                        ShippingMethodCollection.GetEnabledShippingMethodsIndexId(ShippingMethodCollection.GetShippingMethodsBySalesChannelId(salesChannelId)));
                     if (result != null)
                     {
                         return result;
@@ -647,7 +647,7 @@ namespace TorroZo.Data.Shippings
                 if (result?.Count >= 0)
                 {
                     PlatformIndex.IndexItAsync(result,
-                        ShippingMethodCollection.GetShippingMethodsBySalesChannelId(salesChannelId));
+                        ShippingMethodCollection.GetEnabledShippingMethodsIndexId(ShippingMethodCollection.GetShippingMethodsBySalesChannelId(salesChannelId)));
                 }
             }
 
@@ -739,6 +739,8 @@ namespace TorroZo.Data.Shippings
                         if (success)
                         {
                             transaction.Commit();
+                            await PlatformIndex.IndexDeleteAsync<ShippingMethod, ShippingMethodCollection>(new ShippingMethodCollection(),
+                                ShippingMethodCollection.GetShippingMethodsBySiteIndexId(siteId));
                             return await GetEnabledShippingMethodsBySiteAsync(siteId, true);
                         }
                     }
@@ -834,6 +836,7 @@ namespace TorroZo.Data.Shippings
                         if (success)
                         {
                             transaction.Commit();
+                            await GetShippingMethodsAsync(accountId, countryId: countryId, skipCache: true);
                             return await GetEnabledShippingMethodsByCountryAsync(accountId, countryId, true);
                         }
                     }
@@ -1030,6 +1033,8 @@ namespace TorroZo.Data.Shippings
                         if (success)
                         {
                             transaction.Commit();
+                            await PlatformIndex.IndexDeleteAsync<ShippingMethod, ShippingMethodCollection>(new ShippingMethodCollection(),
+                                ShippingMethodCollection.GetShippingMethodsBySalesChannelId(salesChannelId));
                             return await GetEnabledShippingMethodsBySalesChannelAsync(salesChannelId, true);
                         }
                     }
