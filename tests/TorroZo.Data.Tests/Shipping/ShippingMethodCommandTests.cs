@@ -35,7 +35,7 @@ public class ShippingMethodCommandTests
     public async Task Methods_linked_to_sites_countries_and_locations_are_kept_to_them()
     {
         var account = Seed.Account();
-        var (site, otherSite) = (Seed.Account(), Seed.Account());
+        var (site, otherSite, other) = (Seed.Account(), Seed.Account(), Seed.Account());
         var (till, online) = (Seed.Account(), Seed.Account());
         var everywhere = await Seed.MethodAsync(account, "Everywhere", 1);
         var local = await Seed.MethodAsync(account, "Local", 2);
@@ -56,10 +56,12 @@ public class ShippingMethodCommandTests
 
         await ShippingMethodCommand.AssociateShippingMethodsToCountryAsync(account, country, [elsewhere.Id]);
         await ShippingMethodCommand.AssociateShippingMethodsToCountryAsync(account, country, [elsewhere.Id], true);
+        Assert.Empty(await ShippingMethodCommand.AssociateShippingMethodsToCountryAsync(other, country, []));
         Assert.Equal([everywhere.Id, local.Id], await Ids(account, countryId: country));
         Assert.Equal([elsewhere.Id], (await ShippingMethodCommand.GetEnabledShippingMethodsByCountryAsync(account, country)).Select(m => m.Id));
 
         await ShippingMethodCommand.AssociateShippingMethodsToAddressLocationAsync(account, region, [local.Id], true);
+        await ShippingMethodCommand.AssociateShippingMethodsToAddressLocationAsync(other, region, []);
         await Ids(account, countryId: region); // caches a country's list under the region's id
         Assert.Equal([local.Id], (await ShippingMethodCommand.GetEnabledShippingMethodsByAddressLocationAsync(account, region)).Select(m => m.Id));
         Assert.Equal([everywhere.Id, elsewhere.Id], (await ShippingMethodCommand.GetShippingMethodsAsync(account,

@@ -554,8 +554,8 @@ namespace TorroZo.Data.Shippings
                 {
                     result = await db.ShippingMethods
                         .Query(
-                            "status = 10 and Id in (SELECT shippingMethodId FROM ShippingMethods_Countries WHERE countryId=@countryId)")
-                        .Params(new { countryId })
+                            "status = 10 and AccountId = @accountId and Id in (SELECT shippingMethodId FROM ShippingMethods_Countries WHERE countryId=@countryId)")
+                        .Params(new { accountId, countryId })
                         .FetchAsync<ShippingMethod, ShippingMethodCollection>();
                 }
 
@@ -770,8 +770,8 @@ namespace TorroZo.Data.Shippings
                     {
                         enabledShippingMethods = await db
                                 .ShippingMethodCountryAssociations
-                                .Query("countryId = @countryId")
-                                .Params(new { countryId })
+                                .Query("countryId = @countryId and shippingMethodId in (select Id from ShippingMethods where AccountId = @accountId)")
+                                .Params(new { countryId, accountId })
                                 .FetchAsync<ShippingMethodCountryAssociation, ShippingMethodCountryAssociationCollection>() ??
                             new ShippingMethodCountryAssociationCollection();
 
@@ -867,8 +867,8 @@ namespace TorroZo.Data.Shippings
                     {
                         enabledShippingMethods = await db
                                 .ShippingMethodLocationAssociations
-                                .Query("addressLocationId = @addressLocationId")
-                                .Params(new { addressLocationId })
+                                .Query("addressLocationId = @addressLocationId and shippingMethodId in (select Id from ShippingMethods where AccountId = @accountId)")
+                                .Params(new { addressLocationId, accountId })
                                 .FetchAsync<ShippingMethodCountryAssociation, ShippingMethodCountryAssociationCollection>() ??
                             new ShippingMethodCountryAssociationCollection();
 
