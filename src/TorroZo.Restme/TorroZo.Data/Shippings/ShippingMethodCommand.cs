@@ -106,6 +106,12 @@ namespace TorroZo.Data.Shippings
                         " and ((select count(shippingMethodId) from ShippingMethods_Sites where shippingMethodId=id)=0 or (id in (select shippingMethodId from ShippingMethods_Sites where siteId=@SiteId and ISNULL(IsExclusion,0) = 0)))";
                 }
 
+                if (salesChannelId > 0)
+                {
+                    whereClause1 +=
+                        " and ((select count(shippingMethodId) from ShippingMethods_SalesChannels where shippingMethodId=id)=0 or (id in (select shippingMethodId from ShippingMethods_SalesChannels where salesChannelId=@SalesChannelId and ISNULL(IsExclusion,0) = 0)))";
+                }
+
                 if (addressLocations?.Count>0)
                 {
                     whereClause1 +=" and (";
@@ -114,7 +120,7 @@ namespace TorroZo.Data.Shippings
                         whereClause1 += $" (select count(addressLocationId) from ShippingMethods_AddressLocations al where al.ShippingMethodId = Id and al.isExclusion = 1 and al.addressLocationId={location.Id} ) = 0";
                         if (addressLocations.IndexOf(location) != addressLocations.Count - 1)
                         {
-                            whereClause1 += " or ";
+                            whereClause1 += " and ";
                         }
                     }
 
@@ -123,7 +129,7 @@ namespace TorroZo.Data.Shippings
 
                 var ret = await db.ShippingMethods
                     .Query(whereClause1, "SortOrder asc, Name Asc")
-                    .Params(new { accountId, countryId, siteId })
+                    .Params(new { accountId, countryId, siteId, salesChannelId })
                     .FetchAsync<ShippingMethod, ShippingMethodCollection>();
                 if (addressLocations == null || !(addressLocations?.Count > 0))
                 {
@@ -494,7 +500,7 @@ namespace TorroZo.Data.Shippings
                 {
                     result = await PlatformIndex
                         .GetFromIndexAsync<ShippingMethod, ShippingMethodCollection>(ShippingMethodCollection
-                            .GetShippingMethodsBySiteIndexId(siteId));
+                            .GetEnabledShippingMethodsIndexId(ShippingMethodCollection.GetShippingMethodsBySiteIndexId(siteId)));
                     if (result != null)
                     {
                         return result;
@@ -514,7 +520,7 @@ namespace TorroZo.Data.Shippings
                 {
                     ThreadUtils.RunInBackgroundAndForget(
                         PlatformIndex.IndexItAsync(result,
-                            ShippingMethodCollection.GetShippingMethodsBySiteIndexId(siteId)));
+                            ShippingMethodCollection.GetEnabledShippingMethodsIndexId(ShippingMethodCollection.GetShippingMethodsBySiteIndexId(siteId))));
                 }
             }
 
@@ -537,7 +543,7 @@ namespace TorroZo.Data.Shippings
                 if (!skipCache)
                 {
                     result = await PlatformIndex.GetFromIndexAsync<ShippingMethod, ShippingMethodCollection>(
-                        ShippingMethodCollection.GetShippingMethodsByCountryIndexId(accountId, countryId));
+                        ShippingMethodCollection.GetEnabledShippingMethodsIndexId(ShippingMethodCollection.GetShippingMethodsByCountryIndexId(accountId, countryId)));
                     if (result != null)
                     {
                         return result;
@@ -548,8 +554,8 @@ namespace TorroZo.Data.Shippings
                 {
                     result = await db.ShippingMethods
                         .Query(
-                            "status = 10 and Id in (SELECT shippingMethodId FROM ShippingMethods_Countries WHERE countryId=@countryId)")
-                        .Params(new { countryId })
+                            "status = 10 and AccountId = @accountId and Id in (SELECT shippingMethodId FROM ShippingMethods_Countries WHERE countryId=@countryId)")
+                        .Params(new { accountId, countryId })
                         .FetchAsync<ShippingMethod, ShippingMethodCollection>();
                 }
 
@@ -557,7 +563,7 @@ namespace TorroZo.Data.Shippings
                 {
                     ThreadUtils.RunInBackgroundAndForget(
                         PlatformIndex.IndexItAsync(result,
-                            ShippingMethodCollection.GetShippingMethodsByCountryIndexId(accountId, countryId)));
+                            ShippingMethodCollection.GetEnabledShippingMethodsIndexId(ShippingMethodCollection.GetShippingMethodsByCountryIndexId(accountId, countryId))));
                 }
             }
 
@@ -581,7 +587,7 @@ namespace TorroZo.Data.Shippings
                 if (!skipCache)
                 {
                     result = await PlatformIndex.GetFromIndexAsync<ShippingMethod, ShippingMethodCollection>(
-                        ShippingMethodCollection.GetShippingMethodsByCountryIndexId(accountId, addressLocationId));
+                        ShippingMethodCollection.GetShippingMethodsByAddressLocationIndexId(accountId, addressLocationId));
                     if (result != null)
                     {
                         return result;
@@ -600,7 +606,7 @@ namespace TorroZo.Data.Shippings
                 if (result?.Count >= 0)
                 {
                     ThreadUtils.RunInBackgroundAndForget(PlatformIndex.IndexItAsync(result,
-                        ShippingMethodCollection.GetShippingMethodsByCountryIndexId(accountId, addressLocationId)));
+                        ShippingMethodCollection.GetShippingMethodsByAddressLocationIndexId(accountId, addressLocationId)));
                 }
             }
 
@@ -622,7 +628,7 @@ namespace TorroZo.Data.Shippings
                 if (!skipCache)
                 {
                     result = await PlatformIndex.GetFromIndexAsync<ShippingMethod, ShippingMethodCollection>(
-                        ShippingMethodCollection.GetShippingMethodsBySalesChannelId(salesChannelId));
+                        ShippingMethodCollection.GetEnabledShippingMethodsIndexId(ShippingMethodCollection.GetShippingMethodsBySalesChannelId(salesChannelId)));
                     if (result != null)
                     {
                         return result;
@@ -641,7 +647,7 @@ namespace TorroZo.Data.Shippings
                 if (result?.Count >= 0)
                 {
                     PlatformIndex.IndexItAsync(result,
-                        ShippingMethodCollection.GetShippingMethodsBySalesChannelId(salesChannelId));
+                        ShippingMethodCollection.GetEnabledShippingMethodsIndexId(ShippingMethodCollection.GetShippingMethodsBySalesChannelId(salesChannelId)));
                 }
             }
 
@@ -733,6 +739,8 @@ namespace TorroZo.Data.Shippings
                         if (success)
                         {
                             transaction.Commit();
+                            await PlatformIndex.IndexDeleteAsync<ShippingMethod, ShippingMethodCollection>(new ShippingMethodCollection(),
+                                ShippingMethodCollection.GetShippingMethodsBySiteIndexId(siteId));
                             return await GetEnabledShippingMethodsBySiteAsync(siteId, true);
                         }
                     }
@@ -762,8 +770,8 @@ namespace TorroZo.Data.Shippings
                     {
                         enabledShippingMethods = await db
                                 .ShippingMethodCountryAssociations
-                                .Query("countryId = @countryId")
-                                .Params(new { countryId })
+                                .Query("countryId = @countryId and shippingMethodId in (select Id from ShippingMethods where AccountId = @accountId)")
+                                .Params(new { countryId, accountId })
                                 .FetchAsync<ShippingMethodCountryAssociation, ShippingMethodCountryAssociationCollection>() ??
                             new ShippingMethodCountryAssociationCollection();
 
@@ -828,6 +836,7 @@ namespace TorroZo.Data.Shippings
                         if (success)
                         {
                             transaction.Commit();
+                            await GetShippingMethodsAsync(accountId, countryId: countryId, skipCache: true);
                             return await GetEnabledShippingMethodsByCountryAsync(accountId, countryId, true);
                         }
                     }
@@ -858,8 +867,8 @@ namespace TorroZo.Data.Shippings
                     {
                         enabledShippingMethods = await db
                                 .ShippingMethodLocationAssociations
-                                .Query("addressLocationId = @addressLocationId")
-                                .Params(new { addressLocationId })
+                                .Query("addressLocationId = @addressLocationId and shippingMethodId in (select Id from ShippingMethods where AccountId = @accountId)")
+                                .Params(new { addressLocationId, accountId })
                                 .FetchAsync<ShippingMethodCountryAssociation, ShippingMethodCountryAssociationCollection>() ??
                             new ShippingMethodCountryAssociationCollection();
 
@@ -1024,6 +1033,8 @@ namespace TorroZo.Data.Shippings
                         if (success)
                         {
                             transaction.Commit();
+                            await PlatformIndex.IndexDeleteAsync<ShippingMethod, ShippingMethodCollection>(new ShippingMethodCollection(),
+                                ShippingMethodCollection.GetShippingMethodsBySalesChannelId(salesChannelId));
                             return await GetEnabledShippingMethodsBySalesChannelAsync(salesChannelId, true);
                         }
                     }
