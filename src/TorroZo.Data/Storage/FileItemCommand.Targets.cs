@@ -9,7 +9,8 @@ public static partial class FileItemCommand
     {
         if (mediaFiles?.Count >= 0 && targetId > 0)
         {
-            return true;
+            return await UpdateFileItemRecordAssociationsAsync(mediaFiles, "FileItems_Targets", "TargetId", targetId,
+                                                               existingDb);
         }
 
         return false;

@@ -474,7 +474,7 @@ public static partial class FileItemCommand
 
                             if (success && fileItemAssociationData.TargetId > 0)
                             {
-                                success = await UpdateFileItemContactAssociationsAsync(mediaFiles,
+                                success = await UpdateFileItemTargetAssociationsAsync(mediaFiles,
                                                       fileItemAssociationData.TargetId, db);
                             }
 
@@ -532,7 +532,8 @@ public static partial class FileItemCommand
     {
         if (mediaFiles?.Count >= 0 && quotationId > 0)
         {
-            return true;
+            return await UpdateFileItemRecordAssociationsAsync(mediaFiles, "FileItems_Quotes", "QuoteId", quotationId,
+                                                               existingDb);
         }
 
         return false;
@@ -543,7 +544,8 @@ public static partial class FileItemCommand
     {
         if (mediaFiles?.Count >= 0 && leadId > 0)
         {
-            return true;
+            return await UpdateFileItemRecordAssociationsAsync(mediaFiles, "FileItems_Leads", "LeadId", leadId,
+                                                               existingDb);
         }
 
         return false;
@@ -571,7 +573,8 @@ public static partial class FileItemCommand
         {
             if (mediaFiles?.Count >= 0)
             {
-                return true;
+                return await UpdateFileItemRecordAssociationsAsync(mediaFiles, "FileItems_Customers", "CustomerId",
+                                                                   customerId, existingDb);
             }
         }
 
@@ -602,11 +605,33 @@ public static partial class FileItemCommand
         {
             if (mediaFiles?.Count >= 0)
             {
-                return true;
+                return await UpdateFileItemRecordAssociationsAsync(mediaFiles, "FileItems_Contacts", "ContactId",
+                                                                   contactId, db);
             }
         }
 
         return false;
+    }
+
+    // The files of a record are linked in its FileItems_* table as the files of a site are in FileItems_Site:
+    // the links end up being exactly the given files.
+    private static async Task<bool> UpdateFileItemRecordAssociationsAsync(FileItemCollection mediaFiles,
+            string table, string recordColumn, long recordId, DbCentre existingDb)
+    {
+        using (var newDb = new DbCentre())
+        {
+            var db = existingDb ?? newDb;
+            var success = await db.ExecuteAsync($"delete from {table} where {recordColumn} = @recordId",
+                                                new { recordId }) >= 0;
+            foreach (var fileItem in mediaFiles)
+            {
+                success = success && await db.ExecuteAsync(
+                                  $"insert into {table} (FileItemId, {recordColumn}) values (@fileItemId, @recordId)",
+                                  new { fileItemId = fileItem.Id, recordId }) > 0;
+            }
+
+            return success;
+        }
     }
 
 

@@ -50,4 +50,16 @@ public class FileItemCommandTests
             { OwnerAccountId = account, PageSize = 10 });
         Assert.Equal([export.Id], listed.Select(f => f.Id));
     }
+
+    [Fact]
+    public async Task Files_are_listed_for_the_contacts_customers_quotes_targets_and_leads_they_are_attached_to()
+    {
+        var account = Random.Shared.NextInt64(1, long.MaxValue);
+        var card = await Create(account, "card.pdf", StorageType.Contact);
+        Assert.Equal([card.Id], (await FileItemCommand.UpdateFileItemAssociationsAsync([card], new FileItemAssociationData
+            { OwnerAccountId = account, StorageType = StorageType.Contact, ContactId = 1, CustomerId = 2, QuotationId = 3 })).Select(f => f.Id));
+        var map = await Create(account, "map.pdf", StorageType.Target);
+        Assert.Equal([map.Id], (await FileItemCommand.UpdateFileItemAssociationsAsync([map], new FileItemAssociationData
+            { OwnerAccountId = account, StorageType = StorageType.Target, TargetId = 4, LeadId = 5 })).Select(f => f.Id));
+    }
 }
