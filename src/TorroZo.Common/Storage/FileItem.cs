@@ -5,7 +5,15 @@ public class FileItem : BaseEntity
 {
     public long AccountId { get; set; }
 
+    public long SiteId { get; set; }
+
+    public long ParentFileId { get; set; }
+
     public string Name { get; set; }
+
+    public string FileExtensionName { get; set; }
+
+    public int FileType { get; set; }
 
     public StorageType StorageType { get; set; }
 

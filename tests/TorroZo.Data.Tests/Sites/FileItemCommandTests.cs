@@ -28,6 +28,22 @@ public class FileItemCommandTests
     }
 
     [Fact]
+    public async Task Files_are_listed_by_site_folder_and_extension()
+    {
+        var account = Random.Shared.NextInt64(1, long.MaxValue);
+        Task<FileItem> CreateIn(string name, long folder = 0, string extension = null, int type = 0) =>
+            FileItemCommand.CreateFileItemAsync(new FileItem { AccountId = account, Name = name, SiteId = 3,
+                ParentFileId = folder, FileExtensionName = extension, FileType = type }, null);
+        var docs = await CreateIn("docs", type: 1);
+        var pdf = await CreateIn("a.pdf", docs.Id, "pdf");
+        await CreateIn("b.png", docs.Id, "png");
+        var query = new FileItemAssociationData { OwnerAccountId = account, SiteId = 3, FileExtensionNames = "pdf" };
+        Assert.Equal([docs.Id], (await FileItemCommand.GetFileItemsAsync(0, 0, query)).Select(f => f.Id));
+        query.ParentFileItemId = docs.Id;
+        Assert.Equal([pdf.Id], (await FileItemCommand.GetFileItemsAsync(0, 0, query)).Select(f => f.Id));
+    }
+
+    [Fact]
     public async Task A_file_without_a_name_is_refused()
     {
         Assert.Null(await Create(Random.Shared.NextInt64(1, long.MaxValue), ""));
