@@ -4,8 +4,13 @@ public class EntityField : BaseEntity
 {
     public long AccountId { get; set; }
     public string Name { get; set; }
+    public string Alias { get; set; }
     public EntityType FieldEntityType { get; set; }
+    public EntityFieldType FieldType { get; set; }
     public long FieldGroupId { get; set; }
+    public string FieldGroupName { get; set; }
+    public bool IsMandatory { get; set; }
+    public int SortOrder { get; set; }
     public long EntityId { get; set; }
     public long CustomEntityId { get; set; }
     public CustomEntityType CustomEntityType { get; set; }

@@ -29,6 +29,22 @@ public class EntityFieldCommandTests
     }
 
     [Fact]
+    public async Task Fields_are_found_by_alias_type_and_mandatory_flag_in_their_order()
+    {
+        var account = Random.Shared.NextInt64(1, long.MaxValue);
+        Task<EntityField> Create(string alias, EntityFieldType type, bool mandatory, int order) =>
+            EntityFieldCommand.CreateFieldAsync(new EntityField { AccountId = account, Name = alias, Alias = alias,
+                FieldType = type, IsMandatory = mandatory, SortOrder = order, FieldEntityType = EntityType.CustomEntity });
+        var title = await Create("page-title", EntityFieldType.Text, true, 1);
+        var body = await Create("page-body", EntityFieldType.RichText, false, 2);
+        Task<EntityFieldCollection> Find(EntityFieldType? type = null, bool? mandatory = null) =>
+            EntityFieldCommand.GetFieldsAsync(0, 0, EntityType.CustomEntity, account, type, fieldAlias: "page-", isMandatory: mandatory);
+        Assert.Equal([title.Id, body.Id], (await Find()).Select(f => f.Id));
+        Assert.Equal([body.Id], (await Find(mandatory: false)).Select(f => f.Id));
+        Assert.Equal([title.Id], (await Find(EntityFieldType.Text)).Select(f => f.Id));
+    }
+
+    [Fact]
     public async Task Site_setting_fields_are_made_by_the_platform_account_for_all_accounts()
     {
         var site = Random.Shared.NextInt64(1, long.MaxValue);
