@@ -73,6 +73,14 @@ create table EntityFields
     UpdatedOnUtc      timestamp
 );
 
+-- Site-settings fields and groups belong to no account: stored as NULL, as the lists read them ("accountId is
+-- null"), where the commands write 0.
+create trigger EntityFields_NoAccountAsNull
+    before insert or update
+    on EntityFields
+    for each row
+execute function ZeroAsNull('AccountId');
+
 create table EntityFields_SiteThemeTemplate
 (
     EntityId      bigint,
@@ -97,6 +105,12 @@ create table EntityFieldGroups
     SortOrder         int,
     ClonedFromGroupId bigint
 );
+
+create trigger EntityFieldGroups_NoAccountAsNull
+    before insert or update
+    on EntityFieldGroups
+    for each row
+execute function ZeroAsNull('AccountId');
 
 create table EntityFieldGroups_SiteThemeTemplate
 (

@@ -53,6 +53,7 @@ public class EntityFieldCommandTests
             { AccountId = 1, Name = name, FieldEntityType = EntityType.Site, EntityId = site });
         Assert.Equal(0, field.AccountId);
         Assert.Contains(field.Id, (await EntityFieldCommand.GetFieldsAsync(0, 0, EntityType.Site)).Select(f => f.Id));
+        Assert.Contains(field.Id, (await EntityFieldCommand.GetFieldsAsync(0, 0, EntityType.Site, 5)).Select(f => f.Id));
 
         await Assert.ThrowsAsync<TorroZoSecurityException>(() => EntityFieldCommand.CreateFieldAsync(new EntityField
             { AccountId = 2, Name = name, FieldEntityType = EntityType.Site }));

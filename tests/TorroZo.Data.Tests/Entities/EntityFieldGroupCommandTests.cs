@@ -30,6 +30,16 @@ public class EntityFieldGroupCommandTests
     }
 
     [Fact]
+    public async Task Website_settings_groups_are_made_by_the_platform_account_for_all_accounts()
+    {
+        var site = Random.Shared.NextInt64(1, long.MaxValue);
+        var group = await EntityFieldGroupCommand.CreateGroupAsync(new EntityFieldGroup
+            { AccountId = 1, Name = "g", EntityType = EntityType.WebsiteSettings, EntityId = site });
+        Assert.Contains(group.Id,
+            (await EntityFieldGroupCommand.GetGroupsAsync(0, 0, EntityType.WebsiteSettings, 5, 0)).Select(g => g.Id));
+    }
+
+    [Fact]
     public async Task A_support_request_group_without_account_is_refused()
     {
         await Assert.ThrowsAsync<TorroZoSecurityException>(() => EntityFieldGroupCommand.CreateGroupAsync(

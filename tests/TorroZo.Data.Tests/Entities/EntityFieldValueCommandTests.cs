@@ -26,6 +26,7 @@ public class EntityFieldValueCommandTests
 
         var values = await EntityFieldValueCommand.GetValuesAsync(0, 0, EntityType.Site, entityId: site, skipCache: true);
         Assert.Equal(saved.Select(v => v.Id).Order(), values.Select(v => v.Id).Order());
+        Assert.Equal(values.Count, (await EntityFieldValueCommand.GetValuesAsync(0, 0, EntityType.Site, 5, site, skipCache: true)).Count);
         Assert.True(await EntityFieldValueCommand.DeleteValueAsync(titleValue.Id));
         Assert.Equal([footer.Id],
             (await EntityFieldValueCommand.GetValuesAsync(0, 0, EntityType.Site, entityId: site, skipCache: true)).Select(v => v.EntityFieldId));
