@@ -29,6 +29,7 @@ public class TagCommandTests
         var siteProduct = Random.Shared.NextInt64(1, long.MaxValue);
         var tag = new SiteProductEntityTag { Name = Guid.NewGuid().ToString(), SiteProductId = siteProduct };
         var given = await TagCommand.PopulateTagAsync(tag);
+        Assert.Equal(siteProduct, Assert.IsType<SiteProductEntityTag>(given).SiteProductId);
         Assert.Equal(given.TagId, (await TagCommand.PopulateTagAsync(tag)).TagId);
 
         var tags = await TagCommand.GetEntityTagsAsync<SiteProductEntityTag, SiteProductEntityTagCollection>(

@@ -308,7 +308,7 @@ public static class TagCommand
                                     "TagId = @tagId and siteProductId = @siteProductId")
                                 .Params(new
                                     { tagId = systemEntityTag.Id, siteProductId = siteProductTag.SiteProductId })
-                                .FetchAsync<SiteContentEntityTag>();
+                                .FetchAsync<SiteProductEntityTag>();
                         if (!(existingSiteContentTag?.TagId > 0))
                         {
                             var inserted = db.SiteProductTags.Insert(new SiteProductEntityTag
@@ -325,7 +325,7 @@ public static class TagCommand
                                     {
                                         tagId = systemEntityTag.Id, siteProductId = siteProductTag.SiteProductId
                                     })
-                                    .FetchAsync<SiteContentEntityTag>();
+                                    .FetchAsync<SiteProductEntityTag>();
                         }
                         else if (popTagWeight)
                         {
