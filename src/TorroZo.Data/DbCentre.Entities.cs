@@ -25,12 +25,18 @@ public partial class DbCentre
     public RestmeDbQuery<DataFormRecord> DataFormRecords => new(this, "DataFormRecords");
 
     public RestmeDbQuery<EntityTag> Tags => new(this, "Tags");
-    public RestmeDbQuery<ProductEntityTag> ProductTags => new(this, "Tags_Products");
-    public RestmeDbQuery<LeadEntityTag> LeadTags => new(this, "Tags_Leads");
-    public RestmeDbQuery<TargetEntityTag> TargetTags => new(this, "Tags_Targets");
-    public RestmeDbQuery<CustomerEntityTag> CustomerTags => new(this, "Tags_Customers");
-    public RestmeDbQuery<ProjectEntityTag> ProjectTags => new(this, "Tags_Projects");
-    public RestmeDbQuery<TaskEntityTag> TaskTags => new(this, "Tags_Tasks");
-    public RestmeDbQuery<SiteContentEntityTag> SiteContentTags => new(this, "Tags_SiteContents");
-    public RestmeDbQuery<SiteProductEntityTag> SiteProductTags => new(this, "Tags_SiteProducts");
+    public OwnerTagDbQuery<ProductEntityTag> ProductTags => new(this, "Tags_Products");
+    public OwnerTagDbQuery<LeadEntityTag> LeadTags => new(this, "Tags_Leads");
+    public OwnerTagDbQuery<TargetEntityTag> TargetTags => new(this, "Tags_Targets");
+    public OwnerTagDbQuery<CustomerEntityTag> CustomerTags => new(this, "Tags_Customers");
+    public OwnerTagDbQuery<ProjectEntityTag> ProjectTags => new(this, "Tags_Projects");
+    public OwnerTagDbQuery<TaskEntityTag> TaskTags => new(this, "Tags_Tasks");
+    public OwnerTagDbQuery<SiteContentEntityTag> SiteContentTags => new(this, "Tags_SiteContents");
+    public OwnerTagDbQuery<SiteProductEntityTag> SiteProductTags => new(this, "Tags_SiteProducts");
+}
+
+// The tags of an owner are written to their Tags_* table and read from its view, which adds the tag's name.
+public class OwnerTagDbQuery<T>(RestmeDb db, string tableName) : RestmeDbQuery<T>(db, tableName)
+{
+    public override string CustomSelectTableSource => "vw_" + TableName;
 }

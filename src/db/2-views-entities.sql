@@ -14,6 +14,31 @@ from EntityFieldValues v
          left join EntityFields f on f.Id = v.EntityFieldId
          left join EntityFieldGroups g on g.Id = f.FieldGroupId;
 
+-- The tags of each kind of owner with the name of their tag, which the Tags_* tables do not hold.
+create view vw_Tags_Products as
+select l.*, t.Name from Tags_Products l join Tags t on t.Id = l.TagId;
+
+create view vw_Tags_Leads as
+select l.*, t.Name from Tags_Leads l join Tags t on t.Id = l.TagId;
+
+create view vw_Tags_Targets as
+select l.*, t.Name from Tags_Targets l join Tags t on t.Id = l.TagId;
+
+create view vw_Tags_Customers as
+select l.*, t.Name from Tags_Customers l join Tags t on t.Id = l.TagId;
+
+create view vw_Tags_Projects as
+select l.*, t.Name from Tags_Projects l join Tags t on t.Id = l.TagId;
+
+create view vw_Tags_Tasks as
+select l.*, t.Name from Tags_Tasks l join Tags t on t.Id = l.TagId;
+
+create view vw_Tags_SiteContents as
+select l.*, t.Name from Tags_SiteContents l join Tags t on t.Id = l.TagId;
+
+create view vw_Tags_SiteProducts as
+select l.*, t.Name from Tags_SiteProducts l join Tags t on t.Id = l.TagId;
+
 -- Each category (Id) with each of its ancestors (ParentId), its parent, grandparent and so on;
 -- a category without a parent has one row with a null ParentId. A ParentId of 0 means no parent.
 create view vw_FlattenedEntityCategoryHierarchy as

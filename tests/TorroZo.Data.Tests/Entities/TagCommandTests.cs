@@ -17,6 +17,7 @@ public class TagCommandTests
 
         var tags = await TagCommand.GetEntityTagsAsync<ProductEntityTag, ProductEntityTagCollection>(EntityTagOwnerType.Product, product);
         Assert.Equal([red.TagId, blue.TagId], tags.Select(t => t.TagId).Order());
+        Assert.Equal([name + "blue", name + "red"], tags.Select(t => t.Name).Order());
 
         var kept = await TagCommand.UpdateEntityTagsAsync<ProductEntityTag, ProductEntityTagCollection>(EntityTagOwnerType.Product,
             product, [new ProductEntityTag { Name = name + "blue", TagId = blue.TagId, ProductId = product }]);
