@@ -39,7 +39,7 @@ namespace TorroZo
       public static async Task ReindexTorroZoMessageAsync(long messageId)
       {
         var message = await MessageCommand.GetMessageAsync(messageId, true);
-        if (message.Id > 0)
+        if (message?.Id > 0)
         {
           await message.IndexItAsync();
         }

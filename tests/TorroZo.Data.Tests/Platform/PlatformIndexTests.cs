@@ -35,6 +35,12 @@ public class PlatformIndexTests
     }
 
     [Fact]
+    public async Task Reindexing_a_missing_message_does_nothing()
+    {
+        await PlatformIndex.Messages.ReindexTorroZoMessageAsync(long.MaxValue);
+    }
+
+    [Fact]
     public async Task A_collection_keeps_its_total_in_the_cache()
     {
         var items = new TorroZoAccountCollection { new() { Id = 1, Name = "a" }, new() { Id = 2, Name = "b" } };
