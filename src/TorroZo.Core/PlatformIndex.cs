@@ -167,7 +167,7 @@ namespace TorroZo
     {
       public static async Task ReindexSalesOrderAsync(long orderId)
       {
-
+        await SalesOrderCommand.GetSalesOrderAsync(orderId, skipCache: true);
       }
     }
 
@@ -192,8 +192,9 @@ namespace TorroZo
       {
         if (siteId > 0)
         {
-          await EntityFieldValueCommand.GetValuesAsync(0, 0, entityType: EntityType.Site, entityId: siteId,
-            skipCache: true);
+          var values = await EntityFieldValueCommand.GetValuesAsync(0, 0, entityType: EntityType.Site, entityId: siteId,
+            isFieldDefinitionValue: false, skipCache: true);
+          await values.IndexItAsync(EntityFieldValueCollection.GetSiteSettingValuesIndex(siteId));
         }
       }
 
@@ -202,6 +203,9 @@ namespace TorroZo
         if (siteContentId > 0)
         {
           await OSiteContentCommand.GetContentAsync(siteContentId, skipCache: true);
+          var values = await EntityFieldValueCommand.GetValuesAsync(0, 0, entityType: EntityType.SiteContent,
+            entityId: siteContentId, customEntityType: customEntityType, isFieldDefinitionValue: false, skipCache: true);
+          await values.IndexItAsync(EntityFieldValueCollection.GetSiteContentSettingValuesIndex(siteContentId));
         }
       }
 
@@ -209,8 +213,9 @@ namespace TorroZo
       {
         if (themeTemplateId > 0 && themeId > 0)
         {
-          await EntityFieldValueCommand.GetValuesAsync(0, 0, entityType: EntityType.Theme, entityId: themeId,
-            skipCache: true, customEntityId: themeTemplateId);
+          var values = await EntityFieldValueCommand.GetValuesAsync(0, 0, entityType: EntityType.Theme, entityId: themeId,
+            isFieldDefinitionValue: false, skipCache: true, customEntityId: themeTemplateId);
+          await values.IndexItAsync(EntityFieldValueCollection.GetThemeSettingValuesIndex(themeTemplateId, themeId));
         }
       }
     }

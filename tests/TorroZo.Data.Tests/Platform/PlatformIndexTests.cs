@@ -1,8 +1,13 @@
 using Newtonsoft.Json.Linq;
 using TorroZo.Common.Accounts;
+using TorroZo.Common.Entities;
 using TorroZo.Common.Products;
+using TorroZo.Common.Sales;
 using TorroZo.Data.Accounts;
+using TorroZo.Data.Entities;
 using TorroZo.Data.Products;
+using TorroZo.Data.Sales;
+using TorroZo.Data.Tests.Sales;
 
 namespace TorroZo.Data.Tests.Platform;
 
@@ -32,6 +37,43 @@ public class PlatformIndexTests
 
         Assert.True((await created.IndexDeleteAsync()).RedisResponse);
         Assert.False(await Redis.KeyExistsAsync(key));
+    }
+
+    [Fact]
+    public async Task Reindexing_setting_values_leaves_them_where_the_cached_value_list_reads_them()
+    {
+        var (site, theme, template, page) = (Random.Shared.NextInt64(1, long.MaxValue), Random.Shared.NextInt64(1, long.MaxValue),
+            Random.Shared.NextInt64(1, long.MaxValue), Random.Shared.NextInt64(1, long.MaxValue));
+        async Task<long> NewValue(EntityType type, long entityId, long templateId = 0, CustomEntityType customType = default)
+        {
+            var field = await EntityFieldCommand.CreateFieldAsync(new EntityField
+                { AccountId = 1, Name = "f", FieldEntityType = type, EntityId = templateId });
+            return (await EntityFieldValueCommand.CreateValueAsync(new EntityFieldValue { EntityFieldId = field.Id,
+                EntityType = type, EntityId = entityId, CustomEntityId = templateId, CustomEntityType = customType })).Id;
+        }
+        async Task<long[]> Cached(string key) =>
+            (await PlatformIndex.GetFromIndexAsync<EntityFieldValue, EntityFieldValueCollection>(key)).Select(v => v.Id).ToArray();
+
+        var siteValue = await NewValue(EntityType.Site, site);
+        await PlatformIndex.Entities.ReindexSiteSettingValuesAsync(site);
+        Assert.Equal([siteValue], await Cached(EntityFieldValueCollection.GetSiteSettingValuesIndex(site)));
+        var themeValue = await NewValue(EntityType.SiteTheme, theme, template);
+        await PlatformIndex.Entities.RefreshThemeSettingValueCacheAsync(template, theme);
+        Assert.Equal([themeValue], await Cached(EntityFieldValueCollection.GetThemeSettingValuesIndex(template, theme)));
+        var pageValue = await NewValue(EntityType.SiteContent, page, customType: CustomEntityType.Page);
+        await PlatformIndex.Entities.ReindexSiteContentValuesAsync(page, CustomEntityType.Page);
+        Assert.Equal([pageValue], await Cached(EntityFieldValueCollection.GetSiteContentSettingValuesIndex(page)));
+    }
+
+    [Fact]
+    public async Task Reindexing_an_order_puts_it_in_the_cache_with_its_items()
+    {
+        var order = await SalesOrderCommand.CreateSalesOrderAsync(SalesOrderCommandTests.NewOrder(Random.Shared.NextInt64(1, long.MaxValue), 1));
+        await Redis.KeyDeleteAsync($"salesorder/{order.Id}");
+
+        await PlatformIndex.Sales.ReindexSalesOrderAsync(order.Id);
+
+        Assert.Equal(2, (await PlatformIndex.GetFromIndexAsync<SalesOrder>(order.Id)).OrderItems.Count);
     }
 
     [Fact]
