@@ -39,7 +39,7 @@ namespace TorroZo
       public static async Task ReindexTorroZoMessageAsync(long messageId)
       {
         var message = await MessageCommand.GetMessageAsync(messageId, true);
-        if (message.Id > 0)
+        if (message?.Id > 0)
         {
           await message.IndexItAsync();
         }
@@ -171,7 +171,7 @@ namespace TorroZo
     {
       public static async Task ReindexSalesOrderAsync(long orderId)
       {
-
+        await SalesOrderCommand.GetSalesOrderAsync(orderId, skipCache: true);
       }
     }
 
@@ -196,8 +196,9 @@ namespace TorroZo
       {
         if (siteId > 0)
         {
-          await EntityFieldValueCommand.GetValuesAsync(0, 0, entityType: EntityType.Site, entityId: siteId,
-            skipCache: true);
+          var values = await EntityFieldValueCommand.GetValuesAsync(0, 0, entityType: EntityType.Site, entityId: siteId,
+            isFieldDefinitionValue: false, skipCache: true);
+          await values.IndexItAsync(EntityFieldValueCollection.GetSiteSettingValuesIndex(siteId));
         }
       }
 
@@ -206,6 +207,9 @@ namespace TorroZo
         if (siteContentId > 0)
         {
           await OSiteContentCommand.GetContentAsync(siteContentId, skipCache: true);
+          var values = await EntityFieldValueCommand.GetValuesAsync(0, 0, entityType: EntityType.SiteContent,
+            entityId: siteContentId, customEntityType: customEntityType, isFieldDefinitionValue: false, skipCache: true);
+          await values.IndexItAsync(EntityFieldValueCollection.GetSiteContentSettingValuesIndex(siteContentId));
         }
       }
 
@@ -213,8 +217,9 @@ namespace TorroZo
       {
         if (themeTemplateId > 0 && themeId > 0)
         {
-          await EntityFieldValueCommand.GetValuesAsync(0, 0, entityType: EntityType.Theme, entityId: themeId,
-            skipCache: true, customEntityId: themeTemplateId);
+          var values = await EntityFieldValueCommand.GetValuesAsync(0, 0, entityType: EntityType.Theme, entityId: themeId,
+            isFieldDefinitionValue: false, skipCache: true, customEntityId: themeTemplateId);
+          await values.IndexItAsync(EntityFieldValueCollection.GetThemeSettingValuesIndex(themeTemplateId, themeId));
         }
       }
     }

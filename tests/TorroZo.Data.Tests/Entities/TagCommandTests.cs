@@ -17,6 +17,7 @@ public class TagCommandTests
 
         var tags = await TagCommand.GetEntityTagsAsync<ProductEntityTag, ProductEntityTagCollection>(EntityTagOwnerType.Product, product);
         Assert.Equal([red.TagId, blue.TagId], tags.Select(t => t.TagId).Order());
+        Assert.Equal([name + "blue", name + "red"], tags.Select(t => t.Name).Order());
 
         var kept = await TagCommand.UpdateEntityTagsAsync<ProductEntityTag, ProductEntityTagCollection>(EntityTagOwnerType.Product,
             product, [new ProductEntityTag { Name = name + "blue", TagId = blue.TagId, ProductId = product }]);
@@ -29,6 +30,7 @@ public class TagCommandTests
         var siteProduct = Random.Shared.NextInt64(1, long.MaxValue);
         var tag = new SiteProductEntityTag { Name = Guid.NewGuid().ToString(), SiteProductId = siteProduct };
         var given = await TagCommand.PopulateTagAsync(tag);
+        Assert.Equal(siteProduct, Assert.IsType<SiteProductEntityTag>(given).SiteProductId);
         Assert.Equal(given.TagId, (await TagCommand.PopulateTagAsync(tag)).TagId);
 
         var tags = await TagCommand.GetEntityTagsAsync<SiteProductEntityTag, SiteProductEntityTagCollection>(

@@ -28,6 +28,22 @@ public class FileItemCommandTests
     }
 
     [Fact]
+    public async Task Files_are_listed_by_site_folder_and_extension()
+    {
+        var account = Random.Shared.NextInt64(1, long.MaxValue);
+        Task<FileItem> CreateIn(string name, long folder = 0, string extension = null, int type = 0) =>
+            FileItemCommand.CreateFileItemAsync(new FileItem { AccountId = account, Name = name, SiteId = 3,
+                ParentFileId = folder, FileExtensionName = extension, FileType = type }, null);
+        var docs = await CreateIn("docs", type: 1);
+        var pdf = await CreateIn("a.pdf", docs.Id, "pdf");
+        await CreateIn("b.png", docs.Id, "png");
+        var query = new FileItemAssociationData { OwnerAccountId = account, SiteId = 3, FileExtensionNames = "pdf" };
+        Assert.Equal([docs.Id], (await FileItemCommand.GetFileItemsAsync(0, 0, query)).Select(f => f.Id));
+        query.ParentFileItemId = docs.Id;
+        Assert.Equal([pdf.Id], (await FileItemCommand.GetFileItemsAsync(0, 0, query)).Select(f => f.Id));
+    }
+
+    [Fact]
     public async Task A_file_without_a_name_is_refused()
     {
         Assert.Null(await Create(Random.Shared.NextInt64(1, long.MaxValue), ""));
@@ -49,5 +65,17 @@ public class FileItemCommandTests
         var listed = await FileItemCommand.GetImportExportFileItemList(new ImportExportFileItemQuery
             { OwnerAccountId = account, PageSize = 10 });
         Assert.Equal([export.Id], listed.Select(f => f.Id));
+    }
+
+    [Fact]
+    public async Task Files_are_listed_for_the_contacts_customers_quotes_targets_and_leads_they_are_attached_to()
+    {
+        var account = Random.Shared.NextInt64(1, long.MaxValue);
+        var card = await Create(account, "card.pdf", StorageType.Contact);
+        Assert.Equal([card.Id], (await FileItemCommand.UpdateFileItemAssociationsAsync([card], new FileItemAssociationData
+            { OwnerAccountId = account, StorageType = StorageType.Contact, ContactId = 1, CustomerId = 2, QuotationId = 3 })).Select(f => f.Id));
+        var map = await Create(account, "map.pdf", StorageType.Target);
+        Assert.Equal([map.Id], (await FileItemCommand.UpdateFileItemAssociationsAsync([map], new FileItemAssociationData
+            { OwnerAccountId = account, StorageType = StorageType.Target, TargetId = 4, LeadId = 5 })).Select(f => f.Id));
     }
 }
