@@ -21,6 +21,7 @@ public class PromotionCriterionCommandTests
         await PromotionCriterionCommand.UpdatePromotionCriterion(many);
         Assert.Equal(50, (await PromotionCriterionCommand.GetPromotionCriterionAsync(many.Id)).MaximumItemQuantity);
         Assert.True(await PromotionCriterionCommand.DeletePromotionCriterionAsync(few.Id));
+        Assert.Equal([many.Id], (await PromotionCriterionCommand.GetPromotionCriteriaByAccountAsync(account, true)).Select(c => c.Id));
         PromotionCriterionCollection cached = null;
         for (var tries = 0; tries < 50 && cached?.Count != 1; tries++) // the account's cache is refreshed in the background
         {
