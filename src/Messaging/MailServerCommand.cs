@@ -12,7 +12,7 @@ public class MailServerCommand
         var result = new TorroZoMailServerCollection();
         if (!myIp.IsNotNullOrEmpty()) return result;
         using var db = new DbCentre();
-        return await db.MailServers.Query(" authorizedIpInString like '%'+@myIp+',%'").Params(new { myIp })
+        return await db.MailServers.Query(" status = 10 and ','+authorizedIpInString like '%,'+@myIp+',%'").Params(new { myIp })
             .FetchAsync<TorroZoMailServer, TorroZoMailServerCollection>();
     }
 

@@ -57,6 +57,10 @@ public static class MessageCommand
                 // apply default entity status query
                 queryContainer = queryContainer && query.Term(message => message.Status, EntityStatus.Active);
             }
+            else
+            {
+                queryContainer = queryContainer && query.Term(message => message.Status, entityStatus.Value);
+            }
 
             if (messageType.HasValue)
             {
@@ -88,10 +92,10 @@ public static class MessageCommand
 
                 if (esCountResponse.IsValid)
                 {
-                    ISearchResponse<TorroZoMessage> searchResponse = null;
+                    ISearchResponse<T> searchResponse = null;
                     if (esCountResponse.Count > 0)
                     {
-                        searchResponse = await OeCore.Instance.Elastic.SearchAsync<TorroZoMessage>(searchQuery);
+                        searchResponse = await OeCore.Instance.Elastic.SearchAsync<T>(searchQuery);
                     }
 
                     if (typeof(T) == typeof(WebhookPayload))
@@ -291,19 +295,20 @@ public static class MessageCommand
         {
             try
             {
-                await PlatformIndex.IndexDeleteAsync(msg,
-                    indexName: fromDroppedMessage ? "oemails_drop" : "oemails_quarantine");
                 var queryPromise = await PlatformIndex.IndexItAsync(msg, msg.SearchIndexId,
                     indexName: "oemails_out");
                 if (queryPromise.ElasticIndexResponse?.IsValid ?? false)
                 {
                     // re-index is successful - now, mark original email dropped on quarentime
+                    await PlatformIndex.IndexDeleteAsync(msg,
+                        indexName: fromDroppedMessage ? "oemails_drop" : "oemails_quarantine");
                     OeCore.Instance.QueueJob<TorroZoMailMessageCourier>(
                         JobQueueType.TorroZoMailSMTPCourierResendFromQuarantine,
                         quarantinedMessageSearchIndexId);
+                    return true;
                 }
 
-                return true;
+                return false;
             }
             catch
             {

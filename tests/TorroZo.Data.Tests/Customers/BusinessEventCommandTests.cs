@@ -55,4 +55,15 @@ public class BusinessEventCommandTests
             new BusinessEvent { OwnerAccountId = _account, Name = "No time", EventType = BusinessEventType.Event }));
         Assert.Equal("Calendar start and end time have not empty", error.Message);
     }
+
+    [Fact]
+    public async Task Events_are_found_with_one_or_no_time_bound()
+    {
+        var past = await EventAsync("Past", -3);
+        var soon = await EventAsync("Soon", 1);
+
+        Assert.Equal([soon.Id], await FindAsync(new() { EventType = BusinessEventType.Event, StartOnUtcFrom = Now }));
+        Assert.Equal([past.Id], await FindAsync(new() { EventType = BusinessEventType.Event, StartOnUtcTo = Now }));
+        Assert.Equal([soon.Id, past.Id], await FindAsync(new() { EventType = BusinessEventType.Event }));
+    }
 }

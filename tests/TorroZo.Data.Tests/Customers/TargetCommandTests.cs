@@ -33,4 +33,27 @@ public class TargetCommandTests
         Assert.Equal("Target name is required.", (await Assert.ThrowsAsync<TorroZoDbException>(() =>
             TargetCommand.CreateTargetAsync(new Target { OwnerAccountId = account }))).Message);
     }
+
+    [Fact]
+    public async Task An_empty_email_or_phone_counts_as_none()
+    {
+        var account = Random.Shared.NextInt64(1, long.MaxValue);
+        using var db = new DbCentre();
+        async Task<long> Create(string contact)
+        {
+            var target = await TargetCommand.CreateTargetAsync(new Target { OwnerAccountId = account, Name = "T" });
+            await db.ExecuteAsync("update Targets set Email = @contact, MobilePhoneNumber = @contact where Id = @Id",
+                new { contact, target.Id });
+            return target.Id;
+        }
+
+        var full = await Create("1");
+        var empty = await Create("");
+        var none = await Create(null);
+        Task<TargetCollection> Find(bool? email, bool? mobile) => TargetCommand.GetTargetsAsync(new TargetQuery
+            { OwnerAccountId = account, HasEmail = email, HasMobile = mobile });
+        Assert.Equal([full], (await Find(true, null)).Select(t => t.Id));
+        Assert.Equal([none, empty], (await Find(false, null)).Select(t => t.Id));
+        Assert.Equal([full], (await Find(null, true)).Select(t => t.Id));
+    }
 }

@@ -26,6 +26,20 @@ public class MailServerCommandTests
     }
 
     [Fact]
+    public async Task Only_a_whole_listed_ip_of_an_active_server_is_authorized()
+    {
+        var net = $"10.{Random.Shared.Next(256)}.{Random.Shared.Next(256)}.";
+        using var db = new DbCentre();
+        await db.MailServers.Insert(new TorroZoMailServer
+            { Status = EntityStatus.Active, AuthorizedIpInString = $"1{net}1," }).ExecuteInsertAsync();
+        await db.MailServers.Insert(new TorroZoMailServer
+            { Status = EntityStatus.Inactive, AuthorizedIpInString = $"{net}2," }).ExecuteInsertAsync();
+
+        Assert.Empty(await MailServerCommand.GetAuthorizedMailServersByIpAsync($"{net}1"));
+        Assert.Empty(await MailServerCommand.GetAuthorizedMailServersByIpAsync($"{net}2"));
+    }
+
+    [Fact]
     public async Task An_empty_ip_finds_no_server()
     {
         Assert.Empty(await MailServerCommand.GetAuthorizedMailServersByIpAsync(""));

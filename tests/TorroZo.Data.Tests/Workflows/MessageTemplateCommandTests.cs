@@ -73,4 +73,34 @@ public class MessageTemplateCommandTests
         Assert.Equal([byTitle.Id, byName.Id], found.Select(t => t.Id));
         Assert.Equal(2, found.TotalRecordsCount);
     }
+
+    [Fact]
+    public async Task A_search_is_sorted_as_asked()
+    {
+        var account = Random.Shared.NextInt64(1, long.MaxValue);
+        var sender = await MessageSenderCommand.CreateNewMessageSenderAsync(new TorroZoMessageSender
+            { AccountId = account, Status = EntityStatus.Active });
+        var beta = await Create(account, "Beta", sender: sender.Id);
+        var alpha = await Create(account, "Alpha", sender: sender.Id);
+        var gamma = await Create(account, "Gamma", sender: sender.Id);
+
+        var found = await MessageTemplateCommand.GetTemplatesAsync(new TorroZoMessageTemplateQuery
+            { AccountId = account, Sort = "Name asc", PageSize = 2 });
+        Assert.Equal([alpha.Id, beta.Id], found.Select(t => t.Id));
+        Assert.Equal(3, found.TotalRecordsCount);
+        Assert.Equal([gamma.Id, alpha.Id], (await MessageTemplateCommand.GetTemplatesAsync(
+            new TorroZoMessageTemplateQuery { AccountId = account, PageSize = 2 })).Select(t => t.Id));
+    }
+
+    [Fact]
+    public async Task Updating_a_missing_template_leaves_no_transaction_open()
+    {
+        using var db = new DbCentre();
+        const string open = "select count(*) from pg_stat_activity where datname = current_database() and state = 'idle in transaction'";
+        var before = await db.ExecuteScalarAsync<long>(open);
+
+        Assert.Null(await MessageTemplateCommand.UpdateTemplateAsync(new TorroZoMessageTemplate
+            { Id = long.MaxValue, AccountId = 1, SystemDefinedActionId = "order-placed" }));
+        Assert.Equal(before, await db.ExecuteScalarAsync<long>(open));
+    }
 }

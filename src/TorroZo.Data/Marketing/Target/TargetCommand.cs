@@ -171,7 +171,7 @@ public static class TargetCommand
 
         if (sea.HasEmail == true)
         {
-            where += " and Email is not null";
+            where += " and ISNULL(Email,'') <> ''";
         }else if (sea.HasEmail == false)
         {
             where += " and (Email = '' or Email is null)";
@@ -179,7 +179,7 @@ public static class TargetCommand
 
         if (sea.HasMobile == true)
         {
-            where += " and MobilePhoneNumber is not null";
+            where += " and ISNULL(MobilePhoneNumber,'') <> ''";
         }else if (sea.HasMobile == false)
         {
             where += " and (MobilePhoneNumber = '' or MobilePhoneNumber is null)";
@@ -187,7 +187,7 @@ public static class TargetCommand
 
         if (sea.HasWorkPhone == true)
         {
-            where += " and WorkPhoneNumber is not null";
+            where += " and ISNULL(WorkPhoneNumber,'') <> ''";
         }else if (sea.HasWorkPhone == false)
         {
             where += " and (WorkPhoneNumber = '' or WorkPhoneNumber is null)";
@@ -195,7 +195,7 @@ public static class TargetCommand
 
         if (sea.HasHomePhone == true)
         {
-            where += " and HomePhoneNumber is not null";
+            where += " and ISNULL(HomePhoneNumber,'') <> ''";
         }else if (sea.HasHomePhone == false)
         {
             where += " and (HomePhoneNumber = '' or HomePhoneNumber is null)";

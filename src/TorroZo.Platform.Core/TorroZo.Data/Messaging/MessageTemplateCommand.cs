@@ -1,6 +1,7 @@
 using TorroZo.Common.Messaging;
 using TorroZo.Restme.Dapper;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 
 namespace TorroZo.Data.Messaging;
 
@@ -16,8 +17,8 @@ public static class MessageTemplateCommand
             return null; //Bad request
         }
 
-        var dbCentre = new DbCentre();
-        var transaction = await dbCentre.GetDbTransactionAsync();
+        using var dbCentre = new DbCentre();
+        using var transaction = await dbCentre.GetDbTransactionAsync();
         template.CreatedOnUtc = DateTime.UtcNow;
         template.Id = await (dbCentre.MessageTemplates
             .Insert(template,
@@ -108,8 +109,8 @@ public static class MessageTemplateCommand
             return null; //bad request
         }
 
-        var db = new DbCentre();
-        var transaction = await db.GetDbTransactionAsync();
+        using var db = new DbCentre();
+        using var transaction = await db.GetDbTransactionAsync();
         var affectedRows = await db.MessageTemplates
             .Update(template, "Id = @Id")
             .ExecuteAsync();
@@ -228,7 +229,7 @@ public static class MessageTemplateCommand
             return collection;
         }
 
-        var db = new DbCentre();
+        using var db = new DbCentre();
 
         var query = $"select * from MessageTemplates where Status in (10,30)";
         if (filter.MessageType.HasValue)
@@ -255,9 +256,9 @@ public static class MessageTemplateCommand
             query += " and (name like '%'+@nameKeywords+'%' or MessageTitle like '%'+@nameKeywords+'%')";
         }
 
-        if (filter.Sort.IsNullOrEmpty())
+        if (filter.Sort.IsNullOrEmpty() || !Regex.IsMatch(filter.Sort, @"^\w+(\s+(asc|desc))?(\s*,\s*\w+(\s+(asc|desc))?)*$", RegexOptions.IgnoreCase))
         {
-            query += " order by Id desc";
+            filter.Sort = "Id desc";
         }
 
         collection = await db.MessageTemplates
@@ -270,7 +271,7 @@ public static class MessageTemplateCommand
                 filter.Status,
                 filter.NameKeywords
             })
-            .Paginated(filter.PageIndex, filter.PageSize)
+            .Paginated(filter.PageIndex, filter.PageSize, filter.Sort)
             .FetchAsync<TorroZoMessageTemplate, TorroZoMessageTemplateCollection>();
         return collection;
     }

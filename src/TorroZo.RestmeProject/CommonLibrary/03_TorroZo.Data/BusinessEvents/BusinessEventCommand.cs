@@ -168,7 +168,7 @@ public class BusinessEventCommand
             }
             else if (sea.EventType == BusinessEventType.Event)
             {
-                where += " and not (EndOnUtc < @StartOnUtcFrom or StartOnUtc> @StartOnUtcTo)";
+                where += " and not (EndOnUtc < ISNULL(@StartOnUtcFrom,EndOnUtc) or StartOnUtc> ISNULL(@StartOnUtcTo,StartOnUtc))";
             }
         }
 
