@@ -159,6 +159,7 @@ create table OSiteThemeTemplates
     AuthorAccountId   bigint,
     AuthorContactId   bigint,
     PurchasePrice     numeric(18, 4),
+    PurchaseCurrencyId bigint,
     SpecificForSiteId bigint,
     CreatedOnUtc      timestamp,
     UpdatedOnUtc      timestamp

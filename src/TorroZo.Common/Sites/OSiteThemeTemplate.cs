@@ -10,6 +10,8 @@ public class OSiteThemeTemplate : BaseEntity
 
     public decimal PurchasePrice { get; set; }
 
+    public long PurchaseCurrencyId { get; set; }
+
     // null: for every site
     public long? SpecificForSiteId { get; set; }
 

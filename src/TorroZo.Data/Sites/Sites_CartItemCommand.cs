@@ -97,14 +97,19 @@ public class CartItemCommand
 			}
 
 			var currentCartItem = await db.CartItems
-				.Query(@" (userId = @userId or ISNULL(cartFingerprint,'-') = @cartFingerprint) and productId = @productId and ISNULL(productVariantId,0) = @productVariantId"
+				.Query(@" (userId = @userId or ISNULL(cartFingerprint,'-') = @cartFingerprint" + (item.CookieId.IsNotNullOrEmpty() ? " or cookieId = @cookieId" : "") + @") and cartType = @cartType and accountId = @accountId and siteId = @siteId and quantityMeasureUnitId = @quantityMeasureUnitId and productId = @productId and ISNULL(productVariantId,0) = @productVariantId"
 					)
 				.Params(new
 				{
 					userId = item.UserId,
 					productId = item.ProductId,
 					productVariantId = item.ProductVariantId,
-					cartFingerprint = item.CartFingerprint
+					cartFingerprint = item.CartFingerprint,
+					cookieId = item.CookieId,
+					cartType = item.CartType,
+					accountId = item.AccountId,
+					siteId = item.SiteId,
+					quantityMeasureUnitId = item.QuantityMeasureUnitId
 				})
 				.FetchAsync<CartItem>();
 			if (currentCartItem?.Id > 0)
@@ -185,7 +190,7 @@ public class CartItemCommand
 		{
 			await db.CartItems
 				.FullQuery(
-					@" delete from OSiteCartItems where (userId = @userId or cartFingerprint = @fingerprint or cookieId=@cookieId)  and cartType = 10 and productId = @productId and ISNULL(productVariantId, @productVariantId) = @productVariantId  and quantityMeasureUnitId = @quantityMeasureUnitId")
+					@" delete from OSiteCartItems where (userId = @userId or cartFingerprint = @fingerprint" + (cookieId.IsNotNullOrEmpty() ? " or cookieId=@cookieId" : "") + @")  and cartType = 10 and productId = @productId and ISNULL(productVariantId, @productVariantId) = @productVariantId  and quantityMeasureUnitId = @quantityMeasureUnitId")
 				.Params(new
 				{
 					quantityMeasureUnitId,
@@ -247,7 +252,7 @@ public class CartItemCommand
 							query += " and siteId=@siteId";
 						}
 
-						query += " and (userId = @userId or cartFingerprint=@fingerprint or cookieId=@cookieId)";
+						query += " and (userId = @userId or cartFingerprint=@fingerprint" + (cookieId.IsNotNullOrEmpty() ? " or cookieId=@cookieId" : "") + ")";
 						var opResult = await db.CartItems
 							.FullQuery(query)
 							.Params(new { accountId, cartType, userId, fingerprint, cookieId, siteId })
@@ -275,10 +280,10 @@ public class CartItemCommand
 				await db.CartItems.FullQuery(
 						"update OSiteCartItems set UserId=@identityUserId" +
 						(siteId > 0 ? ",SiteId=@siteId" : "")
-						+ " where CartFingerprint=@deviceFingerprint and UserId is null")
+						+ " where AccountId=@accountId and CartFingerprint=@deviceFingerprint and UserId is null")
 					.Params(new
 					{
-						siteId, deviceFingerprint, identityUserId
+						accountId, siteId, deviceFingerprint, identityUserId
 					}).ExecuteAsync();
 			}
 		}

@@ -7,11 +7,13 @@ namespace TorroZo.Data.Tests.Sites;
 public class CartItemCommandTests
 {
     private static Task<CartItem> Add(long account, long? user, long product, decimal quantity = 1,
-        string device = null, string attributes = null) =>
+        string device = null, string attributes = null, CartType type = CartType.Wishlist, long site = 3,
+        long unit = 1, Guid cookie = default) =>
         CartItemCommand.AddNewItemAsync(new CartItem
         {
-            AccountId = account, SiteId = 3, UserId = user, CartFingerprint = device, ProductId = product,
-            Quantity = quantity, QuantityMeasureUnitId = 1, CartType = CartType.Wishlist, JsonAttributeValues = attributes
+            AccountId = account, SiteId = site, UserId = user, CartFingerprint = device, ProductId = product,
+            Quantity = quantity, QuantityMeasureUnitId = unit, CartType = type, JsonAttributeValues = attributes,
+            CookieId = cookie
         });
 
     private static async Task<IEnumerable<(long, decimal)>> Items(long account, long user) =>
@@ -54,5 +56,54 @@ public class CartItemCommandTests
 
         await CartItemCommand.BindCartItemsToUserAsync(account, device, user);
         Assert.Equal([(9L, 1m)], await Items(account, user));
+    }
+
+    [Fact]
+    public async Task Signing_in_on_one_account_leaves_the_guests_items_of_another_account_where_they_are()
+    {
+        var account = Random.Shared.NextInt64(1, long.MaxValue);
+        var otherAccount = Random.Shared.NextInt64(1, long.MaxValue);
+        var device = Guid.NewGuid().ToString();
+        await Add(account, null, 9, device: device);
+        await Add(otherAccount, null, 9, device: device);
+
+        await CartItemCommand.BindCartItemsToUserAsync(account, device, Random.Shared.NextInt64(1, long.MaxValue), 5);
+        Assert.Single(await CartItemCommand.GetCartItemsAsync(0, 10, CartType.Wishlist, otherAccount, 3, cartFingerprint: device));
+    }
+
+    [Fact]
+    public async Task A_product_adds_up_only_in_the_same_cart_account_site_and_unit_and_a_guests_cookie_finds_its_item()
+    {
+        var account = Random.Shared.NextInt64(1, long.MaxValue);
+        var otherAccount = Random.Shared.NextInt64(1, long.MaxValue);
+        var user = Random.Shared.NextInt64(1, long.MaxValue);
+        await Add(account, user, 7);
+        await Add(account, user, 7, 2, type: default);
+        await Add(otherAccount, user, 7, 3);
+        await Add(account, user, 7, 4, site: 4);
+        await Add(account, user, 7, 5, unit: 2);
+        Assert.Equal([5m, 4m, 1m], (await Items(account, user)).Select(i => i.Item2));
+        Assert.Equal([2m], (await CartItemCommand.GetCartItemsAsync(0, 10, default, account, userId: user))
+            .Select(i => i.Quantity));
+        Assert.Equal([(7L, 3m)], await Items(otherAccount, user));
+
+        var cookie = Guid.NewGuid();
+        await Add(account, null, 9, cookie: cookie);
+        await Add(account, null, 9, 2, cookie: cookie);
+        Assert.Equal([3m], (await CartItemCommand.GetCartItemsAsync(0, 10, CartType.Wishlist, account, cookieId: cookie))
+            .Select(i => i.Quantity));
+    }
+
+    [Fact]
+    public async Task Clearing_a_users_cart_leaves_the_other_users_carts()
+    {
+        var account = Random.Shared.NextInt64(1, long.MaxValue);
+        var user = Random.Shared.NextInt64(1, long.MaxValue);
+        var other = Random.Shared.NextInt64(1, long.MaxValue);
+        await Add(account, user, 7);
+        await Add(account, other, 8);
+        Assert.True(await CartItemCommand.ClearCartItemsAsync(account, CartType.Wishlist, user, null, Guid.Empty));
+        Assert.Empty(await Items(account, user));
+        Assert.Equal([(8L, 1m)], await Items(account, other));
     }
 }

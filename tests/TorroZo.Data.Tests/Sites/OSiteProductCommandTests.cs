@@ -43,6 +43,34 @@ public class OSiteProductCommandTests
     }
 
     [Fact]
+    public async Task A_product_searched_by_id_in_a_site_keeps_to_that_sites_categories_and_routes()
+    {
+        var account = Random.Shared.NextInt64(1, long.MaxValue);
+        var site = Random.Shared.NextInt64(1, long.MaxValue);
+        var otherSite = Random.Shared.NextInt64(1, long.MaxValue);
+        using var db = new DbCentre();
+        var boot = await db.Products.Insert(new Product { AccountId = account, Name = "Boot", Status = EntityStatus.Active })
+            .ExecuteInsertAsync();
+        foreach (var (siteId, name) in new[] { (site, "Shoes"), (otherSite, "Boots") })
+        {
+            var category = await db.EntityCategories.Insert(new EntityCategory
+                { AccountId = account, Name = name, EntityType = EntityType.Site, Status = EntityStatus.Active })
+                .ExecuteInsertAsync();
+            await db.ExecuteAsync("insert into EntityCategories_SiteNavigation (EntityId, EntityCategoryId) " +
+                                  "values (@siteId, @category)", new { siteId, category });
+            await db.ExecuteAsync("insert into EntityCategories_SiteProduct (EntityId, EntityCategoryId) " +
+                                  "values (@boot, @category)", new { boot, category });
+            await db.ExecuteAsync("insert into OSiteRoutes (SiteId, ProductId, UrlExpression) values (@siteId, @boot, @name)",
+                new { siteId, boot, name });
+        }
+
+        var found = (await OSiteProductCommand.GetSiteProductsAsync(new SiteProductSearchQuery
+            { SiteId = site, ProductId = boot, SkipCache = true })).Single();
+        Assert.Equal(["Shoes"], found.AssociatedSiteProductCategories.Select(c => c.Name));
+        Assert.Equal(["Shoes"], found.Permalinks.Select(r => r.UrlExpression));
+    }
+
+    [Fact]
     public async Task Nothing_is_imported_into_no_site_or_detached_from_no_category()
     {
         Assert.Empty(await OSiteProductCommand.ImportProductsAsync(0, 1, 0, [1]));

@@ -6,15 +6,17 @@ namespace TorroZo.Data.Tests.Sites;
 [Collection("db")]
 public class OSiteThemeTemplateCommandTests
 {
-    private static Task<OSiteThemeTemplate> Create(long account, string name, decimal price = 0, long? site = null) =>
+    private static Task<OSiteThemeTemplate> Create(long account, string name, decimal price = 0, long? site = null,
+        long currency = 0) =>
         OSiteThemeTemplateCommand.CreateTemplateAsync(new OSiteThemeTemplate
         {
-            AuthorAccountId = account, AuthorContactId = 1, Name = name, PurchasePrice = price, SpecificForSiteId = site
+            AuthorAccountId = account, AuthorContactId = 1, Name = name, PurchasePrice = price, SpecificForSiteId = site,
+            PurchaseCurrencyId = currency
         });
 
     private static Task<OSiteThemeTemplateCollection> List(long account, decimal? from = null, decimal? to = null,
-        long site = 0, bool siteOnly = false) =>
-        OSiteThemeTemplateCommand.GetTemplatesAsync(0, 10, account, 0, null, null, from, to, null, site, siteOnly);
+        long site = 0, bool siteOnly = false, long? currency = null) =>
+        OSiteThemeTemplateCommand.GetTemplatesAsync(0, 10, account, 0, null, null, from, to, currency, site, siteOnly);
 
     [Fact]
     public async Task Templates_are_created_listed_renamed_and_deleted()
@@ -48,5 +50,14 @@ public class OSiteThemeTemplateCommandTests
         Assert.Equal([cheap.Id, mine.Id], (await List(account, from: 5, to: 50, site: 7)).Select(t => t.Id).Order());
         Assert.Equal([free.Id, cheap.Id, mine.Id], (await List(account, site: 7)).Select(t => t.Id).Order());
         Assert.Equal([mine.Id], (await List(account, site: 7, siteOnly: true)).Select(t => t.Id));
+    }
+
+    [Fact]
+    public async Task Templates_are_filtered_by_the_currency_they_are_priced_in()
+    {
+        var account = Random.Shared.NextInt64(1, long.MaxValue);
+        var euro = await Create(account, "Euro", 10, currency: 1);
+        await Create(account, "Dollar", 10, currency: 2);
+        Assert.Equal([euro.Id], (await List(account, currency: 1)).Select(t => t.Id));
     }
 }

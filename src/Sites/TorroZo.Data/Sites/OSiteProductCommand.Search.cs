@@ -36,6 +36,8 @@ public partial class OSiteProductCommand
         if (filters.AccountId > 0)
         {
             searchDbQueryObj.Query += " and accountId = @AccountId";
+            searchDbQueryObj.EsQueryContainer &= searchDbQueryObj.EsQueryDescriptor.Term(p => p.AccountId,
+                filters.AccountId);
         }
 
         if (filters.SiteId > 0)

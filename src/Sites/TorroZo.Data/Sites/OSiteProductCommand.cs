@@ -49,7 +49,7 @@ public partial class OSiteProductCommand
 
         if (filters?.ProductId > 0)
         {
-            var oSiteProduct = await GetSiteProductAsync(filters.ProductId, priceGroupId: filters.PriceGroupId,
+            var oSiteProduct = await GetSiteProductAsync(filters.ProductId, filters.SiteId, filters.PriceGroupId,
                 skipCache: filters.SkipCache);
             if (oSiteProduct?.Id == filters.ProductId)
             {
@@ -310,14 +310,14 @@ public partial class OSiteProductCommand
             var products = await GetSiteProductsAsync(new SiteProductSearchQuery
             {
                 // sort results and extract ids in order to maintain recent listing order
-                ProductIds = esResult.Select(item => item.Id).ToArray(),
+                ProductIds = esResult.Select(item => item.ProductId).ToArray(),
             });
             if (products?.Count > 0)
             {
                 var finalResults = new ViewedOSiteProductCollection();
                 products.ForEach(sp =>
                 {
-                    var matchHistory = esResult.FirstOrDefault(item => item.Id == sp.Id);
+                    var matchHistory = esResult.FirstOrDefault(item => item.ProductId == sp.Id);
                     if (matchHistory is { Id: > 0 })
                     {
                         var viewedProduct =

@@ -57,6 +57,11 @@ namespace TorroZo.Data.Sites
                 smSql += " and purchasePrice<=@PriceTo";
             }
 
+            if (purchaseCurrencyId > 0)
+            {
+                smSql += " and purchaseCurrencyId=@PurchaseCurrencyId";
+            }
+
             if (specificForSiteId > 0)
             {
                 smSql += " and (ISNULL(specificForSiteId,@SpecificForSiteId)=@SpecificForSiteId)";
@@ -77,6 +82,7 @@ namespace TorroZo.Data.Sites
                     NameKeywords = nameKeywords,
                     PriceFrom = priceFrom,
                     PriceTo = priceTo,
+                    PurchaseCurrencyId = purchaseCurrencyId,
                     SpecificForSiteId = specificForSiteId,
                 })
                 .Paginated(pageIndex, pageSize);
