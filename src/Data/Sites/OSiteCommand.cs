@@ -1,5 +1,4 @@
 using Nest;
-using TorroZo.Common.Accounts;
 using TorroZo.Common.Sites;
 using TorroZo.Common.Workflows;
 
@@ -122,9 +121,10 @@ public class OSiteCommand
             using var transaction = await db.GetDbTransactionAsync();
             if (site.DefaultLanguageId <= 0)
             {
-                var defaultLanguage = await db.Accounts.Query("Id = @accountId")
+                var defaultLanguage = await db.Languages
+                    .Query("status = 10 and Id in (SELECT LanguageId FROM Languages_Accounts WHERE AccountId=@accountId)")
                     .Params(new { accountId = site.AccountId })
-                    .FetchAsync<TorroZoAccount>();
+                    .FetchAsync<TorroZo.Common.Directory.Language>();
                 if (defaultLanguage?.Id > 0)
                 {
                     site.DefaultLanguageId = defaultLanguage.Id;

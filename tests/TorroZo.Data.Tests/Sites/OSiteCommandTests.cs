@@ -1,4 +1,6 @@
+using TorroZo.Common.Directory;
 using TorroZo.Common.Sites;
+using TorroZo.Data.Languages;
 using TorroZo.Data.Sites;
 
 namespace TorroZo.Data.Tests.Sites;
@@ -26,6 +28,19 @@ public class OSiteCommandTests
         shop.Name = "Main shop";
         Assert.Equal("Main shop", (await OSiteCommand.UpdateSiteAsync(shop)).Name);
         Assert.Equal("Main shop", (await OSiteCommand.GetOSiteAsync(shop.Id, skipCache: true)).Name);
+    }
+
+    [Fact]
+    public async Task A_site_without_a_default_language_takes_its_account_s_language()
+    {
+        var account = Random.Shared.NextInt64(1, long.MaxValue);
+        using var db = new DbCentre();
+        await db.ExecuteAsync("insert into TorroZoAccounts (Id, Name, Status) values (@account, 'Shop', 10)", new { account });
+        var language = await db.Languages.Insert(new Language { Status = EntityStatus.Active }).ExecuteInsertAsync();
+        await LanguageCommand.AssociateLanguageToAccountAsync(account, [language]);
+
+        var site = await OSiteCommand.CreateSiteAsync(new OSite { AccountId = account, Name = "Shop", Status = EntityStatus.Active });
+        Assert.Equal(language, site.DefaultLanguageId);
     }
 
     [Fact]
