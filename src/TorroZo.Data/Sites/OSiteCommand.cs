@@ -419,7 +419,7 @@ public class OSiteRouteCommand
 
     private static async Task<OSiteRouteCollection?> CancelOthersPrimary(OSiteRoute route, DbCentre db)
     {
-        var query = " isPrimary=1 and siteId=@SiteId and ISNULL(ProductId,0)=@ProductId and ISNULL(EntityCategoryId,0)=@EntityCategoryId";
+        var query = " isPrimary=1 and siteId=@SiteId and ISNULL(ProductId,0)=@ProductId and ISNULL(EntityCategoryId,0)=@EntityCategoryId and ISNULL(SiteContentId,0)=@SiteContentId and ISNULL(FileItemId,0)=@FileItemId";
         if (route.Id > 0)
         {
             query += " and Id<>@Id";
@@ -464,7 +464,7 @@ public class OSiteRouteCommand
             {
                 if (others?.Count > 0)
                 {
-                    others.ForEach(async o => { await PlatformIndex.IndexItAsync(o); });
+                    foreach (var o in others) { o.IsPrimary = false; await PlatformIndex.IndexItAsync(o); }
                 }
             }
 
@@ -496,7 +496,7 @@ public class OSiteRouteCommand
             {
                 if (others?.Count > 0)
                 {
-                    others.ForEach(async o => { await PlatformIndex.IndexItAsync(o); });
+                    foreach (var o in others) { o.IsPrimary = false; await PlatformIndex.IndexItAsync(o); }
                 }
             }
 

@@ -33,6 +33,25 @@ public class OSiteRouteCommandTests
     }
 
     [Fact]
+    public async Task A_new_primary_route_demotes_only_its_own_content_s_routes_in_the_cache_too()
+    {
+        var site = Random.Shared.NextInt64(1, long.MaxValue);
+        Task<OSiteRoute> Page(long page, string url) => OSiteRouteCommand.CreatePermalinkRouteAsync(new OSiteRoute
+            { SiteId = site, SiteContentType = OSiteContentType.Page, SiteContentId = page, UrlExpression = url, IsPrimary = true });
+        var about = await Page(1, "about");
+        await Page(2, "contact");
+        Assert.True((await OSiteRouteCommand.GetRouteAsync(about.Id, true)).IsPrimary);
+
+        var first = await Create(site, "boot", primary: true);
+        var second = await Create(site, "boots");
+        second.IsPrimary = true;
+        await OSiteRouteCommand.UpdatePermalinkRouteAsync(second);
+        Assert.False((await OSiteRouteCommand.GetRouteAsync(first.Id)).IsPrimary);
+        await Create(site, "boots-new", primary: true);
+        Assert.False((await OSiteRouteCommand.GetRouteAsync(second.Id)).IsPrimary);
+    }
+
+    [Fact]
     public async Task A_url_that_the_site_already_has_is_refused()
     {
         var site = Random.Shared.NextInt64(1, long.MaxValue);
