@@ -39,6 +39,21 @@ public class OSiteNavigationItemCommandTests
     }
 
     [Fact]
+    public async Task An_item_asked_for_in_a_language_is_its_translation_also_when_cached()
+    {
+        var site = Random.Shared.NextInt64(1, long.MaxValue);
+        var home = await Create(site, "Home");
+        var accueil = await OSiteNavigationItemCommand.CreateNavigationItemAsync(new OSiteNavigationItem
+        {
+            AccountId = 1, EntityId = site, EntityType = EntityType.Site, Name = "Accueil",
+            SiteContentType = OSiteContentType.Page, LanguageId = 2, OriginalCategoryId = home.Id
+        });
+
+        Assert.Equal(accueil.Id, (await OSiteNavigationItemCommand.GetNavigationItemAsync(home.Id, 2)).Id);
+        Assert.Equal(home.Id, (await OSiteNavigationItemCommand.GetNavigationItemAsync(home.Id)).Id);
+    }
+
+    [Fact]
     public async Task An_item_of_another_entity_than_a_site_is_refused()
     {
         Assert.Null(await Create(Random.Shared.NextInt64(1, long.MaxValue), "Menu", type: EntityType.Product));

@@ -400,7 +400,8 @@ public class OSiteNavigationItemCommand
         {
             var esResult = await OeCore.Instance.Elastic.SearchAsync<OSiteNavigationItem>(q =>
                 q.Index(PlatformIndex.FindDefaultSearchIndexName(typeof(OSiteNavigationItem))).Query(sq =>
-                    sq.Term(s => s.SiteId, siteId) && sq.Term(s => s.IsSiteHomePage, true)));
+                    sq.Term(s => s.SiteId, siteId) && sq.Term(s => s.IsSiteHomePage, true) &&
+                    sq.Term(s => s.Status, (int)EntityStatus.Active)));
             if (esResult?.IsValid == true && esResult.Documents?.Count == 1)
             {
                 return esResult.Documents.FirstOrDefault();
@@ -478,7 +479,7 @@ public class OSiteNavigationItemCommand
     {
         if (itemId > 0)
         {
-            if (!skipCache)
+            if (!skipCache && languageId <= 0)
             {
                 var esResult = await PlatformIndex.GetFromIndexAsync<OSiteNavigationItem>(itemId);
                 if (esResult?.Id > 0)
