@@ -695,7 +695,7 @@ public static partial class FileItemCommand
                         trans.Commit();
                     }
 
-                    return true;
+                    return success;
                 }
             }
         }
@@ -726,7 +726,7 @@ public static partial class FileItemCommand
                     const string siteQueryString = "SiteContentId = @siteContentId";
                     if (isFeatureImage.GetValueOrDefault())
                     {
-                        updatedFileItemAssociations.First().IsFeatureImage = true;
+                        updatedFileItemAssociations.FirstOrDefault()?.IsFeatureImage = true;
                     }
 
                     var existingFiles =
@@ -795,7 +795,7 @@ public static partial class FileItemCommand
                         trans.Commit();
                     }
 
-                    return true;
+                    return success;
                 }
             }
         }

@@ -68,6 +68,23 @@ public class FileItemCommandTests
     }
 
     [Fact]
+    public async Task A_page_s_feature_image_is_set_and_cleared()
+    {
+        var account = Random.Shared.NextInt64(1, long.MaxValue);
+        var page = Random.Shared.NextInt64(1, long.MaxValue);
+        var photo = await Create(account, "photo.jpg", StorageType.SiteContentPicture);
+        var feature = new FileItemAssociationData
+        {
+            OwnerAccountId = account, StorageType = StorageType.SiteContentPicture, SiteContentId = page,
+            IsSiteContentFeatureImage = true
+        };
+        Assert.Equal([photo.Id], (await FileItemCommand.UpdateFileItemAssociationsAsync([photo], feature)).Select(f => f.Id));
+        Assert.Empty(await FileItemCommand.UpdateFileItemAssociationsAsync([], feature));
+        using var db = new DbCentre();
+        Assert.Equal(0, await db.ExecuteScalarAsync<long>("select count(*) from FileItems_SiteContent where SiteContentId = @page", new { page }));
+    }
+
+    [Fact]
     public async Task Files_are_listed_for_the_contacts_customers_quotes_targets_and_leads_they_are_attached_to()
     {
         var account = Random.Shared.NextInt64(1, long.MaxValue);
