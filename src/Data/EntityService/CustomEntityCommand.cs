@@ -11,7 +11,7 @@ namespace TorroZo.Data.Entities
         public static async Task<CustomEntityCollection> GetCustomEntitiesAsync(int pageIndex, int pageSize,
             CustomEntityType? customEntityType, long accountId, long ownerId)
         {
-            if (customEntityType.HasValue || accountId > 0 || ownerId > 0)
+            if (customEntityType.HasValue || accountId > 0)
             {
                 using (var db = new DbCentre())
                 {

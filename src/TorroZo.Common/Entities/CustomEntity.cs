@@ -27,5 +27,5 @@ public enum CustomEntityType
     SiteArchive,
     Product,
     ProductVariant,
-    ProductSpecificationLink = ProductVariant
+    ProductSpecificationLink
 }

@@ -95,7 +95,7 @@ public static class EntityFieldValueCommand
                             SiteThemeId = fieldValue.EntityId
                         }, "EntityId=@EntityId and EntityFieldValueId=@EntityFieldValueId")
                         .Params(new
-                            { EntityId = fieldValue.EntityId, EntityFieldValueId = fieldValue.Id, SiteThemeId = fieldValue.EntityId })
+                            { EntityId = fieldValue.CustomEntityId, EntityFieldValueId = fieldValue.Id, SiteThemeId = fieldValue.EntityId })
                         .ExecuteAsync() > 0;
                 }
             }
@@ -185,7 +185,7 @@ public static class EntityFieldValueCommand
                 isValueCreateSuccess = await db.EntityFieldValuesInSiteThemeTemplates.Update(
                     new ThemeSettingValueAssociation
                     {
-                        EntityFieldValueId = newId, EntityId = entityIdParam, SiteThemeId = fieldValue.CustomEntityId
+                        EntityFieldValueId = newId, EntityId = entityIdParam, SiteThemeId = fieldValue.EntityId
                     }, "EntityId=@EntityId and EntityFieldValueId=@EntityFieldValueId")
                     .Params(new { EntityId = entityIdParam, EntityFieldValueId = newId, SiteThemeId = fieldValue.EntityId })
                     .ExecuteAsync() > 0;

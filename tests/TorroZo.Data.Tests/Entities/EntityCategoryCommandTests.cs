@@ -56,6 +56,44 @@ public class EntityCategoryCommandTests
     }
 
     [Fact]
+    public async Task A_customer_given_a_subgroup_is_linked_once_and_unlinked_when_it_is_replaced()
+    {
+        var account = Random.Shared.NextInt64(1, long.MaxValue);
+        var customer = Random.Shared.NextInt64(1, long.MaxValue);
+        EntityCategory NewGroup(string name, long parent = 0) => new()
+            { AccountId = account, Name = name, EntityType = EntityType.AccountCustomerGroup, EntityId = account, ParentId = parent };
+        var retail = await EntityCategoryCommand.CreateEntityCategoryAsync(NewGroup("retail"));
+        var vip = await EntityCategoryCommand.CreateEntityCategoryAsync(NewGroup("vip", retail.Id));
+        Task<EntityCategoryCollection> Give(EntityCategory given) =>
+            EntityCategoryCommand.UpdateEntityCategoryByAssociationsAsync(account, EntityType.AccountCustomerGroup, account,
+                EntityType.Customer, customer, [new EntityCategoryAssociation { EntityId = customer, EntityCategoryId = given.Id }]);
+
+        await Give(vip);
+        await Give(vip);
+        using (var db = new DbCentre())
+            Assert.Equal(1, await db.ExecuteScalarAsync<int>(
+                "select count(*) from EntityCategories_Customer where EntityId = @customer", new { customer }));
+        Assert.Equal([retail.Id], (await Give(retail)).Select(g => g.Id));
+        Assert.Empty(await EntityCategoryCommand.GetEntityCategoriesAsync(EntityType.Customer, account, customer, retail.Id,
+            ownerEntityType: EntityType.AccountCustomerGroup));
+    }
+
+    [Fact]
+    public async Task Reading_categories_through_a_callers_database_leaves_its_transaction_going()
+    {
+        var account = Random.Shared.NextInt64(1, long.MaxValue);
+        var site = Random.Shared.NextInt64(1, long.MaxValue);
+        var news = await EntityCategoryCommand.CreateEntityCategoryAsync(new EntityCategory
+            { AccountId = account, Name = "news", EntityType = EntityType.Post, EntityId = site });
+
+        using var db = new DbCentre();
+        using var transaction = await db.GetDbTransactionAsync();
+        Assert.Equal([news.Id], (await EntityCategoryCommand.GetEntityCategoriesAsync(EntityType.Post, account, site,
+            existingDb: db)).Select(c => c.Id));
+        transaction.Commit();
+    }
+
+    [Fact]
     public async Task Inventory_locations_and_navigation_items_are_made_moved_and_deleted_through_the_category_calls()
     {
         var account = Random.Shared.NextInt64(1, long.MaxValue);

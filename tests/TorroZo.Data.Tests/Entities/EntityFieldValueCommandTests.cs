@@ -33,7 +33,7 @@ public class EntityFieldValueCommandTests
     }
 
     [Fact]
-    public async Task Theme_values_are_found_by_theme_and_template()
+    public async Task Theme_values_are_found_by_theme_and_template_and_updated()
     {
         var (theme, template) = (Random.Shared.NextInt64(1, long.MaxValue), Random.Shared.NextInt64(1, long.MaxValue));
         var field = await NewField(EntityType.SiteTheme, template);
@@ -45,6 +45,15 @@ public class EntityFieldValueCommandTests
         Assert.Equal([value.Id], values.Select(v => v.Id));
         Assert.Empty(await EntityFieldValueCommand.GetValuesAsync(0, 0, EntityType.Theme, entityId: theme + 1,
             customEntityId: template, skipCache: true));
+
+        var updated = await EntityFieldValueCommand.UpdateValueAsync(new EntityFieldValue
+        {
+            Id = value.Id, EntityFieldId = field.Id, EntityFieldType = EntityFieldType.RichText, EntityType = EntityType.SiteTheme,
+            EntityId = theme, CustomEntityId = template
+        });
+        Assert.Equal(EntityFieldType.RichText, updated?.EntityFieldType);
+        Assert.Equal([value.Id], (await EntityFieldValueCommand.GetValuesAsync(0, 0, EntityType.Theme, entityId: theme,
+            customEntityId: template, skipCache: true)).Select(v => v.Id));
     }
 
     [Fact]

@@ -25,6 +25,20 @@ public class TagCommandTests
     }
 
     [Fact]
+    public async Task A_renamed_tag_takes_the_place_of_the_old_one()
+    {
+        var product = Random.Shared.NextInt64(1, long.MaxValue);
+        var name = Guid.NewGuid().ToString();
+        var red = await TagCommand.PopulateTagAsync(new ProductEntityTag { Name = name + "red", ProductId = product });
+        var blue = await TagCommand.PopulateTagAsync(new ProductEntityTag { Name = name + "blue", ProductId = product });
+
+        var tags = await TagCommand.UpdateEntityTagsAsync<ProductEntityTag, ProductEntityTagCollection>(EntityTagOwnerType.Product,
+            product, [new ProductEntityTag { Name = name + "green", TagId = red.TagId, ProductId = product },
+                new ProductEntityTag { Name = name + "blue", TagId = blue.TagId, ProductId = product }]);
+        Assert.Equal([name + "blue", name + "green"], tags.Select(t => t.Name).Order());
+    }
+
+    [Fact]
     public async Task A_site_product_is_tagged_once()
     {
         var siteProduct = Random.Shared.NextInt64(1, long.MaxValue);

@@ -209,6 +209,7 @@ public static class EntityUtils
                 return "_SiteThemeTemplate_ProductArchive";
             case CustomEntityType.Product:
                 return "_SiteThemeTemplate_Product";
+            case CustomEntityType.ProductSpecificationLink:
             case CustomEntityType.ProductVariant:
                 return "_Product_ProductSpecification";
             default:

@@ -424,7 +424,7 @@ public static class TagCommand
                     break;
                 case EntityTagOwnerType.Task:
                     sql = " taskId = @ownerEntityId";
-                    sqlByOwnerId = " taskId = (select id from tasks where ownerAccountId = @ownerEntityId)";
+                    sqlByOwnerId = " taskId in (select id from tasks where ownerAccountId = @ownerEntityId)";
                     var taskTags = await db.TaskTags.Query<TaskEntityTag>(isOwnerId ? sqlByOwnerId : sql)
                         .Params(new { ownerEntityId })
                         .FetchAsync<TaskEntityTagCollection>();
@@ -508,8 +508,8 @@ public static class TagCommand
                     .Index(esIndexName)
                     .Query(q1 => q1.Term(m => m.SearchIndexId, ownerEntityId.ToString()))
                 );
-            indexedEntityResult.ForEach(async item =>
-                await PlatformIndex.IndexItAsync(item, esIndexName));
+            foreach (var item in indexedEntityResult)
+                await PlatformIndex.IndexItAsync(item, esIndexName);
             return dbResult;
         }
 
@@ -534,8 +534,8 @@ public static class TagCommand
         {
             var removalList = existingTags.Where(item => tags.Count(t => t.TagId == item.TagId) <= 0);
             var appendingList = tags.Where(item =>
-                tags.Count(t => t.TagId == item.TagId && t.Name != item.Name) > 0);
-            var dbContext = new DbCentre();
+                existingTags.Count(t => t.TagId == item.TagId && t.Name != item.Name) > 0);
+            using var dbContext = new DbCentre();
             var transaction = await dbContext.GetDbTransactionAsync();
             // Remove any tags that are missing in items
             try
@@ -575,11 +575,9 @@ public static class TagCommand
                 // Update any tags if there are changes in name
 
                 foreach (var tag in appendingList)
-                    await dbContext.SiteContentTags.Delete(new
-                    {
-                        tagId = tag.TagId,
-                        siteContentId = ownerType
-                    }).ExecuteAsync();
+                    await dbContext.Tags.FullQuery(
+                            $"delete from Tags_{ownerType}s where tagId = @tagId and {ownerType}Id = @ownerEntityId")
+                        .Params(new { tagId = tag.TagId, ownerEntityId }).ExecuteAsync();
                 // Create
                 foreach (var tag in tags) await PopulateTagAsync(tag, false, existingDb: dbContext);
 

@@ -19,7 +19,7 @@ public class EntityCategoryCommand
         EntityType entityType,
         long accountId,
         long entityId = 0,
-        long parentCategoryId = 0,
+        long? parentCategoryId = 0,
         int pageSize = 0,
         int pageIndex = 0,
         EntityType? ownerEntityType = null,
@@ -33,7 +33,8 @@ public class EntityCategoryCommand
             return new EntityCategoryCollection();
         }
 
-        using var db = existingDb ?? new DbCentre();
+        using var newDb = new DbCentre();
+        var db = existingDb ?? newDb;
         var queryString = "accountId=@accountId";
         if (ownerEntityType.HasValue)
         {
@@ -44,7 +45,11 @@ public class EntityCategoryCommand
             queryString += " and entityType=@entityType";
         }
 
-        queryString += " and ISNULL(parentId,0)=@parentCategoryId";
+        if (parentCategoryId.HasValue)
+        {
+            queryString += " and ISNULL(parentId,0)=@parentCategoryId";
+        }
+
         if (categoryStatus.HasValue)
         {
             queryString += " and status=@categoryStatus";
@@ -422,6 +427,7 @@ public class EntityCategoryCommand
                     entityType,
                     accountId,
                     entityId,
+                    parentCategoryId: null,
                     ownerEntityType: ownerEntityType,
                     categoryStatus: EntityStatus.Active
                 );
@@ -476,7 +482,7 @@ public class EntityCategoryCommand
                     {
                         entityCatIds.Add(item.EntityCategoryId);
                     }
-                    if (!entityAssociationTableSuffix.IsNotNullOrEmpty()
+                    if (!success || !entityAssociationTableSuffix.IsNotNullOrEmpty()
                         || !ownerEntityAssociationTableSuffix.IsNotNullOrEmpty())
                     {
                         success = false;
