@@ -50,7 +50,7 @@ namespace TorroZo.Data.Forms
                     }
                 }
 
-                var db = new DbCentre();
+                using var db = new DbCentre();
                 var fetched = await db.DataForms.Query("Id = @formId")
                     .Params(new { formId })
                     .FetchAsync();
@@ -72,13 +72,12 @@ namespace TorroZo.Data.Forms
                 if (form.FormIoTemplateConfig?.Components != null &&
                     form.FormIoTemplateConfig.Components.Count > 0)
                 {
-                    
-                    form.CreatedOnUtc = DateTime.UtcNow;
                     using (var db = new DbCentre())
                     {
                         using (var transaction = await db.GetDbTransactionAsync())
                         {
-                            var affected = await db.DataForms.Update(form, "Id = @Id")
+                            var affected = await db.DataForms.Update(form, "Id = @Id",
+                                    excludedColumns: new[] { nameof(DataForm.CreatedOnUtc) })
                                 .ExecuteAsync();
                             if (affected <= 0)
                             {

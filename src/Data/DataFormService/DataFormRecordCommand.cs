@@ -48,7 +48,7 @@ namespace TorroZo.Data.Forms
                     }
                 }
 
-                var db = new DbCentre();
+                using var db = new DbCentre();
                 var fetched = await db.DataFormRecords.Query("Id = @recordId")
                     .Params(new { recordId })
                     .FetchAsync<DataFormRecord>();

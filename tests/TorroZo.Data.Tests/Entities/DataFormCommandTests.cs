@@ -31,6 +31,19 @@ public class DataFormCommandTests
     }
 
     [Fact]
+    public async Task Updating_a_form_keeps_its_creation_time_and_place_in_the_list()
+    {
+        var account = Random.Shared.NextInt64(1, long.MaxValue);
+        var first = await DataFormCommand.CreateNewFormAsync(NewForm(account, "contact"));
+        var second = await DataFormCommand.CreateNewFormAsync(NewForm(account, "order"));
+
+        var renamed = NewForm(account, "contacts");
+        (renamed.Id, renamed.Status) = (first.Id, EntityStatus.Active);
+        Assert.Equal(first.CreatedOnUtc, (await DataFormCommand.UpdateDataFormAsync(renamed)).CreatedOnUtc);
+        Assert.Equal([second.Id, first.Id], (await DataFormCommand.GetDataFormsAsync(0, 0, account)).Select(f => f.Id));
+    }
+
+    [Fact]
     public async Task A_form_without_components_is_refused()
     {
         Assert.Null(await DataFormCommand.CreateNewFormAsync(new DataForm { AccountId = 1, Name = "empty" }));

@@ -32,6 +32,18 @@ public class WorkflowTransitionCommandTests
     }
 
     [Fact]
+    public async Task Updating_a_cached_transition_returns_it_as_updated()
+    {
+        var definition = Random.Shared.NextInt64(1, long.MaxValue);
+        await Add(1, definition, 5, 6);
+        var cached = Assert.Single(await WorkflowTransitionCommand.GetTransitionsAsync(definition, 5, 6));
+        await cached.IndexItAsync();
+
+        cached.TransitToStageId = 7;
+        Assert.Equal(7, (await WorkflowTransitionCommand.UpdateTransitionAsync(cached)).TransitToStageId);
+    }
+
+    [Fact]
     public async Task A_transition_between_no_stages_is_refused()
     {
         Assert.Null(await WorkflowTransitionCommand.CreateNewTransitionAsync(new WorkflowTransition { AccountId = 1 }));

@@ -22,7 +22,7 @@ public class WorkflowDefinitionStageCommand
 				.Term(stage => stage.WorkflowDefinitionId, workflowDefinitionId);
 			var elasticResponse = await OeCore.Instance.Elastic.SearchAsync<WorkflowDefinitionStage>(q =>
 				q.Index(PlatformIndex.FindDefaultSearchIndexName(typeof(WorkflowDefinitionStage)))
-					.Query(c => esQuery));
+					.Query(c => esQuery).Size(10000));
 			if (elasticResponse.IsValid)
 			{
 				result.AddRange(elasticResponse.Documents);

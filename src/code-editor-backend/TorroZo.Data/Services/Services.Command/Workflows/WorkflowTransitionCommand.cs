@@ -31,7 +31,7 @@ namespace TorroZo.Data.Workflows
                     query &= queryContainer
                         .Term(d => d.TransitToStageId, toStageId);
                 }
-                index = index.Query(q => query);
+                index = index.Query(q => query).Size(10000);
                 var response = await OeCore.Instance.Elastic
                     .SearchAsync<WorkflowTransition>(index);
                 if (response.IsValid)
@@ -76,7 +76,8 @@ namespace TorroZo.Data.Workflows
                     .Index(PlatformIndex.FindDefaultSearchIndexName(typeof(WorkflowTransition)));
                 QueryContainerDescriptor<WorkflowTransition> queryContainer = new QueryContainerDescriptor<WorkflowTransition>();
                 var query = queryContainer.Term(e => e.AccountId, accountId);
-                query = query && queryContainer.Term(d => d.FromStageStatus, EntityStatus.Active);
+                query = query && (queryContainer.Term(d => d.FromStageStatus, EntityStatus.Active)
+                    || !queryContainer.Exists(e => e.Field(d => d.FromStageStatus)));
                 query = query && queryContainer.Term(d => d.ToStageStatus, EntityStatus.Active);
                 if (toStageExecutionTriggerType.HasValue)
                 {
@@ -103,15 +104,17 @@ namespace TorroZo.Data.Workflows
                 }
                 if (siteId > 0)
                 {
-                    query = query && queryContainer
-                        .Term(d => d.SiteId, siteId);
+                    query = query && (queryContainer
+                        .Term(d => d.SiteId, siteId)
+                        || !queryContainer.Exists(e => e.Field(d => d.SiteId)));
                 }
                 if (salesChannelId > 0)
                 {
-                    query = query && queryContainer
-                        .Term(d => d.SalesChannelId, salesChannelId);
+                    query = query && (queryContainer
+                        .Term(d => d.SalesChannelId, salesChannelId)
+                        || !queryContainer.Exists(e => e.Field(d => d.SalesChannelId)));
                 }
-                index = index.Query(q => query);
+                index = index.Query(q => query).Size(10000);
                 var response = await OeCore.Instance.Elastic
                     .SearchAsync<WorkflowTransition>(index);
                 if (response.IsValid)
@@ -226,7 +229,7 @@ namespace TorroZo.Data.Workflows
             }
             transaction.Commit();
             OeCore.Instance.QueueJob<WorkflowTransition>(JobQueueType.ElasticIndexUpdate,trans.Id);
-            return await GetTransitionAsync(trans.Id);
+            return await GetTransitionAsync(trans.Id, true);
         }
 
         public static async Task<bool> DeleteTransitionAsync(long transitionId)
