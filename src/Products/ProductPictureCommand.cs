@@ -197,7 +197,7 @@ public class ProductPictureCommand
         if (filters.ProductId > 0)
         {
             esQuerySearch.Query += " ProductId=@ProductId";
-            esQuerySearch.EsQueryContainer &= esQuerySearch.EsQueryDescriptor.Term(p => p.Id, filters.ProductId);
+            esQuerySearch.EsQueryContainer &= esQuerySearch.EsQueryDescriptor.Term(p => p.ProductId, filters.ProductId);
         }
         else
         {
@@ -220,7 +220,7 @@ public class ProductPictureCommand
             {
                 esQuerySearch.Query += " and ISNULL(ProductVariantId,0)=@ProductVariantId";
                 esQuerySearch.EsQueryContainer &= esQuerySearch.EsQueryDescriptor
-                    .Term(p => p.Id, filters.ProductVariantId);
+                    .Term(p => p.ProductVariantId, filters.ProductVariantId);
             }
             else
             {
@@ -234,7 +234,7 @@ public class ProductPictureCommand
         {
             esQuerySearch.Query += " and ISNULL(ProductVariantId,0)=0";
             esQuerySearch.EsQueryContainer &= esQuerySearch.EsQueryDescriptor
-                .Term(p => p.Id, 0);
+                .Term(p => p.ProductVariantId, 0);
         }
 
         if (filters.ExcludeInactiveProductPictures)
@@ -727,7 +727,7 @@ public class ProductPictureCommand
                         picItems.FirstOrDefault(item => item.ProductVariantId == variant.Id && item.IsDefaultPicture);
                     if (picDefault?.FileItemId > 0)
                     {
-                        break;
+                        continue;
                     }
 
                     picDefault = picItems.FirstOrDefault(item => item.ProductVariantId == variant.Id);
@@ -736,7 +736,7 @@ public class ProductPictureCommand
                         picDefault.IsDefaultPicture = true;
                         success = success && await db.ProductPictureFileItems.Update(picDefault,
                                 "ProductId = @productId" +
-                                " and ProductVariantId = @productVariantId",
+                                " and ProductVariantId = @productVariantId and FileItemId = @FileItemId",
                                 new[]
                                 {
                                     nameof(ProductPicture.IsDefaultPicture),
@@ -747,6 +747,7 @@ public class ProductPictureCommand
                             {
                                 picDefault.ProductId,
                                 picDefault.ProductVariantId,
+                                picDefault.FileItemId,
                                 picDefault.SortOrder,
                                 picDefault.IsDefaultPicture
                             })

@@ -34,4 +34,20 @@ public class ProductPictureCommandTests
         Assert.True(await ProductPictureCommand.DeleteProductPictureAsync(product.Id, back.Id));
         Assert.Equal(EntityStatus.Deleted, (await ProductPictureCommand.GetProductPictureAsync(product.Id, back.Id)).Status);
     }
+
+    [Fact]
+    public async Task Resetting_the_defaults_gives_each_variant_its_first_picture_alone()
+    {
+        var product = await Make.Product(Make.Account());
+        var (red, blue) = (await Make.Variant(product.Id, "Red"), await Make.Variant(product.Id, "Blue"));
+        await ProductPictureCommand.CreateProductPictureAsync(product.Id, await File("red"), red.Id, isDefaultPicture: true);
+        var front = await ProductPictureCommand.CreateProductPictureAsync(product.Id, await File("blue front"), blue.Id);
+        var back = await ProductPictureCommand.CreateProductPictureAsync(product.Id, await File("blue back"), blue.Id);
+
+        Assert.NotNull(await ProductPictureCommand.UpdateProductPictureAsync(back));
+        var query = new ProductPictureSearchQuery
+            { ProductId = product.Id, ProductVariantId = blue.Id, IncludeOnlyVariantAssignedPictures = true, SkipCache = true };
+        Assert.Equal([(front.Id, 2, true), (back.Id, 3, false)],
+            (await ProductPictureCommand.GetProductPicturesAsync(query)).Select(p => (p.Id, p.SortOrder, p.IsDefaultPicture)));
+    }
 }

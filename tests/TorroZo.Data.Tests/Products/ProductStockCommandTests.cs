@@ -49,4 +49,21 @@ public class ProductStockCommandTests
         Assert.Equal(6, (await ProductStockCommand.GetProductStockAsync(stock.Id)).Volume);
         await Assert.ThrowsAsync<TorroZoException>(() => ProductStockCommand.ProductStockOutAsync(Log(account, product, unit, 7), db));
     }
+
+    [Fact]
+    public async Task A_stock_out_over_several_stocks_takes_only_the_rest_from_the_last_one()
+    {
+        var account = Make.Account();
+        var unit = await Make.Unit(account);
+        var product = (await Make.Product(account, unit: unit, stockControl: true)).Id;
+        var first = await Stock(product, 1, unit, 5);
+        var second = await Stock(product, 1, unit, 30);
+
+        using var db = new DbCentre();
+        Assert.True(await ProductStockCommand.ProductStockOutAsync(Log(account, product, unit, 24), db));
+        Assert.Equal(0, (await ProductStockCommand.GetProductStockAsync(first.Id)).Volume);
+        Assert.Equal(11, (await ProductStockCommand.GetProductStockAsync(second.Id)).Volume);
+        Assert.Equal([5, 19], (await ProductStockCommand.GetStockOperationLogsAsync(0, 10, account, product, 0, 0))
+            .Select(l => l.Volume).Order());
+    }
 }

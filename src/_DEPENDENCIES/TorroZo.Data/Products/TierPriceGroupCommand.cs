@@ -19,7 +19,7 @@ public class TierPriceGroupCommand
     }
 
     public static async Task<TierPriceGroupCollection?> GetGroupsByAccountAsync(long accountId,
-        EntityStatus? status = EntityStatus.ACTIVE)
+        EntityStatus? status = EntityStatus.ACTIVE, DbCentre? existingDb = null)
     {
         if (accountId <= 0)
         {
@@ -33,7 +33,7 @@ public class TierPriceGroupCommand
             filter += " and status = @EntityStatus";
         }
 
-        return await db.TierPriceGroups.Query(condition: filter)
+        return await (existingDb ?? db).TierPriceGroups.Query(condition: filter)
             .Params(new { AccountId = accountId, EntityStatus = status ?? default })
             .FetchAsync<TierPriceGroupCollection>();
     }
@@ -52,9 +52,9 @@ public class TierPriceGroupCommand
                 {
                     // set all tier prices with that account
                     // to same price group
-                    var existingCount = (await GetGroupsByAccountAsync(priceGroup.AccountId))
+                    var existingCount = (await GetGroupsByAccountAsync(priceGroup.AccountId, existingDb: db))
                         .TotalRecordsCount;
-                    if (existingCount == 0)
+                    if (existingCount == 1)
                     {
                         const string query =
                             "select Id from TierPrices where productId in (SELECT [Id] FROM Products where AccountId=@AccountId and TierPriceGroupId is null)";

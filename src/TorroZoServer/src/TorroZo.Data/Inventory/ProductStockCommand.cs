@@ -334,7 +334,7 @@ public static class ProductStockCommand
 
                 amt -= stock.VolumeToBaseUnit;
             }
-            else if (operationLog.MeasureUnitId == stock.StockMeasurementUnitId)
+            else if (operationLog.MeasureUnitId == stock.StockMeasurementUnitId && amt == operationLog.VolumeInBaseUnit)
             {
                 // this stock is just enough to cover this operation
                 await db.ProductStockOperationLogs.Insert(new ProductStockOperationLog

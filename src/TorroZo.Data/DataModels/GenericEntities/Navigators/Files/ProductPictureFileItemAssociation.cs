@@ -18,7 +18,7 @@ public class ProductPictureFileItemAssociation : BaseEntity
     [RestmeDbColumn(RestmeDbColumnType.xLong)]
     public long ProductVariantId { get; set; }
     
-    [RestmeDbColumn(RestmeDbColumnType.Boolean)]
+    [RestmeDbColumn(RestmeDbColumnType.INT)]
     public int SortOrder { get; set; }
     
     [RestmeDbColumn(RestmeDbColumnType.Boolean)]
