@@ -347,6 +347,8 @@ public static class ProductVariantCommand
                     }
                 }
             }
+
+            ResponseDataCleanUp(result, filters.PriceGroupId.GetValueOrDefault());
         }
 
         return result;
@@ -739,7 +741,7 @@ public static class ProductVariantCommand
                             .Params(new
                             {
                                 variantId = variant.Id
-                            }).ExecuteAsync() > 0;
+                            }).ExecuteAsync() >= 0;
                     foreach (var valueId in attributeValueIds)
                     {
                         success = success && await db.EntityFieldValuesInProductVariants
@@ -829,6 +831,8 @@ public static class ProductVariantCommand
                 {
                     oldVariant.IsDefaultVariant = true;
                     await db.ProductVariants.Update(oldVariant, "Id=@Id").ExecuteAsync();
+                    variant.IsDefaultVariant = false;
+                    await db.ProductVariants.Update(variant, "Id=@Id").ExecuteAsync();
                 }
             }
 
@@ -1063,9 +1067,13 @@ public static class ProductVariantCommand
 
                 if (!(defaultVariant?.Id > 0))
                 {
-                    defaultVariant = result[0];
-                    defaultVariant.IsDefaultVariant = true;
-                    success = success && await db.ProductVariants.Update(defaultVariant).ExecuteAsync() > 0;
+                    defaultVariant = result.FirstOrDefault() ?? await db.ProductVariants
+                        .Query("ProductId = @productId and status = 10").Params(new { productId }).FetchAsync<ProductVariant>();
+                    if (defaultVariant?.Id > 0)
+                    {
+                        defaultVariant.IsDefaultVariant = true;
+                        success = success && await db.ProductVariants.Update(defaultVariant).ExecuteAsync() > 0;
+                    }
                 }
 
                 if (success)

@@ -96,8 +96,12 @@ public class TierPriceCommand
 
                 if (productVariantId > 0)
                     selectBase += " and ISNULL(productVariantId,@ProductVariantId)=@ProductVariantId";
+                else
+                    selectBase += " and productVariantId is null";
                 if (tierPriceGroupId > 0)
                     selectBase += " and ISNULL(tierPriceGroupId,@TierPriceGroupId)=@TierPriceGroupId";
+                else
+                    selectBase += " and tierPriceGroupId is null";
 
                 selectBase +=
                     " and (@Quantity between MinimumOrderQuantity*measureUnitVolumeToBaseUnit and MaximumOrderQuantity*measureUnitVolumeToBaseUnit)";
@@ -142,7 +146,7 @@ public class TierPriceCommand
                             selectBase += " and ISNULL(tierPriceGroupId,0)=ISNULL(@TierPriceGroupId,0)";
 
                             var qtyCheckQuery =
-                                $"{selectBase} and ((minimumOrderQuantity between @MinOrderQuantity and @MaxOrderQuantity) or (maximumOrderQuantity between @MinOrderQuantity and @MaxOrderQuantity))";
+                                $"{selectBase} and ((minimumOrderQuantity between @MinOrderQuantity and @MaxOrderQuantity) or (maximumOrderQuantity between @MinOrderQuantity and @MaxOrderQuantity) or (@MinOrderQuantity between minimumOrderQuantity and maximumOrderQuantity))";
                             var producCheckQueryResult = await db.ExecuteScalarAsync<int>(qtyCheckQuery,
                                 new
                                 {
@@ -255,7 +259,6 @@ public class TierPriceCommand
                     if (tierPrice.MaximumOrderQuantity <= 0)
                         tierPrice.MaximumOrderQuantity = int.MaxValue;
 
-                    tierPrice.Status = EntityStatus.Active;
                     using (var db = new DbCentre())
                     {
                         using (var transaction = await db.GetDbTransactionAsync())
@@ -277,9 +280,13 @@ public class TierPriceCommand
                                 {
                                     selectBase += " and tierPriceGroupId=@TierPriceGroupId";
                                 }
+                                else
+                                {
+                                    selectBase += " and tierPriceGroupId is null";
+                                }
 
                                 var qtyCheckQuery =
-                                    $"{selectBase} and ((minimumOrderQuantity between @MinOrderQuantity and @MaxOrderQuantity) or (maximumOrderQuantity between @MinOrderQuantity and @MaxOrderQuantity))";
+                                    $"{selectBase} and ((minimumOrderQuantity between @MinOrderQuantity and @MaxOrderQuantity) or (maximumOrderQuantity between @MinOrderQuantity and @MaxOrderQuantity) or (@MinOrderQuantity between minimumOrderQuantity and maximumOrderQuantity))";
                                 var producCheckQueryResult = await db.ExecuteScalarAsync<int>(qtyCheckQuery,
                                     new
                                     {

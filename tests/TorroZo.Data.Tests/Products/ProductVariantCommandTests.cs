@@ -46,4 +46,37 @@ public class ProductVariantCommandTests
         Assert.Equal([blue.Id], inactive.Select(v => v.Id));
         Assert.False((await ProductVariantCommand.GetVariantAsync(blue.Id, skipCache: true)).ForceOutOfStock);
     }
+
+    [Fact]
+    public async Task A_default_variant_set_back_to_approved_leaves_one_default_and_regenerating_without_it_picks_another()
+    {
+        var product = await Make.Product(Make.Account());
+        var red = await Make.Variant(product.Id, "Red");
+        var blue = await Make.Variant(product.Id, "Blue");
+        await ProductVariantCommand.ChangeVariantStatusAsync(red.Id, EntityStatus.Inactive);
+        await ProductVariantCommand.ChangeVariantStatusAsync(red.Id, EntityStatus.Approved);
+        var listed = await ProductVariantCommand.GetVariantsAsync(new ProductVariantQuery { ProductId = product.Id, SkipCache = true });
+        Assert.Equal([blue.Id], listed.Where(v => v.IsDefaultVariant).Select(v => v.Id));
+
+        var regenerated = await ProductVariantCommand.RegenerateVariantsAsync(product.Id, null, [blue]);
+        Assert.Equal([red.Id], regenerated.Where(v => v.IsDefaultVariant).Select(v => v.Id));
+    }
+
+    [Fact]
+    public async Task A_variant_with_no_attribute_links_takes_new_ones_and_a_price_group_lists_only_its_prices()
+    {
+        var product = await Make.Product(Make.Account());
+        var red = await Make.Variant(product.Id, "Red");
+        using (var db = new DbCentre())
+            await db.ExecuteAsync("delete from EntityFieldValues_ProductVariant where EntityId = @Id", new { red.Id });
+        Assert.Equal(red.Id, (await ProductVariantCommand.UpdateVariantAsync(red, [Random.Shared.NextInt64(1, long.MaxValue)]))?.Id);
+
+        var group = Random.Shared.NextInt64(1, long.MaxValue);
+        await TierPriceCommand.CreateTierPriceAsync(new TierPrice { ProductId = product.Id, CurrencyId = 1, UnitPrice = 10 });
+        var grouped = await TierPriceCommand.CreateTierPriceAsync(new TierPrice
+            { ProductId = product.Id, TierPriceGroupId = group, CurrencyId = 1, UnitPrice = 5 });
+        var listed = await ProductVariantCommand.GetVariantsAsync(new ProductVariantQuery
+            { ProductId = product.Id, PriceGroupId = group, SkipCache = true });
+        Assert.Equal([grouped.Id], Assert.Single(listed).TierPrices.Select(p => p.Id));
+    }
 }
