@@ -12,6 +12,10 @@ public class Address : BaseEntity
 
     public string ZipPostcode { get; set; }
 
+    public string ContactFullName { get; set; }
+
+    public string ContactPhoneNumber { get; set; }
+
     public long OwnerAccountId { get; set; }
 
     public long OwnerCustomerId { get; set; }

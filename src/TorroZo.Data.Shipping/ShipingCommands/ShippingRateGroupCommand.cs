@@ -71,10 +71,11 @@ public class ShippingRateGroupCommand
         try
         {
             var updateCount = await db.ExecuteAsync(
-                db.ShippingRateGroups.FullQuery("Update ShippingRateGroups set status = 20 where id=@shippingRateGroupId and isDefault=0")
+                db.ShippingRateGroups.FullQuery("Update ShippingRateGroups set status = 20 where id=@shippingRateGroupId and accountId=@accountId and isDefault=0")
                     .Params(new
                     {
-                        shippingRateGroupId
+                        shippingRateGroupId,
+                        accountId
                     }));
             if (updateCount <= 0) return false;
             trans.Commit();
@@ -94,7 +95,7 @@ public class ShippingRateGroupCommand
         try
         {
             var okay = await db.ExecuteAsync(
-                db.ShippingRateGroups.Update(group, "Id = @Id"));
+                db.ShippingRateGroups.Update(group, "Id = @Id and AccountId = @AccountId"));
             if (okay <= 0) return null;
             if (group.IsDefault)
                 await db.ExecuteAsync(

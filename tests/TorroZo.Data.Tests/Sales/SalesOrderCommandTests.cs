@@ -5,6 +5,7 @@ using TorroZo.Common.Directory;
 using TorroZo.Common.Sales;
 using TorroZo.Common.Shipping;
 using TorroZo.Common.Users;
+using TorroZo.Data.Addresses;
 using TorroZo.Data.Sales;
 
 namespace TorroZo.Data.Tests.Sales;
@@ -34,7 +35,7 @@ public class SalesOrderCommandTests
 
         var first = await SalesOrderCommand.CreateSalesOrderAsync(NewOrder(account),
             new Customer { Name = "Ann Ltd", OwnerAccountId = account, BusinessTaxNumber = "GB1" },
-            new Contact { FirstName = "Ann" }, NewAddress(), NewAddress(), saveNewShippingAddress: true);
+            new Contact { FirstName = "Ann" }, NewAddress(), NewAddress(), saveNewShippingAddress: true, saveNewBillingAddress: true);
         Assert.True(first.CustomerId > 0 && first.CustomerContactId > 0);
         Assert.Equal(("GB1", OrderStatus.New, 30m, 6m, 6m + 1, 30m + 5 - 2),
             (first.CustomerVatNumber, first.OrderStatus, first.ItemsSubtotalExclTax, first.ItemsSubtotalTax,
@@ -42,16 +43,19 @@ public class SalesOrderCommandTests
         Assert.Equal(["A", "B"], first.OrderItems.Select(i => i.ProductSku));
 
         var read = await SalesOrderCommand.GetSalesOrderAsync(first.Id, returnAddressDetails: true, skipCache: true);
-        Assert.Equal(("AB1 2CD", true), (read.ShippingAddress.ZipPostcode, read.ShippingAddress.IsShippingAddress));
+        Assert.Equal(("AB1 2CD", true, true),
+            (read.ShippingAddress.ZipPostcode, read.ShippingAddress.IsShippingAddress, read.ShippingAddress.IsStaticAddress));
         Assert.Equal((true, true), (read.BillingAddress.IsBillingAddress, read.BillingAddress.IsStaticAddress));
 
         // the second order of that customer keeps a static copy of its saved shipping address
+        var saved = (await AddressCommand.GetAddressesAsync(new AddressQuery
+            { OwnerCustomerId = first.CustomerId, AddressPurposes = [AddressPurpose.Shipping], SkipCache = true })).Single();
         var second = NewOrder(account, first.CustomerId);
-        second.ShippingAddressId = first.ShippingAddressId;
+        second.ShippingAddressId = saved.Id;
         second = await SalesOrderCommand.CreateSalesOrderAsync(second);
         Assert.Equal("GB1", second.CustomerVatNumber);
         var copy = (await SalesOrderCommand.GetSalesOrderAsync(second.Id, true, true, true)).ShippingAddress;
-        Assert.Equal((true, first.ShippingAddressId), (copy.IsStaticAddress, copy.StaticCopyOfAddressId));
+        Assert.Equal((true, saved.Id), (copy.IsStaticAddress, copy.StaticCopyOfAddressId));
 
         var all = await SalesOrderCommand.GetSalesOrdersAsync(new SalesOrderQuery { AccountId = account });
         Assert.Equal([second.Id, first.Id], all.Select(o => o.Id));
@@ -131,5 +135,19 @@ public class SalesOrderCommandTests
 
         order.OrderItems.RemoveAt(1);
         Assert.Equal(4m, (await SalesOrderCommand.CalculateShippingCost(order)).TotalExclTax);
+    }
+
+    [Fact]
+    public async Task Weight_based_shipping_costs_the_rate_per_unit_of_quantity()
+    {
+        using var db = new DbCentre();
+        var method = await db.ShippingMethods.Insert(new ShippingMethod
+            { Status = EntityStatus.Active, RateCalculationType = ShippingRateCalculationType.WeightBased }).ExecuteInsertAsync();
+        await db.ShippingRates.Insert(new ShippingRate { Status = EntityStatus.Active, ShippingMethodId = method, Rate = 2 })
+            .ExecuteInsertAsync();
+
+        var order = NewOrder(1);
+        (order.ShippingMethodId, order.ShippingAddress) = (method, new Address());
+        Assert.Equal(2m * (1 + 3), (await SalesOrderCommand.CalculateShippingCost(order)).TotalExclTax);
     }
 }

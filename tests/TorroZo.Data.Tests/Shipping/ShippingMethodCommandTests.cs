@@ -73,4 +73,21 @@ public class ShippingMethodCommandTests
         Assert.Equal([everywhere.Id, local.Id], await Eligible("1234"));
         Assert.Equal([everywhere.Id], await Eligible("1234, Strelsau"));
     }
+
+    [Fact]
+    public async Task A_location_lists_only_the_account_s_own_methods_and_keeps_to_the_statuses_asked_for()
+    {
+        var (account, other, location) = (Seed.Account(), Seed.Account(), Seed.Account());
+        var mine = await Seed.MethodAsync(account, "Mine", 1);
+        var retired = await Seed.MethodAsync(account, "Retired", 2);
+        var theirs = await Seed.MethodAsync(other, "Theirs");
+        await ShippingMethodCommand.AssociateShippingMethodsToAddressLocationAsync(other, location, [theirs.Id]);
+        Assert.Equal([mine.Id], (await ShippingMethodCommand.AssociateShippingMethodsToAddressLocationAsync(account, location, [mine.Id]))
+            .Select(m => m.Id));
+
+        retired.Status = EntityStatus.Disabled;
+        await ShippingMethodCommand.UpdateShippingMethodAsync(retired);
+        Assert.Equal([mine.Id], (await ShippingMethodCommand.GetShippingMethodsAsync(account, [EntityStatus.Enabled],
+            addressLocations: [new() { Id = location }])).Select(m => m.Id));
+    }
 }

@@ -30,6 +30,16 @@ public class ShippingRateGroupCommandTests
     }
 
     [Fact]
+    public async Task A_group_is_renamed_and_deleted_only_by_its_own_account()
+    {
+        var account = Seed.Account();
+        var group = await ShippingRateGroupCommand.CreateShippingRateGroupAsync(new() { AccountId = account, Name = "Small" });
+        Assert.Null(await ShippingRateGroupCommand.UpdateShippingRateGroupAsync(new() { Id = group.Id, AccountId = Seed.Account(), Name = "Taken" }));
+        Assert.False(await ShippingRateGroupCommand.DeleteShippingRateGroupAsync(Seed.Account(), group.Id));
+        Assert.Equal([(group.Id, "Small")], (await ShippingRateGroupCommand.GetShippingRateGroupsAsync(0, 0, account)).Select(g => (g.Id, g.Name)));
+    }
+
+    [Fact]
     public async Task A_group_without_name_or_account_is_refused()
     {
         Assert.Null(await ShippingRateGroupCommand.CreateShippingRateGroupAsync(new() { AccountId = Seed.Account() }));

@@ -130,14 +130,16 @@ public class SalesOrderCommand
                             if (saveNewShippingAddress)
                             {
                                 shippingAddress.IsStaticAddress = false;
-                                shippingAddressId = await db.Addresses.Insert(shippingAddress, grabKey: true)
-                                                            .ExecuteInsertAsync();
-                                if (shippingAddressId > 0)
+                                shippingAddress.OwnerCustomerId = order.CustomerId;
+                                shippingAddress.Status = EntityStatus.Active;
+                                var savedShippingAddressId = await db.Addresses.Insert(shippingAddress, grabKey: true)
+                                                                     .ExecuteInsertAsync();
+                                if (savedShippingAddressId > 0)
                                 {
                                     await db.AddressOwnerCustomerAssociations
                                             .Insert(new AddressCustomerAssociation
                                                     {
-                                                        AddressId = shippingAddressId,
+                                                        AddressId = savedShippingAddressId,
                                                         CustomerId = order.CustomerId
                                                     }, grabKey: true)
                                             .ExecuteAsync();
@@ -197,14 +199,16 @@ public class SalesOrderCommand
                             if (saveNewBillingAddress)
                             {
                                 billingAddress.IsStaticAddress = false;
-                                billingAddressId = await db.Addresses.Insert(billingAddress, grabKey: true)
-                                                           .ExecuteInsertAsync();
-                                if (billingAddressId > 0)
+                                billingAddress.OwnerCustomerId = order.CustomerId;
+                                billingAddress.Status = EntityStatus.Active;
+                                var savedBillingAddressId = await db.Addresses.Insert(billingAddress, grabKey: true)
+                                                                    .ExecuteInsertAsync();
+                                if (savedBillingAddressId > 0)
                                 {
                                     await db.AddressOwnerCustomerAssociations
                                             .Insert(new AddressCustomerAssociation
                                                     {
-                                                        AddressId = billingAddressId,
+                                                        AddressId = savedBillingAddressId,
                                                         CustomerId = order.CustomerId
                                                     }, grabKey: true)
                                             .ExecuteAsync();
@@ -735,12 +739,18 @@ public class SalesOrderCommand
                             TotalExclTax = selectedShippingRate.Rate
                         };
                     }
-                    else if (shippingMethod.RateCalculationType == ShippingRateCalculationType.RateTotalPriceOfItems ||
-                             shippingMethod.RateCalculationType == ShippingRateCalculationType.WeightBased)
+                    else if (shippingMethod.RateCalculationType == ShippingRateCalculationType.RateTotalPriceOfItems)
                     {
                         ret = new ShippingCost()
                         {
                             TotalExclTax = totalOrderValue * selectedShippingRate.Rate
+                        };
+                    }
+                    else if (shippingMethod.RateCalculationType == ShippingRateCalculationType.WeightBased)
+                    {
+                        ret = new ShippingCost()
+                        {
+                            TotalExclTax = order.OrderItems.Sum(p => p.Quantity) * selectedShippingRate.Rate
                         };
                     }
                     else if (shippingMethod.RateCalculationType == ShippingRateCalculationType.RatePerItem)

@@ -155,19 +155,19 @@ namespace TorroZo.Data.Shippings
                     {
                         await PlatformIndex.IndexItAsync(ret, idxCode);
                     }
+                }
 
-                    if (statuses?.Length > 0)
+                if (statuses?.Length > 0)
+                {
+                    var skippedRet = (from item in ret
+                        where (statuses?.Contains(item.Status) == true)
+                        select item);
+
+                    ret = new ShippingMethodCollection();
+                    var methods = skippedRet as ShippingMethod[] ?? skippedRet.ToArray();
+                    if (methods.Any())
                     {
-                        var skippedRet = (from item in ret
-                            where (statuses?.Contains(item.Status) == true)
-                            select item);
-
-                        ret = new ShippingMethodCollection();
-                        var methods = skippedRet as ShippingMethod[] ?? skippedRet.ToArray();
-                        if (methods.Any())
-                        {
-                            ret.AddRange(methods);
-                        }
+                        ret.AddRange(methods);
                     }
                 }
 
@@ -598,8 +598,8 @@ namespace TorroZo.Data.Shippings
                 {
                     result = await db.ShippingMethods
                         .Query(
-                            "status = 10 and Id in (SELECT shippingMethodId FROM ShippingMethods_AddressLocations WHERE addressLocationId=@addressLocationId)")
-                        .Params(new { addressLocationId })
+                            "status = 10 and AccountId = @accountId and Id in (SELECT shippingMethodId FROM ShippingMethods_AddressLocations WHERE addressLocationId=@addressLocationId)")
+                        .Params(new { accountId, addressLocationId })
                         .FetchAsync<ShippingMethod, ShippingMethodCollection>();
                 }
 

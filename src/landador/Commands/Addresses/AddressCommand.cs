@@ -23,7 +23,10 @@ public class AddressCommand
         }
         AddressCollection retval = null;
         
-        if (filters.SkipCache == false)
+        // the cache holds one customer's or contact's addresses, unpaged
+        if (filters.SkipCache == false
+            && filters.OwnerAccountId <= 0 && (filters.OwnerCustomerId <= 0 || filters.OwnerContactId <= 0)
+            && filters.PageSize <= 0)
         {
             if (filters.OwnerCustomerId > 0)
             {
@@ -38,13 +41,13 @@ public class AddressCommand
 
             if (retval?.Count > 0)
             {
-                var indexedAddresses = retval?.Where(item => item.Status == EntityStatus.Active);
+                var indexedAddresses = retval?.Where(item => item.Status == (filters.Status ?? EntityStatus.Active));
                 if (filters.NameKeywords.IsNotNullOrEmpty())
                 {
                     indexedAddresses = indexedAddresses.Where(item =>
-                        item.Name.IsNotNullOrEmpty()
-                        && item.Name.Contains(filters.NameKeywords,
-                            StringComparison.InvariantCultureIgnoreCase)
+                        new[] { item.Name, item.ContactFullName, item.ContactPhoneNumber, item.AddressLine1 }.Any(text =>
+                            text.IsNotNullOrEmpty() && text.Contains(filters.NameKeywords,
+                                StringComparison.InvariantCultureIgnoreCase))
                     );
                 }
                 if (filters.CountryId > 0)
@@ -52,14 +55,19 @@ public class AddressCommand
                     indexedAddresses = indexedAddresses.Where(item => item.CountryId == filters.CountryId);
                 }
 
+                if (filters.AddressLocationId > 0)
+                {
+                    indexedAddresses = indexedAddresses.Where(item => item.AddressLocationId == filters.AddressLocationId);
+                }
+
                 if (filters.AccountAddressOnly)
                 {
-                    indexedAddresses = indexedAddresses.Where(item => item.OwnerAccountId > 0);
+                    indexedAddresses = indexedAddresses.Where(item => item.OwnerAccountId > 0 && item.OwnerCustomerId <= 0 && item.OwnerContactId <= 0);
                 }
 
                 if (filters.CustomerAddressOnly)
                 {
-                    indexedAddresses = indexedAddresses.Where(item => item.OwnerCustomerId > 0);
+                    indexedAddresses = indexedAddresses.Where(item => item.OwnerCustomerId > 0 && item.OwnerContactId <= 0);
                 }
 
                 if (filters.ContactAddressOnly)
@@ -84,6 +92,7 @@ public class AddressCommand
                 {
                     result.AddRange(indexedAddresses);
                 }
+                result.TotalRecordsCount = result.Count;
                 return result;
             }
         }
@@ -344,27 +353,24 @@ public class AddressCommand
                 .FetchAsync<AddressContactAssociation>();
             if (contactAssociation?.ContactId > 0)
             {
-                if (contactAssociation.IsDefault == false)
+                if (contactAssociation.IsDefault != address.IsDefaultContactAddress
+                    || contactAssociation.IsDefaultBilling != address.IsDefaultContactBillingAddress
+                    || contactAssociation.IsDefaultShipping != address.IsDefaultContactShippingAddress)
                 {
-                    if (contactAssociation.IsDefault != address.IsDefaultContactAddress
-                        || contactAssociation.IsDefaultBilling != address.IsDefaultContactBillingAddress
-                        || contactAssociation.IsDefaultShipping != address.IsDefaultContactShippingAddress)
-                    {
-                        var queryUpdateAssociation =
-                            "Update AddressOwners_Contacts  set IsDefault=@isDefault, IsDefaultShipping = @isDefaultShipping, isDefaultBilling = @isDefaultBilling where AddressId = @addressId and contactId = @contactId";
-                        var retVal = await db.AddressOwnerContactAssociations
-                            .FullQuery(queryUpdateAssociation)
-                            .Params(new
-                            {
-                                addressId = address.Id,
-                                contactId = address.OwnerContactId,
-                                isDefault = address.IsDefaultContactAddress,
-                                isDefaultBilling = address.IsDefaultContactBillingAddress,
-                                isDefaultShipping = address.IsDefaultContactShippingAddress
-                            })
-                            .ExecuteAsync();
-                        success = retVal > 0;
-                    }
+                    var queryUpdateAssociation =
+                        "Update AddressOwners_Contacts  set IsDefault=@isDefault, IsDefaultShipping = @isDefaultShipping, isDefaultBilling = @isDefaultBilling where AddressId = @addressId and contactId = @contactId";
+                    var retVal = await db.AddressOwnerContactAssociations
+                        .FullQuery(queryUpdateAssociation)
+                        .Params(new
+                        {
+                            addressId = address.Id,
+                            contactId = address.OwnerContactId,
+                            isDefault = address.IsDefaultContactAddress,
+                            isDefaultBilling = address.IsDefaultContactBillingAddress,
+                            isDefaultShipping = address.IsDefaultContactShippingAddress
+                        })
+                        .ExecuteAsync();
+                    success = retVal > 0;
                 }
             }
             else //added association first time
@@ -415,9 +421,9 @@ public class AddressCommand
                 .FetchAsync<AddressCustomerAssociation>();
             if (customerAssociation?.CustomerId > 0)
             {
-                if (address.IsDefaultCustomerAddress == true
-                    || address.IsDefaultCustomerBillingAddress == true
-                    || address.IsDefaultCustomerShippingAddress == true
+                if (customerAssociation.IsDefault != address.IsDefaultCustomerAddress
+                    || customerAssociation.IsDefaultBilling != address.IsDefaultCustomerBillingAddress
+                    || customerAssociation.IsDefaultShipping != address.IsDefaultCustomerShippingAddress
                    )
                 {
                     if (success)
@@ -694,18 +700,24 @@ public class AddressCommand
         await db.Addresses.Update(new Dictionary<string, string>
         {
             { "Status", "Status" }
-        }, "Id = @addressId",new
+        }, "Id = @addressId and not exists (select 1 from AddressOwners_Accounts where AddressId = @addressId)" +
+           " and not exists (select 1 from AddressOwners_Customers where AddressId = @addressId)" +
+           " and not exists (select 1 from AddressOwners_Contacts where AddressId = @addressId)",new
         {
             addressId,
             status = EntityStatus.Deleted
         }).ExecuteAsync();
+        await db.Addresses.FullQuery("Update Addresses set OwnerAccountId = nullif(OwnerAccountId, @deleteFromOwnerAccountId)," +
+                                     " OwnerCustomerId = nullif(OwnerCustomerId, @deleteFromOwnerCustomerId)," +
+                                     " OwnerContactId = nullif(OwnerContactId, @deleteFromOwnerContactId) where Id = @addressId")
+            .Params(new { addressId, deleteFromOwnerAccountId, deleteFromOwnerCustomerId, deleteFromOwnerContactId })
+            .ExecuteAsync();
         if (totalDeletedAssociationRecords > 0)
         {
             transaction.Commit();
             if (deletingAddress?.Id > 0)
             {
-                deletingAddress.Status = EntityStatus.Deleted;
-                await deletingAddress.IndexItAsync();
+                await GetAddressAsync(addressId, true);
             }
             if (deletingAddress?.OwnerContactId > 0)
             {
