@@ -152,11 +152,18 @@ namespace TorroZo.Data.Taxes
                                 await db.ExecuteScalarAsync<long>("select parentId from TaxCategories where id=@Id", new { Id = categoryId });
                             if (parentCategoryId > 0)
                                 await UpdateHasChildAsync(db, parentCategoryId);
+                            var childIds = await db.FetchEnumerableAsync<long>(
+                                "select childId from fn_TaxCategories_GetHierarchicalChildrenIds(@Id)", new { Id = categoryId });
                             transaction.Commit();
                             ThreadUtils.RunInBackgroundAndForget(PlatformIndex.IndexDeleteAsync<TaxCategory>(new TaxCategory
                             {
                                 Id = categoryId
                             }));
+                            foreach (var childId in childIds)
+                                ThreadUtils.RunInBackgroundAndForget(PlatformIndex.IndexDeleteAsync<TaxCategory>(new TaxCategory
+                                {
+                                    Id = childId
+                                }));
                             return true;
                         }
 

@@ -106,7 +106,8 @@ namespace TorroZo.Data.Users
                     userToken =
                         await PlatformIndex.GetFromIndexAsync<UserToken>(
                             new UserToken(userId, provider, name).SearchIndexId);
-                    if (userToken?.UserId == userId) return userToken;
+                    if (userToken?.UserId == userId &&
+                        (userToken.ExpiresOnUtc == null || userToken.ExpiresOnUtc >= DateTime.UtcNow)) return userToken;
                 }
 
                 using (var db = new DbCentre())

@@ -160,7 +160,7 @@ public class PromotionCriterionCommand
             .Params(new { accountId })
             .FetchAsync<PromotionCriterion, PromotionCriterionCollection>();
 
-        if(retval.Count > 0)
+        if(retval != null)
             ThreadUtils.RunInBackgroundAndForget(PlatformIndex.IndexItAsync<PromotionCriterion, PromotionCriterionCollection>(
                 retval, PromotionCriterionCollection.GetAllCriteriaByAccountIndexId(accountId), null, true, true));
 

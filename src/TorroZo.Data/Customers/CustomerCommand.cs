@@ -52,8 +52,8 @@ public class CustomerCommand
 
         if (filters.CustomerGroupIds?.Length > 0)
         {
-            searchDbQueryObj.EsQueryContainer &= searchDbQueryObj.EsQueryDescriptor.Match(m => m.Field(
-                f => f.CustomerGroups.Any(v => filters.CustomerGroupIds.Contains(v.Key))));
+            searchDbQueryObj.EsQueryContainer &= searchDbQueryObj.EsQueryDescriptor.Terms(t => t.Field(
+                f => f.CustomerGroups.First().Key).Terms(filters.CustomerGroupIds));
             searchDbQueryObj.Query +=
                 " and id in (select entityId from EntityCategories_Customer where entityCategoryId in ("+ 
                     string.Join(",", filters.CustomerGroupIds) + "))";
@@ -61,8 +61,8 @@ public class CustomerCommand
 
         if (!filters.IncludeSystemGeneratedCustomers)
         {
-            searchDbQueryObj.EsQueryContainer &= searchDbQueryObj.EsQueryDescriptor
-                .Match(v => v.Field(cus => cus.BusinessType != CustomerBusinessType.SelfCustomer));
+            searchDbQueryObj.EsQueryContainer &= !searchDbQueryObj.EsQueryDescriptor
+                .Term(cus => cus.BusinessType, (int)CustomerBusinessType.SelfCustomer);
             searchDbQueryObj.Query += " and businessType <> 98";
         }
 

@@ -407,7 +407,8 @@ public class TorroZoUserCommand
         {
             transaction?.Dispose();
         }
-		OeCore.Instance.QueueJob<Stripe.Customer>(Common.Workflows.JobQueueType.CustomerCreatedOnStripe, result.CustomerId);
+		if (result.Result == UserActionResultDescriber.Success && newCustomer != null)
+			OeCore.Instance.QueueJob<Stripe.Customer>(Common.Workflows.JobQueueType.CustomerCreatedOnStripe, result.CustomerId);
         return result;
     }
 

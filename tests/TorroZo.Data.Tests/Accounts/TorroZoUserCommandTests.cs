@@ -1,3 +1,4 @@
+using Newtonsoft.Json.Linq;
 using TorroZo.Common;
 using TorroZo.Common.Customers;
 using TorroZo.Common.Users;
@@ -79,5 +80,23 @@ public class TorroZoUserCommandTests
         var links = await db.ContactCustomerAssociations.Query("CustomerId = @Id", "Id")
             .Params(new { Id = first.CustomerId }).FetchEnumerableAsync();
         Assert.Equal([(first.ContactId, true), (second.ContactId, false)], links.Select(l => (l.ContactId, l.IsPrimaryContact)));
+    }
+
+    [Fact]
+    public async Task Only_a_customer_created_with_its_user_is_queued_for_stripe()
+    {
+        var account = (await Data.Accounts.AccountCommand.CreateAccountAsync(new Common.Accounts.TorroZoAccount
+            { Name = "Stripe shop", AccountType = (Common.Accounts.TorroZoAccountType)1 })).Id;
+        Task<UserActionResult> SignUp(string name, Customer customer, long customerId = 0) =>
+            TorroZoUserCommand.CreateUserForCustomerAsync(NewUser(account, name), account,
+                new Contact { OwnerAccountId = account, FirstName = name }, customer, createdForCustomerId: customerId);
+        var first = await SignUp("gil", new Customer { Name = "Gil Ltd" });
+        await SignUp("hal", null, first.CustomerId);
+        var again = await SignUp("gil", new Customer { Name = "Gil again" });
+
+        Assert.Equal(UserActionResultDescriber.DuplicateEmailFailed, again.Result);
+        var queued = (await OeCore.Instance.DataCacheRedis.Database.ListRangeAsync(OeCore.JobQueueKey)).Select(j => JObject.Parse(j))
+            .Where(j => (string)j["QueueType"] == nameof(Common.Workflows.JobQueueType.CustomerCreatedOnStripe)).Select(j => (long)j["Id"]);
+        Assert.Equal([first.CustomerId], queued.Where(id => id == first.CustomerId || id == again.CustomerId));
     }
 }

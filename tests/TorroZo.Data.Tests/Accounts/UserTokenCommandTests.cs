@@ -39,4 +39,14 @@ public class UserTokenCommandTests
         Assert.Equal("r2", (await UserTokenCommand.GetUserTokenObjectAsync(user, "app", "refresh", true))?.Value);
         Assert.Null(await Create(user, "late", "l", DateTime.UtcNow.AddMinutes(-1)));
     }
+
+    [Fact]
+    public async Task A_cached_token_is_not_returned_once_it_has_expired()
+    {
+        var user = Random.Shared.NextInt64(1, long.MaxValue);
+        await Create(user, "refresh", "r1", DateTime.UtcNow.AddSeconds(2));
+        Assert.Equal("r1", await UserTokenCommand.GetUserTokenAsync(user, "app", "refresh"));
+        await Task.Delay(2500);
+        Assert.Null(await UserTokenCommand.GetUserTokenAsync(user, "app", "refresh"));
+    }
 }

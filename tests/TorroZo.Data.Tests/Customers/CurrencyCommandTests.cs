@@ -5,11 +5,12 @@ namespace TorroZo.Data.Tests.Customers;
 [Collection("db")]
 public class CurrencyCommandTests
 {
-    private static async Task<long> CurrencyAsync(string code, bool systemDefined = true)
+    private static async Task<long> CurrencyAsync(string code, bool systemDefined = true, int currencyType = 0)
     {
         using var db = new DbCentre();
         return await db.ExecuteScalarAsync<long>("insert into Currencies (Name, Display, ThreeLetterCode, SystemDefined, " +
-            "Status) values (@code, @code, @code, @systemDefined, 10) returning Id", new { code, systemDefined });
+            "Status, CurrencyType) values (@code, @code, @code, @systemDefined, 10, @currencyType) returning Id",
+            new { code, systemDefined, currencyType });
     }
 
     [Fact]
@@ -33,5 +34,21 @@ public class CurrencyCommandTests
         Assert.Equal([("EUR", 1m, "EUR"), ("USD", 1.2m, "EUR")],
             mine.Select(c => (c.ThreeLetterCode, c.ExchangeRateToBaseCurrency, c.BaseCurrencyDisplay)));
         Assert.Null(await CurrencyCommand.CreateOrUpdateAccountCurrency(new AccountCurrency { Id = eur }));
+    }
+
+    [Fact]
+    public async Task The_fiat_only_and_the_full_list_of_an_account_are_not_served_for_each_other()
+    {
+        var account = Random.Shared.NextInt64(1, long.MaxValue);
+        foreach (var id in new[] { await CurrencyAsync("EUR"), await CurrencyAsync("BTC", currencyType: 1) })
+            await CurrencyCommand.CreateOrUpdateAccountCurrency(new() { AccountId = account, Id = id, ExchangeRateToBaseCurrency = 1 });
+        async Task<IEnumerable<string>> Codes(bool fiatOnly) =>
+            (await CurrencyCommand.GetAccountCurrenciesAsync(account, fiatCurrencyOnly: fiatOnly)).Select(c => c.ThreeLetterCode);
+
+        Assert.Equal(["EUR"], await Codes(true));
+        await Task.Delay(100); // a list read from the database is cached in the background
+        Assert.Equal(["BTC", "EUR"], await Codes(false));
+        await Task.Delay(100);
+        Assert.Equal(["EUR"], await Codes(true));
     }
 }

@@ -37,6 +37,8 @@ public class SalesChannelCategoryCommandTests
         var active = await SalesChannelCategoryCommand.GetSalesChannelCategoriesAsync(account, categoryStatus: EntityStatus.Active);
         Assert.Equal([retail.Id, shops.Id], active.Select(c => c.Id));
         Assert.Equal(EntityStatus.Deleted, (await SalesChannelCategoryCommand.GetSalesChannelCategoryAsync(stalls.Id, true)).Status);
+        Assert.Equal(EntityStatus.Deleted, (await SalesChannelCategoryCommand.GetSalesChannelCategoryAsync(kiosks.Id)).Status);
+        Assert.Equal(EntityStatus.Deleted, (await SalesChannelCategoryCommand.GetSalesChannelCategoryAsync(stalls.Id)).Status);
     }
 
     [Fact]

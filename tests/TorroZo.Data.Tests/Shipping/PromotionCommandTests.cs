@@ -54,4 +54,16 @@ public class PromotionCommandTests
         Assert.Equal([expired.Id], await Ids(new() { AccountId = account, CondComplex = ConditionComplex.CurrentlyExpired }));
         Assert.Equal([coded.Id], await Ids(new() { AccountId = account, CondComplex = ConditionComplex.RequiresPromotionCode }));
     }
+
+    [Fact]
+    public async Task An_end_date_lists_the_promotions_still_running_then()
+    {
+        var account = Seed.Account();
+        var now = DateTime.UtcNow;
+        var week = await PromotionCommand.CreatePromotion(new() { AccountId = account, Name = "Week", EndOnUtc = now.AddDays(7) });
+        await PromotionCommand.CreatePromotion(new() { AccountId = account, Name = "Day", EndOnUtc = now.AddDays(1) });
+        var open = await PromotionCommand.CreatePromotion(new() { AccountId = account, Name = "Open" });
+
+        Assert.Equal([open.Id, week.Id], await Ids(new() { AccountId = account, EndOnUtc = now.AddDays(3) }));
+    }
 }

@@ -29,6 +29,14 @@ public class PromotionCriterionCommandTests
             cached = await PromotionCriterionCommand.GetPromotionCriteriaByAccountAsync(account);
         }
         Assert.Equal([many.Id], cached.Select(c => c.Id));
+
+        Assert.True(await PromotionCriterionCommand.DeletePromotionCriterionAsync(many.Id));
+        for (var tries = 0; tries < 50 && cached?.Count != 0; tries++)
+        {
+            await Task.Delay(20);
+            cached = await PromotionCriterionCommand.GetPromotionCriteriaByAccountAsync(account);
+        }
+        Assert.Empty(cached);
     }
 
     [Fact]
@@ -41,7 +49,13 @@ public class PromotionCriterionCommandTests
 
         var criterion = await PromotionCriterionCommand.CreatePromotionCriterion(new()
             { AccountId = account, PromotionId = promotion.Id, MinimumItemQuantity = 10, MaximumItemQuantity = 20, MaximumOrderValue = 500 });
-        Assert.Equal([criterion.Id], (await PromotionCriterionCommand.GetPromotionCriteriaAsync(filter)).Select(c => c.Id));
+        PromotionCriterionCollection found = null;
+        for (var tries = 0; tries < 50 && found?.Count != 1; tries++) // the account's cache is refreshed in the background
+        {
+            await Task.Delay(20);
+            found = await PromotionCriterionCommand.GetPromotionCriteriaAsync(filter);
+        }
+        Assert.Equal([criterion.Id], found.Select(c => c.Id));
         filter.OrderValue = 600;
         Assert.Empty(await PromotionCriterionCommand.GetPromotionCriteriaAsync(filter));
     }

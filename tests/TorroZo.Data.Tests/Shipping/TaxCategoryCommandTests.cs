@@ -24,6 +24,13 @@ public class TaxCategoryCommandTests
         Assert.True(await TaxCategoryCommand.DeleteTaxCategoryAsync(goods.Id));
         Assert.Equal([books.Id],
             (await TaxCategoryCommand.GetTaxCategoriesAsync(account, categoryStatus: EntityStatus.Active)).Select(c => c.Id));
+        var cached = fruit;
+        for (var tries = 0; tries < 50 && cached.Status != EntityStatus.Deleted; tries++) // the cache is cleared in the background
+        {
+            await Task.Delay(20);
+            cached = await TaxCategoryCommand.GetTaxCategoryAsync(fruit.Id);
+        }
+        Assert.Equal(EntityStatus.Deleted, cached.Status);
     }
 
     [Fact]

@@ -37,7 +37,7 @@ public class CurrencyCommand
         AccountCurrencyCollection accountCurrencies = [];
         if (accountId > 0)
         {
-            if (!skipCache && status == EntityStatus.Active)
+            if (!skipCache && status == EntityStatus.Active && fiatCurrencyOnly)
             {
                 accountCurrencies = await PlatformIndex
                     .GetFromIndexAsync<AccountCurrency, AccountCurrencyCollection>(accountId);
@@ -61,7 +61,7 @@ public class CurrencyCommand
                 .Query<AccountCurrency, CurrencyInAccount>(query, "name asc")
                 .Params(new { EntityStatus = status ?? EntityStatus.Active, AccountId = accountId })
                 .FetchAsync<AccountCurrency, AccountCurrencyCollection>();
-            if (status == EntityStatus.Active)
+            if (status == EntityStatus.Active && fiatCurrencyOnly)
             {
                 ThreadUtils.RunInBackgroundAndForget(
                     PlatformIndex.IndexItAsync<AccountCurrency, AccountCurrencyCollection>(accountCurrencies, 

@@ -176,10 +176,17 @@ public static class SalesChannelCategoryCommand
                                                                                  });
                         if (parentCategoryId > 0)
                             await UpdateHasChildAsync(db, parentCategoryId);
+                        var childIds = await db.FetchEnumerableAsync<long>("select childId from fn_SalesChannelCategories_GetHierarchicalChildrenIds(@Id)",
+                                                                           new
+                                                                           {
+                                                                               Id = categoryId
+                                                                           });
                         transaction.Commit();
                         SalesChannelCategory category = new SalesChannelCategory();
                         category.Id = categoryId;
                         await PlatformIndex.IndexDeleteAsync(category);
+                        foreach (var childId in childIds)
+                            await PlatformIndex.IndexDeleteAsync(new SalesChannelCategory { Id = childId });
                         return true;
                     }
                     transaction.Rollback();

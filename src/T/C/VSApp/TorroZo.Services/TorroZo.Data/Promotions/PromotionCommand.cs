@@ -52,7 +52,7 @@ public class PromotionCommand
             if (filter.StartFromUtc.IsValidSqlDateTime())
                 condition += " and ISNULL(StartFromUtc, @startFromUtc)<=@startFromUtc";
             if (filter.EndOnUtc.IsValidSqlDateTime())
-                condition += " and ISNULL(EndOnUtc, @endOnUtc)<=@endOnUtc";
+                condition += " and ISNULL(EndOnUtc, @endOnUtc)>=@endOnUtc";
         }
         if (filter.AssociatedCountryId > 0)
             condition += " and ISNULL(CountryId,@associatedCountryId)=@associatedCountryId";
