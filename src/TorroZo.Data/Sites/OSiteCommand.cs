@@ -436,6 +436,7 @@ public class OSiteRouteCommand
                 var ids = string.Join(',', others.Select(p => p.Id).ToArray());
                 query = "update OSiteRoutes set isPrimary=0 where id in (" + ids + ")";
                 await db.OSiteRoutes.FullQuery(query).ExecuteAsync();
+                others.ForEach(o => o.IsPrimary = false);
             }
         }
 
@@ -464,7 +465,7 @@ public class OSiteRouteCommand
             {
                 if (others?.Count > 0)
                 {
-                    foreach (var o in others) { o.IsPrimary = false; await PlatformIndex.IndexItAsync(o); }
+                    foreach (var o in others) await PlatformIndex.IndexItAsync(o);
                 }
             }
 
@@ -496,7 +497,7 @@ public class OSiteRouteCommand
             {
                 if (others?.Count > 0)
                 {
-                    foreach (var o in others) { o.IsPrimary = false; await PlatformIndex.IndexItAsync(o); }
+                    foreach (var o in others) await PlatformIndex.IndexItAsync(o);
                 }
             }
 
