@@ -6,6 +6,18 @@ namespace TorroZo.Data.Tests.Shipping;
 [Collection("db")]
 public class PromotionCriterionCommandTests
 {
+    // The account's cache is refreshed in the background: reads until the given number of criteria comes back.
+    private static async Task<PromotionCriterionCollection> ReadUntil(int count, Func<Task<PromotionCriterionCollection>> read)
+    {
+        PromotionCriterionCollection found = null;
+        for (var tries = 0; tries < 50 && found?.Count != count; tries++)
+        {
+            await Task.Delay(20);
+            found = await read();
+        }
+        return found;
+    }
+
     [Fact]
     public async Task Criteria_are_created_listed_by_promotion_and_account_changed_and_deleted()
     {
@@ -22,21 +34,11 @@ public class PromotionCriterionCommandTests
         Assert.Equal(50, (await PromotionCriterionCommand.GetPromotionCriterionAsync(many.Id)).MaximumItemQuantity);
         Assert.True(await PromotionCriterionCommand.DeletePromotionCriterionAsync(few.Id));
         Assert.Equal([many.Id], (await PromotionCriterionCommand.GetPromotionCriteriaByAccountAsync(account, true)).Select(c => c.Id));
-        PromotionCriterionCollection cached = null;
-        for (var tries = 0; tries < 50 && cached?.Count != 1; tries++) // the account's cache is refreshed in the background
-        {
-            await Task.Delay(20);
-            cached = await PromotionCriterionCommand.GetPromotionCriteriaByAccountAsync(account);
-        }
+        var cached = await ReadUntil(1, () => PromotionCriterionCommand.GetPromotionCriteriaByAccountAsync(account));
         Assert.Equal([many.Id], cached.Select(c => c.Id));
 
         Assert.True(await PromotionCriterionCommand.DeletePromotionCriterionAsync(many.Id));
-        for (var tries = 0; tries < 50 && cached?.Count != 0; tries++)
-        {
-            await Task.Delay(20);
-            cached = await PromotionCriterionCommand.GetPromotionCriteriaByAccountAsync(account);
-        }
-        Assert.Empty(cached);
+        Assert.Empty(await ReadUntil(0, () => PromotionCriterionCommand.GetPromotionCriteriaByAccountAsync(account)));
     }
 
     [Fact]
@@ -49,13 +51,7 @@ public class PromotionCriterionCommandTests
 
         var criterion = await PromotionCriterionCommand.CreatePromotionCriterion(new()
             { AccountId = account, PromotionId = promotion.Id, MinimumItemQuantity = 10, MaximumItemQuantity = 20, MaximumOrderValue = 500 });
-        PromotionCriterionCollection found = null;
-        for (var tries = 0; tries < 50 && found?.Count != 1; tries++) // the account's cache is refreshed in the background
-        {
-            await Task.Delay(20);
-            found = await PromotionCriterionCommand.GetPromotionCriteriaAsync(filter);
-        }
-        Assert.Equal([criterion.Id], found.Select(c => c.Id));
+        Assert.Equal([criterion.Id], (await ReadUntil(1, () => PromotionCriterionCommand.GetPromotionCriteriaAsync(filter))).Select(c => c.Id));
         filter.OrderValue = 600;
         Assert.Empty(await PromotionCriterionCommand.GetPromotionCriteriaAsync(filter));
     }
