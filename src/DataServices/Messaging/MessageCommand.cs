@@ -327,10 +327,10 @@ public static class MessageCommand
         {
             try
             {
-                await PlatformIndex.IndexDeleteAsync(msg,
+                var deletePromise = await PlatformIndex.IndexDeleteAsync(msg,
                     indexName: fromDroppedMessage ? "oemails_drop" : "oemails_quarantine");
 
-                return true;
+                return deletePromise?.ElasticDeleteResponse?.IsValid ?? false;
             }
             catch
             {

@@ -53,7 +53,7 @@ public class CustomerCommand
         if (filters.CustomerGroupIds?.Length > 0)
         {
             searchDbQueryObj.EsQueryContainer &= searchDbQueryObj.EsQueryDescriptor.Terms(t => t.Field(
-                f => f.CustomerGroups.First().Key).Terms(filters.CustomerGroupIds));
+                f => f.CustomerGroups.Suffix("Key")).Terms(filters.CustomerGroupIds));
             searchDbQueryObj.Query +=
                 " and id in (select entityId from EntityCategories_Customer where entityCategoryId in ("+ 
                     string.Join(",", filters.CustomerGroupIds) + "))";
