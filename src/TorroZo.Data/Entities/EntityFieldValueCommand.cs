@@ -157,10 +157,10 @@ public static class EntityFieldValueCommand
             return isValueCreateSuccess ? newId : 0L;
         }
 
-        var sufExt = EntityUtils.GetEntityAssociationTableSuffix
+        var associationTableSuffix = EntityUtils.GetEntityAssociationTableSuffix
             (fieldValue.EntityType, EntityAssociationTableSearchType.EntityFieldValueTable,
                 fieldValue.CustomEntityType);
-        if (!sufExt.IsNotNullOrEmpty())
+        if (!associationTableSuffix.IsNotNullOrEmpty())
         {
             return newId;
         }
@@ -174,7 +174,7 @@ public static class EntityFieldValueCommand
         }
 
         isValueCreateSuccess = await db.EntityFieldValues
-            .FullQuery("Insert Into EntityFieldValues" + sufExt +
+            .FullQuery("Insert Into EntityFieldValues" + associationTableSuffix +
                        "(EntityId, EntityFieldValueId) values(@EntityId, @EntityFieldValueId)")
             .Params(new { EntityId = entityIdParam, EntityFieldValueId = newId }).ExecuteInsertAsync() > 0L;
 
@@ -267,28 +267,28 @@ public static class EntityFieldValueCommand
         transaction.Commit();
 
         var targetSiteId = 0L;
-        var fv = values.FirstOrDefault(item
+        var siteSettingsValue = values.FirstOrDefault(item
             => item.EntityType == EntityType.SiteSettings && item.EntityId > 0L);
-        if (fv is not null)
+        if (siteSettingsValue is not null)
         {
-            targetSiteId = fv.EntityId;
+            targetSiteId = siteSettingsValue.EntityId;
         }
 
-        var fv2 = values.FirstOrDefault(item => item.EntityType == EntityType.SiteTheme &&
+        var themeSettingValue = values.FirstOrDefault(item => item.EntityType == EntityType.SiteTheme &&
                                                 item.EntityId > 0L && item.CustomEntityId > 0L);
-        if (fv2 is not null)
+        if (themeSettingValue is not null)
         {
             targetSiteId = await db.OSiteThemes.FullQuery("select siteId from OSiteThemes where Id = @themeId")
-                .Params(new { themeId = fv2.EntityId }).ExecuteScalarAsync<long>();
+                .Params(new { themeId = themeSettingValue.EntityId }).ExecuteScalarAsync<long>();
         }
 
-        var fv3 = values.FirstOrDefault(item => item.EntityType == EntityType.SiteContent &&
+        var siteContentValue = values.FirstOrDefault(item => item.EntityType == EntityType.SiteContent &&
                                                 item.EntityId > 0L &&
                                                 (item.CustomEntityType == CustomEntityType.Page ||
                                                  item.CustomEntityType == CustomEntityType.Post));
-        if (fv3 is not null)
+        if (siteContentValue is not null)
         {
-            OeCore.Instance.QueueJob<OSiteContent>(JobQueueType.ReindexElasticData, fv3.EntityId);
+            OeCore.Instance.QueueJob<OSiteContent>(JobQueueType.ReindexElasticData, siteContentValue.EntityId);
         }
 
         if (targetSiteId > 0L)
@@ -309,14 +309,14 @@ public static class EntityFieldValueCommand
                 entityId = 0L;
             }
 
-            foreach (EntityFieldValue? dt in updatedValues)
+            foreach (EntityFieldValue? updatedValue in updatedValues)
             {
                 if (entityId > 0L)
                 {
-                    dt.EntityId = entityId;
+                    updatedValue.EntityId = entityId;
                 }
 
-                OeCore.Instance.QueueJob<EntityFieldValue>(JobQueueType.ReindexElasticData, dt.Id);
+                OeCore.Instance.QueueJob<EntityFieldValue>(JobQueueType.ReindexElasticData, updatedValue.Id);
             }
         }
 
@@ -377,27 +377,27 @@ public static class EntityFieldValueCommand
         var countQuery = "select v.id, v.status,v.IsFieldDefinitionValue, v.entityFieldGroupName, " +
                          "v.entityFieldSortOrder, v.entityFieldName ";
         var tailQuery = " from vw_EntityFieldValues v left outer join EntityFields f on f.Id=v.EntityFieldId ";
-        var eSufExt = EntityUtils.GetEntityAssociationTableSuffix(entityType,
+        var valueTableSuffix = EntityUtils.GetEntityAssociationTableSuffix(entityType,
             EntityAssociationTableSearchType.EntityFieldValueTable, customEntityType);
-        var eFSufExt = EntityUtils.GetEntityAssociationTableSuffix(entityType,
+        var fieldTableSuffix = EntityUtils.GetEntityAssociationTableSuffix(entityType,
             EntityAssociationTableSearchType.EntityFieldTable, customEntityType);
-        if (entityId > 0L && eSufExt.IsNotNullOrEmpty())
+        if (entityId > 0L && valueTableSuffix.IsNotNullOrEmpty())
         {
             if (customEntityId > 0L && entityType == EntityType.SiteTheme)
             {
-                tailQuery += " left outer join EntityFieldValues" + eSufExt +
+                tailQuery += " left outer join EntityFieldValues" + valueTableSuffix +
                              " va on va.EntityFieldValueId = v.id and va.EntityId = @CustomEntityId and va.SiteThemeId = @entityId";
             }
             else
             {
-                tailQuery += " left outer join EntityFieldValues" + eSufExt +
+                tailQuery += " left outer join EntityFieldValues" + valueTableSuffix +
                              " va on va.EntityFieldValueId = v.id and va.EntityId = @EntityId";
             }
         }
 
-        if (customEntityId > 0L && eFSufExt.IsNotNullOrEmpty())
+        if (customEntityId > 0L && fieldTableSuffix.IsNotNullOrEmpty())
         {
-            tailQuery += " left outer join EntityFields" + eFSufExt +
+            tailQuery += " left outer join EntityFields" + fieldTableSuffix +
                          " vf on vf.EntityFieldId = f.Id and vf.EntityId = @customEntityId";
         }
 
@@ -431,7 +431,7 @@ public static class EntityFieldValueCommand
             tailQuery += " and f.fieldGroupId=@EntityFieldGroupId";
         }
 
-        if (entityId > 0L && eSufExt.IsNotNullOrEmpty())
+        if (entityId > 0L && valueTableSuffix.IsNotNullOrEmpty())
         {
             if (customEntityId > 0L && entityType == EntityType.SiteTheme)
             {
@@ -443,7 +443,7 @@ public static class EntityFieldValueCommand
             }
         }
 
-        if (customEntityId > 0L && eFSufExt.IsNotNullOrEmpty())
+        if (customEntityId > 0L && fieldTableSuffix.IsNotNullOrEmpty())
         {
             tailQuery += " and vf.entityId = @customEntityId";
         }
@@ -467,7 +467,7 @@ public static class EntityFieldValueCommand
                     qc.Values(valueIds.Select(item => item.Id)))));
             if (esResult.IsValid && esResult.Total == valueIds.Count)
             {
-                var searchReourceOrdered = new EntityFieldValueCollection
+                var searchResourceOrdered = new EntityFieldValueCollection
                     { TotalRecordsCount = valueIds.TotalRecordsCount };
                 var orderedResult = esResult.Documents.OrderBy(item => valueIds.IndexOf(
                     valueIds.First(v => v.Id == item.Id))).ToList();
@@ -479,8 +479,8 @@ public static class EntityFieldValueCommand
                     }
                 }
 
-                searchReourceOrdered.AddRange(orderedResult);
-                return searchReourceOrdered;
+                searchResourceOrdered.AddRange(orderedResult);
+                return searchResourceOrdered;
             }
         }
 
