@@ -91,31 +91,31 @@ public static class EntityFieldCommand
         return await GetFieldAsync(newId, skipCache: true);
     }
 
-    static async Task<long> CreateEntityFieldAsync(EntityField v, DbCentre db)
+    static async Task<long> CreateEntityFieldAsync(EntityField field, DbCentre db)
     {
         if (db == null)
         {
             return 0;
         }
 
-        if (!DateTimeUtils.IsValidSqlDateTime(v.CreatedOnUtc))
+        if (!DateTimeUtils.IsValidSqlDateTime(field.CreatedOnUtc))
         {
-            v.CreatedOnUtc = DateTime.UtcNow;
+            field.CreatedOnUtc = DateTime.UtcNow;
         }
 
-        v.UpdatedOnUtc = DateTime.UtcNow;
-        var newId = await db.EntityFields.Insert(v).ExecuteInsertAsync();
+        field.UpdatedOnUtc = DateTime.UtcNow;
+        var newId = await db.EntityFields.Insert(field).ExecuteInsertAsync();
         var result = newId > 0;
-        if (result && v.EntityId > 0 && EntityUtils.GetEntityAssociationTableSuffix(v.FieldEntityType,
-                EntityAssociationTableSearchType.EntityFieldTable, v.CustomEntityType).IsNotNullOrEmpty())
+        if (result && field.EntityId > 0 && EntityUtils.GetEntityAssociationTableSuffix(field.FieldEntityType,
+                EntityAssociationTableSearchType.EntityFieldTable, field.CustomEntityType).IsNotNullOrEmpty())
         {
             result =
                 await db.EntityFields.FullQuery(
                         "Insert Into EntityFields" +
-                        EntityUtils.GetEntityAssociationTableSuffix(v.FieldEntityType, EntityAssociationTableSearchType
-                            .EntityFieldTable, v.CustomEntityType) +
+                        EntityUtils.GetEntityAssociationTableSuffix(field.FieldEntityType, EntityAssociationTableSearchType
+                            .EntityFieldTable, field.CustomEntityType) +
                         "(EntityId, EntityFieldId) values(@EntityId, @EntityFieldId)")
-                    .Params(new {v.EntityId, EntityFieldId = newId}).ExecuteInsertAsync() >
+                    .Params(new {field.EntityId, EntityFieldId = newId}).ExecuteInsertAsync() >
                 0;
         }
 

@@ -30,23 +30,23 @@ public class EntityFieldGroupCommand
         }
     }
 
-    private static async Task<Int64> CreateEntityFieldGroupAsync(EntityFieldGroup v, DbCentre db)
+    private static async Task<Int64> CreateEntityFieldGroupAsync(EntityFieldGroup fieldGroup, DbCentre db)
     {
         long newId = 0;
         bool canContinue = true;
         if (db is not null)
         {
-            newId = await db.EntityFieldGroups.Insert(v).ExecuteInsertAsync();
+            newId = await db.EntityFieldGroups.Insert(fieldGroup).ExecuteInsertAsync();
             canContinue = newId > 0;
-            if (canContinue && v.EntityId > 0)
+            if (canContinue && fieldGroup.EntityId > 0)
             {
                 string entityAssociationTableSuffix =
-                    EntityUtils.GetEntityAssociationTableSuffix(v.EntityType, EntityAssociationTableSearchType.EntityFieldGroupTable);
+                    EntityUtils.GetEntityAssociationTableSuffix(fieldGroup.EntityType, EntityAssociationTableSearchType.EntityFieldGroupTable);
                 if (entityAssociationTableSuffix.IsNotNullOrEmpty())
                 {
                     canContinue = await db.EntityFieldGroups.FullQuery(
                             $"Insert Into EntityFieldGroups{entityAssociationTableSuffix}(EntityId, EntityFieldGroupId) values(@EntityId, @EntityFieldGroupId)")
-                        .Params(new { v.EntityId, EntityFieldGroupId = newId })
+                        .Params(new { fieldGroup.EntityId, EntityFieldGroupId = newId })
                         .ExecuteInsertAsync() > 0;
                 }
             }
