@@ -302,14 +302,14 @@ public static class TagCommand
                     }
                     else if (tag is SiteProductEntityTag siteProductTag)
                     {
-                        var existingSiteContentTag =
+                        var existingSiteProductTag =
                             await db.SiteProductTags
                                 .Query<SiteProductEntityTag>(
                                     "TagId = @tagId and siteProductId = @siteProductId")
                                 .Params(new
                                     { tagId = systemEntityTag.Id, siteProductId = siteProductTag.SiteProductId })
                                 .FetchAsync<SiteProductEntityTag>();
-                        if (!(existingSiteContentTag?.TagId > 0))
+                        if (!(existingSiteProductTag?.TagId > 0))
                         {
                             var inserted = db.SiteProductTags.Insert(new SiteProductEntityTag
                                 {
@@ -318,7 +318,7 @@ public static class TagCommand
                                 }, grabKey: false)
                                 .ExecuteAsync();
                             if (await inserted > 0)
-                                existingSiteContentTag = await db.SiteProductTags
+                                existingSiteProductTag = await db.SiteProductTags
                                     .Query<SiteProductEntityTag>(
                                         "TagId = @tagId and siteProductId = @siteProductId")
                                     .Params(new
@@ -338,9 +338,9 @@ public static class TagCommand
                                 .ExecuteAsync();
                         }
 
-                        result = existingSiteContentTag;
+                        result = existingSiteProductTag;
                         ThreadUtils.RunInBackgroundAndForget(
-                            PlatformIndex.IndexItAsync(existingSiteContentTag));
+                            PlatformIndex.IndexItAsync(existingSiteProductTag));
                     }
                 }
 
