@@ -69,11 +69,9 @@ public class EntityCategoryCommand
                 $" and Id in (select ec_sub.EntityCategoryId from EntityCategories{entityCategoryTableName} ec_sub where ec_sub.EntityId=@EntityId )";
         }
 
-        var response = await db.EntityCategories.Query(queryString)
+        return await db.EntityCategories.Query(queryString)
             .Params(new { accountId, entityId, entityType, ownerEntityType, parentCategoryId, categoryStatus = categoryStatus ?? 0, nameKeywords })
             .Paginated(pageIndex, pageSize, "sortOrder asc").FetchAsync<EntityCategory, EntityCategoryCollection>();
-
-        return response;
     }
 
     public static async Task<EntityCategoryCollection> GetEntityCategoriesAsync

@@ -208,7 +208,7 @@ public class EntityFieldGroupCommand
             var orderBy = "sortOrder asc, name asc";
 
 
-            var result = await db.EntityFieldGroups.Query(whereClause)
+            return await db.EntityFieldGroups.Query(whereClause)
                 .Params(new
                 {
                     EntityStatus = EntityStatus.Active, AccountId = accountId, EntityType = entityType,
@@ -216,7 +216,6 @@ public class EntityFieldGroupCommand
                 })
                 .Paginated(pageIndex, pageSize, orderBy)
                 .FetchAsync<EntityFieldGroup, EntityFieldGroupCollection>();
-            return result;
         }
     }
 }

@@ -48,9 +48,7 @@ public class WorkflowDefinitionStageCommand
 
 		using DbCentre db = new();
 		using var transaction = await db.GetDbTransactionAsync();
-		var insertNewStageCommand =
-			db.WorkflowDefinitionStages.Insert(stage).ExecuteInsertAsync();
-		var res = await insertNewStageCommand;
+		var res = await db.WorkflowDefinitionStages.Insert(stage).ExecuteInsertAsync();
 		if (res <= 0)
 			return null;
 		transaction.Commit();
