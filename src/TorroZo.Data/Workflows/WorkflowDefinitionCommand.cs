@@ -68,7 +68,7 @@ public class WorkflowDefinitionCommand
 					.Query(qd => esQuery));
 			if (elasticCountResponse.IsValid && elasticCountResponse.Count > 0)
 			{
-				result.TotalRecordsCount = (int)elasticCountResponse.Count;
+				result.TotalRecordsCount = elasticCountResponse.Count;
 				var elasticResponse = await OeCore.Instance.Elastic.SearchAsync<WorkflowDefinition>(c =>
 					c.Query(q => esQuery).From(pageIndex * pageSize).Size(pageSize));
 

@@ -36,7 +36,7 @@ public class WorkflowDefinitionTaskCommand
 					.Query(c => query));
 			if (elasticCountResponse.IsValid)
 			{
-				result.TotalRecordsCount = (int)elasticCountResponse.Count;
+				result.TotalRecordsCount = elasticCountResponse.Count;
 				if (elasticCountResponse.Count > 0)
 				{
 					var elasticResponse = await OeCore.Instance.Elastic.SearchAsync<WorkflowTask>(esQuery);
