@@ -70,7 +70,7 @@ public class EntityCategoryCommand
         }
 
         return await db.EntityCategories.Query(queryString)
-            .Params(new { accountId, entityId, entityType, ownerEntityType, parentCategoryId, categoryStatus = categoryStatus ?? 0, nameKeywords })
+            .Params(new { accountId, entityId, entityType, ownerEntityType, parentCategoryId, categoryStatus = categoryStatus ?? EntityStatus.Unknown, nameKeywords })
             .Paginated(pageIndex, pageSize, "sortOrder asc").FetchAsync<EntityCategory, EntityCategoryCollection>();
     }
 
