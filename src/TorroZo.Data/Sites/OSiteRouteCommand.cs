@@ -164,7 +164,7 @@ public class OSiteRouteCommand
                             if (proceed)
                             {
                                 dbTransaction.Commit();
-                                CheckAndQueCacheJobs(route);
+                                CheckAndQueueCacheJobs(route);
                                 return await GetRouteAsync(route.Id, true);
                             }
                         }
@@ -172,7 +172,7 @@ public class OSiteRouteCommand
                         {
                             if (existingRoute?.Id > 0)
                             {
-                                CheckAndQueCacheJobs(existingRoute);
+                                CheckAndQueueCacheJobs(existingRoute);
                             }
 
                             return existingRoute;
@@ -185,7 +185,7 @@ public class OSiteRouteCommand
                         if (routeId > 0)
                         {
                             dbTransaction.Commit();
-                            CheckAndQueCacheJobs(route);
+                            CheckAndQueueCacheJobs(route);
                             return await GetRouteAsync(routeId, true);
                         }
                     }
@@ -232,7 +232,7 @@ public class OSiteRouteCommand
                         }
 
 
-                        CheckAndQueCacheJobs(route);
+                        CheckAndQueueCacheJobs(route);
                         return true;
                     }
                 }
@@ -243,7 +243,7 @@ public class OSiteRouteCommand
         return false;
     }
 
-    private static void CheckAndQueCacheJobs(OSiteRoute route)
+    private static void CheckAndQueueCacheJobs(OSiteRoute route)
     {
         if (route == null || route.Id <= 0)
         {
@@ -470,7 +470,7 @@ public class OSiteRouteCommand
             }
 
             await PlatformIndex.IndexItAsync(route);
-            CheckAndQueCacheJobs(route);
+            CheckAndQueueCacheJobs(route);
             return route;
         }
     }
@@ -502,7 +502,7 @@ public class OSiteRouteCommand
             }
 
             await PlatformIndex.IndexItAsync(route);
-            CheckAndQueCacheJobs(route);
+            CheckAndQueueCacheJobs(route);
             return route;
         }
     }
