@@ -935,7 +935,7 @@ public static partial class FileItemCommand
         return new ImportExportFileItemCollection();
     }
 
-    public static async void UpdateImortExportStart(long fileItemId)
+    public static async void UpdateImportExportStart(long fileItemId)
     {
         if (fileItemId > 0)
         {
@@ -957,7 +957,7 @@ public static partial class FileItemCommand
         }
     }
 
-    public static async void UpdateImortExportEnd(long fileItemId, ImportExportFileResult result,
+    public static async void UpdateImportExportEnd(long fileItemId, ImportExportFileResult result,
                                                   string lastExecutionLog = null)
     {
         if (fileItemId > 0)
