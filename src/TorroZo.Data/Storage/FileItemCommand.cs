@@ -989,23 +989,23 @@ public static partial class FileItemCommand
     }
 
     public static async Task<ImportExportFileItemCollection> GetImportExportFileItemList(
-            ImportExportFileItemQuery sea)
+            ImportExportFileItemQuery filters)
     {
         using (var db = new DbCentre())
         {
             var searchQueryString = " AccountId = @OwnerAccountId";
             searchQueryString += " and Status <> 20";
-            if (sea.NameKeywords.IsNotNullOrEmpty())
+            if (filters.NameKeywords.IsNotNullOrEmpty())
             {
                 searchQueryString += " and Name like '%'+@NameKeywords+'%' ";
             }
 
-            if (sea.CreatedOnUtcFrom.IsValidSqlDateTime())
+            if (filters.CreatedOnUtcFrom.IsValidSqlDateTime())
             {
                 searchQueryString += " and CreatedOnUtc >= @CreatedOnUtcFrom";
             }
 
-            if (sea.CreatedOnUtcTo.IsValidSqlDateTime())
+            if (filters.CreatedOnUtcTo.IsValidSqlDateTime())
             {
                 searchQueryString += " and CreatedOnUtc <= @CreatedOnUtcTo";
             }
@@ -1013,19 +1013,19 @@ public static partial class FileItemCommand
             var queryString = db.FileItemImportsExports.Query(searchQueryString)
                                 .Params(new
                                         {
-                                                sea.OwnerAccountId,
-                                                sea.CreatedOnUtcFrom,
-                                                sea.CreatedOnUtcTo,
-                                                sea.NameKeywords,
-                                                sea.SystemDefinedFullClassName
+                                                filters.OwnerAccountId,
+                                                filters.CreatedOnUtcFrom,
+                                                filters.CreatedOnUtcTo,
+                                                filters.NameKeywords,
+                                                filters.SystemDefinedFullClassName
                                         });
 
-            if (sea.Sort.IsNullOrEmpty() || !IsSortExpression(sea.Sort))
+            if (filters.Sort.IsNullOrEmpty() || !IsSortExpression(filters.Sort))
             {
-                sea.Sort = "Id desc";
+                filters.Sort = "Id desc";
             }
 
-            return await queryString.Paginated(sea.PageIndex, sea.PageSize, sea.Sort)
+            return await queryString.Paginated(filters.PageIndex, filters.PageSize, filters.Sort)
                                     .FetchAsync<ImportExportFileItem, ImportExportFileItemCollection>();
         }
     }
