@@ -22,11 +22,9 @@ public class OSiteCommand
         }
 
         using var db = new DbCentre();
-        var site = await db.OSites.Query("Id=@Id")
+        return await db.OSites.Query("Id=@Id")
             .Params(new { Id = siteId })
             .FetchAsync<OSite>();
-
-        return site;
     }
 
     public static async Task<OSiteCollection> GetSitesAsync(int pageIndex, int pageSize, long accountId,
@@ -166,11 +164,10 @@ public class OSiteCommand
         }
 
         using var db = new DbCentre();
-        var fetchedSite = await db.OSites.Query(
+        return await db.OSites.Query(
                 "vw_OSites.defaultDomainName=@fqdn or  (select count(domainNames.id) from domainNames where domainNames.siteId=vw_OSites.id and domainNames.rootdomainname=@fqdn and status=10)>0")
             .Params(new { fqdn })
             .FetchAsync<OSite>();
-        return fetchedSite;
     }
 
 

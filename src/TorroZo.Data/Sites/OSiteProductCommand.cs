@@ -86,9 +86,8 @@ public partial class OSiteProductCommand
             .FetchAsync<OSiteProduct, OSiteProductCollection>();
         if (pageResult?.Count > 0)
         {
-            OSiteProductCollection siteProductCollection = new();
-            siteProductCollection.TotalRecordsCount = pageResult.TotalRecordsCount;
-            OSiteProductCollection filledResult = siteProductCollection;
+            OSiteProductCollection filledResult = new();
+            filledResult.TotalRecordsCount = pageResult.TotalRecordsCount;
             foreach (var product in pageResult)
             {
                 var filledProduct =
@@ -404,9 +403,8 @@ public partial class OSiteProductCommand
             if (productIds is { Count: > 0 })
             {
                 var idCondition = $" id in (select pv.ClonedFromValueId from vw_ProductAttributeValues pv where pv.productId in ({string.Join(",", productIds)}) and pv.ClonedFromValueId>0)";
-                var attributeValues = await db.EntityFieldValues.Query(idCondition)
+                return await db.EntityFieldValues.Query(idCondition)
                     .FetchAsync<EntityFieldValue, EntityFieldValueCollection>();
-                return attributeValues;
             }
         }
 

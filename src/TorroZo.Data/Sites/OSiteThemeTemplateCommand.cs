@@ -13,9 +13,8 @@ namespace TorroZo.Data.Sites
         public static async Task<OSiteThemeTemplateCollection> GetPlatformTemplatesAsync(bool skipCache)
         {
             using var db = new DbCentre();
-            var smSql = "status = 10";
             return await db.OSiteThemeTemplates
-                .Query(smSql)
+                .Query("status = 10")
                 .FetchAsync<OSiteThemeTemplate, OSiteThemeTemplateCollection>();
         }
 
