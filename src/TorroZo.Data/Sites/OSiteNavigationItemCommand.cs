@@ -16,7 +16,7 @@ namespace TorroZo.Data.Sites;
 
 public class OSiteNavigationItemCommand
 {
-    private static TorroZoEntitySearchDbQuery<OSiteNavigationItem> BuildSearchQueryAsync(
+    private static TorroZoEntitySearchDbQuery<OSiteNavigationItem> BuildSearchQuery(
         OSiteNavigationItemSearchQuery filters)
     {
         var searchDbQueryObj = new TorroZoEntitySearchDbQuery<OSiteNavigationItem>
@@ -151,7 +151,7 @@ public class OSiteNavigationItemCommand
         var result = new OSiteNavigationItemCollection();
         if (filters?.SiteId >= 0)
         {
-            var query = BuildSearchQueryAsync(filters);
+            var query = BuildSearchQuery(filters);
             if (!filters.SkipCache)
             {
                 var esResult = await OeCore.Instance.Elastic.SearchAsync<OSiteNavigationItem>(query.EsSearchDescriptor);
