@@ -145,13 +145,13 @@ public class CartItemCommand
 			.FetchAsync<CartItem>();
 	}
 
-	public static async Task<IEnumerable<CartItem>> GetCustomerCartItemAsync(List<long> cartItemId)
+	public static async Task<IEnumerable<CartItem>> GetCustomerCartItemAsync(List<long> cartItemIds)
 	{
-		if (cartItemId.Count() <= 0) return null;
+		if (cartItemIds.Count() <= 0) return null;
 		using var db = new DbCentre();
 		return await db.CartItems
 			.Query("Id IN @CartItemId")
-			.Params(new { CartItemId = cartItemId })
+			.Params(new { CartItemId = cartItemIds })
 			.FetchEnumerableAsync<CartItem>();
 	}
 
