@@ -17,7 +17,7 @@ public class HealthCheckCommand
     public static async Task<OSiteProductCollection> ComplexQueryCheckAsync()
     {
         using var db = new DbCentre();
-        var result =await db.OSiteProducts
+        return await db.OSiteProducts
             .Query("" +
                    " status=@entityStatus " +
                    "and createdOnUtc>=@createdonUtc" +
@@ -28,7 +28,6 @@ public class HealthCheckCommand
                 createdonUtc = DateTime.UtcNow.AddDays(-30)
             })
             .Paginated(0, 100, "Id desc").FetchAsync<OSiteProduct, OSiteProductCollection>();
-        return result;
     }
 
 }
