@@ -72,8 +72,8 @@ namespace TorroZo
         }
 
 
-        List<OSiteProduct> sitesInCache = await OSiteProductCommand.GetSiteProductsAsync(new SiteProductSearchQuery { ProductIds = [productId], SkipCache = true });
-        foreach (var oSiteProduct in sitesInCache)
+        List<OSiteProduct> siteProducts = await OSiteProductCommand.GetSiteProductsAsync(new SiteProductSearchQuery { ProductIds = [productId], SkipCache = true });
+        foreach (var oSiteProduct in siteProducts)
         {
           await oSiteProduct.IndexItAsync(indexName: oSiteProduct.SearchIndexName);
           if (oSiteProduct.LanguageId == oSiteProduct.DefaultLanguageId)
