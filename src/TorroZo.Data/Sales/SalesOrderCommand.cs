@@ -165,12 +165,12 @@ public class SalesOrderCommand
                             shippingAddr.IsPremiseAddress = false;
                             shippingAddr.ZipPostcode = shippingAddr.ZipPostcode?.ToUpper();
 
-                            var ed = await db.Addresses.Insert(shippingAddr, grabKey: true)
+                            var shippingAddressCopyId = await db.Addresses.Insert(shippingAddr, grabKey: true)
                                              .ExecuteInsertAsync();
 
-                            if (ed > 0)
+                            if (shippingAddressCopyId > 0)
                             {
-                                order.ShippingAddressId = ed;
+                                order.ShippingAddressId = shippingAddressCopyId;
                             }
                         }
                     }
@@ -234,11 +234,11 @@ public class SalesOrderCommand
                             billingAddr.IsShippingAddress = false;
                             billingAddr.IsPremiseAddress = false;
                             billingAddr.ZipPostcode = billingAddr.ZipPostcode?.ToUpper();
-                            var bd = await db.Addresses.Insert(billingAddr, grabKey: true)
+                            var billingAddressCopyId = await db.Addresses.Insert(billingAddr, grabKey: true)
                                              .ExecuteInsertAsync();
-                            if (bd > 0)
+                            if (billingAddressCopyId > 0)
                             {
-                                order.BillingAddressId = bd;
+                                order.BillingAddressId = billingAddressCopyId;
                             }
                         }
                     }
