@@ -38,16 +38,16 @@ public class AddressLocationCommand
                         }
 
                         filterString += " and ISNULL(isTownCity,0) = @isTownCity";
-                        var adRe = await db.AddressLocations.Query(filterString, new
+                        var locations = await db.AddressLocations.Query(filterString, new
                         {
                             locationName,
                             level,
                             isTownCity,
                             countryId
                         }).FetchAsync<AddressLocation, AddressLocationCollection>();
-                        if (adRe?.Count > 0)
+                        if (locations?.Count > 0)
                         {
-                            return adRe.FirstOrDefault();
+                            return locations.FirstOrDefault();
                         }
                     }
                 }
