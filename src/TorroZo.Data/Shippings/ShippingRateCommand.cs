@@ -21,32 +21,32 @@ public class ShippingRateCommand
                         ShippingRateCollection.GetShippingRateByAccountIndexId(accountId));
             if (recordsFound?.Count >= 0)
             {
-                var query1Result = recordsFound?.Where(item =>
+                var matchingCachedRates = recordsFound?.Where(item =>
                     (statuses?.Length ?? 0) == 0 || statuses.Contains(item.Status));
-                var totalCachedRecordsFound = query1Result.Count();
+                var totalCachedRecordsFound = matchingCachedRates.Count();
                 if (shippingMethodId > 0)
                 {
-                    query1Result = query1Result.Where(item => item.ShippingMethodId == shippingMethodId);
-                    totalCachedRecordsFound = query1Result.Count();
+                    matchingCachedRates = matchingCachedRates.Where(item => item.ShippingMethodId == shippingMethodId);
+                    totalCachedRecordsFound = matchingCachedRates.Count();
                 }
 
                 if (shippingRateGroupId > 0)
                 {
-                    query1Result = query1Result.Where(item => item.RateGroupId == shippingRateGroupId);
-                    totalCachedRecordsFound = query1Result.Count();
+                    matchingCachedRates = matchingCachedRates.Where(item => item.RateGroupId == shippingRateGroupId);
+                    totalCachedRecordsFound = matchingCachedRates.Count();
                 }
 
                 if (pageIndex >= 0 && pageSize > 0)
                 {
-                    query1Result = query1Result
+                    matchingCachedRates = matchingCachedRates
                         .Skip(pageIndex * pageSize)
                         .Take(pageSize);
                 }
 
-                if (query1Result is not null && query1Result.Count() >= 0)
+                if (matchingCachedRates is not null && matchingCachedRates.Count() >= 0)
                 {
                     var collection = new ShippingRateCollection();
-                    collection.AddRange(query1Result);
+                    collection.AddRange(matchingCachedRates);
 
                     //Get total count of the records matched in the query
                     collection.TotalRecordsCount = totalCachedRecordsFound;
@@ -66,32 +66,32 @@ public class ShippingRateCommand
                 await PlatformIndex.IndexItAsync(result,
                     ShippingRateCollection.GetShippingRateByAccountIndexId(accountId), null, true, true);
 
-                var query2Result = result?.Where(item =>
+                var matchingRates = result?.Where(item =>
                     (statuses?.Length ?? 0) == 0 || statuses.Contains(item.Status));
-                var totalRecordsFound = query2Result.Count();
+                var totalRecordsFound = matchingRates.Count();
                 if (shippingMethodId > 0)
                 {
-                    query2Result = query2Result.Where(item => item.ShippingMethodId == shippingMethodId);
-                    totalRecordsFound = query2Result.Count();
+                    matchingRates = matchingRates.Where(item => item.ShippingMethodId == shippingMethodId);
+                    totalRecordsFound = matchingRates.Count();
                 }
 
                 if (shippingRateGroupId > 0)
                 {
-                    query2Result = query2Result.Where(item => item.RateGroupId == shippingRateGroupId);
-                    totalRecordsFound = query2Result.Count();
+                    matchingRates = matchingRates.Where(item => item.RateGroupId == shippingRateGroupId);
+                    totalRecordsFound = matchingRates.Count();
                 }
 
                 if (pageIndex >= 0 && pageSize > 0)
                 {
-                    query2Result = query2Result
+                    matchingRates = matchingRates
                         .Skip(pageIndex * pageSize)
                         .Take(pageSize);
                 }
 
-                if (query2Result is not null && query2Result.Count() >= 0)
+                if (matchingRates is not null && matchingRates.Count() >= 0)
                 {
                     var collection = new ShippingRateCollection();
-                    collection.AddRange(query2Result);
+                    collection.AddRange(matchingRates);
 
                     //Get total count of the records matched in the query
                     collection.TotalRecordsCount = totalRecordsFound;
