@@ -90,11 +90,11 @@ namespace TorroZo.Data.Shippings
 
             using (var db = new DbCentre())
             {
-                var whereClause1 = $"AccountId = @AccountId";
+                var whereClause = $"AccountId = @AccountId";
 
                 if (countryId > 0)
                 {
-                    whereClause1 +=
+                    whereClause +=
                         " and ( (select count(shippingMethodId) from ShippingMethods_Countries where shippingMethodId=id)=0 or " +
                         " (  (select count(ShippingMethodId) from ShippingMethods_Countries where ShippingMethodId = ShippingMethods.id and CountryId=@countryId and ISNULL(IsExclusion,0) =0 ) > 0" +
                         " or   (select count(ShippingMethodId) from ShippingMethods_Countries where ShippingMethodId = ShippingMethods.id and CountryId<>@countryId and ISNULL(IsExclusion,0)=1 ) > 0  ))";
@@ -102,33 +102,33 @@ namespace TorroZo.Data.Shippings
 
                 if (siteId > 0)
                 {
-                    whereClause1 +=
+                    whereClause +=
                         " and ((select count(shippingMethodId) from ShippingMethods_Sites where shippingMethodId=id)=0 or (id in (select shippingMethodId from ShippingMethods_Sites where siteId=@SiteId and ISNULL(IsExclusion,0) = 0)))";
                 }
 
                 if (salesChannelId > 0)
                 {
-                    whereClause1 +=
+                    whereClause +=
                         " and ((select count(shippingMethodId) from ShippingMethods_SalesChannels where shippingMethodId=id)=0 or (id in (select shippingMethodId from ShippingMethods_SalesChannels where salesChannelId=@SalesChannelId and ISNULL(IsExclusion,0) = 0)))";
                 }
 
                 if (addressLocations?.Count>0)
                 {
-                    whereClause1 +=" and (";
+                    whereClause +=" and (";
                     foreach (var location in addressLocations)
                     {
-                        whereClause1 += $" (select count(addressLocationId) from ShippingMethods_AddressLocations al where al.ShippingMethodId = Id and al.isExclusion = 1 and al.addressLocationId={location.Id} ) = 0";
+                        whereClause += $" (select count(addressLocationId) from ShippingMethods_AddressLocations al where al.ShippingMethodId = Id and al.isExclusion = 1 and al.addressLocationId={location.Id} ) = 0";
                         if (addressLocations.IndexOf(location) != addressLocations.Count - 1)
                         {
-                            whereClause1 += " and ";
+                            whereClause += " and ";
                         }
                     }
 
-                    whereClause1 += " )";
+                    whereClause += " )";
                 }
 
                 var ret = await db.ShippingMethods
-                    .Query(whereClause1, "SortOrder asc, Name Asc")
+                    .Query(whereClause, "SortOrder asc, Name Asc")
                     .Params(new { accountId, countryId, siteId, salesChannelId })
                     .FetchAsync<ShippingMethod, ShippingMethodCollection>();
                 if (addressLocations == null || !(addressLocations?.Count > 0))
@@ -236,15 +236,15 @@ namespace TorroZo.Data.Shippings
                         }
                     }
 
-                    var lacationsStr = string.Join("','",
+                    var locationsStr = string.Join("','",
                         new string[] { state, county, town }.Where(p => p.IsNotNullOrEmpty()).Select(p => p.Replace("'", "")));
-                    lacationsStr = lacationsStr.Trim('\'').Trim(',');
+                    locationsStr = locationsStr.Trim('\'').Trim(',');
                     sql = "select * from AddressLocations where countryId=@countryId and Status=10  and REPLACE(ShortName,'''','') in ('" +
-                          lacationsStr + "')";
+                          locationsStr + "')";
                     locations = await db.AddressLocations.FullQuery(sql).Params(new
                     {
                         countryId,
-                        lacationsStr
+                        locationsStr
                     }).FetchAsync<AddressLocation, AddressLocationCollection>();
                 }
 
