@@ -148,10 +148,10 @@ public class CustomerCommand
     {
         var result = new CustomerCollection();
         if (!(filters?.OwnerAccountId > 0)) return result;
-        var query1 = BuildCustomerSearchQuery(filters);
+        var searchQuery = BuildCustomerSearchQuery(filters);
         if (!filters.SkipCache)
         {
-            var torrozoFetch = await OeCore.Instance.Elastic.SearchAsync<Customer>(query1.EsSearchDescriptor);
+            var torrozoFetch = await OeCore.Instance.Elastic.SearchAsync<Customer>(searchQuery.EsSearchDescriptor);
             if (torrozoFetch.IsValid)
             {
                 result.TotalRecordsCount = (int)torrozoFetch.Total;
@@ -161,8 +161,8 @@ public class CustomerCommand
         }
 
         using var db = new DbCentre();
-        result = await db.Customers.Query(query1.Query).Params(query1.ParamInput)
-            .Paginated(filters.PageIndex, filters.PageSize, query1.OrderBy).FetchAsync<Customer, CustomerCollection>();
+        result = await db.Customers.Query(searchQuery.Query).Params(searchQuery.ParamInput)
+            .Paginated(filters.PageIndex, filters.PageSize, searchQuery.OrderBy).FetchAsync<Customer, CustomerCollection>();
         if (!filters.SkipFillCustomerDetails)
         {
             result = await FillCustomerDetailsAsync(result, db);
