@@ -34,12 +34,11 @@ public static class PromotionCodeCommand
             condition += " and Status=@Status";
         }
         var order = " id desc";
-        var ret = await db.PromotionCodes
+        return await db.PromotionCodes
             .Query(condition)
             .Params(filter)
             .Paginated(filter.PageIndex, filter.PageSize, order)
             .FetchAsync<PromotionCodeCollection>();
-        return ret;
     }
 
     public static async Task<PromotionCode> GetPromotionCodeAsync(long Id)

@@ -68,11 +68,9 @@ public class PromotionCriterionCommand
 
         using var db = new DbCentre();
         
-        var fetchPromotionCriteria = await db.PromotionCriteria.Query<PromotionCriterion>("Id = @Id")
+        return await db.PromotionCriteria.Query<PromotionCriterion>("Id = @Id")
             .Params(new { Id })
             .FetchAsync<PromotionCriterion>();
-
-        return fetchPromotionCriteria;
     }
     
     private static void SaveCheck(PromotionCriterion model, DbCentre db)

@@ -174,8 +174,7 @@ public class ShippingRateCommand
             transaction.Commit();
             var rates = await GetShippingRatesAsync(0, 0, rate.AccountId, rate.ShippingMethodId,
                 new[] { EntityStatus.Active }, rate.RateGroupId, true);
-            var match = rates?.FirstOrDefault(item => item.Id == rate.Id);
-            return match;
+            return rates?.FirstOrDefault(item => item.Id == rate.Id);
         }
         finally
         {

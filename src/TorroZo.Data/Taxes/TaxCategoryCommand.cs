@@ -29,8 +29,7 @@ namespace TorroZo.Data.Taxes
                     NameKeywords = nameKeywords
                 })
                 .Paginated(pageIndex, pageSize, "id asc");
-            var categories = await dbQuery.FetchAsync<TaxCategory, TaxCategoryCollection>();
-            return categories;
+            return await dbQuery.FetchAsync<TaxCategory, TaxCategoryCollection>();
         }
 
         public static async Task<TaxCategory> CreateTaxCategoryAsync(TaxCategory taxCategory)
