@@ -103,10 +103,9 @@ public class AddressLocationCommand
                         long countryId = 0;
                         if (lastCountry is null || lastCountry.Name != address.CountryFullName)
                         {
-                            var country = await db.Countries
+                            lastCountry = await db.Countries
                                 .Query(@"name = @countryName", new { countryName = address.CountryFullName })
                                 .FetchAsync<Country>();
-                            lastCountry = country;
                             countryId = lastCountry?.Id ?? 0;
                         }
                         else

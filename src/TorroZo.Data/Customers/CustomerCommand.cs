@@ -356,8 +356,7 @@ public class CustomerCommand
     {
         if (!(customer?.Id > 0))
             return customer;
-        var id = customer.Id;
-        var groups = await CustomerGroupCommand.GetCustomerGroupsByCustomerIdAsync(id,
+        var groups = await CustomerGroupCommand.GetCustomerGroupsByCustomerIdAsync(customer.Id,
             EntityStatus.Active, existingDb);
         customer.CustomerGroups = new List<KeyValuePair<long, string>>();
         if (!(groups?.Count > 0)) return customer;

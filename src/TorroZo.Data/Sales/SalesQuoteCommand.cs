@@ -133,10 +133,9 @@ public static class SalesQuoteCommand
                 .FetchAsync<Quote>();
             if (quote?.Id > 0 && getItems)
             {
-                var quoteItems = await db.SalesQuoteItems.Query($"QuoteId = @quoteId")
+                quote.QuoteItems = await db.SalesQuoteItems.Query($"QuoteId = @quoteId")
                     .Params(new { quoteId })
                     .FetchAsync<QuoteItem, QuoteItemCollection>();
-                quote.QuoteItems = quoteItems;
             }
 
             return quote;
