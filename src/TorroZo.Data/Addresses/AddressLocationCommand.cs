@@ -38,16 +38,16 @@ public class AddressLocationCommand
                         }
 
                         filterString += " and ISNULL(isTownCity,0) = @isTownCity";
-                        var adRe = await db.AddressLocations.Query(filterString, new
+                        var locations = await db.AddressLocations.Query(filterString, new
                         {
                             locationName,
                             level,
                             isTownCity,
                             countryId
                         }).FetchAsync<AddressLocation, AddressLocationCollection>();
-                        if (adRe?.Count > 0)
+                        if (locations?.Count > 0)
                         {
-                            return adRe.FirstOrDefault();
+                            return locations.FirstOrDefault();
                         }
                     }
                 }
@@ -103,10 +103,9 @@ public class AddressLocationCommand
                         long countryId = 0;
                         if (lastCountry is null || lastCountry.Name != address.CountryFullName)
                         {
-                            var country = await db.Countries
+                            lastCountry = await db.Countries
                                 .Query(@"name = @countryName", new { countryName = address.CountryFullName })
                                 .FetchAsync<Country>();
-                            lastCountry = country;
                             countryId = lastCountry?.Id ?? 0;
                         }
                         else
