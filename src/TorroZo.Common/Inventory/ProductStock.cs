@@ -16,5 +16,5 @@ public class ProductStock : BaseEntity
 public class ProductStockCollection : BaseEntityCollection<ProductStock>
 {
     // The cache key of a product's stocks.
-    public static string GeStocksByProductIndexId(long productId) => $"product_{productId}";
+    public static string GetStocksByProductIndexId(long productId) => $"product_{productId}";
 }

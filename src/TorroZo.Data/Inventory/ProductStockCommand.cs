@@ -49,7 +49,7 @@ public static class ProductStockCommand
         if (dbResult?.Count >= 0)
         {
             await PlatformIndex.IndexItAsync(dbResult,
-                ProductStockCollection.GeStocksByProductIndexId(productId));
+                ProductStockCollection.GetStocksByProductIndexId(productId));
 
             var filteredItems = dbResult?.Where(item =>
                 item.Status == EntityStatus.Active &&
