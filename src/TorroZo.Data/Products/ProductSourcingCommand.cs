@@ -363,9 +363,9 @@ public static class ProductSourcingCommand
                     return false;
                 }
                 
-                foreach (var ass in associations)
+                foreach (var association in associations)
                 {
-                    var val = attributeValues.FirstOrDefault(p => p.ClonedFromValueId == ass.EntityFieldValueId);
+                    var val = attributeValues.FirstOrDefault(p => p.ClonedFromValueId == association.EntityFieldValueId);
                     if (val is not null)
                     {
                         if (await db.EntityFieldValuesInProductVariants.Insert(new ProductVariantValueAssociation()
@@ -444,7 +444,7 @@ public static class ProductSourcingCommand
 
             foreach (var pic in pictures)
             {
-                var pic_ass = associations.Where(p => p.FileItemId == pic.Id).ToList();
+                var pictureAssociations = associations.Where(p => p.FileItemId == pic.Id).ToList();
                 
                 pic.AccountId = newAccountId;
                 pic.CreatedOnUtc = DateTime.UtcNow;
@@ -455,18 +455,18 @@ public static class ProductSourcingCommand
                     return false;
                 }
 
-                if (pic_ass.Count > 0)
+                if (pictureAssociations.Count > 0)
                 {
-                    foreach (var ass in pic_ass)
+                    foreach (var association in pictureAssociations)
                     {
-                        var fid = new ProductPictureFileItemAssociation
+                        var pictureAssociation = new ProductPictureFileItemAssociation
                         {
                             FileItemId = pic.Id,
                             ProductId = product.Id,
-                            SortOrder = ass.SortOrder,
-                            IsDefaultPicture = ass.IsDefaultPicture
+                            SortOrder = association.SortOrder,
+                            IsDefaultPicture = association.IsDefaultPicture
                         };
-                        if (await db.ProductPictureFileItems.Insert(fid, null, null, false).ExecuteAsync() <= 0)
+                        if (await db.ProductPictureFileItems.Insert(pictureAssociation, null, null, false).ExecuteAsync() <= 0)
                         {
                             return false;
                         }
