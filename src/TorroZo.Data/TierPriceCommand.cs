@@ -147,7 +147,7 @@ public class TierPriceCommand
 
                             var qtyCheckQuery =
                                 $"{selectBase} and ((minimumOrderQuantity between @MinOrderQuantity and @MaxOrderQuantity) or (maximumOrderQuantity between @MinOrderQuantity and @MaxOrderQuantity) or (@MinOrderQuantity between minimumOrderQuantity and maximumOrderQuantity))";
-                            var producCheckQueryResult = await db.ExecuteScalarAsync<int>(qtyCheckQuery,
+                            var productCheckQueryResult = await db.ExecuteScalarAsync<int>(qtyCheckQuery,
                                 new
                                 {
                                     productId = tierPrice.ProductId,
@@ -157,7 +157,7 @@ public class TierPriceCommand
                                     minOrderQuantity = tierPrice.MinimumOrderQuantity,
                                     maxOrderQuantity = tierPrice.MaximumOrderQuantity
                                 });
-                            if (producCheckQueryResult > 0)
+                            if (productCheckQueryResult > 0)
                             {
                                 throw new TorroZoDbException(
                                     $"New price's quantity range conflicts with existing price definitions. (product id: {tierPrice.ProductId})",
@@ -287,7 +287,7 @@ public class TierPriceCommand
 
                                 var qtyCheckQuery =
                                     $"{selectBase} and ((minimumOrderQuantity between @MinOrderQuantity and @MaxOrderQuantity) or (maximumOrderQuantity between @MinOrderQuantity and @MaxOrderQuantity) or (@MinOrderQuantity between minimumOrderQuantity and maximumOrderQuantity))";
-                                var producCheckQueryResult = await db.ExecuteScalarAsync<int>(qtyCheckQuery,
+                                var productCheckQueryResult = await db.ExecuteScalarAsync<int>(qtyCheckQuery,
                                     new
                                     {
                                         TierPriceId = tierPrice.Id,
@@ -298,7 +298,7 @@ public class TierPriceCommand
                                         minOrderQuantity = tierPrice.MinimumOrderQuantity,
                                         maxOrderQuantity = tierPrice.MaximumOrderQuantity
                                     });
-                                if (producCheckQueryResult > 0)
+                                if (productCheckQueryResult > 0)
                                 {
                                     throw new TorroZoDbException(
                                         "New price's quantity range conflicts with existing price definitions.",

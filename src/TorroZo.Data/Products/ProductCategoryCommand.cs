@@ -158,12 +158,12 @@ public class ProductCategoryCommand
                     categoryId
                 });
             
-            var categoryIdForFlatenning = categoryId;
+            var categoryIdForFlattening = categoryId;
             if (categoryParentId > 0)
-                categoryIdForFlatenning = categoryParentId;
+                categoryIdForFlattening = categoryParentId;
              await db.ExecuteAsync("sp_CleanProductCategoryFlatHierarchy", new
                 {
-                    CategoryId = categoryIdForFlatenning
+                    CategoryId = categoryIdForFlattening
                 }, commandType : CommandType.StoredProcedure);
         }
     }

@@ -587,11 +587,11 @@ public static class ProductVariantCommand
 
         if (!skipCache)
         {
-            var inex =
+            var cachedVariant =
                 await PlatformIndex.GetFromIndexAsync<ProductVariant>(variantId);
-            if (inex?.Id == variantId)
+            if (cachedVariant?.Id == variantId)
             {
-                return inex;
+                return cachedVariant;
             }
         }
 

@@ -37,22 +37,22 @@ public class PromoterProductAssociationCommand
         using var transaction = await db.GetDbTransactionAsync();
         try
         {
-            var pp = await db.PromoterProductAssociations.Query(condition: "Id = @Id")
+            var association = await db.PromoterProductAssociations.Query(condition: "Id = @Id")
                 .Params(new { Id = productPromotingId })
                 .FetchAsync();
-            if (pp is null)
+            if (association is null)
             {
                 return false;
             }
 
-            if (pp.ApprovalStatus == PromoterProductApprovalStatus.PENDING)
+            if (association.ApprovalStatus == PromoterProductApprovalStatus.PENDING)
             {
                 return true;
             }
 
-            pp.ApprovalStatus = PromoterProductApprovalStatus.PENDING;
-            var updated = await db.PromoterProductAssociations.Update(pp, "id=@Id")
-                .AddParams(new { pp.Id })
+            association.ApprovalStatus = PromoterProductApprovalStatus.PENDING;
+            var updated = await db.PromoterProductAssociations.Update(association, "id=@Id")
+                .AddParams(new { association.Id })
                 .ExecuteAsync() > 0;
 
             if (updated)
