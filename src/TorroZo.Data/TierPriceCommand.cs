@@ -110,9 +110,9 @@ public class TierPriceCommand
                     .Params(new { productId, quantity, tierPriceGroupId, productVariantId })
                     .Paginated(0, 1, "productVariantId desc,tierPriceGroupId desc, unitPrice asc")
                     .FetchAsync<TierPrice, TierPriceCollection>();
-                if (((List<TierPrice>)(tierPrices))?.Count > 0)
+                if (tierPrices?.Count > 0)
                 {
-                    return ((List<TierPrice>)(tierPrices))[0];
+                    return tierPrices[0];
                 }
             }
         }

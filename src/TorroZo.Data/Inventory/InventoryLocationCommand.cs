@@ -56,7 +56,7 @@ public class InventoryLocationCommand
         //validate location
         if (!(location?.AccountId > 0)
             || location.EntityId <= 0
-            || (int)location.EntityType != (int)EntityType.Account)
+            || location.EntityType != EntityType.Account)
             return null;
 
         //enforce status as active if required
@@ -96,7 +96,7 @@ public class InventoryLocationCommand
         if (!(location?.Id > 0)
             || location.AccountId <= 0
             || location.EntityId <= 0
-            || (int)location.EntityType != (int)EntityType.Account)
+            || location.EntityType != EntityType.Account)
             return null;
 
 
