@@ -693,7 +693,7 @@ public static partial class ProductCommand
 							                     {
 								                     ProductId = prod.Id, AppliedOnUtc = DateTime.UtcNow,
 								                     PromotingType = 0, Status = EntityStatus.Active,
-								                     ApprovalStatus = 0,
+								                     ApprovalStatus = PromoterProductApprovalStatus.PENDING,
 								                     PriceGroupId = channel.DefaultPriceGroupId,
 								                     SalesChannelId = channelId,
 								                     SalesChannelType = channel.ChannelType

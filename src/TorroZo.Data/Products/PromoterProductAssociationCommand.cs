@@ -15,7 +15,7 @@ public class PromoterProductAssociationCommand
                     return false;
                 }
 
-                if ((association.ApprovalStatus ?? 0) == PromoterProductApprovalStatus.IMPORTED)
+                if ((association.ApprovalStatus ?? PromoterProductApprovalStatus.PENDING) == PromoterProductApprovalStatus.IMPORTED)
                 {
                     return false;
                 }
