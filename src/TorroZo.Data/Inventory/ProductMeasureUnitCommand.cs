@@ -144,11 +144,10 @@ public class ProductMeasureUnitCommand
         }
 
         using var db = new DbCentre();
-        var unit = await db.MeasureUnitsInProducts
+        return await db.MeasureUnitsInProducts
             .Query<ProductMeasureUnit, MeasureUnitInProduct>("id = @UnitId and productId = @ProductId")
             .Params(new { UnitId = unitId, ProductId = productId })
             .FetchAsync();
-        return unit;
     }
 
     public static async Task<ProductMeasureUnitCollection> GetUnitsAsync(int pageIndex, int pageSize, long productId, long accountId = 0,
@@ -159,7 +158,6 @@ public class ProductMeasureUnitCommand
             return new ProductMeasureUnitCollection();
         }
 
-        var data = new ProductMeasureUnitCollection();
         using var db = new DbCentre();
         var whereClause = " status = @Status";
         if (productId > 0)
@@ -182,12 +180,11 @@ public class ProductMeasureUnitCommand
             whereClause += " and name like '%' + @UnitName + '%'";
         }
 
-        data = await db.MeasureUnitsInProducts.Query<ProductMeasureUnit, MeasureUnitInProduct>(whereClause)
+        return await db.MeasureUnitsInProducts.Query<ProductMeasureUnit, MeasureUnitInProduct>(whereClause)
             .Params(new { UnitName = unitName, Status = status, UnitGroupId = unitGroupId, AccountId = accountId,
                 ProductId = productId})
             .Paginated(pageIndex, pageSize, " isBaseUnit asc, volumeToBaseUnit desc")
             .FetchAsync<ProductMeasureUnit, ProductMeasureUnitCollection>();
-        return data;
     }
 
     public static async Task<bool> DeleteUnitAsync(long productId, long unitId)

@@ -14,7 +14,6 @@ public class ProductCategoryCommand
         if (accountId <= 0)
             return new ProductCategoryCollection();
 
-        var productCategoryCollection = new ProductCategoryCollection();
         using var db = new DbCentre();
 
         var queryConstraint = "accountId=@accountId";
@@ -30,7 +29,7 @@ public class ProductCategoryCommand
             queryConstraint += " and name like '%'+@NameKeywords+'%'";
         }
 
-        productCategoryCollection = await db.ProductCategories.Query<ProductCategory>(queryConstraint)
+        return await db.ProductCategories.Query<ProductCategory>(queryConstraint)
             .Params(new
             {
                 accountId,
@@ -40,7 +39,6 @@ public class ProductCategoryCommand
             })
             .Paginated(pageIndex, pageSize, "sortOrder asc")
             .FetchAsync<ProductCategory, ProductCategoryCollection>();
-        return productCategoryCollection;
     }
     
     public static async Task<ProductCategory> CreateProductCategoryAsync(ProductCategory productCategory)
@@ -78,14 +76,12 @@ public class ProductCategoryCommand
         
         using var db = new DbCentre();
 
-        var productCategory = await db.ProductCategories.Query<ProductCategory>("id = @productCategoryId")
+        return await db.ProductCategories.Query<ProductCategory>("id = @productCategoryId")
             .Params(new
             {
                 productCategoryId
             })
             .FetchAsync<ProductCategory>();
-
-        return productCategory;
     }
 
     public static async Task<ProductCategory> UpdateProductCategoryAsync(ProductCategory category)

@@ -112,7 +112,7 @@ public static class ProductPerformanceCommand
 					whereString += " and SiteId = @SiteId";
 				}
 
-				var performance = await db.ProductPerformance.Query(whereString)
+				return await db.ProductPerformance.Query(whereString)
 					.Params(new
 					{
 						productId,
@@ -120,7 +120,6 @@ public static class ProductPerformanceCommand
 						siteId,
 					})
 					.FetchAsync();
-				return performance;
 			}
 		}
 

@@ -47,8 +47,7 @@ public static class ProductReviewCommand
             return null;
         using (var db = new DbCentre())
         {
-            var linksQuery = db.ProductReviews.Query("Id = @Id").Params(new { Id = reviewId });
-            return await linksQuery.FetchAsync();
+            return await db.ProductReviews.Query("Id = @Id").Params(new { Id = reviewId }).FetchAsync();
         }
     }
 
