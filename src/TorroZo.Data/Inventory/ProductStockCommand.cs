@@ -51,11 +51,9 @@ public static class ProductStockCommand
             await PlatformIndex.IndexItAsync(dbResult,
                 ProductStockCollection.GetStocksByProductIndexId(productId));
 
-            var filteredItems = dbResult?.Where(item =>
+            var stocks = dbResult?.Where(item =>
                 item.Status == EntityStatus.Active &&
                 item.Volume > 0);
-
-            var stocks = filteredItems;
 
             if (productVariantId > 0)
                 stocks = stocks.Where(item => item.ProductVariantId == productVariantId);

@@ -569,7 +569,6 @@ public class ProductPictureCommand
             if (!success)
             {
                 // VERIFY IF THE ASSOCIATION IS SET TO BE DEFAULT PICTURE FOR THIS VARIANT
-                var verifyAssociation = updateAssociation;
                 var existingPic = await db.ProductPictureFileItems
                     .Query(
                         "productId = @productId and ProductVariantId = @variantId and isDefaultPicture = 1 and fileItemId <> @fileItemId",
@@ -581,7 +580,7 @@ public class ProductPictureCommand
                         updateAssociation.FileItemId
                     })
                     .FetchAsync<ProductPicture>();
-                verifyAssociation.IsDefaultPicture = !(existingPic?.FileItemId > 0);
+                updateAssociation.IsDefaultPicture = !(existingPic?.FileItemId > 0);
                 success = await db.ProductPictureFileItems.Insert(updateAssociation)
                               .ExecuteAsync() > 0;
             }

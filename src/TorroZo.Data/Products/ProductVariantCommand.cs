@@ -520,14 +520,14 @@ public static class ProductVariantCommand
 
             if (productVariant.IsDefaultVariant)
             {
-                var oldVariant = (existingDb ?? db).ProductVariants
+                await (existingDb ?? db).ProductVariants
                     .Update(new Dictionary<string, string>
                             {
                                 { nameof(ProductVariant.IsDefaultVariant), nameof(ProductVariant.IsDefaultVariant) }
                             },
                             "ProductId = @ProductId and IsDefaultVariant = 1",
-                            new { IsDefaultVariant = false, productVariant.ProductId });
-                await oldVariant.ExecuteAsync();
+                            new { IsDefaultVariant = false, productVariant.ProductId })
+                    .ExecuteAsync();
             }
 
             var newId = await (existingDb ?? db).ProductVariants.Insert(productVariant).ExecuteInsertAsync();
