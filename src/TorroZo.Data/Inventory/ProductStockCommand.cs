@@ -49,13 +49,11 @@ public static class ProductStockCommand
         if (dbResult?.Count >= 0)
         {
             await PlatformIndex.IndexItAsync(dbResult,
-                ProductStockCollection.GeStocksByProductIndexId(productId));
+                ProductStockCollection.GetStocksByProductIndexId(productId));
 
-            var filteredItems = dbResult?.Where(item =>
+            var stocks = dbResult?.Where(item =>
                 item.Status == EntityStatus.Active &&
                 item.Volume > 0);
-
-            var stocks = filteredItems;
 
             if (productVariantId > 0)
                 stocks = stocks.Where(item => item.ProductVariantId == productVariantId);

@@ -520,14 +520,14 @@ public static class ProductVariantCommand
 
             if (productVariant.IsDefaultVariant)
             {
-                var oldVariant = (existingDb ?? db).ProductVariants
+                await (existingDb ?? db).ProductVariants
                     .Update(new Dictionary<string, string>
                             {
                                 { nameof(ProductVariant.IsDefaultVariant), nameof(ProductVariant.IsDefaultVariant) }
                             },
                             "ProductId = @ProductId and IsDefaultVariant = 1",
-                            new { IsDefaultVariant = false, productVariant.ProductId });
-                await oldVariant.ExecuteAsync();
+                            new { IsDefaultVariant = false, productVariant.ProductId })
+                    .ExecuteAsync();
             }
 
             var newId = await (existingDb ?? db).ProductVariants.Insert(productVariant).ExecuteInsertAsync();
@@ -587,11 +587,11 @@ public static class ProductVariantCommand
 
         if (!skipCache)
         {
-            var inex =
+            var cachedVariant =
                 await PlatformIndex.GetFromIndexAsync<ProductVariant>(variantId);
-            if (inex?.Id == variantId)
+            if (cachedVariant?.Id == variantId)
             {
-                return inex;
+                return cachedVariant;
             }
         }
 
