@@ -499,9 +499,9 @@ public class TorroZoUserCommand
                 //users in 2017 were migrated to 2020, these users password-hash was used has salt then the the previous password
                 //was combines and was md5 hashed 
                 //we now need to update the password as per the standard from identity framework
-                var passworHash = await db.Users.Query<TorroZoUser>("id = @UserId", null, new[] {"PasswordHash"})
+                var passwordHash = await db.Users.Query<TorroZoUser>("id = @UserId", null, new[] {"PasswordHash"})
                     .Params(new {UserId = user.Id}).FetchAsync<string>();
-                if (passworHash.IsNullOrEmpty())
+                if (passwordHash.IsNullOrEmpty())
                 {
                     // this users is from 2017 migration and before
                     var md5HashConcat = await db.Users2017MigrationDataLog.Query<Users2017MigrationDataLog>(condition: "NewUserId=@userId")
@@ -529,13 +529,13 @@ public class TorroZoUserCommand
                 else
                 {
                     //standard latest passvword hash is used that the default identity login
-                    var passworCheck = Crypto.VerifyHashedPassword(passworHash, password);
-                    if (passworCheck is PasswordVerificationResult.SuccessRehashNeeded)
+                    var passwordCheck = Crypto.VerifyHashedPassword(passwordHash, password);
+                    if (passwordCheck is PasswordVerificationResult.SuccessRehashNeeded)
                     {
                         var newPasswordHash = Crypto.HashPassword(password);
                         await SetPasswordHashAsync(user.Id, newPasswordHash);
                     }
-                    else if (passworCheck is PasswordVerificationResult.Failed)
+                    else if (passwordCheck is PasswordVerificationResult.Failed)
                     {
                         user = null;
                     }
