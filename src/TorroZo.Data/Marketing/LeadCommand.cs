@@ -224,7 +224,7 @@ public static class LeadCommand
             sql += " and campaignId = @CampaignId";
         }
 
-        var ss = db.Leads.Query(sql).Params(new
+        var query = db.Leads.Query(sql).Params(new
                                             {
                                                 sea.OwnerAccountId,
                                                 sea.AssignedToUserId,
@@ -244,7 +244,7 @@ public static class LeadCommand
         {
             sea.Sort = "Id desc";
         }
-        return await ss.Paginated(sea.PageIndex, sea.PageSize, sea.Sort).FetchAsync<Lead, LeadCollection>();
+        return await query.Paginated(sea.PageIndex, sea.PageSize, sea.Sort).FetchAsync<Lead, LeadCollection>();
     }
 
     private static bool IsSortExpression(string sort)

@@ -54,27 +54,27 @@ public static class TargetCommand
         Validate(target, db);
         target.UpdatedOnUtc = DateTime.UtcNow;
 
-        var oldtar = await db.Targets.Query("Id=@Id")
+        var oldTarget = await db.Targets.Query("Id=@Id")
             .Params(new { Id = target.Id })
             .FetchAsync<Target>();
-        if (oldtar == null)
+        if (oldTarget == null)
         {
             throw new Exception("The target id is invalid.");
         }
 
-        if (oldtar.DoNotCallRequestedByRecipient != target.DoNotCallRequestedByRecipient)
+        if (oldTarget.DoNotCallRequestedByRecipient != target.DoNotCallRequestedByRecipient)
         {
             target.DoNotCallRequestedByRecipientOnUtc = DateTime.UtcNow;
         }
         
-        if (oldtar.DoNotEmailRequestedByRecipient != target.DoNotEmailRequestedByRecipient)
+        if (oldTarget.DoNotEmailRequestedByRecipient != target.DoNotEmailRequestedByRecipient)
         {
             target.DoNotEmailRequestedByRecipientOnUtc = DateTime.UtcNow;
         }
 
         if (target.Status == EntityStatus.Unknown)
         {
-            target.Status = oldtar.Status;
+            target.Status = oldTarget.Status;
         }
 
         if (await db.Targets.Update(target, "Id = @Id").ExecuteAsync() > 0)
@@ -273,11 +273,11 @@ public static class TargetCommand
             where += string.Join(',', ids);
             where += ")";
             
-            var lst_undo = await db.Targets.Query(where)
+            var unassignedTargets = await db.Targets.Query(where)
                 .Params(new { OAI = ownerAccountId })
                 .FetchAsync<Target, TargetCollection>();
             
-            if (lst_undo == null || lst_undo.Count() == 0)
+            if (unassignedTargets == null || unassignedTargets.Count() == 0)
             {
                 throw new TorroZoException("The Status of selected Targets are not avolid.");
             }
@@ -285,13 +285,13 @@ public static class TargetCommand
             // check if more then 100 dilas assigned on hand
             var sql = "select count(1) from Targets a left join Targets_ConvertedLeads b on a.Id=b.TargetId where a.OwnerAccountId = @OAI "+
                 " and a.Status <> 20 and a.AssignedToUserId=@AssignedToUserId and b.LeadId is null";
-            var n0 = await db.Targets.FullQuery(sql).Params(new { OAI= ownerAccountId, AssignedToUserId=userId })
+            var uncompletedCount = await db.Targets.FullQuery(sql).Params(new { OAI= ownerAccountId, AssignedToUserId=userId })
                 .ExecuteScalarAsync<int>();
-            if (lst_undo.Count + n0 > 100)
+            if (unassignedTargets.Count + uncompletedCount > 100)
             {
                 throw new TorroZoException("Sorry, not allowed more then 100 targets uncompleted.");
             }
-            ids = lst_undo.Select(p => p.Id).ToArray();
+            ids = unassignedTargets.Select(p => p.Id).ToArray();
             sql = "update Targets set AssignedToUserId = @AssignedToUserId where OwnerAccountId=@OAI and Id in (";
             sql += string.Join(',', ids);
             sql += ")";
@@ -340,23 +340,23 @@ public static class TargetCommand
         var where = "OwnerAccountId=@OwnerAccountId and AssignedToUserId is not null and id in (";
         where += string.Join(',', ids);
         where += ")";
-        var lst = await db.Targets.Query(where).Params(new
+        var targets = await db.Targets.Query(where).Params(new
             {
                 model.OwnerAccountId
             })
             .FetchAsync<Target,TargetCollection>();
         var success = 0;
-        foreach (var tar in lst)
+        foreach (var target in targets)
         {
             try
             {
-                if (tar.ConvertedLeadId > 0)
+                if (target.ConvertedLeadId > 0)
                 {
                     continue;
                 }
                 
-                var tarjson = JsonConvert.SerializeObject(tar);
-                var lead = JsonConvert.DeserializeObject<Lead>(tarjson);
+                var targetJson = JsonConvert.SerializeObject(target);
+                var lead = JsonConvert.DeserializeObject<Lead>(targetJson);
                 lead.OpportunityName = model.OpportunityName;
                 lead.OpportunityAmount = model.OpportunityAmount;
                 lead.OpportunityCurrencyId = model.OpportunityCurrencyId;
@@ -374,7 +374,7 @@ public static class TargetCommand
                 if (id > 0)
                 {
                     await db.Leads.FullQuery("insert into Targets_ConvertedLeads (TargetId,LeadId,CreatedOnUtc) values (@TargetId,@LeadId,@CreatedOnUtc)")
-                        .Params(new { TargetId=tar.Id, LeadId=id, CreatedOnUtc= DateTime.UtcNow })
+                        .Params(new { TargetId=target.Id, LeadId=id, CreatedOnUtc= DateTime.UtcNow })
                         .ExecuteAsync();
 
                     if (createOpportunity)
@@ -382,7 +382,7 @@ public static class TargetCommand
                         await db.Opportunities.FullQuery("insert into Opportunities (AccountId,Status,Name,CurrencyId,OpportunityValue,CreatedOnUtc) values (@AccountId,@Status,@Name,@CurrencyId,@OpportunityValue,@CreatedOnUtc)")
                             .Params(new
                             {
-                                AccountId=tar.OwnerAccountId,
+                                AccountId=target.OwnerAccountId,
                                 Status = EntityStatus.New,
                                 Name= lead.OpportunityName,
                                 CurrencyId = lead.OpportunityCurrencyId,
