@@ -27,11 +27,11 @@ public class AccountCommand
         {
             using (var db = new DbCentre())
             {
-                var re = await db.Accounts
+                var affected = await db.Accounts
                     .Update(account, "id=@Id", excludedColumns: new[] { nameof(TorroZoAccount.CreatedOnUtc) })
                     .AddParams(new { account.Id })
                     .ExecuteAsync();
-                if (re > 0)
+                if (affected > 0)
                 {
                     return await GetAccountAsync(account.Id, true);
                 }
@@ -55,13 +55,13 @@ public class AccountCommand
             {
                 using (var trans = await db.GetDbTransactionAsync())
                 {
-                    var re = await db.Accounts
+                    var newId = await db.Accounts
                         .Insert(account, grabKey: true)
                         .ExecuteInsertAsync();
-                    if (re > 0)
+                    if (newId > 0)
                     {
                         trans.Commit();
-                        return await GetAccountAsync(re, true);
+                        return await GetAccountAsync(newId, true);
                     }
                 }
             }

@@ -54,12 +54,12 @@ public class AccountCustomRoleCommand
                 using (var trans = await db.GetDbTransactionAsync())
                 {
                     Validate(AccountCustomRole, db);
-                    var passedInTarget = await db.AccountCustomRoles
+                    var storedRole = await db.AccountCustomRoles
                         .Query("Id=@Id", new { AccountCustomRole.Id })
                         .FetchAsync<AccountCustomRole>();
                     if (AccountCustomRole.Status == 0)
                     {
-                        AccountCustomRole.Status = passedInTarget.Status;
+                        AccountCustomRole.Status = storedRole.Status;
                     }
 
                     int ret = await db

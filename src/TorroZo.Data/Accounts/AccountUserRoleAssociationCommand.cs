@@ -72,14 +72,14 @@ namespace TorroZo.Data.Accounts
                 whereClauseString += " and UserId = @UserId";
             }
 
-            var firstStep = db.AccountUserRoleAssociations.Query(whereClauseString).Params(sea);
+            var query = db.AccountUserRoleAssociations.Query(whereClauseString).Params(sea);
 
             if (sea.Sort.IsNullOrEmpty())
             {
                 sea.Sort = $"Id desc";
             }
 
-            return await firstStep.Paginated(sea.PageIndex, sea.PageSize, sea.Sort)
+            return await query.Paginated(sea.PageIndex, sea.PageSize, sea.Sort)
                                   .FetchAsync<AccountUserRoleAssociation, AccountUserRoleAssociationCollection>();
         }
 
@@ -101,14 +101,14 @@ namespace TorroZo.Data.Accounts
             return false;
         }
 
-        public static async Task<bool> DeleteAccountUserRoleAssociationAsync(long uid, long rid)
+        public static async Task<bool> DeleteAccountUserRoleAssociationAsync(long userId, long customRoleId)
         {
-            if (uid > 0 && rid > 0)
+            if (userId > 0 && customRoleId > 0)
             {
                 using var db = new DbCentre();
                 using var trans = await db.GetDbTransactionAsync();
                 if (await db.AccountUserRoleAssociations.Delete("UserId = @UserId and CustomRoleId=@CustomRoleId")
-                            .Params(new { UserId = uid, CustomRoleId = rid })
+                            .Params(new { UserId = userId, CustomRoleId = customRoleId })
                             .ExecuteAsync() == 1)
                 {
                     trans.Commit();

@@ -28,12 +28,12 @@ public static class CampaignCommand
                 {
                     Validate(campaign, db);
                     campaign.Status = EntityStatus.Active;
-                    var affected = await db.Campaigns.Insert(campaign, null, null, true)
+                    var newId = await db.Campaigns.Insert(campaign, null, null, true)
                                            .ExecuteInsertAsync();
-                    if (affected > 0)
+                    if (newId > 0)
                     {
                         trans.Commit();
-                        return await GetCampaignAsync(affected);
+                        return await GetCampaignAsync(newId);
                     }
                 }
             }

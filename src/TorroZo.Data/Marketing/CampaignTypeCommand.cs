@@ -31,12 +31,12 @@ public static class CampaignTypeCommand
             {
                 using (var trans = await db.GetDbTransactionAsync())
                 {
-                    var affected = await db.CampaignTypes.Insert(campaignType, null, null, true)
+                    var newId = await db.CampaignTypes.Insert(campaignType, null, null, true)
                                            .ExecuteInsertAsync();
-                    if (affected > 0)
+                    if (newId > 0)
                     {
                         trans.Commit();
-                        return await GetCampaignTypeAsync(affected);
+                        return await GetCampaignTypeAsync(newId);
                     }
                 }
             }

@@ -127,9 +127,9 @@ public class ContactCommand
 		//check cache first
 		if (!skipCache)
 		{
-			var contact0 = await PlatformIndex.GetFromIndexAsync<Contact>(contactId);
-			if (contact0?.Id == contactId)
-				return contact0;
+			var cachedContact = await PlatformIndex.GetFromIndexAsync<Contact>(contactId);
+			if (cachedContact?.Id == contactId)
+				return cachedContact;
 		}
 
 		using var db = new DbCentre();
