@@ -108,7 +108,7 @@ public class OpportunitiesCommand
         }
         return false;
     }
-    public static async Task<int> DeleteOpportunitysAsync(long accountId,long[] ids)
+    public static async Task<int> DeleteOpportunitiesAsync(long accountId,long[] ids)
     {
         if (ids.Length>0)
         {

@@ -124,7 +124,7 @@ public class AppClientCommand
 		return null;
 	}
 
-	public static async Task SetContentTypeAsync(long applicationId, AppClientConsentType consentType)
+	public static async Task SetConsentTypeAsync(long applicationId, AppClientConsentType consentType)
 	{
 		if (applicationId > 0)
 		{

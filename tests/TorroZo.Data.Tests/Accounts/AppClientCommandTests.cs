@@ -24,7 +24,7 @@ public class AppClientCommandTests
 
         pos.Name = "Point of sale";
         Assert.Equal("Point of sale", (await AppClientCommand.UpdateClientAsync(pos)).Name);
-        await AppClientCommand.SetContentTypeAsync(pos.Id, (AppClientConsentType)2);
+        await AppClientCommand.SetConsentTypeAsync(pos.Id, (AppClientConsentType)2);
         Assert.Equal((AppClientConsentType)2, (await AppClientCommand.GetAppClientAsync(pos.Id, true)).Type);
         await AppClientCommand.DeleteAsync(shop);
         Assert.Null(await AppClientCommand.GetAppClientAsync(shop.Id, true));
