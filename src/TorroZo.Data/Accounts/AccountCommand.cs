@@ -161,15 +161,13 @@ public class AccountCommand
             }
 
             filterString = filterString.Trim();
-            var accounts = await db.Accounts
+            return await db.Accounts
                 .Query(filterString, new
                 {
                     Status = status, AccountType = accountType, NameKeywords = containsKeywords
                 })
                 .Paginated(pageIndex, pageSize, orderString)
                 .FetchAsync<TorroZoAccount, TorroZoAccountCollection>();
-
-            return accounts;
         }
     }
 }

@@ -319,8 +319,7 @@ public static class LeadCommand
             contact.Status = EntityStatus.Activated;
             var contactId = await db.Contacts.Insert(contact).ExecuteInsertAsync();
             if(contactId > 0){
-                var sqlCCA = db.ContactCustomerAssociations.Insert(new ContactCustomerAssociation{ContactId = contactId, CreatedOnUtc = DateTime.UtcNow, CustomerId = customerId, EntityAssociationType = EntityAssociationType.Other, IsPrimaryContact = contact.IsCustomerPrimaryContact});
-                var saveResult = await sqlCCA.ExecuteAsync();
+                var saveResult = await db.ContactCustomerAssociations.Insert(new ContactCustomerAssociation{ContactId = contactId, CreatedOnUtc = DateTime.UtcNow, CustomerId = customerId, EntityAssociationType = EntityAssociationType.Other, IsPrimaryContact = contact.IsCustomerPrimaryContact}).ExecuteAsync();
                 if (saveResult == 0)
                 {
                     return false;

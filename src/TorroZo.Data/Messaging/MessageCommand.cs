@@ -166,7 +166,7 @@ public static class MessageCommand
                     .FetchAsync<TC>();
 
 
-        if (typeof(T) != typeof(WebhookPayload)) return (object)messages as TC;
+        if (typeof(T) != typeof(WebhookPayload)) return messages;
         var payloadResult = new WebhookPayloadCollection { TotalRecordsCount = messages.TotalRecordsCount };
         if (!(messages?.Count > 0)) return (object)payloadResult as TC;
         payloadResult.AddRange(messages.Select(item => item as WebhookPayload));

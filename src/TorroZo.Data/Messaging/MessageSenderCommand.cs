@@ -84,8 +84,7 @@ public static class MessageSenderCommand
         using (var db = new DbCentre())
         {
             using var transaction = await db.GetDbTransactionAsync();
-            var queryString = db.MessageSenders.Update(sender, "Id = @Id");
-            var count = await queryString.ExecuteAsync();
+            var count = await db.MessageSenders.Update(sender, "Id = @Id").ExecuteAsync();
             if (count <= 0)
             {
                 return null;
@@ -106,10 +105,8 @@ public static class MessageSenderCommand
         using (var db = new DbCentre())
         {
             using var transaction = await db.GetDbTransactionAsync();
-            var queryPromise =
-                db.MessageSenders.Update(new Dictionary<string, string> { { "Status", "Status" } }, "Id = @Id",
-                    new { Id = senderId, Status = EntityStatus.Deleted });
-            var count = await queryPromise.ExecuteAsync();
+            var count = await db.MessageSenders.Update(new Dictionary<string, string> { { "Status", "Status" } }, "Id = @Id",
+                    new { Id = senderId, Status = EntityStatus.Deleted }).ExecuteAsync();
             if (count <= 0)
             {
                 return false;

@@ -85,7 +85,7 @@ public static class MessageTemplateCommand
             query += " and ISNULL(salesChannelId,@salesChannelId) = @salesChannelId";
         }
 
-        var template = await db.MessageTemplates
+        return await db.MessageTemplates
             .Query(query, "accountId desc, siteID desc, salesChannelId desc")
             .Params(new
             {
@@ -96,7 +96,6 @@ public static class MessageTemplateCommand
                 associatedWorkflowTaskId
             })
             .FetchAsync<TorroZoMessageTemplate>();
-        return template;
     }
 
     public static async Task<TorroZoMessageTemplate> UpdateTemplateAsync(TorroZoMessageTemplate template)
@@ -204,7 +203,7 @@ public static class MessageTemplateCommand
             query += " and ISNULL(salesChannelId,@salesChannelId) = @salesChannelId";
         }
 
-        var templates = await db.MessageTemplates
+        return await db.MessageTemplates
             .Query(query)
             .Params(new
             {
@@ -218,7 +217,6 @@ public static class MessageTemplateCommand
             })
             .Paginated(pageIndex, pageSize, " (IIF(siteId = @siteId,1,0) + IIF(salesChannelId = @salesChannelId,1,0)) desc, Id desc")
             .FetchAsync<TorroZoMessageTemplate, TorroZoMessageTemplateCollection>();
-        return templates;
     }
 
     public static async Task<TorroZoMessageTemplateCollection> GetTemplatesAsync(TorroZoMessageTemplateQuery filter)

@@ -79,11 +79,10 @@ public class OpportunitiesCommand
         if (OpportunityId>0)
         {
             using var db = new DbCentre();
-            var model= await db.Opportunities.Query("Id=@OpportunityId").Params(new
+            return await db.Opportunities.Query("Id=@OpportunityId").Params(new
             {
                 OpportunityId
             }).FetchAsync<Opportunity>();
-            return model;
         }
         return null;
     }

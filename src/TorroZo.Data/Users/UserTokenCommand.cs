@@ -154,8 +154,7 @@ namespace TorroZo.Data.Users
                             provider,
                             deviceFingerprint
                         });
-                    var userToken = await TorroZo.Restme.Dapper.QueryExtensions.FetchAsync<TorroZo.Common.Users.UserToken>(dbQuery);
-                    return userToken;
+                    return await TorroZo.Restme.Dapper.QueryExtensions.FetchAsync<TorroZo.Common.Users.UserToken>(dbQuery);
                 }
             }
 
