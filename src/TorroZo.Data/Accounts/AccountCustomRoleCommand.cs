@@ -57,7 +57,7 @@ public class AccountCustomRoleCommand
                     var storedRole = await db.AccountCustomRoles
                         .Query("Id=@Id", new { AccountCustomRole.Id })
                         .FetchAsync<AccountCustomRole>();
-                    if (AccountCustomRole.Status == 0)
+                    if (AccountCustomRole.Status == EntityStatus.Unknown)
                     {
                         AccountCustomRole.Status = storedRole.Status;
                     }
