@@ -224,7 +224,7 @@ public static class LeadCommand
             sql += " and campaignId = @CampaignId";
         }
 
-        var ss = db.Leads.Query(sql).Params(new
+        var query = db.Leads.Query(sql).Params(new
                                             {
                                                 sea.OwnerAccountId,
                                                 sea.AssignedToUserId,
@@ -244,7 +244,7 @@ public static class LeadCommand
         {
             sea.Sort = "Id desc";
         }
-        return await ss.Paginated(sea.PageIndex, sea.PageSize, sea.Sort).FetchAsync<Lead, LeadCollection>();
+        return await query.Paginated(sea.PageIndex, sea.PageSize, sea.Sort).FetchAsync<Lead, LeadCollection>();
     }
 
     private static bool IsSortExpression(string sort)
@@ -319,8 +319,7 @@ public static class LeadCommand
             contact.Status = EntityStatus.Activated;
             var contactId = await db.Contacts.Insert(contact).ExecuteInsertAsync();
             if(contactId > 0){
-                var sqlCCA = db.ContactCustomerAssociations.Insert(new ContactCustomerAssociation{ContactId = contactId, CreatedOnUtc = DateTime.UtcNow, CustomerId = customerId, EntityAssociationType = EntityAssociationType.Other, IsPrimaryContact = contact.IsCustomerPrimaryContact});
-                var saveResult = await sqlCCA.ExecuteAsync();
+                var saveResult = await db.ContactCustomerAssociations.Insert(new ContactCustomerAssociation{ContactId = contactId, CreatedOnUtc = DateTime.UtcNow, CustomerId = customerId, EntityAssociationType = EntityAssociationType.Other, IsPrimaryContact = contact.IsCustomerPrimaryContact}).ExecuteAsync();
                 if (saveResult == 0)
                 {
                     return false;

@@ -79,11 +79,10 @@ public class OpportunitiesCommand
         if (OpportunityId>0)
         {
             using var db = new DbCentre();
-            var model= await db.Opportunities.Query("Id=@OpportunityId").Params(new
+            return await db.Opportunities.Query("Id=@OpportunityId").Params(new
             {
                 OpportunityId
             }).FetchAsync<Opportunity>();
-            return model;
         }
         return null;
     }
@@ -108,7 +107,7 @@ public class OpportunitiesCommand
         }
         return false;
     }
-    public static async Task<int> DeleteOpportunitysAsync(long accountId,long[] ids)
+    public static async Task<int> DeleteOpportunitiesAsync(long accountId,long[] ids)
     {
         if (ids.Length>0)
         {
