@@ -154,7 +154,7 @@ public class CustomerCommand
             var torrozoFetch = await OeCore.Instance.Elastic.SearchAsync<Customer>(searchQuery.EsSearchDescriptor);
             if (torrozoFetch.IsValid)
             {
-                result.TotalRecordsCount = (int)torrozoFetch.Total;
+                result.TotalRecordsCount = torrozoFetch.Total;
                 result.AddRange(torrozoFetch.Documents);
                 return result;
             }

@@ -102,7 +102,7 @@ public static class MessageCommand
                     {
                         var result = new WebhookPayloadCollection
                         {
-                            TotalRecordsCount = (int)esCountResponse.Count
+                            TotalRecordsCount = esCountResponse.Count
                         };
                         if (searchResponse != null && searchResponse.IsValid && searchResponse.Total > 0)
                         {
@@ -115,7 +115,7 @@ public static class MessageCommand
                     {
                         var result = new TorroZoMessageCollection
                         {
-                            TotalRecordsCount = (int)esCountResponse.Count
+                            TotalRecordsCount = esCountResponse.Count
                         };
 
                         if (searchResponse != null && searchResponse.IsValid && searchResponse.Total > 0)
@@ -251,7 +251,7 @@ public static class MessageCommand
                  .Query(c => queryContainer));
             if (response.IsValid && esCountResponse.IsValid)
             {
-                result.TotalRecordsCount = (int)esCountResponse.Count;
+                result.TotalRecordsCount = esCountResponse.Count;
                 result.AddRange(response.Documents);
             }
         }

@@ -31,7 +31,7 @@ public static partial class ProductCommand
 					await OeCore.Instance.Elastic.SearchAsync<Product>(searchDbQueryObj.EsSearchDescriptor);
 				if (searchResponse.IsValid)
 				{
-					lstFiltered.TotalRecordsCount = (int)searchResponse.Total;
+					lstFiltered.TotalRecordsCount = searchResponse.Total;
 					lstFiltered.AddRange(ResponseDataCleanUp(searchResponse.Documents, filters.PriceGroupId));
 					return lstFiltered;
 				}

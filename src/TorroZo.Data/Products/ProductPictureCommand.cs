@@ -293,7 +293,7 @@ public class ProductPictureCommand
                 var esResults = await OeCore.Instance.Elastic.SearchAsync<ProductPicture>(query.EsSearchDescriptor);
                 if (esResults.IsValid)
                 {
-                    result.TotalRecordsCount = (int)esResults.Total;
+                    result.TotalRecordsCount = esResults.Total;
                     result.AddRange(esResults.Documents);
                     if (result?.Count() > 0)
                     {

@@ -309,7 +309,7 @@ public static class ProductVariantCommand
                 await OeCore.Instance.Elastic.SearchAsync<ProductVariant>(query.EsSearchDescriptor);
             if (infoIndex.IsValid)
             {
-                result.TotalRecordsCount = (int)infoIndex.Total;
+                result.TotalRecordsCount = infoIndex.Total;
                 result.AddRange(
                     ResponseDataCleanUp(infoIndex.Documents, filters.PriceGroupId.GetValueOrDefault()));
                 return result;

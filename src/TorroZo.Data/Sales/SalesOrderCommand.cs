@@ -1046,7 +1046,7 @@ public class SalesOrderCommand
                 await OeCore.Instance.Elastic.SearchAsync<SalesOrder>(esQuery.EsSearchDescriptor);
             if (searchResult.IsValid)
             {
-                retResult.TotalRecordsCount = (int)searchResult.Total;
+                retResult.TotalRecordsCount = searchResult.Total;
                 retResult.AddRange(ResponseDataCleanUp(searchResult.Documents));
                 return retResult;
             }

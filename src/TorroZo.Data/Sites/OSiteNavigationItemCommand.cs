@@ -157,7 +157,7 @@ public class OSiteNavigationItemCommand
                 var esResult = await OeCore.Instance.Elastic.SearchAsync<OSiteNavigationItem>(query.EsSearchDescriptor);
                 if (esResult.IsValid)
                 {
-                    result.TotalRecordsCount = (int)esResult.Total;
+                    result.TotalRecordsCount = esResult.Total;
                     result.AddRange(esResult.Documents);
                     return result;
                 }

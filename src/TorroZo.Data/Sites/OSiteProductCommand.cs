@@ -65,7 +65,7 @@ public partial class OSiteProductCommand
                 await OeCore.Instance.Elastic.SearchAsync<OSiteProduct>(searchDbQueryObj.EsSearchDescriptor);
             if (esResponse.IsValid)
             {
-                oSiteProducts.TotalRecordsCount = (int)esResponse.Total;
+                oSiteProducts.TotalRecordsCount = esResponse.Total;
                 foreach (var product in esResponse.Documents)
                 {
                     ResponseDataCleanUp(product, filters.SiteId, filters.PriceGroupId);
